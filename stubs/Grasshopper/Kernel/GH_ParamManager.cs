@@ -1,0 +1,62 @@
+// Stand-in for Grasshopper's GH_Component.GH_InputParamManager and GH_OutputParamManager.
+using Grasshopper.Kernel.Parameters;
+
+namespace Grasshopper.Kernel
+{
+    public abstract partial class GH_Component
+    {
+        public abstract class GH_ParamManager
+        {
+            private readonly System.Collections.Generic.List<IGH_Param> list;
+
+            internal GH_ParamManager(System.Collections.Generic.List<IGH_Param> list)
+            {
+                this.list = list;
+            }
+
+            public IGH_Param this[int index] => list[index];
+
+            public int ParamCount => list.Count;
+
+            protected int Add<T>(GH_Param<T> param, string name, string nickname, string description, GH_ParamAccess access)
+                where T : class, Types.IGH_Goo, new()
+            {
+                param.Name = name;
+                param.NickName = nickname;
+                param.Description = description;
+                param.Access = access;
+                list.Add(param);
+                return list.Count - 1;
+            }
+
+            protected int Add<T>(GH_Param<T> param, string name, string nickname, string description, GH_ParamAccess access, object defaultValue)
+                where T : class, Types.IGH_Goo, new()
+            {
+                param.SetPersistentData(defaultValue);
+                return Add(param, name, nickname, description, access);
+            }
+        }
+
+        public class GH_InputParamManager : GH_ParamManager
+        {
+            internal GH_InputParamManager(GH_Component owner) : base(owner.Params.Input) { }
+
+            public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access, double defaultValue) => Add(new Param_Number(), name, nickname, description, access, defaultValue);
+            public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access, int defaultValue) => Add(new Param_Integer(), name, nickname, description, access, defaultValue);
+            public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access, bool defaultValue) => Add(new Param_Boolean(), name, nickname, description, access, defaultValue);
+            public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_String(), name, nickname, description, access);
+            public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access, string defaultValue) => Add(new Param_String(), name, nickname, description, access, defaultValue);
+        }
+
+        public class GH_OutputParamManager : GH_ParamManager
+        {
+            internal GH_OutputParamManager(GH_Component owner) : base(owner.Params.Output) { }
+
+            public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Number(), name, nickname, description, access);
+            public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Boolean(), name, nickname, description, access);
+            public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_String(), name, nickname, description, access);
+            public int AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Curve(), name, nickname, description, access);
+            public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Point(), name, nickname, description, access);
+        }
+    }
+}

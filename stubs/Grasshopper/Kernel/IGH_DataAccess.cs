@@ -1,0 +1,86 @@
+// Stand-in for Grasshopper's IGH_DataAccess: what SolveInstance reads and writes in one iteration.
+using System.Collections;
+using System.Collections.Generic;
+using Grasshopper.Kernel.Data;
+using Grasshopper.Kernel.Types;
+
+namespace Grasshopper.Kernel
+{
+    public interface IGH_DataAccess
+    {
+        int Iteration { get; }
+        bool GetData<T>(int index, ref T destination);
+        bool GetDataList<T>(int index, List<T> list);
+        bool SetData(int paramIndex, object data);
+        bool SetDataList(int paramIndex, IEnumerable data);
+    }
+
+    internal class GH_DataAccess : IGH_DataAccess
+    {
+        private readonly GH_Component owner;
+        private readonly List<List<IGH_Goo>> branches;
+        private readonly int item;
+        private readonly GH_Path path;
+
+        internal GH_DataAccess(GH_Component owner, List<List<IGH_Goo>> branches, int item, int iteration, GH_Path path)
+        {
+            this.owner = owner;
+            this.branches = branches;
+            this.item = item;
+            this.path = path;
+            Iteration = iteration;
+        }
+
+        public int Iteration { get; }
+
+        public bool GetData<T>(int index, ref T destination)
+        {
+            List<IGH_Goo> branch = branches[index];
+            return branch.Count > 0 && Cast(branch[System.Math.Min(item, branch.Count - 1)], ref destination);
+        }
+
+        public bool GetDataList<T>(int index, List<T> list)
+        {
+            List<IGH_Goo> branch = branches[index];
+            foreach (IGH_Goo goo in branch)
+            {
+                T value = default;
+                if (Cast(goo, ref value))
+                    list.Add(value);
+            }
+            return branch.Count > 0;
+        }
+
+        public bool SetData(int paramIndex, object data)
+        {
+            IGH_Param param = owner.Params.Output[paramIndex];
+            List<IGH_Goo> branch = param.VolatileData.EnsurePath(path);
+            param.AddVolatileData(path, branch.Count, data);
+            return true;
+        }
+
+        public bool SetDataList(int paramIndex, IEnumerable data)
+        {
+            if (data != null)
+                foreach (object value in data)
+                    SetData(paramIndex, value);
+            return true;
+        }
+
+        // The goo itself where T takes it (object, IGH_Goo), else the goo's own cast.
+        private bool Cast<T>(IGH_Goo goo, ref T destination)
+        {
+            if (goo == null)
+                return false;
+            if (goo is T same)
+            {
+                destination = same;
+                return true;
+            }
+            if (goo.CastTo(ref destination))
+                return true;
+            owner.AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Invalid cast: " + goo.TypeName + " » " + typeof(T).Name);
+            return false;
+        }
+    }
+}

@@ -1,0 +1,56 @@
+// Stand-in for Grasshopper's Grasshopper.Kernel.Types.IGH_Goo and GH_Goo<T>: one item of data in a param.
+namespace Grasshopper.Kernel.Types
+{
+    public interface IGH_Goo
+    {
+        bool IsValid { get; }
+        string TypeName { get; }
+        IGH_Goo Duplicate();
+        bool CastFrom(object source);
+        bool CastTo<Q>(ref Q target);
+        object ScriptVariable();
+    }
+
+    public abstract class GH_Goo<T> : IGH_Goo
+    {
+        protected GH_Goo()
+        {
+        }
+
+        protected GH_Goo(T value)
+        {
+            Value = value;
+        }
+
+        public T Value { get; set; }
+
+        public virtual bool IsValid => Value != null;
+
+        public virtual string TypeName => typeof(T).Name;
+
+        public abstract IGH_Goo Duplicate();
+
+        // Takes a value of T, or a goo that holds one; a type adds the conversions it accepts.
+        public virtual bool CastFrom(object source)
+        {
+            if (source is IGH_Goo goo)
+                source = goo.ScriptVariable();
+            if (!(source is T value))
+                return false;
+            Value = value;
+            return true;
+        }
+
+        public virtual bool CastTo<Q>(ref Q target)
+        {
+            if (!(Value is Q value))
+                return false;
+            target = value;
+            return true;
+        }
+
+        public virtual object ScriptVariable() => Value;
+
+        public override string ToString() => Value == null ? "<null>" : Value.ToString();
+    }
+}
