@@ -22,7 +22,6 @@ namespace Grasshopper.Kernel
         public void AddCategoryShortName(string category, string shortName) => shortNames[category] = shortName;
         public void AddCategorySymbolName(string category, char symbol) => symbols[category] = symbol;
 
-        public Bitmap GetCategoryIcon(string category) => icons.TryGetValue(category, out Bitmap icon) ? icon : null;
         public string GetCategoryShortName(string category) => shortNames.TryGetValue(category, out string name) ? name : category;
         public char GetCategorySymbolName(string category) => symbols.TryGetValue(category, out char symbol) ? symbol : '\0';
     }

@@ -1,4 +1,4 @@
-// Stand-in for Rhino's Rhino.RhinoDoc: one active document with Rhino's default model tolerance.
+// Stand-in for Rhino's Rhino.RhinoDoc: one active document with Rhino's default tolerances.
 namespace Rhino
 {
     public class RhinoDoc
@@ -6,5 +6,7 @@ namespace Rhino
         public static RhinoDoc ActiveDoc { get; } = new RhinoDoc();
 
         public double ModelAbsoluteTolerance { get; set; } = 0.001;
+
+        public double ModelAngleToleranceRadians { get; set; } = RhinoMath.ToRadians(1.0);
     }
 }

@@ -20,11 +20,27 @@ namespace CncPath.Tests
             return host.Component(name);
         }
 
+        public static void SetList(GH_Component c, string name, IEnumerable<object> values)
+        {
+            IGH_Param param = c.Params.Input.First(p => p.Name == name);
+            param.ClearData();
+            int i = 0;
+            foreach (object value in values)
+                param.AddVolatileData(new Grasshopper.Kernel.Data.GH_Path(0), i++, value);
+        }
+
+        public static Curve Polygon(params double[] xy) =>
+            new PolylineCurve(Enumerable.Range(0, xy.Length / 2).Select(i => new Point3d(xy[2 * i], xy[2 * i + 1], 0)));
+
+        public static Curve Rectangle(double x0, double y0, double x1, double y1) => Polygon(x0, y0, x1, y0, x1, y1, x0, y1, x0, y0);
+
+        public static double Area(Curve c) => AreaMassProperties.Compute(c).Area;
+
         public static List<IGH_Goo> Out(GH_Component c, string name) =>
             c.Params.Output.First(p => p.Name == name).VolatileData.AllData(false).ToList();
 
         public static List<T> Values<T>(GH_Component c, string name) =>
-            Out(c, name).Select(g => { T v = default; g.CastTo(ref v); return v; }).ToList();
+            Out(c, name).Select(g => { g.CastTo(out T v); return v; }).ToList();
 
         public static List<Polyline> Polylines(GH_Component c, string name) =>
             Values<Curve>(c, name).Select(crv => { crv.TryGetPolyline(out Polyline pl); return pl; }).ToList();

@@ -68,8 +68,6 @@ namespace Grasshopper.Kernel
 
         public GH_RuntimeMessageLevel RuntimeMessageLevel => messages.Count == 0 ? GH_RuntimeMessageLevel.Blank : messages.Max(m => m.Key);
 
-        public void ClearRuntimeMessages() => messages.Clear();
-
         public GH_Document OnPingDocument() => Document;
 
         // Drops the outputs; with recompute the document solves again at once.
@@ -87,7 +85,7 @@ namespace Grasshopper.Kernel
         public virtual void ComputeData()
         {
             Expired = false;
-            ClearRuntimeMessages();
+            messages.Clear();
             foreach (IGH_Param param in Params.Output)
                 param.ClearData();
 

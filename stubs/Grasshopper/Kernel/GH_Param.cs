@@ -80,4 +80,5 @@ namespace Grasshopper.Kernel.Parameters
     public class Param_String : GH_Param<GH_String> { }
     public class Param_Curve : GH_Param<GH_Curve> { }
     public class Param_Point : GH_Param<GH_Point> { }
+    public class Param_Line : GH_Param<GH_Line> { }
 }

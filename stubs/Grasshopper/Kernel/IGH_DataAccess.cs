@@ -13,6 +13,7 @@ namespace Grasshopper.Kernel
         bool GetDataList<T>(int index, List<T> list);
         bool SetData(int paramIndex, object data);
         bool SetDataList(int paramIndex, IEnumerable data);
+        bool SetDataTree(int paramIndex, IGH_DataTree tree);
     }
 
     internal class GH_DataAccess : IGH_DataAccess
@@ -67,6 +68,16 @@ namespace Grasshopper.Kernel
             return true;
         }
 
+        // The tree's own paths, whatever the iteration.
+        public bool SetDataTree(int paramIndex, IGH_DataTree tree)
+        {
+            IGH_Param param = owner.Params.Output[paramIndex];
+            foreach (GH_Path treePath in tree.Paths)
+                foreach (object value in tree.get_Branch(treePath))
+                    param.AddVolatileData(treePath, param.VolatileData.EnsurePath(treePath).Count, value);
+            return true;
+        }
+
         // The goo itself where T takes it (object, IGH_Goo), else the goo's own cast.
         private bool Cast<T>(IGH_Goo goo, ref T destination)
         {
@@ -77,8 +88,11 @@ namespace Grasshopper.Kernel
                 destination = same;
                 return true;
             }
-            if (goo.CastTo(ref destination))
+            if (goo.CastTo(out T cast))
+            {
+                destination = cast;
                 return true;
+            }
             owner.AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Invalid cast: " + goo.TypeName + " » " + typeof(T).Name);
             return false;
         }

@@ -1,16 +1,450 @@
-// Stand-in for Rhino's Rhino.Geometry.Curve: the base of every curve.
+// Stand-in for Rhino's Rhino.Geometry.Curve: the base of every curve. Each curve keeps its defining data
+// and evaluates PointAt exactly; lengths, closest points, planes, divisions and frames are worked out on
+// a fine polyline sampled from it, whose parameters are the curve's own.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
 namespace Rhino.Geometry
 {
-    public abstract class Curve
+    public abstract class Curve : GeometryBase
     {
-        public abstract bool IsValid { get; }
+        private Sampled sampled;
 
-        public abstract double GetLength();
+        internal sealed class Sampled
+        {
+            public double[] T;
+            public Point3d[] P;
+            public double[] S;
+        }
+
+        public abstract Interval Domain { get; set; }
+
+        public abstract Point3d PointAt(double t);
+
+        public abstract Curve DuplicateCurve();
+
+        // Turns the direction; the domain [a, b] becomes [-b, -a].
+        public abstract bool Reverse();
+
+        public virtual NurbsCurve ToNurbsCurve() => null;
 
         public virtual bool TryGetPolyline(out Polyline polyline)
         {
             polyline = null;
             return false;
+        }
+
+        // Ascending parameters from Domain.T0 to Domain.T1 whose points make the fine polyline.
+        internal abstract IEnumerable<double> SampleParameters();
+
+        // The piece over [t0, t1], t0 < t1 inside the domain, with that domain.
+        internal abstract Curve TrimCore(double t0, double t1);
+
+        internal virtual bool MoveEnd(Point3d point) => false;
+
+        internal virtual bool ChangeSeam(double t) => false;
+
+        protected void Changed() => sampled = null;
+
+        internal Sampled Sample
+        {
+            get
+            {
+                Sampled s = sampled;
+                if (s != null)
+                    return s;
+                double[] t = SampleParameters().ToArray();
+                var p = new Point3d[t.Length];
+                var len = new double[t.Length];
+                for (int i = 0; i < t.Length; i++)
+                {
+                    p[i] = PointAt(t[i]);
+                    if (i > 0)
+                        len[i] = len[i - 1] + p[i - 1].DistanceTo(p[i]);
+                }
+                s = new Sampled { T = t, P = p, S = len };
+                sampled = s;
+                return s;
+            }
+        }
+
+        internal Point3d[] SamplePoints => Sample.P;
+
+        public virtual bool IsValid => Sample.P.Length >= 2 && GetLength() > RhinoMath.ZeroTolerance && Sample.P.All(p => p.IsValid);
+
+        public virtual bool IsClosed => PointAtStart.DistanceTo(PointAtEnd) <= 1e-8 && GetLength() > 1e-8;
+
+        public Point3d PointAtStart => PointAt(Domain.T0);
+
+        public Point3d PointAtEnd => PointAt(Domain.T1);
+
+        public Vector3d TangentAtStart => TangentAt(Domain.T0);
+
+        public virtual double GetLength() => Sample.S[Sample.S.Length - 1];
+
+        public Vector3d TangentAt(double t)
+        {
+            Interval d = Domain;
+            double h = 1e-7 * Math.Abs(d.Length);
+            Vector3d v = t + h <= d.Max ? PointAt(t + h) - PointAt(t) : PointAt(t) - PointAt(t - h);
+            v.Unitize();
+            return v;
+        }
+
+        // The smooth piece of the curve that holds t, from the right: a span, a segment, or the domain.
+        internal virtual Interval SmoothSpanAt(double t) => Domain;
+
+        // (C' x C'') x C' / |C'|^4 by central differences of the exact evaluation, inside one smooth piece.
+        public virtual Vector3d CurvatureAt(double t)
+        {
+            Interval d = SmoothSpanAt(t);
+            double h = 1e-3 * Math.Abs(d.Length);
+            t = Math.Max(d.Min + h, Math.Min(d.Max - h, t));
+            Point3d p0 = PointAt(t - h), p1 = PointAt(t), p2 = PointAt(t + h);
+            Vector3d d1 = (p2 - p0) / (2 * h);
+            Vector3d d2 = ((p2 - p1) - (p1 - p0)) / (h * h);
+            double l2 = d1 * d1;
+            if (l2 <= RhinoMath.ZeroTolerance)
+                return Vector3d.Zero;
+            return Vector3d.CrossProduct(Vector3d.CrossProduct(d1, d2), d1) / (l2 * l2);
+        }
+
+        // X along the tangent, Y toward the centre of curvature.
+        public bool FrameAt(double t, out Plane plane)
+        {
+            Vector3d x = TangentAt(t), y = CurvatureAt(t);
+            if (!y.Unitize())
+                y.PerpendicularTo(x);
+            plane = new Plane(PointAt(t), x, y);
+            return plane.IsValid;
+        }
+
+        // Z along the tangent, the X and Y axes carried from the start with minimal rotation
+        // (double reflection along the fine polyline); at the start X points to the centre of curvature.
+        public bool PerpendicularFrameAt(double t, out Plane plane)
+        {
+            Interval d = Domain;
+            Vector3d tan = TangentAt(d.T0);
+            Vector3d r = CurvatureAt(d.T0);
+            if (!r.Unitize())
+                r = Vector3d.CrossProduct(Vector3d.ZAxis, tan);
+            if (!r.Unitize())
+                r.PerpendicularTo(tan);
+            Sampled s = Sample;
+            Point3d x0 = s.P[0];
+            for (int i = 1; i < s.T.Length && s.T[i - 1] < t; i++)
+            {
+                double ti = Math.Min(s.T[i], t);
+                Point3d x1 = PointAt(ti);
+                Vector3d t1 = TangentAt(ti);
+                Vector3d v1 = x1 - x0;
+                double c1 = v1 * v1;
+                if (c1 > 1e-20)
+                {
+                    Vector3d rl = r - v1 * (2 / c1 * (v1 * r));
+                    Vector3d tl = tan - v1 * (2 / c1 * (v1 * tan));
+                    Vector3d v2 = t1 - tl;
+                    double c2 = v2 * v2;
+                    r = c2 > 1e-20 ? rl - v2 * (2 / c2 * (v2 * rl)) : rl;
+                }
+                tan = t1;
+                x0 = x1;
+            }
+            r = r - tan * (r * tan);
+            r.Unitize();
+            plane = new Plane(PointAt(t), r, Vector3d.CrossProduct(tan, r));
+            return plane.IsValid;
+        }
+
+        public virtual bool LengthParameter(double segmentLength, out double t)
+        {
+            Sampled s = Sample;
+            double total = s.S[s.S.Length - 1];
+            t = Domain.T0;
+            if (segmentLength < -RhinoMath.ZeroTolerance || segmentLength > total * (1 + 1e-9) + RhinoMath.ZeroTolerance)
+                return false;
+            int i = Array.BinarySearch(s.S, segmentLength);
+            if (i >= 0)
+            {
+                t = s.T[i];
+                return true;
+            }
+            i = Math.Min(~i, s.S.Length - 1);
+            if (i == 0)
+                return true;
+            // Within the sample's segment, the length fraction is found on a finer division of it.
+            const int fine = 16;
+            double a = s.T[i - 1], b = s.T[i];
+            var sub = new double[fine + 1];
+            Point3d prev = s.P[i - 1];
+            for (int k = 1; k <= fine; k++)
+            {
+                Point3d p = PointAt(a + (b - a) * k / fine);
+                sub[k] = sub[k - 1] + prev.DistanceTo(p);
+                prev = p;
+            }
+            double target = (segmentLength - s.S[i - 1]) / (s.S[i] - s.S[i - 1]) * sub[fine];
+            int j = 1;
+            while (j < fine && sub[j] < target)
+                j++;
+            double f = sub[j] > sub[j - 1] ? (target - sub[j - 1]) / (sub[j] - sub[j - 1]) : 0;
+            t = a + (b - a) * (j - 1 + f) / fine;
+            return true;
+        }
+
+        public Point3d PointAtNormalizedLength(double length)
+        {
+            LengthParameter(Math.Max(0, Math.Min(1, length)) * GetLength(), out double t);
+            return PointAt(t);
+        }
+
+        // Parameters at equal lengths; a closed curve does not repeat its start at the end.
+        public double[] DivideByCount(int segmentCount, bool includeEnds)
+        {
+            if (segmentCount < 1 || !IsValid)
+                return null;
+            double length = GetLength();
+            int first = includeEnds ? 0 : 1;
+            int last = includeEnds && !IsClosed ? segmentCount : segmentCount - 1;
+            var result = new List<double>();
+            for (int k = first; k <= last; k++)
+            {
+                LengthParameter(length * k / segmentCount, out double t);
+                result.Add(t);
+            }
+            return result.ToArray();
+        }
+
+        public double[] DivideByCount(int segmentCount, bool includeEnds, out Point3d[] points)
+        {
+            double[] t = DivideByCount(segmentCount, includeEnds);
+            points = t?.Select(PointAt).ToArray();
+            return t;
+        }
+
+        public bool ClosestPoint(Point3d testPoint, out double t)
+        {
+            Sampled s = Sample;
+            t = s.T[0];
+            double best = double.MaxValue;
+            int seg = 0;
+            for (int i = 1; i < s.P.Length; i++)
+            {
+                Vector3d v = s.P[i] - s.P[i - 1];
+                double l2 = v * v;
+                double f = l2 <= 0 ? 0 : Math.Max(0, Math.Min(1, ((testPoint - s.P[i - 1]) * v) / l2));
+                double dist = testPoint.DistanceTo(s.P[i - 1] + v * f);
+                if (dist < best)
+                {
+                    best = dist;
+                    seg = i;
+                    t = s.T[i - 1] + f * (s.T[i] - s.T[i - 1]);
+                }
+            }
+            if (seg == 0)
+                return false;
+            // Refine on the exact curve within the segment's parameters.
+            double a = s.T[seg - 1], b = s.T[seg];
+            for (int k = 0; k < 60 && b - a > 1e-14 * Math.Max(1, Math.Abs(b)); k++)
+            {
+                double m1 = a + (b - a) / 3, m2 = b - (b - a) / 3;
+                if (testPoint.DistanceTo(PointAt(m1)) <= testPoint.DistanceTo(PointAt(m2)))
+                    b = m2;
+                else
+                    a = m1;
+            }
+            double refined = 0.5 * (a + b);
+            if (testPoint.DistanceTo(PointAt(refined)) <= best)
+                t = refined;
+            return true;
+        }
+
+        public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(SamplePoints);
+
+        public bool IsLinear(double tolerance)
+        {
+            Point3d a = PointAtStart, b = PointAtEnd;
+            Vector3d v = b - a;
+            double l2 = v * v;
+            if (l2 <= RhinoMath.ZeroTolerance)
+                return false;
+            return SamplePoints.All(p => (p - (a + v * (((p - a) * v) / l2))).Length <= tolerance);
+        }
+
+        public bool IsPlanar(double tolerance) => IsLinear(tolerance) || TryGetPlane(out _, tolerance);
+
+        public bool TryGetPlane(out Plane plane) => TryGetPlane(out plane, RhinoMath.ZeroTolerance);
+
+        // A curve with a single plane: none for a straight one. The normal's largest component is positive.
+        public bool TryGetPlane(out Plane plane, double tolerance)
+        {
+            plane = Plane.Unset;
+            Point3d[] pts = SamplePoints;
+            Point3d p0 = pts[0];
+            Point3d p1 = pts.OrderByDescending(p => p.DistanceTo(p0)).First();
+            Vector3d axis = p1 - p0;
+            if (!axis.Unitize())
+                return false;
+            Point3d p2 = pts.OrderByDescending(p => Vector3d.CrossProduct(p - p0, axis).Length).First();
+            Vector3d normal = Vector3d.CrossProduct(axis, p2 - p0);
+            if (normal.Length <= tolerance || !normal.Unitize())
+                return false;
+            double big = new[] { normal.X, normal.Y, normal.Z }.OrderByDescending(Math.Abs).First();
+            if (big < 0)
+                normal = -normal;
+            var candidate = new Plane(p0, normal);
+            if (pts.Any(p => Math.Abs(candidate.DistanceTo(p)) > tolerance))
+                return false;
+            plane = candidate;
+            return true;
+        }
+
+        public CurveOrientation ClosedCurveOrientation(Plane upPlane)
+        {
+            if (!IsClosed)
+                return CurveOrientation.Undefined;
+            double area = Planar.SignedArea(Planar.ToPath(this, upPlane));
+            return area > 0 ? CurveOrientation.CounterClockwise : area < 0 ? CurveOrientation.Clockwise : CurveOrientation.Undefined;
+        }
+
+        // A closed planar curve, not a polyline, whose points all lie within tolerance of one circle.
+        public virtual bool TryGetCircle(out Circle circle, double tolerance)
+        {
+            circle = default;
+            if (!IsClosed || TryGetPolyline(out _) || !TryGetPlane(out Plane plane, tolerance))
+                return false;
+            Point3d[] pts = SamplePoints;
+            int n = pts.Length - 1;
+            if (n < 3 || !Planar.Circumcenter(plane, pts[0], pts[n / 3], pts[2 * n / 3], out Point3d center))
+                return false;
+            double radius = center.DistanceTo(pts[0]);
+            if (pts.Any(p => Math.Abs(p.DistanceTo(center) - radius) > tolerance))
+                return false;
+            plane.Origin = center;
+            circle = new Circle(plane, radius);
+            return true;
+        }
+
+        public PolylineCurve ToPolyline(double tolerance, double angleTolerance, double minimumLength, double maximumLength)
+        {
+            return new PolylineCurve(SamplePoints);
+        }
+
+        // Drops vertices that lie on a straight run; null where there is nothing to simplify.
+        public virtual Curve Simplify(CurveSimplifyOptions options, double distanceTolerance, double angleToleranceRadians) => null;
+
+        public Curve Trim(double t0, double t1)
+        {
+            Interval d = Domain;
+            if (t0 > t1)
+            {
+                if (!IsClosed)
+                    return null;
+                Curve moved = DuplicateCurve();
+                if (!moved.ChangeSeam(t0))
+                    return null;
+                return moved.Trim(t0, t1 + d.Length);
+            }
+            t0 = Math.Max(t0, d.T0);
+            t1 = Math.Min(t1, d.T1);
+            if (t1 - t0 <= RhinoMath.ZeroTolerance)
+                return null;
+            return TrimCore(t0, t1);
+        }
+
+        // The closed curve starts at t; its domain becomes [t, t + length of the old domain].
+        public bool ChangeClosedCurveSeam(double t)
+        {
+            if (!IsClosed)
+                return false;
+            Interval d = Domain;
+            if (Math.Abs(t - d.T0) <= RhinoMath.ZeroTolerance || Math.Abs(t - d.T1) <= RhinoMath.ZeroTolerance)
+                return true;
+            bool ok = ChangeSeam(t);
+            Changed();
+            return ok;
+        }
+
+        // Moves the end onto the start when they are within tolerance (any gap when tolerance is 0).
+        public bool MakeClosed(double tolerance)
+        {
+            if (IsClosed)
+                return true;
+            if (tolerance > 0 && PointAtStart.DistanceTo(PointAtEnd) > tolerance)
+                return false;
+            bool ok = MoveEnd(PointAtStart);
+            Changed();
+            return ok && IsClosed;
+        }
+
+        public Curve[] Offset(Plane plane, double distance, double tolerance, CurveOffsetCornerStyle cornerStyle)
+        {
+            return Planar.Offset(this, plane, distance, tolerance);
+        }
+
+        public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves, double joinTolerance)
+        {
+            var pool = inputCurves.Where(c => c != null).Select(c => c.DuplicateCurve()).ToList();
+            var result = new List<Curve>();
+            while (pool.Count > 0)
+            {
+                var chain = new List<Curve> { pool[0] };
+                pool.RemoveAt(0);
+                for (bool grown = true; grown && !Closes(chain, joinTolerance);)
+                {
+                    grown = false;
+                    for (int i = 0; i < pool.Count && !grown; i++)
+                    {
+                        Curve c = pool[i];
+                        Point3d end = chain[chain.Count - 1].PointAtEnd, start = chain[0].PointAtStart;
+                        if (c.PointAtStart.DistanceTo(end) <= joinTolerance || c.PointAtEnd.DistanceTo(end) <= joinTolerance)
+                        {
+                            if (c.PointAtStart.DistanceTo(end) > joinTolerance)
+                                c.Reverse();
+                            chain.Add(c);
+                            grown = true;
+                        }
+                        else if (c.PointAtEnd.DistanceTo(start) <= joinTolerance || c.PointAtStart.DistanceTo(start) <= joinTolerance)
+                        {
+                            if (c.PointAtEnd.DistanceTo(start) > joinTolerance)
+                                c.Reverse();
+                            chain.Insert(0, c);
+                            grown = true;
+                        }
+                        if (grown)
+                            pool.RemoveAt(i);
+                    }
+                }
+                if (chain.Count == 1)
+                {
+                    result.Add(chain[0]);
+                    continue;
+                }
+                var joined = new PolyCurve();
+                foreach (Curve c in chain)
+                    joined.Append(c);
+                result.Add(joined);
+            }
+            return result.ToArray();
+        }
+
+        private static bool Closes(List<Curve> chain, double tolerance) =>
+            chain.Count > 1 && chain[0].PointAtStart.DistanceTo(chain[chain.Count - 1].PointAtEnd) <= tolerance;
+
+        public static Curve CreateInterpolatedCurve(IEnumerable<Point3d> points, int degree, CurveKnotStyle knots)
+        {
+            return NurbsCurve.Interpolate(points.ToList(), degree, knots);
+        }
+
+        public static Curve[] CreateBooleanDifference(Curve curveA, Curve curveB, double tolerance)
+        {
+            return Planar.Difference(curveA, curveB, tolerance);
+        }
+
+        public static CurveBooleanRegions CreateBooleanRegions(IEnumerable<Curve> curves, Plane plane, bool combineRegions, double tolerance)
+        {
+            return Planar.Regions(curves.ToList(), plane, combineRegions, tolerance);
         }
     }
 }

@@ -9,9 +9,15 @@ namespace Rhino.Geometry
         {
         }
 
+        public Polyline(int initialCapacity) : base(initialCapacity)
+        {
+        }
+
         public Polyline(IEnumerable<Point3d> points) : base(points)
         {
         }
+
+        public bool IsValid => Count >= 2 && TrueForAll(p => p.IsValid) && Length > 0;
 
         public bool IsClosed
         {

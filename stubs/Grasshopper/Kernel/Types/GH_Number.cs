@@ -6,12 +6,7 @@ namespace Grasshopper.Kernel.Types
 {
     public class GH_Number : GH_Goo<double>
     {
-        public GH_Number() { }
-        public GH_Number(double value) : base(value) { }
-
         public override string TypeName => "Number";
-
-        public override IGH_Goo Duplicate() => new GH_Number(Value);
 
         public override bool CastFrom(object source)
         {
@@ -28,14 +23,14 @@ namespace Grasshopper.Kernel.Types
             return false;
         }
 
-        public override bool CastTo<Q>(ref Q target)
+        public override bool CastTo<Q>(out Q target)
         {
             if (typeof(Q) == typeof(int))
             {
                 target = (Q)(object)(int)Math.Round(Value);
                 return true;
             }
-            return base.CastTo(ref target);
+            return base.CastTo(out target);
         }
 
         public override string ToString() => Value.ToString(CultureInfo.InvariantCulture);
@@ -43,12 +38,7 @@ namespace Grasshopper.Kernel.Types
 
     public class GH_Integer : GH_Goo<int>
     {
-        public GH_Integer() { }
-        public GH_Integer(int value) : base(value) { }
-
         public override string TypeName => "Integer";
-
-        public override IGH_Goo Duplicate() => new GH_Integer(Value);
 
         public override bool CastFrom(object source)
         {
@@ -65,25 +55,20 @@ namespace Grasshopper.Kernel.Types
             return false;
         }
 
-        public override bool CastTo<Q>(ref Q target)
+        public override bool CastTo<Q>(out Q target)
         {
             if (typeof(Q) == typeof(double))
             {
                 target = (Q)(object)(double)Value;
                 return true;
             }
-            return base.CastTo(ref target);
+            return base.CastTo(out target);
         }
     }
 
     public class GH_Boolean : GH_Goo<bool>
     {
-        public GH_Boolean() { }
-        public GH_Boolean(bool value) : base(value) { }
-
         public override string TypeName => "Boolean";
-
-        public override IGH_Goo Duplicate() => new GH_Boolean(Value);
 
         public override bool CastFrom(object source)
         {
@@ -102,12 +87,7 @@ namespace Grasshopper.Kernel.Types
 
     public class GH_String : GH_Goo<string>
     {
-        public GH_String() { }
-        public GH_String(string value) : base(value) { }
-
         public override string TypeName => "Text";
-
-        public override IGH_Goo Duplicate() => new GH_String(Value);
 
         // Any item becomes its text, as Grasshopper's text params do.
         public override bool CastFrom(object source)

@@ -5,30 +5,18 @@ namespace Grasshopper.Kernel.Types
     {
         bool IsValid { get; }
         string TypeName { get; }
-        IGH_Goo Duplicate();
         bool CastFrom(object source);
-        bool CastTo<Q>(ref Q target);
+        bool CastTo<Q>(out Q target);
         object ScriptVariable();
     }
 
     public abstract class GH_Goo<T> : IGH_Goo
     {
-        protected GH_Goo()
-        {
-        }
-
-        protected GH_Goo(T value)
-        {
-            Value = value;
-        }
-
         public T Value { get; set; }
 
         public virtual bool IsValid => Value != null;
 
         public virtual string TypeName => typeof(T).Name;
-
-        public abstract IGH_Goo Duplicate();
 
         // Takes a value of T, or a goo that holds one; a type adds the conversions it accepts.
         public virtual bool CastFrom(object source)
@@ -41,12 +29,11 @@ namespace Grasshopper.Kernel.Types
             return true;
         }
 
-        public virtual bool CastTo<Q>(ref Q target)
+        public virtual bool CastTo<Q>(out Q target)
         {
-            if (!(Value is Q value))
-                return false;
-            target = value;
-            return true;
+            bool cast = Value is Q;
+            target = cast ? (Q)(object)Value : default;
+            return cast;
         }
 
         public virtual object ScriptVariable() => Value;

@@ -1,0 +1,36 @@
+// Stand-in for Rhino's Rhino.Geometry.BoundingBox: an axis-aligned box.
+using System;
+using System.Collections.Generic;
+
+namespace Rhino.Geometry
+{
+    public struct BoundingBox
+    {
+        public BoundingBox(Point3d min, Point3d max)
+        {
+            Min = min;
+            Max = max;
+        }
+
+        public BoundingBox(IEnumerable<Point3d> points) : this(Point3d.Unset, Point3d.Unset)
+        {
+            foreach (Point3d p in points)
+            {
+                if (!IsValid)
+                {
+                    Min = Max = p;
+                    continue;
+                }
+                Min = new Point3d(Math.Min(Min.X, p.X), Math.Min(Min.Y, p.Y), Math.Min(Min.Z, p.Z));
+                Max = new Point3d(Math.Max(Max.X, p.X), Math.Max(Max.Y, p.Y), Math.Max(Max.Z, p.Z));
+            }
+        }
+
+        public Point3d Min { get; set; }
+        public Point3d Max { get; set; }
+        public bool IsValid => Min.IsValid && Max.IsValid && Min.X <= Max.X && Min.Y <= Max.Y && Min.Z <= Max.Z;
+        public Point3d Center => (Min + Max) * 0.5;
+
+        public static BoundingBox Empty => new BoundingBox(Point3d.Unset, Point3d.Unset);
+    }
+}

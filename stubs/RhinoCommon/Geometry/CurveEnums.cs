@@ -1,0 +1,30 @@
+// Stand-in for Rhino's curve option enums, with the members src/ names.
+using System;
+
+namespace Rhino.Geometry
+{
+    public enum CurveOrientation
+    {
+        Undefined = 0,
+        Clockwise = -1,
+        CounterClockwise = 1
+    }
+
+    [Flags]
+    public enum CurveSimplifyOptions
+    {
+        None = 0,
+        All = 63
+    }
+
+    public enum CurveOffsetCornerStyle
+    {
+        Sharp = 1
+    }
+
+    public enum CurveKnotStyle
+    {
+        Uniform = 0,
+        Chord = 1
+    }
+}

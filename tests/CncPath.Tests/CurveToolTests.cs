@@ -1,0 +1,191 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using CncPath.Example;
+using Grasshopper.Kernel;
+using Rhino.Geometry;
+using Xunit;
+
+namespace CncPath.Tests
+{
+    public class CurveToolTests
+    {
+        private static GH_Component Solve(string name, params (string, object)[] inputs)
+        {
+            var c = Gh.Create(name, out Host host);
+            foreach (var (input, value) in inputs)
+            {
+                if (value is IEnumerable<object> list)
+                    Gh.SetList(c, input, list);
+                else
+                    Host.Set(c, input, value);
+            }
+            host.Solve(c);
+            return c;
+        }
+
+        [Fact]
+        public void CurveMergeJoinsOverlapsAndDuplicatesIntoLongestOpenPolylines()
+        {
+            var merge = Solve("CurveMerge", ("Curves", new object[]
+            {
+                Gh.Polygon(0, 0, 10, 0),
+                Gh.Polygon(10, 0, 5, 0, 20, 0),
+                Gh.Polygon(10, 0, 0, 0),
+                Gh.Polygon(20, 0, 20, 10),
+                Gh.Polygon(50, 50, 52, 50),
+            }));
+
+            var merged = Gh.Polylines(merge, "Merged");
+            Assert.Equal(2, merged.Count);
+            Assert.Equal(30, merged[0].Length, 6);
+            Assert.Equal(3, merged[0].Count);
+            Assert.Equal(2, merged[1].Length, 6);
+        }
+
+        [Fact]
+        public void CurveBooleanGivesCellsOrTheCombinedOutline()
+        {
+            object[] squares = { Gh.Rectangle(0, 0, 10, 10), Gh.Rectangle(5, 5, 15, 15) };
+
+            var cells = Gh.Values<Curve>(Solve("CurveBoolean", ("Curves", squares), ("AllRegions", true)), "Regions");
+            Assert.Equal(new[] { 25.0, 75, 75 }, cells.Select(Gh.Area).OrderBy(a => a).Select(a => Math.Round(a, 6)));
+
+            var outline = Gh.Values<Curve>(Solve("CurveBoolean", ("Curves", squares), ("AllRegions", false)), "Regions");
+            Assert.Equal(175, Gh.Area(Assert.Single(outline)), 6);
+
+            var withLine = Solve("CurveBoolean", ("Curves", squares.Append(Gh.Polygon(0, 0, 15, 15))), ("AllRegions", true));
+            Assert.Empty(Gh.Out(withLine, "Regions"));
+        }
+
+        [Fact]
+        public void CurveBooleanKeepsAHoleAsASecondBoundary()
+        {
+            object[] nested = { Gh.Rectangle(0, 0, 10, 10), Gh.Rectangle(3, 3, 6, 6) };
+            var boundaries = Gh.Values<Curve>(Solve("CurveBoolean", ("Curves", nested), ("AllRegions", true)), "Regions");
+            Assert.Equal(new[] { 9.0, 9, 100 }, boundaries.Select(Gh.Area).OrderBy(a => a).Select(a => Math.Round(a, 6)));
+        }
+
+        [Fact]
+        public void ScaleLengthReachesEachTargetAboutTheCentroidAndRepeatsTheLast()
+        {
+            var arc = new ArcCurve(new Circle(new Point3d(50, 0, 0), 10)).Trim(0, 10 * Math.PI / 2);
+            var scale = Solve("ScaleLength",
+                ("Curves", new object[] { Gh.Rectangle(0, 0, 10, 5), arc, Gh.Rectangle(0, 0, 1, 1) }),
+                ("TargetLengths", new object[] { 60.0, 20.0 }));
+
+            var curves = Gh.Values<Curve>(scale, "ScaledCurves");
+            Assert.Equal(new[] { 60.0, 20, 20 }, curves.Select(c => Math.Round(c.GetLength(), 9)));
+            Assert.Equal(new[] { 2, 20 / (5 * Math.PI), 5 }, Gh.Values<double>(scale, "ScaleFactors").Select(f => Math.Round(f, 9)).ToArray(),
+                new ToleranceComparer(1e-9));
+            var centroid = AreaMassProperties.Compute(curves[0]).Centroid;
+            Assert.Equal(5, centroid.X, 9);
+            Assert.Equal(2.5, centroid.Y, 9);
+        }
+
+        [Fact]
+        public void ShapeSortGroupsBySideCount()
+        {
+            var sort = Solve("ShapeSort", ("Curves", new object[]
+            {
+                new ArcCurve(new Circle(Point3d.Origin, 5)),
+                Gh.Rectangle(0, 0, 4, 2),
+                Gh.Polygon(0, 0, 4, 0, 2, 3, 0, 0),
+                Gh.Polygon(0, 0, 2, -1, 4, 0, 4, 2, 2, 3, 0, 2, 0, 0),
+                Gh.Polygon(10, 0, 14, 0, 12, 3, 10, 0),
+                Gh.Polygon(0, 0, 5, 0, 5, 5),
+            }));
+
+            Assert.Single(Gh.Out(sort, "Circular"));
+            Assert.Single(Gh.Out(sort, "Quadrilateral"));
+            var tree = sort.Params.Output[2].VolatileData;
+            Assert.Equal(new[] { "{0}", "{1}" }, tree.Paths.Select(p => p.ToString()));
+            Assert.Equal(new[] { 2, 1 }, tree.Branches.Select(b => b.Count));
+        }
+
+        private static object[] Profiles() => new object[] { Gh.Polygon(0, 0, 5, 10, 10, 0), Gh.Polygon(0, 0, 5, 20, 10, 0) };
+
+        [Fact]
+        public void ProfileDriveBlendsProfilesAlongAnOpenRail()
+        {
+            var drive = Solve("ProfileDrive", ("ProfileCurves", Profiles()), ("RailCurve", Gh.Polygon(0, 0, 100, 0)));
+
+            var sections = Gh.Values<Curve>(drive, "Sections");
+            Assert.Equal(11, sections.Count);
+            var heights = sections.Select(s => s.GetBoundingBox(true).Max.Z).ToList();
+            Assert.Equal(10, heights[0], 6);
+            Assert.Equal(20, heights[10], 6);
+            Assert.Equal(15, heights[5], 0);
+            Assert.All(sections.Select((s, i) => (s, i)), p => Assert.Equal(p.i * 10.0, p.s.PointAtStart.X, 6));
+
+            var markers = Gh.Values<Line>(drive, "SectionMarkerLines");
+            Assert.Equal(11, markers.Count);
+            Assert.Equal(new Point3d(50, 0, 0), markers[5].From);
+            Assert.Equal(heights[5], markers[5].To.Z, 6);
+        }
+
+        [Fact]
+        public void ProfileDriveGoesRoundAClosedRail()
+        {
+            var rail = new ArcCurve(new Circle(Point3d.Origin, 50));
+            var drive = Solve("ProfileDrive", ("ProfileCurves", Profiles()), ("RailCurve", rail));
+
+            var markers = Gh.Values<Line>(drive, "SectionMarkerLines");
+            Assert.Equal((int)Math.Round(2 * Math.PI * 50 / 10), markers.Count);
+            Assert.All(markers, m => Assert.Equal(50, new Vector3d(m.From.X, m.From.Y, 0).Length, 3));
+            Assert.All(markers, m => Assert.InRange(m.To.Z - m.From.Z, 9.9, 20.1));
+            var angles = markers.Select(m => Math.Atan2(m.From.Y, m.From.X)).OrderBy(a => a).ToList();
+            Assert.All(angles.Zip(angles.Skip(1), (a, b) => b - a), gap => Assert.Equal(2 * Math.PI / markers.Count, gap, 3));
+        }
+
+        private static GH_Component Kerf(Curve curve, bool flip = false) =>
+            Solve("MDFKerfBending", ("PlanarCurve", curve), ("Flip", flip));
+
+        [Fact]
+        public void MdfKerfBendingCutsSlotsIntoTheStripAndTheFlatPattern()
+        {
+            var arc = new ArcCurve(new Circle(Point3d.Origin, 100)).Trim(0, 100 * Math.PI / 2);
+            var kerf = Kerf(arc);
+
+            string report = Gh.Values<string>(kerf, "Report")[0];
+            int slots = int.Parse(report.Split('\n').Single(l => l.StartsWith("SlotsCount: ")).Substring(12));
+            Assert.True(slots > 5, report);
+            var loops = Gh.Values<Curve>(kerf, "SlotLoops");
+            Assert.NotEmpty(loops);
+            Assert.All(loops, l => Assert.True(l.IsClosed));
+            var flat = Gh.Values<Curve>(kerf, "FlatPattern");
+            var box = flat[0].GetBoundingBox(true);
+            Assert.Equal(100 * Math.PI / 2, box.Max.X - box.Min.X, 2);
+            Assert.Equal(-16, box.Min.Y, 6);
+            Assert.True(Gh.Area(flat[0]) < 100 * Math.PI / 2 * 16 - slots);
+        }
+
+        [Fact]
+        public void MdfKerfBendingOffsetsOutwardUnlessFlipped()
+        {
+            var arc = new ArcCurve(new Circle(Point3d.Origin, 100)).Trim(0, 100 * Math.PI / 2);
+            double Reach(bool flip) => Gh.Values<Curve>(Kerf(arc, flip), "SlotLoops")
+                .SelectMany(c => { c.TryGetPolyline(out Polyline p); return p; })
+                .Select(p => new Vector3d(p.X, p.Y, 0).Length).Max();
+
+            Assert.Equal(116, Reach(false), 1);
+            Assert.Equal(100, Reach(true), 1);
+        }
+
+        [Fact]
+        public void MdfKerfBendingReportsAStraightLine()
+        {
+            var kerf = Kerf(Gh.Polygon(0, 0, 100, 0));
+            Assert.Equal("Curvature near zero.", Gh.Values<string>(kerf, "Report")[0]);
+            Assert.Single(Gh.Out(kerf, "SlotLoops"));
+        }
+
+        private class ToleranceComparer : IEqualityComparer<double>
+        {
+            private readonly double tolerance;
+            public ToleranceComparer(double tolerance) => this.tolerance = tolerance;
+            public bool Equals(double a, double b) => Math.Abs(a - b) <= tolerance;
+            public int GetHashCode(double x) => 0;
+        }
+    }
+}
