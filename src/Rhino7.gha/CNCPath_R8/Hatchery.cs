@@ -154,9 +154,9 @@ namespace CncPath
             {
               double t = s / (double)(steps - 1);
               double v = -sh + t * (sw + 2 * sh);
-              double u = 0;
+              double u = offset;
 
-              double sx = v * ca - u * sa + offset;
+              double sx = v * ca - u * sa;
               double sy = v * sa + u * ca;
 
               int ix = (int)Math.Round(sx);

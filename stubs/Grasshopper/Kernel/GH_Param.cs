@@ -32,12 +32,12 @@ namespace Grasshopper.Kernel
         void ClearData();
     }
 
-    public abstract class GH_Param<T> : IGH_Param where T : class, IGH_Goo, new()
+    public abstract class GH_Param<T> : IGH_Param where T : class, IGH_Goo
     {
         public string Name { get; set; }
         public string NickName { get; set; }
         public string Description { get; set; }
-        public virtual string TypeName => new T().TypeName;
+        public virtual string TypeName => ((T)Activator.CreateInstance(typeof(T))).TypeName;
         public GH_ParamAccess Access { get; set; }
         public bool Optional { get; set; }
         public GH_Structure<IGH_Goo> VolatileData { get; } = new GH_Structure<IGH_Goo>();
@@ -64,7 +64,7 @@ namespace Grasshopper.Kernel
         {
             if (data == null || data is T)
                 return (T)data;
-            var goo = new T();
+            var goo = (T)Activator.CreateInstance(typeof(T));
             if (goo.CastFrom(data))
                 return goo;
             throw new InvalidCastException("Data conversion failed from " + data.GetType().Name + " to " + TypeName);
@@ -74,6 +74,8 @@ namespace Grasshopper.Kernel
 
 namespace Grasshopper.Kernel.Parameters
 {
+    using Rhino.Geometry;
+
     public class Param_Number : GH_Param<GH_Number> { }
     public class Param_Integer : GH_Param<GH_Integer> { }
     public class Param_Boolean : GH_Param<GH_Boolean> { }
@@ -81,4 +83,23 @@ namespace Grasshopper.Kernel.Parameters
     public class Param_Curve : GH_Param<GH_Curve> { }
     public class Param_Point : GH_Param<GH_Point> { }
     public class Param_Line : GH_Param<GH_Line> { }
+
+    // Keeps goo as it comes; wraps geometry, text, numbers and booleans in their goo, anything else in GH_ObjectWrapper.
+    public class Param_GenericObject : GH_Param<IGH_Goo>
+    {
+        public override string TypeName => "Generic Data";
+
+        protected override IGH_Goo Wrap(object data)
+        {
+            IGH_Goo goo = data as IGH_Goo;
+            if (goo == null && data != null)
+            {
+                goo = data is Curve ? new GH_Curve() : data is Point3d ? new GH_Point() : data is Line ? new GH_Line()
+                    : data is string ? new GH_String() : data is double ? new GH_Number() : data is int ? new GH_Integer()
+                    : data is bool ? new GH_Boolean() : (IGH_Goo)new GH_ObjectWrapper();
+                goo.CastFrom(data);
+            }
+            return goo;
+        }
+    }
 }

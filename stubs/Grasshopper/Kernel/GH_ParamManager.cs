@@ -19,7 +19,7 @@ namespace Grasshopper.Kernel
             public int ParamCount => list.Count;
 
             protected int Add<T>(GH_Param<T> param, string name, string nickname, string description, GH_ParamAccess access)
-                where T : class, Types.IGH_Goo, new()
+                where T : class, Types.IGH_Goo
             {
                 param.Name = name;
                 param.NickName = nickname;
@@ -30,7 +30,7 @@ namespace Grasshopper.Kernel
             }
 
             protected int Add<T>(GH_Param<T> param, string name, string nickname, string description, GH_ParamAccess access, object defaultValue)
-                where T : class, Types.IGH_Goo, new()
+                where T : class, Types.IGH_Goo
             {
                 param.SetPersistentData(defaultValue);
                 return Add(param, name, nickname, description, access);
@@ -48,6 +48,7 @@ namespace Grasshopper.Kernel
             public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_String(), name, nickname, description, access);
             public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access, string defaultValue) => Add(new Param_String(), name, nickname, description, access, defaultValue);
             public int AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Curve(), name, nickname, description, access);
+            public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_GenericObject(), name, nickname, description, access);
         }
 
         public class GH_OutputParamManager : GH_ParamManager

@@ -10,9 +10,12 @@ namespace Grasshopper.Kernel
     {
         int Iteration { get; }
         bool GetData<T>(int index, ref T destination);
+        bool GetData<T>(string name, ref T destination);
         bool GetDataList<T>(int index, List<T> list);
         bool SetData(int paramIndex, object data);
+        bool SetData(string paramName, object data);
         bool SetDataList(int paramIndex, IEnumerable data);
+        bool SetDataList(string paramName, IEnumerable data);
         bool SetDataTree(int paramIndex, IGH_DataTree tree);
     }
 
@@ -39,6 +42,12 @@ namespace Grasshopper.Kernel
             List<IGH_Goo> branch = branches[index];
             return branch.Count > 0 && Cast(branch[System.Math.Min(item, branch.Count - 1)], ref destination);
         }
+
+        public bool GetData<T>(string name, ref T destination) => GetData(owner.Params.Input.FindIndex(p => p.Name == name), ref destination);
+
+        public bool SetData(string paramName, object data) => SetData(owner.Params.Output.FindIndex(p => p.Name == paramName), data);
+
+        public bool SetDataList(string paramName, IEnumerable data) => SetDataList(owner.Params.Output.FindIndex(p => p.Name == paramName), data);
 
         public bool GetDataList<T>(int index, List<T> list)
         {

@@ -11,6 +11,10 @@ namespace Rhino.Geometry
             Radius = radius;
         }
 
+        public Circle(Plane plane, Point3d center, double radius) : this(new Plane(center, plane.XAxis, plane.YAxis), radius)
+        {
+        }
+
         public Circle(Point3d center, double radius) : this(new Plane(center, Vector3d.ZAxis), radius)
         {
         }
@@ -19,6 +23,8 @@ namespace Rhino.Geometry
         public double Radius { get; set; }
         public Point3d Center => Plane.Origin;
         public double Circumference => 2 * Math.PI * Math.Abs(Radius);
+
+        public NurbsCurve ToNurbsCurve() => NurbsCurve.FromArc(this, 0, 2 * Math.PI, new Interval(0, Circumference));
 
         public Point3d PointAt(double angle) => Plane.PointAt(Math.Cos(angle) * Radius, Math.Sin(angle) * Radius);
     }

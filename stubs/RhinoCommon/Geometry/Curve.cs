@@ -432,6 +432,12 @@ namespace Rhino.Geometry
         private static bool Closes(List<Curve> chain, double tolerance) =>
             chain.Count > 1 && chain[0].PointAtStart.DistanceTo(chain[chain.Count - 1].PointAtEnd) <= tolerance;
 
+        public static Curve CreateInterpolatedCurve(IEnumerable<Point3d> points, int degree) =>
+            CreateInterpolatedCurve(points, degree, CurveKnotStyle.Uniform);
+
+        public static Curve CreateControlPointCurve(IEnumerable<Point3d> points, int degree) =>
+            NurbsCurve.FromControlPoints(points.ToList(), degree);
+
         public static Curve CreateInterpolatedCurve(IEnumerable<Point3d> points, int degree, CurveKnotStyle knots)
         {
             return NurbsCurve.Interpolate(points.ToList(), degree, knots);

@@ -19,6 +19,15 @@ namespace Rhino.Geometry
 
         public Point3d PointAt(double t) => From + (To - From) * t;
 
+        // The distance to the segment's nearest point.
+        public double DistanceTo(Point3d point)
+        {
+            Vector3d v = To - From;
+            double l2 = v * v;
+            double t = l2 <= 0 ? 0 : System.Math.Max(0, System.Math.Min(1, ((point - From) * v) / l2));
+            return PointAt(t).DistanceTo(point);
+        }
+
         public override string ToString() => "Line (" + From + " to " + To + ")";
     }
 }

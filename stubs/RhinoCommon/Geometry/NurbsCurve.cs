@@ -197,6 +197,19 @@ namespace Rhino.Geometry
             return true;
         }
 
+        // Clamped, with uniform interior knots; the degree drops to fit few points.
+        internal static NurbsCurve FromControlPoints(List<Point3d> points, int degree)
+        {
+            degree = Math.Min(degree, points.Count - 1);
+            if (degree < 1)
+                return null;
+            int n = points.Count;
+            var k = new double[n + degree + 1];
+            for (int i = 0; i < k.Length; i++)
+                k[i] = Math.Max(0, Math.Min(n - degree, i - degree));
+            return new NurbsCurve(degree, points.ToArray(), null, k);
+        }
+
         internal static NurbsCurve FromPolyline(List<Point3d> points, List<double> parameters)
         {
             var k = new List<double> { parameters[0] };

@@ -28,6 +28,8 @@ namespace Rhino.Geometry
             return Math.Sqrt(dx * dx + dy * dy + dz * dz);
         }
 
+        public double DistanceToSquared(Point3d other) => (other - this) * (other - this);
+
         public void Transform(Transform xform) => this = xform * this;
 
         public static Point3d operator +(Point3d p, Vector3d v) => new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);

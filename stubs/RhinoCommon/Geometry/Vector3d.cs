@@ -27,6 +27,8 @@ namespace Rhino.Geometry
 
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
 
+        public bool IsTiny() => IsTiny(RhinoMath.ZeroTolerance);
+
         public bool IsTiny(double tolerance) => Math.Abs(X) <= tolerance && Math.Abs(Y) <= tolerance && Math.Abs(Z) <= tolerance;
 
         public bool Unitize()

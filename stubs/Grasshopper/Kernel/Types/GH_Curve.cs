@@ -1,4 +1,4 @@
-// Stand-in for Grasshopper's geometry goo.
+// Stand-in for Grasshopper's geometry goo and GH_ObjectWrapper, which holds any other object.
 using Rhino.Geometry;
 
 namespace Grasshopper.Kernel.Types
@@ -18,5 +18,16 @@ namespace Grasshopper.Kernel.Types
     public class GH_Line : GH_Goo<Line>
     {
         public override string TypeName => "Line";
+    }
+
+    public class GH_ObjectWrapper : GH_Goo<object>
+    {
+        public override string TypeName => Value == null ? "Null" : Value.GetType().Name;
+
+        public override bool CastFrom(object source)
+        {
+            Value = source is IGH_Goo goo ? goo.ScriptVariable() : source;
+            return Value != null;
+        }
     }
 }
