@@ -1,12 +1,5 @@
 // Stand-ins for RhinoCommon namespaces that src/ opens with `using` but draws nothing from yet.
 // Each holds one of Rhino's types, without members until a joined file calls one.
-namespace Rhino.DocObjects
-{
-    public abstract class RhinoObject
-    {
-    }
-}
-
 namespace Rhino.Display
 {
     public class DisplayMaterial

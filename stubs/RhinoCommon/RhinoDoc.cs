@@ -1,4 +1,4 @@
-// Stand-in for Rhino's Rhino.RhinoDoc: one active document with Rhino's default tolerances.
+// Stand-in for Rhino's Rhino.RhinoDoc: one active document with Rhino's default tolerances and an object table.
 namespace Rhino
 {
     public class RhinoDoc
@@ -8,5 +8,7 @@ namespace Rhino
         public double ModelAbsoluteTolerance { get; set; } = 0.001;
 
         public double ModelAngleToleranceRadians { get; set; } = RhinoMath.ToRadians(1.0);
+
+        public DocObjects.ObjectTable Objects { get; } = new DocObjects.ObjectTable();
     }
 }

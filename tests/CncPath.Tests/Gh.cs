@@ -37,7 +37,7 @@ namespace CncPath.Tests
         public static double Area(Curve c) => AreaMassProperties.Compute(c).Area;
 
         public static List<IGH_Goo> Out(GH_Component c, string name) =>
-            c.Params.Output.First(p => p.Name == name).VolatileData.AllData(false).ToList();
+            c.Params.Output.First(p => p.Name == name || p.NickName == name).VolatileData.AllData(false).ToList();
 
         public static List<T> Values<T>(GH_Component c, string name) =>
             Out(c, name).Select(g => { g.CastTo(out T v); return v; }).ToList();

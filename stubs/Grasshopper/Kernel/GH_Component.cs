@@ -121,7 +121,7 @@ namespace Grasshopper.Kernel
                     GH_Path outPath = listOutput && items > 1 ? path.AppendElement(item) : path;
                     try
                     {
-                        SolveInstance(new GH_DataAccess(this, branches, item, iteration++, outPath));
+                        SolveInstance(new GH_DataAccess(this, data, branches, item, iteration++, outPath));
                     }
                     catch (Exception ex)
                     {

@@ -12,6 +12,7 @@ namespace Grasshopper.Kernel
         bool GetData<T>(int index, ref T destination);
         bool GetData<T>(string name, ref T destination);
         bool GetDataList<T>(int index, List<T> list);
+        bool GetDataTree<T>(int index, out GH_Structure<T> tree) where T : IGH_Goo;
         bool SetData(int paramIndex, object data);
         bool SetData(string paramName, object data);
         bool SetDataList(int paramIndex, IEnumerable data);
@@ -26,9 +27,12 @@ namespace Grasshopper.Kernel
         private readonly int item;
         private readonly GH_Path path;
 
-        internal GH_DataAccess(GH_Component owner, List<List<IGH_Goo>> branches, int item, int iteration, GH_Path path)
+        private readonly List<GH_Structure<IGH_Goo>> trees;
+
+        internal GH_DataAccess(GH_Component owner, List<GH_Structure<IGH_Goo>> trees, List<List<IGH_Goo>> branches, int item, int iteration, GH_Path path)
         {
             this.owner = owner;
+            this.trees = trees;
             this.branches = branches;
             this.item = item;
             this.path = path;
@@ -48,6 +52,17 @@ namespace Grasshopper.Kernel
         public bool SetData(string paramName, object data) => SetData(owner.Params.Output.FindIndex(p => p.Name == paramName), data);
 
         public bool SetDataList(string paramName, IEnumerable data) => SetDataList(owner.Params.Output.FindIndex(p => p.Name == paramName), data);
+
+        // The input's whole structure; goo that is not a T is left out.
+        public bool GetDataTree<T>(int index, out GH_Structure<T> tree) where T : IGH_Goo
+        {
+            tree = new GH_Structure<T>();
+            foreach (GH_Path path in trees[index].Paths)
+                foreach (IGH_Goo goo in trees[index].get_Branch(path))
+                    if (goo is T t)
+                        tree.Append(t, path);
+            return !trees[index].IsEmpty;
+        }
 
         public bool GetDataList<T>(int index, List<T> list)
         {

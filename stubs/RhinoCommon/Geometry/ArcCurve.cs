@@ -15,6 +15,10 @@ namespace Rhino.Geometry
         {
         }
 
+        public ArcCurve(Arc arc) : this(new Circle(arc.Plane, arc.Radius), arc.AngleDomain.T0, arc.AngleDomain.T1)
+        {
+        }
+
         private ArcCurve(Circle circle, double angle0, double angle1)
         {
             this.circle = circle;

@@ -1,4 +1,5 @@
-// Stand-in for Rhino's Rhino.Geometry.AreaMassProperties: area and centroid of a closed planar curve.
+// Stand-in for Rhino's Rhino.Geometry.AreaMassProperties and VolumeMassProperties: area and centroid of a
+// closed planar curve or of a Brep's or mesh's triangles; volume and centroid of a closed shell.
 namespace Rhino.Geometry
 {
     public class AreaMassProperties
@@ -24,6 +25,31 @@ namespace Rhino.Geometry
             if (a == 0)
                 return null;
             return new AreaMassProperties { Area = System.Math.Abs(a / 2), Centroid = plane.PointAt(cx / (3 * a), cy / (3 * a)) };
+        }
+
+        public static AreaMassProperties Compute(Brep brep) => FromTriangles(brep.Triangles);
+
+        public static AreaMassProperties Compute(Mesh mesh) => FromTriangles(mesh.Triangles());
+
+        private static AreaMassProperties FromTriangles(System.Collections.Generic.IEnumerable<Point3d[]> triangles)
+        {
+            double area = Triangulation.Area(triangles, out Point3d centroid);
+            return area > 0 ? new AreaMassProperties { Area = area, Centroid = centroid } : null;
+        }
+    }
+
+    public class VolumeMassProperties
+    {
+        public Point3d Centroid { get; private set; }
+
+        public static VolumeMassProperties Compute(Brep brep) => FromTriangles(brep.Triangles);
+
+        public static VolumeMassProperties Compute(Mesh mesh) => FromTriangles(mesh.Triangles());
+
+        private static VolumeMassProperties FromTriangles(System.Collections.Generic.IEnumerable<Point3d[]> triangles)
+        {
+            double volume = Triangulation.Volume(triangles, out Point3d centroid);
+            return volume > 0 ? new VolumeMassProperties { Centroid = centroid } : null;
         }
     }
 }

@@ -31,6 +31,22 @@ namespace Rhino.Geometry
         public bool IsValid => Min.IsValid && Max.IsValid && Min.X <= Max.X && Min.Y <= Max.Y && Min.Z <= Max.Z;
         public Point3d Center => (Min + Max) * 0.5;
 
+        public Vector3d Diagonal => Max - Min;
+
         public static BoundingBox Empty => new BoundingBox(Point3d.Unset, Point3d.Unset);
+
+        public void Union(BoundingBox other)
+        {
+            if (other.IsValid)
+                this = IsValid ? new BoundingBox(new[] { Min, Max, other.Min, other.Max }) : other;
+        }
+
+        public Point3d[] GetCorners()
+        {
+            var corners = new Point3d[8];
+            for (int i = 0; i < 8; i++)
+                corners[i] = new Point3d((i & 1) == 0 ? Min.X : Max.X, (i & 2) == 0 ? Min.Y : Max.Y, (i & 4) == 0 ? Min.Z : Max.Z);
+            return corners;
+        }
     }
 }

@@ -24,6 +24,8 @@ namespace Rhino.Geometry
 
         public abstract Curve DuplicateCurve();
 
+        public override GeometryBase Duplicate() => DuplicateCurve();
+
         // Turns the direction; the domain [a, b] becomes [-b, -a].
         public abstract bool Reverse();
 
@@ -80,6 +82,16 @@ namespace Rhino.Geometry
         public Point3d PointAtEnd => PointAt(Domain.T1);
 
         public Vector3d TangentAtStart => TangentAt(Domain.T0);
+
+        // The angle between the tangents just before and at t; 0 where the curve is smooth or ends.
+        internal double KinkAt(double t)
+        {
+            Interval d = Domain;
+            double h = 1e-6 * Math.Abs(d.Length);
+            if (t - 2 * h < d.Min || t + h > d.Max)
+                return 0;
+            return Vector3d.VectorAngle(TangentAt(t - 2 * h), TangentAt(t));
+        }
 
         public virtual double GetLength() => Sample.S[Sample.S.Length - 1];
 

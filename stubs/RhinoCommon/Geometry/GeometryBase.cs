@@ -6,5 +6,7 @@ namespace Rhino.Geometry
         public abstract bool Transform(Transform xform);
 
         public abstract BoundingBox GetBoundingBox(bool accurate);
+
+        public abstract GeometryBase Duplicate();
     }
 }

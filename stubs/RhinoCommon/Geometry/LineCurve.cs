@@ -14,6 +14,10 @@ namespace Rhino.Geometry
             domain = new Interval(0, line.Length);
         }
 
+        public LineCurve(Line line) : this(line.From, line.To)
+        {
+        }
+
         public Line Line => line;
 
         public override Interval Domain

@@ -33,6 +33,24 @@ namespace Rhino.Geometry
             return t;
         }
 
+        // Right-handed rotation by angle about the axis through center.
+        public static Transform Rotation(double angleRadians, Vector3d rotationAxis, Point3d rotationCenter)
+        {
+            rotationAxis.Unitize();
+            double c = Math.Cos(angleRadians), s = Math.Sin(angleRadians), t = 1 - c;
+            double x = rotationAxis.X, y = rotationAxis.Y, z = rotationAxis.Z;
+            Transform r = Identity;
+            r.M00 = t * x * x + c; r.M01 = t * x * y - s * z; r.M02 = t * x * z + s * y;
+            r.M10 = t * x * y + s * z; r.M11 = t * y * y + c; r.M12 = t * y * z - s * x;
+            r.M20 = t * x * z - s * y; r.M21 = t * y * z + s * x; r.M22 = t * z * z + c;
+            Vector3d center = new Vector3d(rotationCenter.X, rotationCenter.Y, rotationCenter.Z), turned = center;
+            turned.Transform(r);
+            r.M03 = center.X - turned.X;
+            r.M13 = center.Y - turned.Y;
+            r.M23 = center.Z - turned.Z;
+            return r;
+        }
+
         // Takes a point's coordinates in plane a to the same coordinates in plane b.
         public static Transform PlaneToPlane(Plane a, Plane b)
         {

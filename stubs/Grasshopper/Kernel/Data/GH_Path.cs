@@ -11,6 +11,10 @@ namespace Grasshopper.Kernel.Data
             Indices = indices.Length == 0 ? new[] { 0 } : (int[])indices.Clone();
         }
 
+        public GH_Path(GH_Path other) : this(other.Indices)
+        {
+        }
+
         public int[] Indices { get; }
 
         public GH_Path AppendElement(int index) => new GH_Path(Indices.Concat(new[] { index }).ToArray());

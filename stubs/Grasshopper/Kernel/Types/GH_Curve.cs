@@ -1,4 +1,5 @@
 // Stand-in for Grasshopper's geometry goo and GH_ObjectWrapper, which holds any other object.
+using System;
 using Rhino.Geometry;
 
 namespace Grasshopper.Kernel.Types
@@ -28,6 +29,42 @@ namespace Grasshopper.Kernel.Types
         {
             Value = source is IGH_Goo goo ? goo.ScriptVariable() : source;
             return Value != null;
+        }
+    }
+
+    public class GH_Vector : GH_Goo<Vector3d>
+    {
+        public override string TypeName => "Vector";
+    }
+
+    public class GH_Brep : GH_Goo<Brep>
+    {
+        public override string TypeName => "Brep";
+    }
+
+    public class GH_Mesh : GH_Goo<Mesh>
+    {
+        public override string TypeName => "Mesh";
+    }
+
+    // Also takes a closed curve of four straight sides at right angles, as Grasshopper casts one.
+    public class GH_Rectangle : GH_Goo<Rectangle3d>
+    {
+        public override string TypeName => "Rectangle";
+
+        public override bool CastFrom(object source)
+        {
+            if (base.CastFrom(source))
+                return true;
+            if (source is IGH_Goo goo)
+                source = goo.ScriptVariable();
+            if (!(source is Curve curve) || !curve.IsClosed || !curve.TryGetPolyline(out Polyline pl) || pl.Count != 5)
+                return false;
+            Vector3d x = pl[1] - pl[0], y = pl[3] - pl[0];
+            if (Math.Abs(x * y) > 1e-9 * x.Length * y.Length || pl[2].DistanceTo(pl[1] + y) > 1e-9 * (x.Length + y.Length))
+                return false;
+            Value = new Rectangle3d(new Plane(pl[0], x, y), new Interval(0, x.Length), new Interval(0, y.Length));
+            return true;
         }
     }
 }

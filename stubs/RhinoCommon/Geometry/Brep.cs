@@ -1,0 +1,263 @@
+// Stand-in for Rhino's Rhino.Geometry.Brep, BrepFace and the face list: a Brep is a list of faces, each a
+// point-grid surface, or a plane trimmed by closed loops. Edges, sections, areas and volumes are worked out
+// on the faces' triangles.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Clipper2Lib;
+
+namespace Rhino.Geometry
+{
+    public enum LoftType
+    {
+        Normal = 0
+    }
+
+    public class BrepFace : Surface
+    {
+        // Set for a planar face trimmed by closed loops (outer and holes), given in the plane's coordinates.
+        private Plane trimPlane;
+        private PathsD loops;
+        private List<Point3d[]> triangles;
+
+        // For a grid face made from curves: the turn of the curves at each column, where they have a corner.
+        internal double[] ColumnKinks;
+
+        internal BrepFace(Point3d[,] grid, double[] columnKinks = null) : base(grid)
+        {
+            ColumnKinks = columnKinks ?? new double[grid.GetLength(0)];
+        }
+
+        internal BrepFace(Plane plane, PathsD loops) : base(Corners(plane, loops))
+        {
+            trimPlane = plane;
+            this.loops = loops;
+        }
+
+        private static Point3d[,] Corners(Plane plane, PathsD loops)
+        {
+            RectD r = Clipper.GetBounds(loops);
+            return new[,] { { plane.PointAt(r.left, r.bottom), plane.PointAt(r.left, r.top) }, { plane.PointAt(r.right, r.bottom), plane.PointAt(r.right, r.top) } };
+        }
+
+        internal List<Point3d[]> Triangles
+        {
+            get
+            {
+                var t = triangles;
+                if (t != null)
+                    return t;
+                t = new List<Point3d[]>();
+                if (loops != null)
+                {
+                    Clipper.Triangulate(loops, 8, out PathsD solution, true);
+                    foreach (PathD tri in solution)
+                    {
+                        var p = tri.Select(q => trimPlane.PointAt(q.x, q.y)).ToArray();
+                        t.Add(Clipper.Area(tri) < 0 ? new[] { p[0], p[2], p[1] } : p);
+                    }
+                }
+                else
+                {
+                    for (int i = 1; i < CountU; i++)
+                        for (int j = 1; j < CountV; j++)
+                        {
+                            Point3d a = Grid[i - 1, j - 1], b = Grid[i, j - 1], c = Grid[i, j], d = Grid[i - 1, j];
+                            foreach (var tri in new[] { new[] { a, b, c }, new[] { a, c, d } })
+                                if (Vector3d.CrossProduct(tri[1] - tri[0], tri[2] - tri[0]).Length > 1e-14)
+                                    t.Add(tri);
+                        }
+                }
+                triangles = t;
+                return t;
+            }
+        }
+
+        internal BrepFace Copy()
+        {
+            return loops != null ? new BrepFace(trimPlane, new PathsD(loops.Select(l => new PathD(l)))) : new BrepFace((Point3d[,])Grid.Clone(), ColumnKinks);
+        }
+
+        public Brep DuplicateFace(bool duplicateMeshes) => new Brep(Copy());
+
+        public override GeometryBase Duplicate() => Copy();
+
+        public override bool Transform(Transform xform)
+        {
+            triangles = null;
+            if (loops != null)
+            {
+                var moved = loops.Select(l => l.Select(q => xform * trimPlane.PointAt(q.x, q.y)).ToList()).ToList();
+                trimPlane.Transform(xform);
+                loops = new PathsD(moved.Select(l => new PathD(l.Select(p =>
+                {
+                    trimPlane.ClosestParameter(p, out double u, out double v);
+                    return new PointD(u, v);
+                }))));
+            }
+            return base.Transform(xform);
+        }
+
+        // Splits a grid face at the columns where its curves turn by more than the given angle.
+        internal IEnumerable<BrepFace> SplitAtKinks(double angle)
+        {
+            for (int i = 1; loops == null && i < CountU - 1; i++)
+                if (ColumnKinks[i] > angle)
+                    return Columns(0, i).SplitAtKinks(angle).Concat(Columns(i, CountU - 1).SplitAtKinks(angle));
+            return new[] { this };
+        }
+
+        private BrepFace Columns(int from, int to)
+        {
+            var g = new Point3d[to - from + 1, CountV];
+            for (int i = from; i <= to; i++)
+                for (int j = 0; j < CountV; j++)
+                    g[i - from, j] = Grid[i, j];
+            var kinks = ColumnKinks.Skip(from).Take(to - from + 1).ToArray();
+            kinks[0] = kinks[kinks.Length - 1] = 0;
+            return new BrepFace(g, kinks);
+        }
+    }
+
+    public class BrepFaceList
+    {
+        private readonly Brep brep;
+
+        internal BrepFaceList(Brep brep)
+        {
+            this.brep = brep;
+        }
+
+        public int Count => brep.FaceList.Count;
+
+        public BrepFace this[int index] => brep.FaceList[index];
+
+        public bool SplitKinkyFaces(double kinkTolerance, bool compact)
+        {
+            var split = brep.FaceList.SelectMany(f => f.SplitAtKinks(kinkTolerance)).ToList();
+            brep.FaceList.Clear();
+            brep.FaceList.AddRange(split);
+            return true;
+        }
+    }
+
+    public class Brep : GeometryBase
+    {
+        internal readonly List<BrepFace> FaceList = new List<BrepFace>();
+
+        public Brep()
+        {
+            Faces = new BrepFaceList(this);
+        }
+
+        internal Brep(params BrepFace[] faces) : this()
+        {
+            FaceList.AddRange(faces);
+        }
+
+        public BrepFaceList Faces { get; }
+
+        internal IEnumerable<Point3d[]> Triangles => FaceList.SelectMany(f => f.Triangles);
+
+        public bool IsValid => FaceList.Count > 0 && FaceList.All(f => f.Triangles.Count > 0);
+
+        // Closed: every edge of every face lies on the edge of another face (or of its own, across a seam).
+        public bool IsSolid => IsValid && NakedEdges(RhinoDoc.ActiveDoc.ModelAbsoluteTolerance).Count == 0;
+
+        internal List<Line> NakedEdges(double tolerance)
+        {
+            var edges = FaceList.SelectMany(f => Triangulation.NakedEdges(f.Triangles)).ToList();
+            var count = new Dictionary<(long, long, long, long, long, long), int>();
+            var keys = edges.Select(e => EdgeKey(e, tolerance)).ToList();
+            foreach (var k in keys)
+                count[k] = count.TryGetValue(k, out int n) ? n + 1 : 1;
+            return edges.Where((e, i) => count[keys[i]] == 1).ToList();
+        }
+
+        private static (long, long, long, long, long, long) EdgeKey(Line e, double tolerance)
+        {
+            long Q(double v) => (long)Math.Round(v / tolerance);
+            var a = (Q(e.From.X), Q(e.From.Y), Q(e.From.Z));
+            var b = (Q(e.To.X), Q(e.To.Y), Q(e.To.Z));
+            if (a.CompareTo(b) > 0)
+                (a, b) = (b, a);
+            return (a.Item1, a.Item2, a.Item3, b.Item1, b.Item2, b.Item3);
+        }
+
+        public Brep DuplicateBrep() => new Brep(FaceList.Select(f => f.Copy()).ToArray());
+
+        public override GeometryBase Duplicate() => DuplicateBrep();
+
+        public void Append(Brep other) => FaceList.AddRange(other.FaceList.Select(f => f.Copy()));
+
+        // The stand-in keeps no unused parts: there is nothing to remove.
+        public void Compact()
+        {
+        }
+
+        public override bool Transform(Transform xform) => FaceList.All(f => f.Transform(xform));
+
+        public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Triangles.SelectMany(t => t));
+
+        // Breps that share edges become one.
+        public static Brep[] JoinBreps(IEnumerable<Brep> brepsToJoin, double tolerance)
+        {
+            var breps = brepsToJoin.Where(b => b != null).ToList();
+            var parent = Enumerable.Range(0, breps.Count).ToArray();
+            int Find(int i) => parent[i] == i ? i : parent[i] = Find(parent[i]);
+            var owner = new Dictionary<(long, long, long, long, long, long), int>();
+            for (int i = 0; i < breps.Count; i++)
+                foreach (Line e in breps[i].NakedEdges(tolerance))
+                {
+                    var key = EdgeKey(e, tolerance);
+                    if (owner.TryGetValue(key, out int other))
+                        parent[Find(i)] = Find(other);
+                    else
+                        owner[key] = i;
+                }
+            return Enumerable.Range(0, breps.Count).GroupBy(Find).Select(g =>
+            {
+                var joined = new Brep();
+                foreach (int i in g)
+                    joined.Append(breps[i]);
+                return joined;
+            }).ToArray();
+        }
+
+        // A planar face trimmed by the closed planar curve.
+        public static Brep[] CreatePlanarBreps(Curve inputLoop, double tolerance)
+        {
+            if (inputLoop == null || !inputLoop.IsClosed || !inputLoop.TryGetPlane(out Plane plane, tolerance))
+                return null;
+            return new[] { new Brep(new BrepFace(plane, new PathsD { Planar.ToPath(inputLoop, plane) })) };
+        }
+
+        // Ruled between consecutive curves, each taken as its fine polyline (resampled to a common count).
+        public static Brep[] CreateFromLoft(IEnumerable<Curve> curves, Point3d start, Point3d end, LoftType loftType, bool closed)
+        {
+            var sections = curves.Where(c => c != null).ToList();
+            if (sections.Count < 2)
+                return null;
+            var rows = sections.Select(c => c.SamplePoints).ToList();
+            double[] kinks = null;
+            if (rows.All(r => r.Length == rows[0].Length))
+                kinks = Enumerable.Range(0, rows[0].Length).Select(i => sections.Max(c => c.KinkAt(c.Sample.T[i]))).ToArray();
+            else
+            {
+                int n = rows.Max(r => r.Length) - 1;
+                rows = sections.Select(c => c.DivideByCount(n, true, out Point3d[] p) == null ? null : c.IsClosed ? p.Append(p[0]).ToArray() : p).ToList();
+                if (rows.Any(r => r == null || r.Length != n + 1))
+                    return null;
+            }
+            if (closed)
+                rows.Add(rows[0]);
+            var grid = new Point3d[rows[0].Length, rows.Count];
+            for (int i = 0; i < rows[0].Length; i++)
+                for (int j = 0; j < rows.Count; j++)
+                    grid[i, j] = rows[j][i];
+            return new[] { new Brep(new BrepFace(grid, kinks)) };
+        }
+
+        public override string ToString() => "Brep (" + FaceList.Count + " faces)";
+    }
+}

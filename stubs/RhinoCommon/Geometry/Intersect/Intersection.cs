@@ -1,0 +1,151 @@
+// Stand-in for Rhino's Rhino.Geometry.Intersect: plane sections of Breps and meshes through their triangles,
+// and curve-curve intersections on the curves' fine polylines.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Rhino.Geometry.Intersect
+{
+    public class IntersectionEvent
+    {
+        public bool IsPoint => !IsOverlap;
+        public bool IsOverlap { get; internal set; }
+        public Point3d PointA { get; internal set; }
+        public Point3d PointB { get; internal set; }
+        public double ParameterA { get; internal set; }
+        public double ParameterB { get; internal set; }
+        public Interval OverlapA { get; internal set; }
+        public Interval OverlapB { get; internal set; }
+    }
+
+    public class CurveIntersections
+    {
+        private readonly List<IntersectionEvent> events;
+
+        internal CurveIntersections(List<IntersectionEvent> events)
+        {
+            this.events = events;
+        }
+
+        public int Count => events.Count;
+
+        public IntersectionEvent this[int index] => events[index];
+    }
+
+    public static class Intersection
+    {
+        public static bool BrepPlane(Brep brep, Plane plane, double tolerance, out Curve[] intersectionCurves, out Point3d[] intersectionPoints)
+        {
+            intersectionPoints = new Point3d[0];
+            intersectionCurves = Triangulation.Section(brep.Triangles, plane, tolerance).Select(p => (Curve)new PolylineCurve(p)).ToArray();
+            return true;
+        }
+
+        public static Polyline[] MeshPlane(Mesh mesh, Plane plane)
+        {
+            return Triangulation.Section(mesh.Triangles(), plane, RhinoMath.ZeroTolerance).ToArray();
+        }
+
+        // Crossings and overlaps of the two fine polylines, ordered along curve A; parameters are the curves' own.
+        public static CurveIntersections CurveCurve(Curve curveA, Curve curveB, double tolerance, double overlapTolerance)
+        {
+            var sa = curveA.Sample;
+            var sb = curveB.Sample;
+            var found = new List<IntersectionEvent>();
+            for (int i = 1; i < sa.P.Length; i++)
+            {
+                Point3d a0 = sa.P[i - 1], a1 = sa.P[i];
+                for (int j = 1; j < sb.P.Length; j++)
+                {
+                    Point3d b0 = sb.P[j - 1], b1 = sb.P[j];
+                    if (Math.Max(a0.X, a1.X) + tolerance < Math.Min(b0.X, b1.X) || Math.Max(b0.X, b1.X) + tolerance < Math.Min(a0.X, a1.X) ||
+                        Math.Max(a0.Y, a1.Y) + tolerance < Math.Min(b0.Y, b1.Y) || Math.Max(b0.Y, b1.Y) + tolerance < Math.Min(a0.Y, a1.Y) ||
+                        Math.Max(a0.Z, a1.Z) + tolerance < Math.Min(b0.Z, b1.Z) || Math.Max(b0.Z, b1.Z) + tolerance < Math.Min(a0.Z, a1.Z))
+                        continue;
+                    double ParamA(double f) => sa.T[i - 1] + f * (sa.T[i] - sa.T[i - 1]);
+                    double ParamB(double f) => sb.T[j - 1] + f * (sb.T[j] - sb.T[j - 1]);
+                    Vector3d u = a1 - a0, v = b1 - b0;
+                    if (Vector3d.CrossProduct(u, v).Length <= 1e-12 * u.Length * v.Length)
+                    {
+                        // Parallel: an overlap where B's segment lies on A's within tolerance.
+                        double l2 = u * u;
+                        double f0 = ((b0 - a0) * u) / l2, f1 = ((b1 - a0) * u) / l2;
+                        if ((a0 + u * f0).DistanceTo(b0) > tolerance)
+                            continue;
+                        double lo = Math.Max(0, Math.Min(f0, f1)), hi = Math.Min(1, Math.Max(f0, f1));
+                        if (hi < lo || (hi - lo) * Math.Sqrt(l2) <= tolerance)
+                            continue;
+                        double g0 = Fraction(b0, b1, a0 + u * lo), g1 = Fraction(b0, b1, a0 + u * hi);
+                        found.Add(new IntersectionEvent
+                        {
+                            IsOverlap = true,
+                            PointA = a0 + u * lo,
+                            PointB = b0 + v * g0,
+                            ParameterA = ParamA(lo),
+                            ParameterB = ParamB(g0),
+                            OverlapA = new Interval(ParamA(lo), ParamA(hi)),
+                            OverlapB = new Interval(ParamB(g0), ParamB(g1)),
+                        });
+                        continue;
+                    }
+                    Closest(a0, u, b0, v, out double s, out double t);
+                    Point3d pa = a0 + u * s, pb = b0 + v * t;
+                    if (pa.DistanceTo(pb) <= tolerance)
+                        found.Add(new IntersectionEvent { PointA = pa, PointB = pb, ParameterA = ParamA(s), ParameterB = ParamB(t) });
+                }
+            }
+            return new CurveIntersections(Merge(found, curveA, tolerance));
+        }
+
+        private static double Fraction(Point3d from, Point3d to, Point3d p)
+        {
+            Vector3d v = to - from;
+            return Math.Max(0, Math.Min(1, ((p - from) * v) / (v * v)));
+        }
+
+        // Closest points of two segments, as fractions along each.
+        private static void Closest(Point3d a, Vector3d u, Point3d b, Vector3d v, out double s, out double t)
+        {
+            Vector3d w = a - b;
+            double uu = u * u, uv = u * v, vv = v * v, uw = u * w, vw = v * w, d = uu * vv - uv * uv;
+            s = d > 0 ? Math.Max(0, Math.Min(1, (uv * vw - vv * uw) / d)) : 0;
+            t = Math.Max(0, Math.Min(1, (uv * s + vw) / vv));
+            s = Math.Max(0, Math.Min(1, (uv * t - uw) / uu));
+        }
+
+        // Ordered along A; a crossing found twice (at a shared vertex) or inside an overlap is kept once,
+        // and overlaps that touch become one.
+        private static List<IntersectionEvent> Merge(List<IntersectionEvent> found, Curve curveA, double tolerance)
+        {
+            var result = new List<IntersectionEvent>();
+            foreach (IntersectionEvent e in found.OrderBy(e => e.ParameterA).ThenBy(e => e.IsOverlap ? 0 : 1))
+            {
+                IntersectionEvent last = result.LastOrDefault();
+                bool closedWrap = curveA.IsClosed && result.Count > 0 && !e.IsOverlap && !result[0].IsOverlap && result[0].PointA.DistanceTo(e.PointA) <= tolerance;
+                if (closedWrap)
+                    continue;
+                if (last == null)
+                {
+                    result.Add(e);
+                    continue;
+                }
+                Point3d lastEnd = last.IsOverlap ? curveA.PointAt(last.OverlapA.T1) : last.PointA;
+                if (lastEnd.DistanceTo(e.PointA) > tolerance)
+                {
+                    result.Add(e);
+                    continue;
+                }
+                if (e.IsOverlap && last.IsOverlap)
+                {
+                    last.OverlapA = new Interval(last.OverlapA.T0, Math.Max(last.OverlapA.T1, e.OverlapA.T1));
+                    last.OverlapB = new Interval(Math.Min(last.OverlapB.Min, e.OverlapB.Min), Math.Max(last.OverlapB.Max, e.OverlapB.Max));
+                }
+                else if (e.IsOverlap)
+                {
+                    result[result.Count - 1] = e;
+                }
+            }
+            return result;
+        }
+    }
+}

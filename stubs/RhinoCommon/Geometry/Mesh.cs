@@ -1,0 +1,203 @@
+// Stand-in for Rhino's Rhino.Geometry.Mesh: vertex, face and normal lists; topology is read off shared
+// vertex positions.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Rhino.Geometry
+{
+    public struct MeshFace
+    {
+        public MeshFace(int a, int b, int c) : this(a, b, c, c)
+        {
+        }
+
+        public MeshFace(int a, int b, int c, int d)
+        {
+            A = a;
+            B = b;
+            C = c;
+            D = d;
+        }
+
+        public int A { get; set; }
+        public int B { get; set; }
+        public int C { get; set; }
+        public int D { get; set; }
+        public bool IsQuad => C != D;
+    }
+
+    public class MeshVertexList
+    {
+        internal readonly List<Point3d> Points = new List<Point3d>();
+
+        public int Count => Points.Count;
+
+        public int Add(Point3d vertex)
+        {
+            Points.Add(vertex);
+            return Points.Count - 1;
+        }
+
+        public Point3d Point3dAt(int index) => Points[index];
+    }
+
+    public class MeshFaceList
+    {
+        internal readonly List<MeshFace> Faces = new List<MeshFace>();
+
+        public int Count => Faces.Count;
+
+        public MeshFace this[int index] => Faces[index];
+
+        public int AddFace(int vertex1, int vertex2, int vertex3) => AddFace(new MeshFace(vertex1, vertex2, vertex3));
+
+        public int AddFace(int vertex1, int vertex2, int vertex3, int vertex4) => AddFace(new MeshFace(vertex1, vertex2, vertex3, vertex4));
+
+        public int AddFace(MeshFace face)
+        {
+            Faces.Add(face);
+            return Faces.Count - 1;
+        }
+    }
+
+    public class MeshVertexNormalList
+    {
+        private readonly Mesh mesh;
+        internal readonly List<Vector3d> Normals = new List<Vector3d>();
+
+        internal MeshVertexNormalList(Mesh mesh)
+        {
+            this.mesh = mesh;
+        }
+
+        public int Count => Normals.Count;
+
+        // Each vertex normal is the sum of its faces' area-weighted normals, unitized.
+        public bool ComputeNormals()
+        {
+            var sums = new Vector3d[mesh.Vertices.Count];
+            foreach (MeshFace f in mesh.Faces.Faces)
+            {
+                var p = mesh.Vertices.Points;
+                Vector3d n = f.IsQuad
+                    ? Vector3d.CrossProduct(p[f.C] - p[f.A], p[f.D] - p[f.B])
+                    : Vector3d.CrossProduct(p[f.B] - p[f.A], p[f.C] - p[f.A]);
+                foreach (int v in new[] { f.A, f.B, f.C, f.D }.Distinct())
+                    sums[v] += n;
+            }
+            Normals.Clear();
+            foreach (Vector3d s in sums)
+            {
+                Vector3d n = s;
+                n.Unitize();
+                Normals.Add(n);
+            }
+            return true;
+        }
+    }
+
+    public class Mesh : GeometryBase
+    {
+        public Mesh()
+        {
+            Vertices = new MeshVertexList();
+            Faces = new MeshFaceList();
+            Normals = new MeshVertexNormalList(this);
+        }
+
+        public MeshVertexList Vertices { get; }
+        public MeshFaceList Faces { get; }
+        public MeshVertexNormalList Normals { get; }
+
+        public bool IsValid => Faces.Count > 0 && Faces.Faces.All(f => new[] { f.A, f.B, f.C, f.D }.All(i => i >= 0 && i < Vertices.Count));
+
+        // Triangles, quads split along A-C.
+        internal IEnumerable<Point3d[]> Triangles()
+        {
+            var p = Vertices.Points;
+            foreach (MeshFace f in Faces.Faces)
+            {
+                yield return new[] { p[f.A], p[f.B], p[f.C] };
+                if (f.IsQuad)
+                    yield return new[] { p[f.A], p[f.C], p[f.D] };
+            }
+        }
+
+        // Every edge, with vertices welded by position, is shared by exactly two faces.
+        public bool IsClosed => Faces.Count > 0 && Triangulation.NakedEdges(Triangles().ToList()).Count == 0;
+
+        public Mesh DuplicateMesh()
+        {
+            var copy = new Mesh();
+            copy.Vertices.Points.AddRange(Vertices.Points);
+            copy.Faces.Faces.AddRange(Faces.Faces);
+            copy.Normals.Normals.AddRange(Normals.Normals);
+            return copy;
+        }
+
+        public override GeometryBase Duplicate() => DuplicateMesh();
+
+        // Drops the vertices no face uses.
+        public bool Compact()
+        {
+            var used = Faces.Faces.SelectMany(f => new[] { f.A, f.B, f.C, f.D }).Distinct().OrderBy(i => i).ToList();
+            if (used.Count == Vertices.Count)
+                return true;
+            var map = new Dictionary<int, int>();
+            for (int i = 0; i < used.Count; i++)
+                map[used[i]] = i;
+            var points = used.Select(i => Vertices.Points[i]).ToList();
+            var normals = Normals.Count == Vertices.Count ? used.Select(i => Normals.Normals[i]).ToList() : new List<Vector3d>();
+            var faces = Faces.Faces.Select(f => new MeshFace(map[f.A], map[f.B], map[f.C], map[f.D])).ToList();
+            Vertices.Points.Clear();
+            Vertices.Points.AddRange(points);
+            Normals.Normals.Clear();
+            Normals.Normals.AddRange(normals);
+            Faces.Faces.Clear();
+            Faces.Faces.AddRange(faces);
+            return true;
+        }
+
+        // Pieces of faces joined through shared vertex positions.
+        public Mesh[] SplitDisjointPieces()
+        {
+            var weld = Vertices.Points.Select(p => (p.X, p.Y, p.Z)).ToList();
+            var owner = new Dictionary<(double, double, double), int>();
+            var parent = Enumerable.Range(0, Faces.Count).ToArray();
+            int Find(int i) => parent[i] == i ? i : parent[i] = Find(parent[i]);
+            for (int f = 0; f < Faces.Count; f++)
+            {
+                MeshFace face = Faces[f];
+                foreach (int v in new[] { face.A, face.B, face.C, face.D })
+                {
+                    if (owner.TryGetValue(weld[v], out int other))
+                        parent[Find(f)] = Find(other);
+                    else
+                        owner[weld[v]] = f;
+                }
+            }
+            return Enumerable.Range(0, Faces.Count).GroupBy(Find).Select(g =>
+            {
+                var piece = new Mesh();
+                piece.Vertices.Points.AddRange(Vertices.Points);
+                piece.Faces.Faces.AddRange(g.Select(f => Faces[f]));
+                piece.Compact();
+                return piece;
+            }).ToArray();
+        }
+
+        public override bool Transform(Transform xform)
+        {
+            for (int i = 0; i < Vertices.Count; i++)
+                Vertices.Points[i] = xform * Vertices.Points[i];
+            if (Normals.Count > 0)
+                Normals.ComputeNormals();
+            return true;
+        }
+
+        public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Vertices.Points);
+
+        public override string ToString() => "Mesh (" + Vertices.Count + " vertices, " + Faces.Count + " faces)";
+    }
+}
