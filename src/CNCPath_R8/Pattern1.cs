@@ -75,7 +75,7 @@ namespace CncPath
         {
             var Curves = new List<Curve>();
             var input = new List<Curve>();
-            CollectCurves(Boundary, input);
+            PatternInput.CollectPlanarBoundaries(Boundary, input, DocTol());
 
             if (input.Count == 0)
                 return Curves;

@@ -51,7 +51,7 @@ namespace CncPath
             List<Curve> Out = new List<Curve>();
 
             List<Curve> boundary = new List<Curve>();
-            P2CollectCurves(Boundary, boundary);
+            PatternInput.CollectPlanarBoundaries(Boundary, boundary, P2DocTol());
 
             if (boundary.Count == 0) return Out;
 

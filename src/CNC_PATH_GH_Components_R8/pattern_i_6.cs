@@ -47,7 +47,7 @@ namespace CncPath
             List<Curve> result = new List<Curve>();
 
             List<Curve> rawBoundaryCurves = new List<Curve>();
-            P6CollectCurves(Boundary, rawBoundaryCurves);
+            PatternInput.CollectPlanarBoundaries(Boundary, rawBoundaryCurves, P6DocTol());
 
             if (rawBoundaryCurves.Count == 0)
                 return result;
@@ -218,8 +218,8 @@ namespace CncPath
 
                     if (((gx + gy) & 1) == 0)
                     {
-                        Curve a = P6BezierQuarter(pR, hy, pU, -hx, k8);
-                        Curve b = P6BezierQuarter(pL, -hy, pD, hx, k8);
+                        Curve a = P6BezierQuarter(pR, hy, pU, hx, k8);
+                        Curve b = P6BezierQuarter(pL, -hy, pD, -hx, k8);
 
                         if (a != null && a.IsValid) raw.Add(a);
                         if (b != null && b.IsValid) raw.Add(b);

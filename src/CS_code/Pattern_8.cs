@@ -54,7 +54,7 @@ namespace CncPath
             List<Curve> outCurves = new List<Curve>();
 
             List<Curve> boundaries = new List<Curve>();
-            P8CollectCurves(Boundary, boundaries);
+            PatternInput.CollectPlanarBoundaries(Boundary, boundaries, P8DocTol());
             if (boundaries.Count == 0) return outCurves;
 
             double tol = P8DocTol();
@@ -156,10 +156,10 @@ namespace CncPath
 
             double pad = 5.0 * s;
 
-            int ix0 = (int)Math.Floor((bb.Min.X - pad) / dx) - 3;
-            int ix1 = (int)Math.Ceiling((bb.Max.X + pad) / dx) + 3;
-            int iy0 = (int)Math.Floor((bb.Min.Y - pad) / dy) - 3;
-            int iy1 = (int)Math.Ceiling((bb.Max.Y + pad) / dy) + 3;
+            int ix0 = (int)Math.Floor(-pad / dx) - 3;
+            int ix1 = (int)Math.Ceiling((spanX + pad) / dx) + 3;
+            int iy0 = (int)Math.Floor(-pad / dy) - 3;
+            int iy1 = (int)Math.Ceiling((spanY + pad) / dy) + 3;
 
             double notchFrac = P8Lerp(0.45, 0.88, modeMix);
             double rotDeg = P8Lerp(0.0, 30.0, modeMix);

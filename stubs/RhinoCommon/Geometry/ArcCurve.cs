@@ -45,7 +45,9 @@ namespace Rhino.Geometry
 
         internal override IEnumerable<double> SampleParameters()
         {
-            int n = Math.Max(8, (int)Math.Ceiling((angle1 - angle0) / (Math.PI / 360)));
+            // Chords within 1e-4 of the arc.
+            double step = 2 * Math.Acos(Math.Max(-1, 1 - 1e-4 / Math.Abs(circle.Radius)));
+            int n = Math.Max(8, Math.Min(4096, (int)Math.Ceiling((angle1 - angle0) / step)));
             return Enumerable.Range(0, n + 1).Select(i => domain.ParameterAt((double)i / n));
         }
 

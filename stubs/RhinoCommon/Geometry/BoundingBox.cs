@@ -35,6 +35,15 @@ namespace Rhino.Geometry
 
         public static BoundingBox Empty => new BoundingBox(Point3d.Unset, Point3d.Unset);
 
+        public void Inflate(double amount)
+        {
+            Min -= new Vector3d(amount, amount, amount);
+            Max += new Vector3d(amount, amount, amount);
+        }
+
+        public bool Contains(Point3d point) =>
+            point.X >= Min.X && point.X <= Max.X && point.Y >= Min.Y && point.Y <= Max.Y && point.Z >= Min.Z && point.Z <= Max.Z;
+
         public void Union(BoundingBox other)
         {
             if (other.IsValid)

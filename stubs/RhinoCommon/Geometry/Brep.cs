@@ -13,6 +13,42 @@ namespace Rhino.Geometry
         Normal = 0
     }
 
+    public enum BrepLoopType
+    {
+        Unknown = 0,
+        Outer = 1,
+        Inner = 2
+    }
+
+    public class BrepLoop
+    {
+        private readonly Polyline points;
+
+        internal BrepLoop(Polyline points, BrepLoopType type)
+        {
+            this.points = points;
+            LoopType = type;
+        }
+
+        public BrepLoopType LoopType { get; }
+
+        public Curve To3dCurve() => new PolylineCurve(points);
+    }
+
+    public class BrepLoopList
+    {
+        private readonly List<BrepLoop> loops;
+
+        internal BrepLoopList(List<BrepLoop> loops)
+        {
+            this.loops = loops;
+        }
+
+        public int Count => loops.Count;
+
+        public BrepLoop this[int index] => loops[index];
+    }
+
     public class BrepFace : Surface
     {
         // Set for a planar face trimmed by closed loops (outer and holes), given in the plane's coordinates.
@@ -70,6 +106,29 @@ namespace Rhino.Geometry
                 }
                 triangles = t;
                 return t;
+            }
+        }
+
+        // A trimmed face's loops, the first outer; a grid face's one outer loop round its border.
+        public BrepLoopList Loops
+        {
+            get
+            {
+                if (loops != null)
+                    return new BrepLoopList(loops.Select((l, i) => new BrepLoop(
+                        new Polyline(l.Select(q => trimPlane.PointAt(q.x, q.y)).Append(trimPlane.PointAt(l[0].x, l[0].y))),
+                        i == 0 ? BrepLoopType.Outer : BrepLoopType.Inner)).ToList());
+                var border = new Polyline();
+                void Add(int i, int j)
+                {
+                    if (border.Count == 0 || border[border.Count - 1] != Grid[i, j])
+                        border.Add(Grid[i, j]);
+                }
+                for (int i = 0; i < CountU; i++) Add(i, 0);
+                for (int j = 0; j < CountV; j++) Add(CountU - 1, j);
+                for (int i = CountU - 1; i >= 0; i--) Add(i, CountV - 1);
+                for (int j = CountV - 1; j >= 0; j--) Add(0, j);
+                return new BrepLoopList(new List<BrepLoop> { new BrepLoop(border, BrepLoopType.Outer) });
             }
         }
 
@@ -182,6 +241,39 @@ namespace Rhino.Geometry
             if (a.CompareTo(b) > 0)
                 (a, b) = (b, a);
             return (a.Item1, a.Item2, a.Item3, b.Item1, b.Item2, b.Item3);
+        }
+
+        public Curve[] DuplicateNakedEdgeCurves(bool nakedOuter, bool nakedInner) =>
+            Triangulation.Chain(NakedEdges(RhinoDoc.ActiveDoc.ModelAbsoluteTolerance), RhinoDoc.ActiveDoc.ModelAbsoluteTolerance)
+                .Select(p => (Curve)new PolylineCurve(p)).ToArray();
+
+        // The faces' borders, each shared edge once.
+        public Curve[] DuplicateEdgeCurves(bool nakedOnly)
+        {
+            if (nakedOnly)
+                return DuplicateNakedEdgeCurves(true, true);
+            double tolerance = RhinoDoc.ActiveDoc.ModelAbsoluteTolerance;
+            var edges = FaceList.SelectMany(f => Triangulation.NakedEdges(f.Triangles)).GroupBy(e => EdgeKey(e, tolerance)).Select(g => g.First()).ToList();
+            return Triangulation.Chain(edges, tolerance).Select(p => (Curve)new PolylineCurve(p)).ToArray();
+        }
+
+        // One planar face per mesh face.
+        public static Brep CreateFromMesh(Mesh mesh, bool trimmedTriangles)
+        {
+            var brep = new Brep();
+            foreach (Point3d[] t in mesh.Triangles())
+            {
+                var plane = new Plane(t[0], t[1] - t[0], t[2] - t[0]);
+                if (!plane.IsValid)
+                    continue;
+                var loop = new PathD(t.Select(p =>
+                {
+                    plane.ClosestParameter(p, out double u, out double v);
+                    return new PointD(u, v);
+                }));
+                brep.FaceList.Add(new BrepFace(plane, new PathsD { loop }));
+            }
+            return brep;
         }
 
         public Brep DuplicateBrep() => new Brep(FaceList.Select(f => f.Copy()).ToArray());

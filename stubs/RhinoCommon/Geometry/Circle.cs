@@ -22,6 +22,7 @@ namespace Rhino.Geometry
         public Plane Plane { get; set; }
         public double Radius { get; set; }
         public Point3d Center => Plane.Origin;
+        public bool IsValid => Plane.IsValid && Radius > 0;
         public double Circumference => 2 * Math.PI * Math.Abs(Radius);
 
         public NurbsCurve ToNurbsCurve() => NurbsCurve.FromArc(this, 0, 2 * Math.PI, new Interval(0, Circumference));

@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Clipper2Lib;
 
 namespace Rhino.Geometry
 {
@@ -16,6 +17,46 @@ namespace Rhino.Geometry
             public double[] T;
             public Point3d[] P;
             public double[] S;
+            public bool Valid;
+            private int[] byMinX;
+            private Tuple<Plane, PathD> projected;
+
+            // The points in a plane's coordinates, the closing one left out; the last plane's is kept.
+            public PathD ProjectedTo(Plane plane, bool closed)
+            {
+                var last = projected;
+                if (last != null && Same(last.Item1, plane))
+                    return last.Item2;
+                var path = new PathD(P.Length);
+                foreach (Point3d p in P)
+                {
+                    plane.ClosestParameter(p, out double u, out double v);
+                    path.Add(new PointD(u, v));
+                }
+                if (closed && path.Count > 1)
+                    path.RemoveAt(path.Count - 1);
+                projected = Tuple.Create(plane, path);
+                return path;
+            }
+
+            private static bool Same(Plane a, Plane b) => a.Origin == b.Origin &&
+                a.XAxis.X == b.XAxis.X && a.XAxis.Y == b.XAxis.Y && a.XAxis.Z == b.XAxis.Z &&
+                a.YAxis.X == b.YAxis.X && a.YAxis.Y == b.YAxis.Y && a.YAxis.Z == b.YAxis.Z;
+            private double widest;
+
+            // Segment i runs from P[i - 1] to P[i]; these are the segments ordered by their least X.
+            public int[] SegmentsByMinX(out double widestSegment)
+            {
+                int[] order = byMinX;
+                if (order == null)
+                {
+                    order = Enumerable.Range(1, P.Length - 1).OrderBy(i => Math.Min(P[i - 1].X, P[i].X)).ToArray();
+                    widest = Enumerable.Range(1, P.Length - 1).Select(i => Math.Abs(P[i].X - P[i - 1].X)).DefaultIfEmpty(0).Max();
+                    byMinX = order;
+                }
+                widestSegment = widest;
+                return order;
+            }
         }
 
         public abstract Interval Domain { get; set; }
@@ -65,7 +106,7 @@ namespace Rhino.Geometry
                     if (i > 0)
                         len[i] = len[i - 1] + p[i - 1].DistanceTo(p[i]);
                 }
-                s = new Sampled { T = t, P = p, S = len };
+                s = new Sampled { T = t, P = p, S = len, Valid = p.Length >= 2 && len[len.Length - 1] > RhinoMath.ZeroTolerance && p.All(q => q.IsValid) };
                 sampled = s;
                 return s;
             }
@@ -73,7 +114,7 @@ namespace Rhino.Geometry
 
         internal Point3d[] SamplePoints => Sample.P;
 
-        public virtual bool IsValid => Sample.P.Length >= 2 && GetLength() > RhinoMath.ZeroTolerance && Sample.P.All(p => p.IsValid);
+        public virtual bool IsValid => Sample.Valid;
 
         public virtual bool IsClosed => PointAtStart.DistanceTo(PointAtEnd) <= 1e-8 && GetLength() > 1e-8;
 
@@ -312,6 +353,25 @@ namespace Rhino.Geometry
             return true;
         }
 
+        // For a closed curve, seen in the plane: within tolerance of it is Coincident.
+        public PointContainment Contains(Point3d testPoint, Plane plane, double tolerance)
+        {
+            if (!IsClosed)
+                return PointContainment.Unset;
+            PathD path = Sample.ProjectedTo(plane, true);
+            plane.ClosestParameter(testPoint, out double u, out double v);
+            var p = new PointD(u, v);
+            for (int i = 0; i < path.Count; i++)
+            {
+                PointD a = path[i], b = path[(i + 1) % path.Count];
+                double dx = b.x - a.x, dy = b.y - a.y, l2 = dx * dx + dy * dy;
+                double f = l2 <= 0 ? 0 : Math.Max(0, Math.Min(1, ((p.x - a.x) * dx + (p.y - a.y) * dy) / l2));
+                if (Math.Sqrt(Math.Pow(a.x + f * dx - p.x, 2) + Math.Pow(a.y + f * dy - p.y, 2)) <= tolerance)
+                    return PointContainment.Coincident;
+            }
+            return Clipper.PointInPolygon(p, path) == PointInPolygonResult.IsOutside ? PointContainment.Outside : PointContainment.Inside;
+        }
+
         public CurveOrientation ClosedCurveOrientation(Plane upPlane)
         {
             if (!IsClosed)
@@ -395,38 +455,78 @@ namespace Rhino.Geometry
             return Planar.Offset(this, plane, distance, tolerance);
         }
 
-        public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves, double joinTolerance)
+        public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves, double joinTolerance) => JoinCurves(inputCurves, joinTolerance, false);
+
+        // Chains curves end to start, the lowest index first where several fit; unless direction is kept, a
+        // curve may be turned to fit. Ends are found through a grid of tolerance-sized cells.
+        public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves, double joinTolerance, bool preserveDirection)
         {
             var pool = inputCurves.Where(c => c != null).Select(c => c.DuplicateCurve()).ToList();
-            var result = new List<Curve>();
-            while (pool.Count > 0)
-            {
-                var chain = new List<Curve> { pool[0] };
-                pool.RemoveAt(0);
-                for (bool grown = true; grown && !Closes(chain, joinTolerance);)
+            double cell = Math.Max(joinTolerance, 1e-9);
+            (long, long, long) Cell(Point3d p) => ((long)Math.Floor(p.X / cell), (long)Math.Floor(p.Y / cell), (long)Math.Floor(p.Z / cell));
+            var starts = pool.Select(c => c.PointAtStart).ToArray();
+            var ends = pool.Select(c => c.PointAtEnd).ToArray();
+            var grid = new Dictionary<(long, long, long), List<int>>();
+            for (int i = 0; i < pool.Count; i++)
+                foreach (Point3d p in new[] { starts[i], ends[i] })
                 {
-                    grown = false;
-                    for (int i = 0; i < pool.Count && !grown; i++)
+                    if (!grid.TryGetValue(Cell(p), out var list))
+                        grid[Cell(p)] = list = new List<int>();
+                    list.Add(i);
+                }
+            var used = new bool[pool.Count];
+            // The unused curve with an end near p: its start (or, turned, its end) when wantStart.
+            int Find(Point3d p, bool wantStart, out bool turn)
+            {
+                var (x, y, z) = Cell(p);
+                int best = -1;
+                turn = false;
+                for (long dx = -1; dx <= 1; dx++)
+                    for (long dy = -1; dy <= 1; dy++)
+                        for (long dz = -1; dz <= 1; dz++)
+                            if (grid.TryGetValue((x + dx, y + dy, z + dz), out var list))
+                                foreach (int i in list)
+                                {
+                                    if (used[i] || (best >= 0 && i > best))
+                                        continue;
+                                    bool direct = (wantStart ? starts[i] : ends[i]).DistanceTo(p) <= joinTolerance;
+                                    bool turned = !preserveDirection && (wantStart ? ends[i] : starts[i]).DistanceTo(p) <= joinTolerance;
+                                    if (direct || turned)
+                                    {
+                                        best = i;
+                                        turn = !direct;
+                                    }
+                                }
+                return best;
+            }
+            var result = new List<Curve>();
+            for (int s = 0; s < pool.Count; s++)
+            {
+                if (used[s])
+                    continue;
+                used[s] = true;
+                var chain = new List<Curve> { pool[s] };
+                Point3d head = starts[s], tail = ends[s];
+                while (!(chain.Count > 1 && head.DistanceTo(tail) <= joinTolerance))
+                {
+                    int next = Find(tail, true, out bool turn);
+                    if (next >= 0)
                     {
-                        Curve c = pool[i];
-                        Point3d end = chain[chain.Count - 1].PointAtEnd, start = chain[0].PointAtStart;
-                        if (c.PointAtStart.DistanceTo(end) <= joinTolerance || c.PointAtEnd.DistanceTo(end) <= joinTolerance)
-                        {
-                            if (c.PointAtStart.DistanceTo(end) > joinTolerance)
-                                c.Reverse();
-                            chain.Add(c);
-                            grown = true;
-                        }
-                        else if (c.PointAtEnd.DistanceTo(start) <= joinTolerance || c.PointAtStart.DistanceTo(start) <= joinTolerance)
-                        {
-                            if (c.PointAtEnd.DistanceTo(start) > joinTolerance)
-                                c.Reverse();
-                            chain.Insert(0, c);
-                            grown = true;
-                        }
-                        if (grown)
-                            pool.RemoveAt(i);
+                        used[next] = true;
+                        if (turn)
+                            pool[next].Reverse();
+                        chain.Add(pool[next]);
+                        tail = turn ? starts[next] : ends[next];
+                        continue;
                     }
+                    int previous = Find(head, false, out turn);
+                    if (previous < 0)
+                        break;
+                    used[previous] = true;
+                    if (turn)
+                        pool[previous].Reverse();
+                    chain.Insert(0, pool[previous]);
+                    head = turn ? ends[previous] : starts[previous];
                 }
                 if (chain.Count == 1)
                 {
@@ -440,9 +540,6 @@ namespace Rhino.Geometry
             }
             return result.ToArray();
         }
-
-        private static bool Closes(List<Curve> chain, double tolerance) =>
-            chain.Count > 1 && chain[0].PointAtStart.DistanceTo(chain[chain.Count - 1].PointAtEnd) <= tolerance;
 
         public static Curve CreateInterpolatedCurve(IEnumerable<Point3d> points, int degree) =>
             CreateInterpolatedCurve(points, degree, CurveKnotStyle.Uniform);

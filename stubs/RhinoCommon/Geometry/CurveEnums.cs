@@ -22,6 +22,21 @@ namespace Rhino.Geometry
         Sharp = 1
     }
 
+    public enum PointContainment
+    {
+        Unset = 0,
+        Inside = 1,
+        Outside = 2,
+        Coincident = 3
+    }
+
+    public enum PlaneFitResult
+    {
+        Success = 0,
+        Inconclusive = 1,
+        Failure = -1
+    }
+
     public enum CurveKnotStyle
     {
         Uniform = 0,

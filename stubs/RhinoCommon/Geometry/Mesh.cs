@@ -127,6 +127,9 @@ namespace Rhino.Geometry
         // Every edge, with vertices welded by position, is shared by exactly two faces.
         public bool IsClosed => Faces.Count > 0 && Triangulation.NakedEdges(Triangles().ToList()).Count == 0;
 
+        public Polyline[] GetNakedEdges() =>
+            Triangulation.Chain(Triangulation.NakedEdges(Triangles().ToList()), RhinoMath.ZeroTolerance).ToArray();
+
         public Mesh DuplicateMesh()
         {
             var copy = new Mesh();

@@ -197,6 +197,21 @@ namespace Rhino.Geometry
             return true;
         }
 
+        // The points as control points: clamped, or periodic (closed and smooth, the first points repeated).
+        public static NurbsCurve Create(bool periodic, int degree, IEnumerable<Point3d> points)
+        {
+            var p = points.ToList();
+            if (!periodic)
+                return FromControlPoints(p, degree);
+            if (p.Count > 1 && p[0] == p[p.Count - 1])
+                p.RemoveAt(p.Count - 1);
+            if (degree < 1 || p.Count <= degree)
+                return null;
+            int count = p.Count + degree;
+            var k = Enumerable.Range(0, count + degree + 1).Select(i => (double)(i - degree)).ToArray();
+            return new NurbsCurve(degree, Enumerable.Range(0, count).Select(i => p[i % p.Count]).ToArray(), null, k);
+        }
+
         // Clamped, with uniform interior knots; the degree drops to fit few points.
         internal static NurbsCurve FromControlPoints(List<Point3d> points, int degree)
         {

@@ -9,18 +9,8 @@ namespace Rhino.Geometry
 {
     internal static class Planar
     {
-        public static PathD ToPath(Curve curve, Plane plane)
-        {
-            var path = new PathD();
-            foreach (Point3d p in curve.SamplePoints)
-            {
-                plane.ClosestParameter(p, out double u, out double v);
-                path.Add(new PointD(u, v));
-            }
-            if (curve.IsClosed && path.Count > 1)
-                path.RemoveAt(path.Count - 1);
-            return path;
-        }
+        // A copy: callers may change it.
+        public static PathD ToPath(Curve curve, Plane plane) => new PathD(curve.Sample.ProjectedTo(plane, curve.IsClosed));
 
         public static PolylineCurve ToCurve(PathD path, Plane plane, bool closed)
         {

@@ -153,9 +153,34 @@ namespace Rhino.Geometry
 
     public struct Arc
     {
+        // Through the three points, from start by way of interior to end.
+        public Arc(Point3d startPoint, Point3d pointOnInterior, Point3d endPoint) : this()
+        {
+            var plane = new Plane(startPoint, pointOnInterior - startPoint, endPoint - startPoint);
+            if (!Planar.Circumcenter(plane, startPoint, pointOnInterior, endPoint, out Point3d center))
+                return;
+            plane = new Plane(center, startPoint - center, Vector3d.CrossProduct(plane.ZAxis, startPoint - center));
+            double Angle(Point3d p)
+            {
+                plane.ClosestParameter(p, out double u, out double v);
+                double a = Math.Atan2(v, u);
+                return a < 0 ? a + 2 * Math.PI : a;
+            }
+            double interior = Angle(pointOnInterior), end = Angle(endPoint);
+            if (interior > end)
+            {
+                plane = new Plane(center, plane.XAxis, -plane.YAxis);
+                end = Angle(endPoint);
+            }
+            Plane = plane;
+            Radius = center.DistanceTo(startPoint);
+            AngleDomain = new Interval(0, end);
+        }
+
         public Plane Plane { get; set; }
         public double Radius { get; set; }
         public Interval AngleDomain { get; set; }
+        public bool IsValid => Plane.IsValid && Radius > 0 && AngleDomain.Length > 0;
     }
 
     public struct Ellipse
@@ -163,6 +188,7 @@ namespace Rhino.Geometry
         public Plane Plane { get; set; }
         public double Radius1 { get; set; }
         public double Radius2 { get; set; }
+        public bool IsValid => Plane.IsValid && Radius1 > 0 && Radius2 > 0;
 
         // The unit circle's exact NURBS, stretched in the plane.
         public NurbsCurve ToNurbsCurve()

@@ -14,6 +14,8 @@ namespace Rhino.Geometry
             Grid = grid;
         }
 
+        public bool IsValid => CountU > 1 && CountV > 1 && Grid.Cast<Point3d>().All(p => p.IsValid);
+
         internal int CountU => Grid.GetLength(0);
         internal int CountV => Grid.GetLength(1);
 

@@ -83,7 +83,7 @@ namespace Rhino.Geometry
             return a + (b - a) * (da / (da - db));
         }
 
-        private static List<Polyline> Chain(List<Line> segments, double tolerance)
+        public static List<Polyline> Chain(List<Line> segments, double tolerance)
         {
             var at = new Dictionary<(double, double, double), List<int>>();
             for (int i = 0; i < segments.Count; i++)

@@ -50,7 +50,7 @@ namespace CncPath
             var output = new List<Curve>();
             var rawBoundaries = new List<Curve>();
 
-            P4CollectCurves(Boundary, rawBoundaries);
+            PatternInput.CollectPlanarBoundaries(Boundary, rawBoundaries, P4DocTol());
             if (rawBoundaries.Count == 0) return output;
 
             double tol = P4DocTol();

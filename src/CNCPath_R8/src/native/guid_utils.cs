@@ -68,7 +68,7 @@ namespace CncPath
 
             // Generic collection first.
             var enumerable = obj as System.Collections.IEnumerable;
-            if (enumerable != null && !(obj is string)
+            if (enumerable != null && !(obj is string) && !(obj is Polyline)
                 && !(obj is Curve) && !(obj is GeometryBase) && !(obj is Grasshopper.Kernel.Types.IGH_Goo))
             {
                 foreach (var item in enumerable)

@@ -44,7 +44,7 @@ namespace CncPath
             // This is intentionally tolerant: curves, circles, rectangles, boxes, faces,
             // surfaces, extrusions, meshes or other goo wrappers are all accepted.
             var rawBoundaries = new List<Curve>();
-            P5CollectCurves(Boundary, rawBoundaries);
+            PatternInput.CollectPlanarBoundaries(Boundary, rawBoundaries, P5DocTol());
 
             if (rawBoundaries.Count == 0) return outList;
 
@@ -296,7 +296,7 @@ namespace CncPath
                 Point3d s = center + (m * r);
                 Point3d eP = center + (e * r);
 
-                Arc arc = new Arc(center, s, eP);
+                Arc arc = new Arc(s, center + ((m + e) / (m + e).Length) * r, eP);
                 if (!arc.IsValid) return null;
                 return new ArcCurve(arc);
             }

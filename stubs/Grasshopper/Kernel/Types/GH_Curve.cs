@@ -67,4 +67,14 @@ namespace Grasshopper.Kernel.Types
             return true;
         }
     }
+
+    public class GH_Circle : GH_Goo<Circle>
+    {
+        public override string TypeName => "Circle";
+    }
+
+    public class GH_Box : GH_Goo<Box>
+    {
+        public override string TypeName => "Box";
+    }
 }

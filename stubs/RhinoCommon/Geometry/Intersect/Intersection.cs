@@ -52,11 +52,16 @@ namespace Rhino.Geometry.Intersect
             var sa = curveA.Sample;
             var sb = curveB.Sample;
             var found = new List<IntersectionEvent>();
+            int[] order = sb.SegmentsByMinX(out double widest);
+            double[] minX = order.Select(j => Math.Min(sb.P[j - 1].X, sb.P[j].X)).ToArray();
             for (int i = 1; i < sa.P.Length; i++)
             {
                 Point3d a0 = sa.P[i - 1], a1 = sa.P[i];
-                for (int j = 1; j < sb.P.Length; j++)
+                // Only B's segments that start (in X) within reach of this one can meet it.
+                int first = LowerBound(minX, Math.Min(a0.X, a1.X) - widest - tolerance);
+                for (int k = first; k < order.Length && minX[k] <= Math.Max(a0.X, a1.X) + tolerance; k++)
                 {
+                    int j = order[k];
                     Point3d b0 = sb.P[j - 1], b1 = sb.P[j];
                     if (Math.Max(a0.X, a1.X) + tolerance < Math.Min(b0.X, b1.X) || Math.Max(b0.X, b1.X) + tolerance < Math.Min(a0.X, a1.X) ||
                         Math.Max(a0.Y, a1.Y) + tolerance < Math.Min(b0.Y, b1.Y) || Math.Max(b0.Y, b1.Y) + tolerance < Math.Min(a0.Y, a1.Y) ||
@@ -95,6 +100,20 @@ namespace Rhino.Geometry.Intersect
                 }
             }
             return new CurveIntersections(Merge(found, curveA, tolerance));
+        }
+
+        private static int LowerBound(double[] sorted, double value)
+        {
+            int lo = 0, hi = sorted.Length;
+            while (lo < hi)
+            {
+                int mid = (lo + hi) / 2;
+                if (sorted[mid] < value)
+                    lo = mid + 1;
+                else
+                    hi = mid;
+            }
+            return lo;
         }
 
         private static double Fraction(Point3d from, Point3d to, Point3d p)

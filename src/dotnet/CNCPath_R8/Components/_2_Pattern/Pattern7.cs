@@ -49,7 +49,7 @@ namespace CncPath
             List<Curve> FinalCurves = new List<Curve>();
 
             List<Curve> sourceCurves = new List<Curve>();
-            P7CollectCurves(Boundary, sourceCurves);
+            PatternInput.CollectPlanarBoundaries(Boundary, sourceCurves, P7DocTol());
             if (sourceCurves.Count == 0) return FinalCurves;
 
             double tol = P7DocTol();
@@ -148,6 +148,8 @@ namespace CncPath
             int iMax = (int)Math.Ceiling((localBox.Max.X + 4.0 * hexRadiusLocal) / hexRadiusLocal) + 6;
             int jMin = (int)Math.Floor((localBox.Min.Y - 4.0 * hap) / hap) - 6;
             int jMax = (int)Math.Ceiling((localBox.Max.Y + 4.0 * hap) / hap) + 6;
+            int rowShift = (Math.Max(Math.Abs(jMin), Math.Abs(jMax)) + 1) / 2;
+            iMin -= rowShift; iMax += rowShift;
 
             Dictionary<long, Point3d> pts = new Dictionary<long, Point3d>(Math.Max(16, (iMax - iMin + 1) * (jMax - jMin + 1)));
             for (int jj = jMin; jj <= jMax; jj++)
