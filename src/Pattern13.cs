@@ -52,7 +52,7 @@ namespace CncPath
             if (Boundary != null)
             {
                 for (int i = 0; i < Boundary.Count; i++)
-                    P13CollectCurves(Boundary[i], rawInputs, tol);
+                    PatternInput.CollectPlanarBoundaries(Boundary[i], rawInputs, tol);
             }
 
             if (rawInputs.Count == 0) return result;

@@ -59,7 +59,7 @@ namespace CncPath
       List<Curve> result = new List<Curve>();
 
       List<Curve> boundaryCurves = new List<Curve>();
-      BuildLiveP12CollectCurves(Boundary, boundaryCurves);
+      PatternInput.CollectPlanarBoundaries(Boundary, boundaryCurves, BuildLiveP12DocTol());
 
       if (boundaryCurves.Count == 0)
         return result;

@@ -94,7 +94,7 @@ namespace CncPath
             {
                 for (int i = 0; i < Boundary.Count; i++)
                 {
-                    P15CollectCurves(Boundary[i], rawBoundaries, tol);
+                    PatternInput.CollectPlanarBoundaries(Boundary[i], rawBoundaries, tol);
                 }
             }
 

@@ -56,7 +56,7 @@ namespace CncPath
       {
         for (int i = 0; i < Boundary.Count; i++)
         {
-          P16CollectCurves(Boundary[i], inputCurves, tol);
+          PatternInput.CollectPlanarBoundaries(Boundary[i], inputCurves, tol);
         }
       }
 

@@ -54,7 +54,7 @@ namespace CncPath.Tests
             var curves = Pattern(name, RectangleWithHole());
             AssertFillsRegion(curves);
 
-            var denser = Pattern(name, RectangleWithHole(), ("Density", 0.6));
+            var denser = Pattern(name, RectangleWithHole(), ("Density", 0.1));
             Assert.NotEqual(curves.Count, denser.Count);
             if (option == null)
                 return;

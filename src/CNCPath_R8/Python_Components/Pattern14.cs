@@ -54,7 +54,7 @@ namespace CncPath
             if (Boundary != null)
             {
                 for (int i = 0; i < Boundary.Count; i++)
-                    P14CollectCurves(Boundary[i], boundaryCurves, tol);
+                    PatternInput.CollectPlanarBoundaries(Boundary[i], boundaryCurves, tol);
             }
 
             if (boundaryCurves.Count == 0)

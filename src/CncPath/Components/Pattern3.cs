@@ -122,7 +122,7 @@ namespace CncPath
 
             List<Curve> rawInputCurves = new List<Curve>();
 
-            P3CollectCurves(Boundary, rawInputCurves);
+            PatternInput.CollectPlanarBoundaries(Boundary, rawInputCurves, P3DocTol());
 
             if (rawInputCurves.Count == 0) return result;
 

@@ -60,7 +60,7 @@ namespace CncPath
             List<Curve> OutCurves = new List<Curve>();
 
             List<Curve> RawBoundaries = new List<Curve>();
-            CollectCurves(Boundary, RawBoundaries);
+            PatternInput.CollectPlanarBoundaries(Boundary, RawBoundaries, P10DocTol());
 
             if (RawBoundaries.Count == 0) return OutCurves;
 

@@ -425,6 +425,39 @@ namespace Rhino.Geometry
             return TrimCore(t0, t1);
         }
 
+        // Pieces between the parameters inside the domain; on a closed curve the last piece runs over the
+        // seam to the first parameter. Null when no parameter is inside.
+        public Curve[] Split(IEnumerable<double> t)
+        {
+            Interval d = Domain;
+            var at = t.Where(x => x > d.T0 + RhinoMath.ZeroTolerance && x < d.T1 - RhinoMath.ZeroTolerance).Distinct().OrderBy(x => x).ToList();
+            if (at.Count == 0)
+                return null;
+            if (!IsClosed)
+            {
+                at.Insert(0, d.T0);
+                at.Add(d.T1);
+            }
+            else if (at.Count == 1)
+            {
+                Curve whole = DuplicateCurve();
+                whole.ChangeClosedCurveSeam(at[0]);
+                return new[] { whole };
+            }
+            else
+            {
+                at.Add(at[0]);
+            }
+            var pieces = new List<Curve>();
+            for (int i = 1; i < at.Count; i++)
+            {
+                Curve piece = Trim(at[i - 1], at[i]);
+                if (piece != null)
+                    pieces.Add(piece);
+            }
+            return pieces.ToArray();
+        }
+
         // The closed curve starts at t; its domain becomes [t, t + length of the old domain].
         public bool ChangeClosedCurveSeam(double t)
         {

@@ -49,7 +49,7 @@ namespace CncPath
 
             // 1) Собираем и чистим границы
             var srcB0 = new List<Curve>();
-            P9CollectCurves(Boundary, srcB0);
+            PatternInput.CollectPlanarBoundaries(Boundary, srcB0, P9DocTol());
             if (srcB0.Count == 0) return result;
 
             double tol = P9DocTol();

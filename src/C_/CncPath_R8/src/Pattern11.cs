@@ -57,7 +57,7 @@ namespace CncPath
             List<Curve> resultCurves = new List<Curve>();
 
             List<Curve> rawCurves = new List<Curve>();
-            P11CollectCurves(Boundary, rawCurves);
+            PatternInput.CollectPlanarBoundaries(Boundary, rawCurves, P11DocTol());
 
             if (rawCurves.Count == 0)
                 return resultCurves;
