@@ -87,6 +87,8 @@ namespace Grasshopper.Kernel.Parameters
     public class Param_Brep : GH_Param<GH_Brep> { }
     public class Param_Mesh : GH_Param<GH_Mesh> { }
     public class Param_Rectangle : GH_Param<GH_Rectangle> { }
+    public class Param_Surface : GH_Param<GH_Surface> { }
+    public class Param_Plane : GH_Param<GH_Plane> { }
 
     // Keeps goo as it comes; wraps geometry, text, numbers and booleans in their goo, anything else in GH_ObjectWrapper.
     public class Param_GenericObject : GH_Param<IGH_Goo>
@@ -98,7 +100,7 @@ namespace Grasshopper.Kernel.Parameters
             IGH_Goo goo = data as IGH_Goo;
             if (goo == null && data != null)
             {
-                goo = data is Curve ? new GH_Curve() : data is Brep ? new GH_Brep() : data is Mesh ? new GH_Mesh()
+                goo = data is Curve ? new GH_Curve() : data is Brep ? new GH_Brep() : data is Mesh ? new GH_Mesh() : data is Surface ? new GH_Surface()
                     : data is Point3d ? new GH_Point() : data is Vector3d ? new GH_Vector() : data is Line ? new GH_Line()
                     : data is string ? new GH_String() : data is double ? new GH_Number() : data is int ? new GH_Integer()
                     : data is bool ? new GH_Boolean() : (IGH_Goo)new GH_ObjectWrapper();

@@ -31,6 +31,8 @@ namespace Rhino.Geometry
 
         public static AreaMassProperties Compute(Mesh mesh) => FromTriangles(mesh.Triangles());
 
+        public static AreaMassProperties Compute(Surface surface) => FromTriangles(new BrepFace(surface).Triangles);
+
         private static AreaMassProperties FromTriangles(System.Collections.Generic.IEnumerable<Point3d[]> triangles)
         {
             double area = Triangulation.Area(triangles, out Point3d centroid);

@@ -41,6 +41,9 @@ namespace Rhino.Geometry
             Max += new Vector3d(amount, amount, amount);
         }
 
+        public Point3d ClosestPoint(Point3d point) => new Point3d(
+            Math.Max(Min.X, Math.Min(Max.X, point.X)), Math.Max(Min.Y, Math.Min(Max.Y, point.Y)), Math.Max(Min.Z, Math.Min(Max.Z, point.Z)));
+
         public bool Contains(Point3d point) =>
             point.X >= Min.X && point.X <= Max.X && point.Y >= Min.Y && point.Y <= Max.Y && point.Z >= Min.Z && point.Z <= Max.Z;
 

@@ -35,6 +35,41 @@ namespace Rhino.Geometry
         public Curve To3dCurve() => new PolylineCurve(points);
     }
 
+    public struct ComponentIndex
+    {
+        internal ComponentIndex(int index)
+        {
+            Index = index;
+        }
+
+        // The face.
+        public int Index { get; }
+    }
+
+    public class BrepVertex
+    {
+        internal BrepVertex(Point3d location)
+        {
+            Location = location;
+        }
+
+        public Point3d Location { get; }
+    }
+
+    public class BrepVertexList
+    {
+        private readonly List<BrepVertex> vertices;
+
+        internal BrepVertexList(List<BrepVertex> vertices)
+        {
+            this.vertices = vertices;
+        }
+
+        public int Count => vertices.Count;
+
+        public BrepVertex this[int index] => vertices[index];
+    }
+
     public class BrepLoopList
     {
         private readonly List<BrepLoop> loops;
@@ -64,6 +99,11 @@ namespace Rhino.Geometry
             ColumnKinks = columnKinks ?? new double[grid.GetLength(0)];
         }
 
+        internal BrepFace(Surface surface) : base(surface)
+        {
+            ColumnKinks = new double[CountU];
+        }
+
         internal BrepFace(Plane plane, PathsD loops) : base(Corners(plane, loops))
         {
             trimPlane = plane;
@@ -72,8 +112,9 @@ namespace Rhino.Geometry
 
         private static Point3d[,] Corners(Plane plane, PathsD loops)
         {
+            // Clipper's top is the least y.
             RectD r = Clipper.GetBounds(loops);
-            return new[,] { { plane.PointAt(r.left, r.bottom), plane.PointAt(r.left, r.top) }, { plane.PointAt(r.right, r.bottom), plane.PointAt(r.right, r.top) } };
+            return new[,] { { plane.PointAt(r.left, r.top), plane.PointAt(r.left, r.bottom) }, { plane.PointAt(r.right, r.top), plane.PointAt(r.right, r.bottom) } };
         }
 
         internal List<Point3d[]> Triangles
@@ -95,10 +136,11 @@ namespace Rhino.Geometry
                 }
                 else
                 {
-                    for (int i = 1; i < CountU; i++)
-                        for (int j = 1; j < CountV; j++)
+                    Point3d[,] g = Samples;
+                    for (int i = 1; i < g.GetLength(0); i++)
+                        for (int j = 1; j < g.GetLength(1); j++)
                         {
-                            Point3d a = Grid[i - 1, j - 1], b = Grid[i, j - 1], c = Grid[i, j], d = Grid[i - 1, j];
+                            Point3d a = g[i - 1, j - 1], b = g[i, j - 1], c = g[i, j], d = g[i - 1, j];
                             foreach (var tri in new[] { new[] { a, b, c }, new[] { a, c, d } })
                                 if (Vector3d.CrossProduct(tri[1] - tri[0], tri[2] - tri[0]).Length > 1e-14)
                                     t.Add(tri);
@@ -119,27 +161,64 @@ namespace Rhino.Geometry
                         new Polyline(l.Select(q => trimPlane.PointAt(q.x, q.y)).Append(trimPlane.PointAt(l[0].x, l[0].y))),
                         i == 0 ? BrepLoopType.Outer : BrepLoopType.Inner)).ToList());
                 var border = new Polyline();
+                Point3d[,] g = Samples;
+                int nu = g.GetLength(0), nv = g.GetLength(1);
                 void Add(int i, int j)
                 {
-                    if (border.Count == 0 || border[border.Count - 1] != Grid[i, j])
-                        border.Add(Grid[i, j]);
+                    if (border.Count == 0 || border[border.Count - 1] != g[i, j])
+                        border.Add(g[i, j]);
                 }
-                for (int i = 0; i < CountU; i++) Add(i, 0);
-                for (int j = 0; j < CountV; j++) Add(CountU - 1, j);
-                for (int i = CountU - 1; i >= 0; i--) Add(i, CountV - 1);
-                for (int j = CountV - 1; j >= 0; j--) Add(0, j);
+                for (int i = 0; i < nu; i++) Add(i, 0);
+                for (int j = 0; j < nv; j++) Add(nu - 1, j);
+                for (int i = nu - 1; i >= 0; i--) Add(i, nv - 1);
+                for (int j = nv - 1; j >= 0; j--) Add(0, j);
                 return new BrepLoopList(new List<BrepLoop> { new BrepLoop(border, BrepLoopType.Outer) });
             }
         }
 
         internal BrepFace Copy()
         {
-            return loops != null ? new BrepFace(trimPlane, new PathsD(loops.Select(l => new PathD(l)))) : new BrepFace((Point3d[,])Grid.Clone(), ColumnKinks);
+            return loops != null ? new BrepFace(trimPlane, new PathsD(loops.Select(l => new PathD(l)))) : new BrepFace(this) { ColumnKinks = ColumnKinks };
         }
 
         public Brep DuplicateFace(bool duplicateMeshes) => new Brep(Copy());
 
+        internal bool IsTrimmed => loops != null;
+
+        internal Mesh TriangleMesh()
+        {
+            var mesh = new Mesh();
+            foreach (Point3d[] t in Triangles)
+            {
+                int a = mesh.Vertices.Add(t[0]);
+                mesh.Vertices.Add(t[1]);
+                mesh.Vertices.Add(t[2]);
+                mesh.Faces.AddFace(a, a + 1, a + 2);
+            }
+            return mesh;
+        }
+
+        // The untrimmed surface under the face.
+        public Surface DuplicateSurface() => new NurbsSurface(this);
+
+        // The stand-in's faces keep their surface's normal.
+        public bool OrientationIsReversed => false;
+
+        // Where the face's border turns: a grid face's corners, a trimmed face's loop starts.
+        internal IEnumerable<Point3d> Corners()
+        {
+            if (loops != null)
+                return loops.Select(l => trimPlane.PointAt(l[0].x, l[0].y));
+            return new[] { Grid[0, 0], Grid[CountU - 1, 0], Grid[CountU - 1, CountV - 1], Grid[0, CountV - 1] };
+        }
+
         public override GeometryBase Duplicate() => Copy();
+
+        internal override void Changed()
+        {
+            base.Changed();
+            triangles = null;
+        }
 
         public override bool Transform(Transform xform)
         {
@@ -160,7 +239,7 @@ namespace Rhino.Geometry
         // Splits a grid face at the columns where its curves turn by more than the given angle.
         internal IEnumerable<BrepFace> SplitAtKinks(double angle)
         {
-            for (int i = 1; loops == null && i < CountU - 1; i++)
+            for (int i = 1; loops == null && DegreeU == 1 && DegreeV == 1 && i < CountU - 1; i++)
                 if (ColumnKinks[i] > angle)
                     return Columns(0, i).SplitAtKinks(angle).Concat(Columns(i, CountU - 1).SplitAtKinks(angle));
             return new[] { this };
@@ -218,7 +297,7 @@ namespace Rhino.Geometry
 
         internal IEnumerable<Point3d[]> Triangles => FaceList.SelectMany(f => f.Triangles);
 
-        public bool IsValid => FaceList.Count > 0 && FaceList.All(f => f.Triangles.Count > 0);
+        public override bool IsValid => FaceList.Count > 0 && FaceList.All(f => f.Triangles.Count > 0);
 
         // Closed: every edge of every face lies on the edge of another face (or of its own, across a seam).
         public bool IsSolid => IsValid && NakedEdges(RhinoDoc.ActiveDoc.ModelAbsoluteTolerance).Count == 0;
@@ -276,6 +355,58 @@ namespace Rhino.Geometry
             return brep;
         }
 
+        public BrepVertexList Vertices
+        {
+            get
+            {
+                double tolerance = RhinoDoc.ActiveDoc.ModelAbsoluteTolerance;
+                return new BrepVertexList(FaceList.SelectMany(f => f.Corners())
+                    .GroupBy(p => ((long)Math.Round(p.X / tolerance), (long)Math.Round(p.Y / tolerance), (long)Math.Round(p.Z / tolerance)))
+                    .Select(g => new BrepVertex(g.First())).ToList());
+            }
+        }
+
+        public static Brep TryConvertBrep(GeometryBase geometry)
+        {
+            switch (geometry)
+            {
+                case Brep brep: return brep.DuplicateBrep();
+                case Surface surface: return surface.ToBrep();
+                case Mesh mesh: return CreateFromMesh(mesh, true);
+                default: return null;
+            }
+        }
+
+        // The nearest point of the faces' triangles within maxDistance (any distance when it is 0 or less),
+        // with the face, its surface parameters there and the face normal.
+        public bool ClosestPoint(Point3d testPoint, out Point3d closestPoint, out ComponentIndex ci, out double s, out double t, double maximumDistance, out Vector3d normal)
+        {
+            closestPoint = Point3d.Unset;
+            ci = new ComponentIndex(-1);
+            s = t = RhinoMath.UnsetValue;
+            normal = Vector3d.Unset;
+            double best = maximumDistance > 0 ? maximumDistance : double.MaxValue;
+            int face = -1;
+            for (int i = 0; i < FaceList.Count; i++)
+                foreach (Point3d[] tri in FaceList[i].Triangles)
+                {
+                    Point3d q = Triangulation.ClosestPoint(tri, testPoint);
+                    double d = q.DistanceTo(testPoint);
+                    if (d <= best)
+                    {
+                        best = d;
+                        closestPoint = q;
+                        face = i;
+                    }
+                }
+            if (face < 0)
+                return false;
+            ci = new ComponentIndex(face);
+            FaceList[face].ClosestPoint(closestPoint, out s, out t);
+            normal = FaceList[face].NormalAt(s, t);
+            return true;
+        }
+
         public Brep DuplicateBrep() => new Brep(FaceList.Select(f => f.Copy()).ToArray());
 
         public override GeometryBase Duplicate() => DuplicateBrep();
@@ -288,6 +419,30 @@ namespace Rhino.Geometry
         }
 
         public override bool Transform(Transform xform) => FaceList.All(f => f.Transform(xform));
+
+        internal override bool Morph(SpaceMorph morph)
+        {
+            var faces = FaceList.SelectMany(f => f.IsTrimmed ? CreateFromMesh(f.TriangleMesh(), true).FaceList : new List<BrepFace> { f }).ToList();
+            var morphed = new List<BrepFace>();
+            foreach (BrepFace f in faces)
+            {
+                if (!f.IsTrimmed)
+                {
+                    f.Morph(morph);
+                    morphed.Add(f);
+                    continue;
+                }
+                var t = f.Triangles[0].Select(morph.MorphPoint).ToArray();
+                var mesh = new Mesh();
+                foreach (Point3d p in t)
+                    mesh.Vertices.Add(p);
+                mesh.Faces.AddFace(0, 1, 2);
+                morphed.AddRange(CreateFromMesh(mesh, true).FaceList);
+            }
+            FaceList.Clear();
+            FaceList.AddRange(morphed);
+            return true;
+        }
 
         public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Triangles.SelectMany(t => t));
 

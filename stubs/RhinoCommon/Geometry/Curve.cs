@@ -114,7 +114,7 @@ namespace Rhino.Geometry
 
         internal Point3d[] SamplePoints => Sample.P;
 
-        public virtual bool IsValid => Sample.Valid;
+        public override bool IsValid => Sample.Valid;
 
         public virtual bool IsClosed => PointAtStart.DistanceTo(PointAtEnd) <= 1e-8 && GetLength() > 1e-8;
 
@@ -396,6 +396,15 @@ namespace Rhino.Geometry
             plane.Origin = center;
             circle = new Circle(plane, radius);
             return true;
+        }
+
+        // A cubic (or the given degree) through pointCount points at equal lengths along the curve.
+        public NurbsCurve Rebuild(int pointCount, int degree, bool preserveTangents)
+        {
+            Point3d[] points;
+            if (pointCount < 2 || DivideByCount(pointCount - 1, true, out points) == null)
+                return null;
+            return NurbsCurve.Interpolate(IsClosed ? points.Append(points[0]).ToList() : points.ToList(), degree, CurveKnotStyle.Chord);
         }
 
         public PolylineCurve ToPolyline(double tolerance, double angleTolerance, double minimumLength, double maximumLength)

@@ -11,6 +11,8 @@ namespace Rhino.Geometry
             T1 = t1;
         }
 
+        public static Interval Unset => new Interval(RhinoMath.UnsetValue, RhinoMath.UnsetValue);
+
         public double T0 { get; set; }
         public double T1 { get; set; }
         public double Length => T1 - T0;

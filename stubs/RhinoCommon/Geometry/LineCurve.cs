@@ -53,6 +53,15 @@ namespace Rhino.Geometry
             return true;
         }
 
+        internal override bool Morph(SpaceMorph morph)
+        {
+            if (!morph.PreserveStructure)
+                return false;
+            line = new Line(morph.MorphPoint(line.From), morph.MorphPoint(line.To));
+            Changed();
+            return true;
+        }
+
         public override bool TryGetPolyline(out Polyline polyline)
         {
             polyline = new Polyline(new[] { line.From, line.To });

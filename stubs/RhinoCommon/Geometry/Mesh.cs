@@ -1,6 +1,7 @@
 // Stand-in for Rhino's Rhino.Geometry.Mesh: vertex, face and normal lists; topology is read off shared
 // vertex positions.
 using System;
+using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -33,6 +34,8 @@ namespace Rhino.Geometry
 
         public int Count => Points.Count;
 
+        public Point3f this[int index] => new Point3f((float)Points[index].X, (float)Points[index].Y, (float)Points[index].Z);
+
         public int Add(Point3d vertex)
         {
             Points.Add(vertex);
@@ -40,6 +43,23 @@ namespace Rhino.Geometry
         }
 
         public Point3d Point3dAt(int index) => Points[index];
+
+        public bool SetVertex(int index, float x, float y, float z) => SetVertex(index, (double)x, y, z);
+
+        public bool SetVertex(int index, double x, double y, double z)
+        {
+            Points[index] = new Point3d(x, y, z);
+            return true;
+        }
+
+        internal Mesh Owner;
+
+        public int CullUnused()
+        {
+            int before = Count;
+            Owner.Compact();
+            return before - Count;
+        }
     }
 
     public class MeshFaceList
@@ -59,6 +79,12 @@ namespace Rhino.Geometry
             Faces.Add(face);
             return Faces.Count - 1;
         }
+
+        // Removes faces that use one vertex twice (a quad with C equal to D is a triangle).
+        public int CullDegenerateFaces()
+        {
+            return Faces.RemoveAll(f => f.A == f.B || f.B == f.C || f.A == f.C || (f.IsQuad && (f.D == f.A || f.D == f.B)));
+        }
     }
 
     public class MeshVertexNormalList
@@ -72,6 +98,8 @@ namespace Rhino.Geometry
         }
 
         public int Count => Normals.Count;
+
+        public Vector3f this[int index] => new Vector3f((float)Normals[index].X, (float)Normals[index].Y, (float)Normals[index].Z);
 
         // Each vertex normal is the sum of its faces' area-weighted normals, unitized.
         public bool ComputeNormals()
@@ -97,20 +125,60 @@ namespace Rhino.Geometry
         }
     }
 
+    public class MeshFaceNormalList
+    {
+        private readonly Mesh mesh;
+        internal readonly List<Vector3d> Normals = new List<Vector3d>();
+
+        internal MeshFaceNormalList(Mesh mesh)
+        {
+            this.mesh = mesh;
+        }
+
+        public bool ComputeFaceNormals()
+        {
+            Normals.Clear();
+            var p = mesh.Vertices.Points;
+            foreach (MeshFace f in mesh.Faces.Faces)
+            {
+                Vector3d n = f.IsQuad
+                    ? Vector3d.CrossProduct(p[f.C] - p[f.A], p[f.D] - p[f.B])
+                    : Vector3d.CrossProduct(p[f.B] - p[f.A], p[f.C] - p[f.A]);
+                n.Unitize();
+                Normals.Add(n);
+            }
+            return true;
+        }
+    }
+
+    public class MeshPoint
+    {
+        internal MeshPoint(Point3d point, int faceIndex)
+        {
+            Point = point;
+            FaceIndex = faceIndex;
+        }
+
+        public Point3d Point { get; }
+        public int FaceIndex { get; }
+    }
+
     public class Mesh : GeometryBase
     {
         public Mesh()
         {
-            Vertices = new MeshVertexList();
+            Vertices = new MeshVertexList { Owner = this };
             Faces = new MeshFaceList();
             Normals = new MeshVertexNormalList(this);
+            FaceNormals = new MeshFaceNormalList(this);
         }
 
         public MeshVertexList Vertices { get; }
         public MeshFaceList Faces { get; }
         public MeshVertexNormalList Normals { get; }
+        public MeshFaceNormalList FaceNormals { get; }
 
-        public bool IsValid => Faces.Count > 0 && Faces.Faces.All(f => new[] { f.A, f.B, f.C, f.D }.All(i => i >= 0 && i < Vertices.Count));
+        public override bool IsValid => Faces.Count > 0 && Faces.Faces.All(f => new[] { f.A, f.B, f.C, f.D }.All(i => i >= 0 && i < Vertices.Count));
 
         // Triangles, quads split along A-C.
         internal IEnumerable<Point3d[]> Triangles()
@@ -127,6 +195,87 @@ namespace Rhino.Geometry
         // Every edge, with vertices welded by position, is shared by exactly two faces.
         public bool IsClosed => Faces.Count > 0 && Triangulation.NakedEdges(Triangles().ToList()).Count == 0;
 
+        // Turns faces so that neighbours run their shared edges in opposite directions, spreading from the
+        // first face of each connected piece.
+        public int UnifyNormals()
+        {
+            var faces = Faces.Faces;
+            var byEdge = new Dictionary<(int, int), List<int>>();
+            int[] Ring(MeshFace f) => f.IsQuad ? new[] { f.A, f.B, f.C, f.D } : new[] { f.A, f.B, f.C };
+            for (int i = 0; i < faces.Count; i++)
+            {
+                int[] r = Ring(faces[i]);
+                for (int k = 0; k < r.Length; k++)
+                {
+                    var key = (Math.Min(r[k], r[(k + 1) % r.Length]), Math.Max(r[k], r[(k + 1) % r.Length]));
+                    if (!byEdge.TryGetValue(key, out var list))
+                        byEdge[key] = list = new List<int>();
+                    list.Add(i);
+                }
+            }
+            bool Runs(int[] r, int a, int b) => Enumerable.Range(0, r.Length).Any(k => r[k] == a && r[(k + 1) % r.Length] == b);
+            var done = new bool[faces.Count];
+            int flipped = 0;
+            for (int start = 0; start < faces.Count; start++)
+            {
+                if (done[start])
+                    continue;
+                done[start] = true;
+                var queue = new Queue<int>();
+                queue.Enqueue(start);
+                while (queue.Count > 0)
+                {
+                    int[] r = Ring(faces[queue.Dequeue()]);
+                    for (int k = 0; k < r.Length; k++)
+                    {
+                        int a = r[k], b = r[(k + 1) % r.Length];
+                        foreach (int n in byEdge[(Math.Min(a, b), Math.Max(a, b))])
+                        {
+                            if (done[n])
+                                continue;
+                            done[n] = true;
+                            if (Runs(Ring(faces[n]), a, b))
+                            {
+                                MeshFace f = faces[n];
+                                faces[n] = f.IsQuad ? new MeshFace(f.A, f.D, f.C, f.B) : new MeshFace(f.A, f.C, f.B);
+                                flipped++;
+                            }
+                            queue.Enqueue(n);
+                        }
+                    }
+                }
+            }
+            if (flipped > 0 && Normals.Count > 0)
+                Normals.ComputeNormals();
+            return flipped;
+        }
+
+        // The nearest point on the faces within maxDistance (any distance when it is 0 or less); null if none.
+        public MeshPoint ClosestMeshPoint(Point3d testPoint, double maxDistance)
+        {
+            Point3d best = Point3d.Unset;
+            int bestFace = -1, face = 0;
+            double bestDistance = maxDistance > 0 ? maxDistance : double.MaxValue;
+            foreach (MeshFace f in Faces.Faces)
+            {
+                var p = Vertices.Points;
+                var tris = f.IsQuad ? new[] { new[] { p[f.A], p[f.B], p[f.C] }, new[] { p[f.A], p[f.C], p[f.D] } } : new[] { new[] { p[f.A], p[f.B], p[f.C] } };
+                foreach (Point3d[] t in tris)
+                {
+                    Point3d q = Triangulation.ClosestPoint(t, testPoint);
+                    double d = q.DistanceTo(testPoint);
+                    if (d <= bestDistance)
+                    {
+                        bestDistance = d;
+                        best = q;
+                        bestFace = face;
+                    }
+                }
+                face++;
+            }
+            return bestFace < 0 ? null : new MeshPoint(best, bestFace);
+        }
+
         public Polyline[] GetNakedEdges() =>
             Triangulation.Chain(Triangulation.NakedEdges(Triangles().ToList()), RhinoMath.ZeroTolerance).ToArray();
 
@@ -136,6 +285,7 @@ namespace Rhino.Geometry
             copy.Vertices.Points.AddRange(Vertices.Points);
             copy.Faces.Faces.AddRange(Faces.Faces);
             copy.Normals.Normals.AddRange(Normals.Normals);
+            copy.FaceNormals.Normals.AddRange(FaceNormals.Normals);
             return copy;
         }
 
@@ -188,6 +338,15 @@ namespace Rhino.Geometry
                 piece.Compact();
                 return piece;
             }).ToArray();
+        }
+
+        internal override bool Morph(SpaceMorph morph)
+        {
+            for (int i = 0; i < Vertices.Count; i++)
+                Vertices.Points[i] = morph.MorphPoint(Vertices.Points[i]);
+            if (Normals.Count > 0)
+                Normals.ComputeNormals();
+            return true;
         }
 
         public override bool Transform(Transform xform)

@@ -8,7 +8,7 @@ namespace Rhino.Geometry
 {
     public class NurbsCurve : Curve
     {
-        private readonly int degree;
+        private int degree;
         private Point3d[] cv;
         private double[] w;
         private double[] knots;
@@ -32,9 +32,11 @@ namespace Rhino.Geometry
             }
         }
 
-        private int FindSpan(double t)
+        private int FindSpan(double t) => FindSpan(knots, degree, cv.Length, t);
+
+        // The span of t in a knot vector of count control points: the last with knots[span] <= t, up to count - 1.
+        internal static int FindSpan(double[] knots, int degree, int n, double t)
         {
-            int n = cv.Length;
             if (t >= knots[n])
                 return n - 1;
             int span = degree;
@@ -44,7 +46,7 @@ namespace Rhino.Geometry
         }
 
         // The degree + 1 basis values at t that are not zero, for control points span - degree .. span.
-        private static double[] BasisFunctions(int span, double t, int p, double[] u)
+        internal static double[] BasisFunctions(int span, double t, int p, double[] u)
         {
             var n = new double[p + 1];
             var left = new double[p + 1];
@@ -118,6 +120,21 @@ namespace Rhino.Geometry
             Array.Reverse(cv);
             Array.Reverse(w);
             knots = knots.Select(k => -k).Reverse().ToArray();
+            Changed();
+            return true;
+        }
+
+        internal override bool Morph(SpaceMorph morph)
+        {
+            if (!morph.PreserveStructure)
+            {
+                NurbsCurve fine = FromPolyline(SamplePoints.ToList(), Sample.T.ToList());
+                degree = 1;
+                cv = fine.cv;
+                w = fine.w;
+                knots = fine.knots;
+            }
+            cv = cv.Select(morph.MorphPoint).ToArray();
             Changed();
             return true;
         }

@@ -42,6 +42,8 @@ namespace Rhino.Geometry
         // A positive distance goes to the right of the curve seen from the plane's normal (tangent x normal).
         public static Curve[] Offset(Curve curve, Plane plane, double distance, double tolerance)
         {
+            // In the plane parallel to the given one through the curve.
+            plane.Origin = curve.PointAtStart;
             PathD path = ToPath(curve, plane);
             if (path.Count < 2)
                 return new Curve[0];

@@ -72,6 +72,13 @@ namespace Rhino.Geometry
             return true;
         }
 
+        internal override bool Morph(SpaceMorph morph)
+        {
+            bool ok = segments.All(s => s.Morph(morph));
+            Changed();
+            return ok;
+        }
+
         public override bool TryGetPolyline(out Polyline polyline)
         {
             polyline = new Polyline();

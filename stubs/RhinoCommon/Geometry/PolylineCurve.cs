@@ -74,6 +74,29 @@ namespace Rhino.Geometry
             return true;
         }
 
+        internal override bool Morph(SpaceMorph morph)
+        {
+            if (!morph.PreserveStructure)
+            {
+                // Each segment in sixteen.
+                var pts = new List<Point3d>();
+                var par = new List<double>();
+                for (int i = 0; i + 1 < points.Count; i++)
+                    for (int k = 0; k < 16; k++)
+                    {
+                        pts.Add(points[i] + (points[i + 1] - points[i]) * (k / 16.0));
+                        par.Add(parameters[i] + (parameters[i + 1] - parameters[i]) * (k / 16.0));
+                    }
+                pts.Add(points[points.Count - 1]);
+                par.Add(parameters[parameters.Count - 1]);
+                points = pts;
+                parameters = par;
+            }
+            points = points.Select(morph.MorphPoint).ToList();
+            Changed();
+            return true;
+        }
+
         public override bool TryGetPolyline(out Polyline polyline)
         {
             polyline = new Polyline(points);

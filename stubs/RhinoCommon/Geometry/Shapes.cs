@@ -50,6 +50,8 @@ namespace Rhino.Geometry
 
         public bool IsValid => Plane.IsValid && X.Length > 0 && Y.Length > 0 && Z.Length > 0;
 
+        public static Box Unset => new Box(Plane.Unset, new Interval(0, 0), new Interval(0, 0), new Interval(0, 0));
+
         // Six faces, normals outward.
         public Brep ToBrep()
         {

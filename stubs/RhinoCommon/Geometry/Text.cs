@@ -20,6 +20,8 @@ namespace Rhino.Geometry
         public double TextHeight { get; set; } = 1.0;
         public TextJustification Justification { get; set; }
 
+        public override bool IsValid => Plane.IsValid && !string.IsNullOrEmpty(PlainText) && TextHeight > 0;
+
         // Closed outlines; the text's box starts at the plane's origin, or is centred on it for MiddleCenter.
         public Curve[] Explode()
         {
@@ -74,6 +76,8 @@ namespace Rhino.Geometry
         public string Text { get; set; }
         public Point3d Point { get; set; }
 
+        public override bool IsValid => Point.IsValid;
+
         public override bool Transform(Transform xform)
         {
             Point = xform * Point;
@@ -95,6 +99,14 @@ namespace Rhino.Geometry
         }
 
         public Point3d Location { get; set; }
+
+        public override bool IsValid => Location.IsValid;
+
+        internal override bool Morph(SpaceMorph morph)
+        {
+            Location = morph.MorphPoint(Location);
+            return true;
+        }
 
         public override bool Transform(Transform xform)
         {

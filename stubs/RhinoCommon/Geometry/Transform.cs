@@ -33,6 +33,22 @@ namespace Rhino.Geometry
             return t;
         }
 
+        // Reflection in the plane.
+        public static Transform Mirror(Plane mirrorPlane)
+        {
+            Vector3d n = mirrorPlane.Normal;
+            Transform t = Identity;
+            double[] v = { n.X, n.Y, n.Z };
+            double d = (mirrorPlane.Origin - Point3d.Origin) * n;
+            t.M00 = 1 - 2 * v[0] * v[0]; t.M01 = -2 * v[0] * v[1]; t.M02 = -2 * v[0] * v[2];
+            t.M10 = -2 * v[1] * v[0]; t.M11 = 1 - 2 * v[1] * v[1]; t.M12 = -2 * v[1] * v[2];
+            t.M20 = -2 * v[2] * v[0]; t.M21 = -2 * v[2] * v[1]; t.M22 = 1 - 2 * v[2] * v[2];
+            t.M03 = 2 * d * v[0];
+            t.M13 = 2 * d * v[1];
+            t.M23 = 2 * d * v[2];
+            return t;
+        }
+
         // Right-handed rotation by angle about the axis through center.
         public static Transform Rotation(double angleRadians, Vector3d rotationAxis, Point3d rotationCenter)
         {

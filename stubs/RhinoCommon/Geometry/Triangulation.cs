@@ -129,6 +129,29 @@ namespace Rhino.Geometry
             return result;
         }
 
+        // The point of the triangle nearest p (Ericson's region test).
+        public static Point3d ClosestPoint(Point3d[] t, Point3d p)
+        {
+            Point3d a = t[0], b = t[1], c = t[2];
+            Vector3d ab = b - a, ac = c - a, ap = p - a;
+            double d1 = ab * ap, d2 = ac * ap;
+            if (d1 <= 0 && d2 <= 0) return a;
+            Vector3d bp = p - b;
+            double d3 = ab * bp, d4 = ac * bp;
+            if (d3 >= 0 && d4 <= d3) return b;
+            double vc = d1 * d4 - d3 * d2;
+            if (vc <= 0 && d1 >= 0 && d3 <= 0) return a + ab * (d1 / (d1 - d3));
+            Vector3d cp = p - c;
+            double d5 = ab * cp, d6 = ac * cp;
+            if (d6 >= 0 && d5 <= d6) return c;
+            double vb = d5 * d2 - d1 * d6;
+            if (vb <= 0 && d2 >= 0 && d6 <= 0) return a + ac * (d2 / (d2 - d6));
+            double va = d3 * d6 - d5 * d4;
+            if (va <= 0 && d4 - d3 >= 0 && d5 - d6 >= 0) return b + (c - b) * ((d4 - d3) / ((d4 - d3) + (d5 - d6)));
+            double denom = 1 / (va + vb + vc);
+            return a + ab * (vb * denom) + ac * (vc * denom);
+        }
+
         public static double Area(IEnumerable<Point3d[]> triangles, out Point3d centroid)
         {
             double area = 0;

@@ -31,6 +31,12 @@ namespace Rhino.Geometry
 
         public bool IsTiny(double tolerance) => Math.Abs(X) <= tolerance && Math.Abs(Y) <= tolerance && Math.Abs(Z) <= tolerance;
 
+        public bool Reverse()
+        {
+            this = -this;
+            return true;
+        }
+
         public bool Unitize()
         {
             double length = Length;

@@ -77,4 +77,14 @@ namespace Grasshopper.Kernel.Types
     {
         public override string TypeName => "Box";
     }
+
+    public class GH_Surface : GH_Goo<Surface>
+    {
+        public override string TypeName => "Surface";
+    }
+
+    public class GH_Plane : GH_Goo<Plane>
+    {
+        public override string TypeName => "Plane";
+    }
 }
