@@ -11,7 +11,7 @@ namespace CncPath
     public class FaceUnroll : Grasshopper.Kernel.GH_Component
     {
         public FaceUnroll()
-            : base("FaceUnuroll", "FUnroll", "Unroll disjoint Brep faces from a data tree and keeps their TextDot labels with each branch.", "CNC.Path", "Tools")
+            : base("FaceUnroll", "FUnroll", "Unroll disjoint Brep faces from a data tree and keeps their TextDot labels with each branch.", "CNC.Path", "Tools")
         {
         }
 

@@ -23,6 +23,12 @@ namespace Grasshopper
 
         public IList get_Branch(GH_Path path) => branches.TryGetValue(path, out List<T> branch) ? branch : null;
 
+        public int BranchCount => branches.Count;
+
+        public GH_Path Path(int index) => branches.Keys.ElementAt(index);
+
+        public List<T> Branch(int index) => branches.Values.ElementAt(index);
+
         public void Add(T data, GH_Path path)
         {
             if (!branches.TryGetValue(path, out List<T> branch))

@@ -90,6 +90,11 @@ namespace Grasshopper.Kernel.Parameters
     public class Param_Surface : GH_Param<GH_Surface> { }
     public class Param_Plane : GH_Param<GH_Plane> { }
 
+    public class Param_Geometry : Param_GenericObject
+    {
+        public override string TypeName => "Geometry";
+    }
+
     // Keeps goo as it comes; wraps geometry, text, numbers and booleans in their goo, anything else in GH_ObjectWrapper.
     public class Param_GenericObject : GH_Param<IGH_Goo>
     {

@@ -1,6 +1,7 @@
 // Stand-in for Rhino's Rhino.Geometry.BoundingBox: an axis-aligned box.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Rhino.Geometry
 {
@@ -32,6 +33,19 @@ namespace Rhino.Geometry
         public Point3d Center => (Min + Max) * 0.5;
 
         public Vector3d Diagonal => Max - Min;
+
+        public static BoundingBox Unset => Empty;
+
+        public void Union(Point3d point) => Union(new BoundingBox(point, point));
+
+        // The box of the transformed corners.
+        public bool Transform(Transform xform)
+        {
+            if (!IsValid)
+                return false;
+            this = new BoundingBox(GetCorners().Select(p => xform * p));
+            return true;
+        }
 
         public static BoundingBox Empty => new BoundingBox(Point3d.Unset, Point3d.Unset);
 

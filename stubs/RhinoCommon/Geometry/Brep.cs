@@ -8,9 +8,11 @@ using Clipper2Lib;
 
 namespace Rhino.Geometry
 {
+    // The stand-in's lofts are ruled between consecutive curves whatever the type.
     public enum LoftType
     {
-        Normal = 0
+        Normal = 0,
+        Straight = 2
     }
 
     public enum BrepLoopType
@@ -84,12 +86,92 @@ namespace Rhino.Geometry
         public BrepLoop this[int index] => loops[index];
     }
 
-    public class BrepFace : Surface
+    public partial class BrepFace : Surface
     {
         // Set for a planar face trimmed by closed loops (outer and holes), given in the plane's coordinates.
         private Plane trimPlane;
         private PathsD loops;
         private List<Point3d[]> triangles;
+
+        internal Brep Owner;
+
+        // Faces of the Brep this face was taken from that share an edge with it.
+        public int[] AdjacentFaces()
+        {
+            if (Owner == null)
+                return new int[0];
+            int me = Owner.FaceList.IndexOf(this);
+            return Owner.Edges.All().Where(e => e.Faces.Contains(me)).SelectMany(e => e.Faces).Where(f => f != me).Distinct().OrderBy(f => f).ToArray();
+        }
+
+        // The border in pieces between corners: a grid face's four sides; a trimmed face's loops, split
+        // where they turn by more than 20 degrees.
+        internal IEnumerable<Polyline> Sides()
+        {
+            if (loops != null)
+            {
+                foreach (PathD l in loops)
+                {
+                    var pts = l.Select(q => trimPlane.PointAt(q.x, q.y)).ToList();
+                    int n = pts.Count;
+                    var corners = Enumerable.Range(0, n).Where(i => Vector3d.VectorAngle(pts[i] - pts[(i + n - 1) % n], pts[(i + 1) % n] - pts[i]) > RhinoMath.ToRadians(20)).ToList();
+                    if (corners.Count == 0)
+                    {
+                        yield return new Polyline(pts.Append(pts[0]));
+                        continue;
+                    }
+                    for (int c = 0; c < corners.Count; c++)
+                    {
+                        int from = corners[c], to = corners[(c + 1) % corners.Count];
+                        var side = new Polyline();
+                        for (int i = from; ; i = (i + 1) % n)
+                        {
+                            side.Add(pts[i]);
+                            if (side.Count > 1 && i == to)
+                                break;
+                        }
+                        yield return side;
+                    }
+                }
+                yield break;
+            }
+            Point3d[,] g = Samples;
+            int nu = g.GetLength(0), nv = g.GetLength(1);
+            var sides = new[]
+            {
+                Enumerable.Range(0, nu).Select(i => g[i, 0]), Enumerable.Range(0, nv).Select(j => g[nu - 1, j]),
+                Enumerable.Range(0, nu).Select(i => g[nu - 1 - i, nv - 1]), Enumerable.Range(0, nv).Select(j => g[0, nv - 1 - j]),
+            };
+            foreach (var side in sides.Select(s => new Polyline(s)))
+                if (side.Length > RhinoMath.ZeroTolerance)
+                    yield return side;
+        }
+
+        internal Plane TrimPlane => trimPlane;
+
+        internal PathsD TrimLoops => loops;
+
+        // Turns the face over: a grid's columns run backwards, a trimmed plane's Y axis flips.
+        internal void Flip()
+        {
+            if (loops != null)
+            {
+                trimPlane = new Plane(trimPlane.Origin, trimPlane.XAxis, -trimPlane.YAxis);
+                loops = new PathsD(loops.Select(l => new PathD(l.Select(q => new PointD(q.x, -q.y)).Reverse())));
+                Grid = Corners(trimPlane, loops);
+            }
+            else
+            {
+                var g = new Point3d[CountU, CountV];
+                for (int i = 0; i < CountU; i++)
+                    for (int j = 0; j < CountV; j++)
+                        g[i, j] = Grid[CountU - 1 - i, j];
+                Grid = g;
+                KnotsU = KnotsU.Select(k => KnotsU[0] + KnotsU[KnotsU.Length - 1] - k).Reverse().ToArray();
+                ColumnKinks = Enumerable.Reverse(ColumnKinks).ToArray();
+            }
+            Changed();
+        }
 
         // For a grid face made from curves: the turn of the curves at each column, where they have a corner.
         internal double[] ColumnKinks;
@@ -104,10 +186,11 @@ namespace Rhino.Geometry
             ColumnKinks = new double[CountU];
         }
 
+        // The outer loop turns counter-clockwise about the plane's normal, holes clockwise.
         internal BrepFace(Plane plane, PathsD loops) : base(Corners(plane, loops))
         {
             trimPlane = plane;
-            this.loops = loops;
+            this.loops = new PathsD(loops.Select((l, i) => (Clipper.Area(l) > 0) == (i == 0) ? l : new PathD(Enumerable.Reverse(l))));
         }
 
         private static Point3d[,] Corners(Plane plane, PathsD loops)
@@ -268,7 +351,15 @@ namespace Rhino.Geometry
 
         public int Count => brep.FaceList.Count;
 
-        public BrepFace this[int index] => brep.FaceList[index];
+        public BrepFace this[int index]
+        {
+            get
+            {
+                BrepFace face = brep.FaceList[index];
+                face.Owner = brep;
+                return face;
+            }
+        }
 
         public bool SplitKinkyFaces(double kinkTolerance, bool compact)
         {
@@ -279,7 +370,7 @@ namespace Rhino.Geometry
         }
     }
 
-    public class Brep : GeometryBase
+    public partial class Brep : GeometryBase
     {
         internal readonly List<BrepFace> FaceList = new List<BrepFace>();
 

@@ -407,6 +407,39 @@ namespace Rhino.Geometry
             return NurbsCurve.Interpolate(IsClosed ? points.Append(points[0]).ToList() : points.ToList(), degree, CurveKnotStyle.Chord);
         }
 
+        // A curve's pieces between its corners: a polyline's segments, a polycurve's segments, else the whole curve.
+        public Curve[] DuplicateSegments()
+        {
+            if (this is PolyCurve poly)
+                return poly.Segments().SelectMany(s => s.DuplicateSegments()).ToArray();
+            if (TryGetPolyline(out Polyline pl))
+                return Enumerable.Range(1, pl.Count - 1).Where(i => pl[i - 1] != pl[i]).Select(i => (Curve)new LineCurve(pl[i - 1], pl[i])).ToArray();
+            return new[] { DuplicateCurve() };
+        }
+
+        public static Curve ProjectToPlane(Curve curve, Plane plane)
+        {
+            Curve c = curve.DuplicateCurve();
+            return c.Transform(Geometry.Transform.PlanarProjection(plane)) ? c : null;
+        }
+
+        // The curve's fine polyline carried along the direction onto the Brep's faces; each unbroken run of hits is
+        // one polyline.
+        public static Curve[] ProjectToBrep(Curve curve, Brep brep, Vector3d direction, double tolerance)
+        {
+            var runs = new List<List<Point3d>> { new List<Point3d>() };
+            var triangles = brep.Triangles.ToList();
+            foreach (Point3d p in curve.SamplePoints)
+            {
+                Point3d? hit = Triangulation.Ray(triangles, p, direction);
+                if (hit.HasValue)
+                    runs[runs.Count - 1].Add(hit.Value);
+                else if (runs[runs.Count - 1].Count > 0)
+                    runs.Add(new List<Point3d>());
+            }
+            return runs.Where(r => r.Count > 1).Select(r => (Curve)new PolylineCurve(r)).ToArray();
+        }
+
         public PolylineCurve ToPolyline(double tolerance, double angleTolerance, double minimumLength, double maximumLength)
         {
             return new PolylineCurve(SamplePoints);

@@ -135,6 +135,8 @@ namespace Rhino.Geometry
             this.mesh = mesh;
         }
 
+        public Vector3f this[int index] => new Vector3f((float)Normals[index].X, (float)Normals[index].Y, (float)Normals[index].Z);
+
         public bool ComputeFaceNormals()
         {
             Normals.Clear();
@@ -177,6 +179,10 @@ namespace Rhino.Geometry
         public MeshFaceList Faces { get; }
         public MeshVertexNormalList Normals { get; }
         public MeshFaceNormalList FaceNormals { get; }
+
+        public Collections.MeshTopologyVertexList TopologyVertices => new Collections.MeshTopologyVertexList(this);
+
+        public Collections.MeshTopologyEdgeList TopologyEdges => new Collections.MeshTopologyEdgeList(this, TopologyVertices);
 
         public override bool IsValid => Faces.Count > 0 && Faces.Faces.All(f => new[] { f.A, f.B, f.C, f.D }.All(i => i >= 0 && i < Vertices.Count));
 

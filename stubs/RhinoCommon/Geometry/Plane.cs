@@ -96,6 +96,8 @@ namespace Rhino.Geometry
         // Signed: positive on the side the normal points to.
         public double DistanceTo(Point3d point) => (point - Origin) * ZAxis;
 
+        public bool Rotate(double angle, Vector3d axis, Point3d centerOfRotation) => Transform(Geometry.Transform.Rotation(angle, axis, centerOfRotation));
+
         public bool Transform(Transform xform)
         {
             Point3d origin = xform * Origin;

@@ -17,6 +17,12 @@ namespace Rhino.Geometry
             Z = z;
         }
 
+        public Point3d(Point3f point) : this(point.X, point.Y, point.Z)
+        {
+        }
+
+        public static explicit operator Point3d(Vector3d v) => new Point3d(v.X, v.Y, v.Z);
+
         public static Point3d Origin => new Point3d(0, 0, 0);
         public static Point3d Unset => new Point3d(RhinoMath.UnsetValue, RhinoMath.UnsetValue, RhinoMath.UnsetValue);
 

@@ -40,6 +40,8 @@ namespace Rhino.Geometry
             }
         }
 
+        internal IEnumerable<Curve> Segments() => segments;
+
         private Curve SegmentAt(double t) => segments.FirstOrDefault(s => t < s.Domain.T1) ?? segments[segments.Count - 1];
 
         public override Point3d PointAt(double t) => SegmentAt(t).PointAt(t);

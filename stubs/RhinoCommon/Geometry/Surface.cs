@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace Rhino.Geometry
 {
-    public abstract class Surface : GeometryBase
+    public abstract partial class Surface : GeometryBase
     {
         // Columns along u, rows along v.
         internal Point3d[,] Grid;
@@ -175,7 +175,7 @@ namespace Rhino.Geometry
 
         public NurbsSurface ToNurbsSurface() => new NurbsSurface(this);
 
-        public Brep ToBrep() => new Brep(new BrepFace(this));
+        public virtual Brep ToBrep() => new Brep(new BrepFace(this));
 
         // Points the triangles are made from: the grid itself at degree 1, else an evaluation of each span.
         internal Point3d[,] Samples
@@ -276,11 +276,35 @@ namespace Rhino.Geometry
         public override GeometryBase Duplicate() => new NurbsSurface(this);
     }
 
-    // Nothing makes an extrusion yet; the type is there for the files that test for it.
-    public abstract class Extrusion : Surface
+    // A profile swept straight along a vector: a degree 1 grid of the profile's fine polyline, capped at both
+    // ends when the profile is closed and caps are asked for.
+    public class Extrusion : Surface
     {
-        internal Extrusion(Point3d[,] grid) : base(grid)
+        private readonly Curve profile;
+        private readonly Vector3d path;
+        private readonly bool capped;
+
+        private Extrusion(Curve profile, Vector3d path, bool capped) : base(Surface.CreateExtrusion(profile, path))
         {
+            this.profile = profile;
+            this.path = path;
+            this.capped = capped;
+        }
+
+        // Along the planar curve's plane normal by height.
+        public static Extrusion Create(Curve planarCurve, double height, bool cap)
+        {
+            if (planarCurve == null || !planarCurve.TryGetPlane(out Plane plane, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance))
+                return null;
+            return new Extrusion(planarCurve.DuplicateCurve(), plane.Normal * height, cap && planarCurve.IsClosed);
+        }
+
+        public override GeometryBase Duplicate() => new Extrusion(profile, path, capped);
+
+        public override Brep ToBrep()
+        {
+            Brep side = base.ToBrep();
+            return capped ? side.CapPlanarHoles(RhinoDoc.ActiveDoc.ModelAbsoluteTolerance) ?? side : side;
         }
     }
 }

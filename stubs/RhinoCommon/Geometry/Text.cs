@@ -17,6 +17,13 @@ namespace Rhino.Geometry
     {
         public Plane Plane { get; set; } = Plane.WorldXY;
         public string PlainText { get; set; } = string.Empty;
+
+        // No formatting is kept: the same text as PlainText.
+        public string RichText
+        {
+            get => PlainText;
+            set => PlainText = value;
+        }
         public double TextHeight { get; set; } = 1.0;
         public TextJustification Justification { get; set; }
 

@@ -1,5 +1,6 @@
 // Stand-in for Rhino's Rhino.Geometry.Transform: a 4x4 matrix acting on points (w = 1) and vectors (w = 0).
 using System;
+using System.Linq;
 
 namespace Rhino.Geometry
 {
@@ -9,6 +10,24 @@ namespace Rhino.Geometry
         public double M10, M11, M12, M13;
         public double M20, M21, M22, M23;
         public double M30, M31, M32, M33;
+
+        public static Transform Unset => new Transform { M00 = RhinoMath.UnsetValue, M33 = RhinoMath.UnsetValue };
+
+        public bool IsValid => ToArray().Cast<double>().All(RhinoMath.IsValidDouble);
+
+        public bool IsIdentity => ToArray().Cast<double>().Select((v, i) => v == (i % 5 == 0 ? 1 : 0)).All(b => b);
+
+        // Straight onto the plane along its normal.
+        public static Transform PlanarProjection(Plane plane)
+        {
+            Vector3d n = plane.Normal;
+            double d = (plane.Origin - Point3d.Origin) * n;
+            Transform t = Identity;
+            t.M00 = 1 - n.X * n.X; t.M01 = -n.X * n.Y; t.M02 = -n.X * n.Z; t.M03 = d * n.X;
+            t.M10 = -n.Y * n.X; t.M11 = 1 - n.Y * n.Y; t.M12 = -n.Y * n.Z; t.M13 = d * n.Y;
+            t.M20 = -n.Z * n.X; t.M21 = -n.Z * n.Y; t.M22 = 1 - n.Z * n.Z; t.M23 = d * n.Z;
+            return t;
+        }
 
         public static Transform Identity => new Transform { M00 = 1, M11 = 1, M22 = 1, M33 = 1 };
 

@@ -129,6 +129,33 @@ namespace Rhino.Geometry
             return result;
         }
 
+        // The nearest point where the line through p along direction (either way) meets a triangle.
+        public static Point3d? Ray(List<Point3d[]> triangles, Point3d p, Vector3d direction)
+        {
+            Point3d? best = null;
+            double bestT = double.MaxValue;
+            foreach (Point3d[] t in triangles)
+            {
+                Vector3d e1 = t[1] - t[0], e2 = t[2] - t[0], h = Vector3d.CrossProduct(direction, e2);
+                double a = e1 * h;
+                if (Math.Abs(a) < 1e-14)
+                    continue;
+                Vector3d s = p - t[0];
+                double u = (s * h) / a;
+                Vector3d q = Vector3d.CrossProduct(s, e1);
+                double v = (direction * q) / a;
+                if (u < -1e-9 || v < -1e-9 || u + v > 1 + 1e-9)
+                    continue;
+                double along = (e2 * q) / a;
+                if (Math.Abs(along) < bestT)
+                {
+                    bestT = Math.Abs(along);
+                    best = p + direction * along;
+                }
+            }
+            return best;
+        }
+
         // The point of the triangle nearest p (Ericson's region test).
         public static Point3d ClosestPoint(Point3d[] t, Point3d p)
         {

@@ -25,7 +25,17 @@ namespace Rhino.Geometry
 
         public bool IsValid => RhinoMath.IsValidDouble(X) && RhinoMath.IsValidDouble(Y) && RhinoMath.IsValidDouble(Z);
 
+        public Vector3d(Vector3d vector) : this(vector.X, vector.Y, vector.Z)
+        {
+        }
+
+        public Vector3d(Vector3f vector) : this(vector.X, vector.Y, vector.Z)
+        {
+        }
+
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
+
+        public double SquareLength => X * X + Y * Y + Z * Z;
 
         public bool IsTiny() => IsTiny(RhinoMath.ZeroTolerance);
 
@@ -74,6 +84,17 @@ namespace Rhino.Geometry
             if (!a.Unitize() || !b.Unitize())
                 return RhinoMath.UnsetValue;
             return Math.Acos(Math.Max(-1.0, Math.Min(1.0, a * b)));
+        }
+
+        // Signed, counter-clockwise about the plane normal, in [0, 2 pi).
+        public static double VectorAngle(Vector3d a, Vector3d b, Vector3d planeNormal)
+        {
+            a -= planeNormal * ((a * planeNormal) / planeNormal.SquareLength);
+            b -= planeNormal * ((b * planeNormal) / planeNormal.SquareLength);
+            if (!a.Unitize() || !b.Unitize())
+                return RhinoMath.UnsetValue;
+            double angle = Math.Atan2(CrossProduct(a, b) * planeNormal / planeNormal.Length, a * b);
+            return angle < 0 ? angle + 2 * Math.PI : angle;
         }
 
         public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);

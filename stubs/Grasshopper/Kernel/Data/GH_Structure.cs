@@ -21,6 +21,8 @@ namespace Grasshopper.Kernel.Data
 
         public GH_Path get_Path(int index) => Paths[index];
 
+        public List<T> get_Branch(int index) => Branches[index];
+
         public List<T> get_Branch(GH_Path path) => branches.TryGetValue(path, out List<T> branch) ? branch : null;
 
         public List<T> EnsurePath(GH_Path path)

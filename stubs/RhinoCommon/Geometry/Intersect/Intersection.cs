@@ -102,6 +102,34 @@ namespace Rhino.Geometry.Intersect
             return new CurveIntersections(Merge(found, curveA, tolerance));
         }
 
+        // With the line taken as infinite (reaching past the curve both ways).
+        public static CurveIntersections CurveLine(Curve curve, Line line, double tolerance, double overlapTolerance)
+        {
+            double reach = curve.GetBoundingBox(true).Diagonal.Length + line.From.DistanceTo(curve.GetBoundingBox(true).Center);
+            Vector3d d = line.Direction;
+            d.Unitize();
+            return CurveCurve(curve, new LineCurve(line.From - d * reach, line.To + d * reach), tolerance, overlapTolerance);
+        }
+
+        // Closest points as fractions along each line (clamped to the segments when finite); true when they are
+        // within tolerance (or found at all when tolerance is 0 or less).
+        public static bool LineLine(Line lineA, Line lineB, out double a, out double b, double tolerance, bool finiteSegments)
+        {
+            Vector3d u = lineA.Direction, v = lineB.Direction, w = lineA.From - lineB.From;
+            double uu = u * u, uv = u * v, vv = v * v, uw = u * w, vw = v * w, den = uu * vv - uv * uv;
+            a = b = 0;
+            if (den <= 1e-14 * uu * vv)
+                return false;
+            a = (uv * vw - vv * uw) / den;
+            b = (uu * vw - uv * uw) / den;
+            if (finiteSegments)
+            {
+                a = Math.Max(0, Math.Min(1, a));
+                b = Math.Max(0, Math.Min(1, b));
+            }
+            return tolerance <= 0 || lineA.PointAt(a).DistanceTo(lineB.PointAt(b)) <= tolerance;
+        }
+
         private static int LowerBound(double[] sorted, double value)
         {
             int lo = 0, hi = sorted.Length;
