@@ -296,6 +296,7 @@ namespace CncPath
         {
             try
             {
+                if (imageInput is IGH_Goo goo) imageInput = goo.ScriptVariable() ?? imageInput;
                 string path = imageInput as string;
                 if (!string.IsNullOrWhiteSpace(path) && File.Exists(path))
                 {
@@ -462,10 +463,10 @@ namespace CncPath
             if (!string.IsNullOrWhiteSpace(inputName))
             {
                 var dims = inferenceSession.InputMetadata[inputName].Dimensions;
-                if (dims != null && dims.Count >= 4)
+                if (dims != null && dims.Length >= 4)
                 {
-                    int hh = dims[dims.Count - 2];
-                    int ww = dims[dims.Count - 1];
+                    int hh = dims[dims.Length - 2];
+                    int ww = dims[dims.Length - 1];
                     if (ww > 0) w = ww;
                     if (hh > 0) h = hh;
                 }
@@ -821,6 +822,7 @@ namespace CncPath
         private static string BuildCacheKey(object imageInput, string modelPath, int imageW, int imageH, int inputW, int inputH)
         {
             string baseKey = modelPath + "|" + imageW + "x" + imageH + "|" + inputW + "x" + inputH;
+            if (imageInput is IGH_Goo goo) imageInput = goo.ScriptVariable() ?? imageInput;
 
             string path = imageInput as string;
             if (!string.IsNullOrWhiteSpace(path) && File.Exists(path))

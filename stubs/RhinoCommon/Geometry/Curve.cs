@@ -313,6 +313,13 @@ namespace Rhino.Geometry
             return true;
         }
 
+        // The box of the curve in the plane's coordinates.
+        public BoundingBox GetBoundingBox(Plane plane) => new BoundingBox(SamplePoints.Select(p =>
+        {
+            plane.ClosestParameter(p, out double u, out double v);
+            return new Point3d(u, v, plane.DistanceTo(p));
+        }));
+
         public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(SamplePoints);
 
         public bool IsLinear(double tolerance)

@@ -34,6 +34,12 @@ namespace Rhino.Geometry
 
         public int Count => Points.Count;
 
+        public int Capacity
+        {
+            get => Points.Capacity;
+            set => Points.Capacity = value;
+        }
+
         public Point3f this[int index] => new Point3f((float)Points[index].X, (float)Points[index].Y, (float)Points[index].Z);
 
         public int Add(Point3d vertex)

@@ -139,6 +139,15 @@ namespace Rhino.Geometry
             Y = height;
         }
 
+        // The corners are taken onto the plane.
+        public Rectangle3d(Plane plane, Point3d cornerA, Point3d cornerB) : this(plane, new Interval(0, 0), new Interval(0, 0))
+        {
+            plane.ClosestParameter(cornerA, out double ua, out double va);
+            plane.ClosestParameter(cornerB, out double ub, out double vb);
+            X = new Interval(ua, ub);
+            Y = new Interval(va, vb);
+        }
+
         public Plane Plane { get; set; }
         public Interval X { get; set; }
         public Interval Y { get; set; }
