@@ -10,5 +10,7 @@ namespace Rhino
         public double ModelAngleToleranceRadians { get; set; } = RhinoMath.ToRadians(1.0);
 
         public DocObjects.ObjectTable Objects { get; } = new DocObjects.ObjectTable();
+
+        public DocObjects.Tables.ViewTable Views { get; } = new DocObjects.Tables.ViewTable();
     }
 }

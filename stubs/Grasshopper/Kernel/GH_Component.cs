@@ -70,6 +70,12 @@ namespace Grasshopper.Kernel
 
         public GH_Document OnPingDocument() => Document;
 
+        // Called by the document when it lets the component go.
+        public virtual void RemovedFromDocument(GH_Document document)
+        {
+            Document = null;
+        }
+
         // Drops the outputs; with recompute the document solves again at once.
         public void ExpireSolution(bool recompute)
         {

@@ -22,6 +22,14 @@ namespace Grasshopper.Kernel
                 NewSolution(false);
         }
 
+        public void RemoveObject(GH_Component obj, bool update)
+        {
+            if (objects.Remove(obj))
+                obj.RemovedFromDocument(this);
+            if (update)
+                NewSolution(false);
+        }
+
         public void NewSolution(bool expireAllObjects)
         {
             foreach (GH_Component obj in objects)
