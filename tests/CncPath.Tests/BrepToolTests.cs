@@ -12,29 +12,6 @@ namespace CncPath.Tests
 {
     public class BrepToolTests
     {
-        private static GH_Component Solve(string name, params (string, object)[] inputs)
-        {
-            var c = Gh.Create(name, out Host host);
-            foreach (var (input, value) in inputs)
-            {
-                IGH_Param param = c.Params.Input.First(p => p.Name == input);
-                param.ClearData();
-                if (value is object[][] tree)
-                {
-                    for (int b = 0; b < tree.Length; b++)
-                        for (int i = 0; i < tree[b].Length; i++)
-                            param.AddVolatileData(new GH_Path(b), i, tree[b][i]);
-                }
-                else if (value is IEnumerable<object> list)
-                    Gh.SetList(c, input, list);
-                else
-                    Host.Set(c, input, value);
-            }
-            host.Solve(c);
-            Assert.Empty(c.RuntimeMessages(GH_RuntimeMessageLevel.Error));
-            return c;
-        }
-
         private static List<(GH_Path Path, object Item)> Tree(GH_Component c, string output)
         {
             var tree = c.Params.Output.First(p => p.Name == output).VolatileData;
@@ -59,7 +36,7 @@ namespace CncPath.Tests
         [Fact]
         public void OffsetSurfaceMovesFacesAlongTheirNormals()
         {
-            List<Brep> Offset(params (string, object)[] options) => Tree(Solve("OffsetSurface",
+            List<Brep> Offset(params (string, object)[] options) => Tree(Gh.Solve("OffsetSurface",
                 new[] { ("Geometry", (object)new[] { new object[] { Square(10, 10) }, new object[] { Box(4) } }), ("OffsetDistance", (object)2.0) }.Concat(options).ToArray()),
                 "OffsetGeometry").Select(t => (Brep)t.Item).ToList();
 
@@ -83,7 +60,7 @@ namespace CncPath.Tests
         [Fact]
         public void ExtrudeNormalMakesSolidsFromClosedCurvesAndFacesAndSurfacesFromOpenCurves()
         {
-            List<Brep> Extrude(object geometry, bool both = false) => Gh.Values<Brep>(Solve("ExtrudeNormal", ("Geometry", new[] { geometry }), ("BothSides", both)), "ExtrusionBreps");
+            List<Brep> Extrude(object geometry, bool both = false) => Gh.Values<Brep>(Gh.Solve("ExtrudeNormal", ("Geometry", new[] { geometry }), ("BothSides", both)), "ExtrusionBreps");
 
             var solid = Extrude(Gh.Rectangle(0, 0, 10, 5)).Single();
             Assert.True(solid.IsSolid);
@@ -102,7 +79,7 @@ namespace CncPath.Tests
         public void ProjectTrimSplitsTheFaceInsideAndOutsideTheProjectedCurve()
         {
             var circle = new ArcCurve(new Circle(new Point3d(50, 50, 10), 20));
-            var pieces = Gh.Values<Brep>(Solve("ProjectTrim", ("Targets", new object[] { Square(100, 100) }), ("Cutters", new object[] { circle })), "Trimmed");
+            var pieces = Gh.Values<Brep>(Gh.Solve("ProjectTrim", ("Targets", new object[] { Square(100, 100) }), ("Cutters", new object[] { circle })), "Trimmed");
 
             Assert.Equal(2, pieces.Count);
             var areas = pieces.Select(p => AreaMassProperties.Compute(p).Area).OrderBy(a => a).ToList();
@@ -114,7 +91,7 @@ namespace CncPath.Tests
         [Fact]
         public void PlanarUnfoldLaysABoxFlatInOneIslandUnlessSeamsCutIt()
         {
-            var flat = Tree(Solve("PlanarUnfold", ("Geometry", Box(10))), "Unrolled");
+            var flat = Tree(Gh.Solve("PlanarUnfold", ("Geometry", Box(10))), "Unrolled");
             Assert.Equal(6, flat.Count);
             Assert.All(flat, f => Assert.Equal("{0}", f.Path.ToString()));
             var box = Box(flat.Select(f => (GeometryBase)f.Item));
@@ -122,20 +99,20 @@ namespace CncPath.Tests
             Assert.Equal(0, box.Max.Z, 9);
             Assert.Equal(600, flat.Sum(f => AreaMassProperties.Compute((Brep)f.Item).Area), 6);
 
-            var folded = Box(Tree(Solve("PlanarUnfold", ("Geometry", Box(10)), ("Factor", 0.0)), "Unrolled").Select(f => (GeometryBase)f.Item));
+            var folded = Box(Tree(Gh.Solve("PlanarUnfold", ("Geometry", Box(10)), ("Factor", 0.0)), "Unrolled").Select(f => (GeometryBase)f.Item));
             Assert.Equal(10, folded.Max.Z - folded.Min.Z, 9);
 
             // The top face's four edges.
             var seams = new object[] { Gh.Polygon(0, 0, 10, 0), Gh.Polygon(10, 0, 10, 10), Gh.Polygon(10, 10, 0, 10), Gh.Polygon(0, 10, 0, 0) };
             seams = seams.Select(s => { var c = (Curve)s; c.Transform(Transform.Translation(0, 0, 10)); return (object)c; }).ToArray();
-            var cut = Tree(Solve("PlanarUnfold", ("Geometry", Box(10)), ("SeamCurves", seams)), "Unrolled");
+            var cut = Tree(Gh.Solve("PlanarUnfold", ("Geometry", Box(10)), ("SeamCurves", seams)), "Unrolled");
             Assert.Equal(2, cut.Select(f => f.Path.ToString()).Distinct().Count());
         }
 
         [Fact]
         public void FaceAngleNumbersFacesAndLabelsEdgeAngles()
         {
-            var angle = Solve("FaceAngle", ("Geometry", Box(10)));
+            var angle = Gh.Solve("FaceAngle", ("Geometry", Box(10)));
             var faces = Tree(angle, "DisjointFaces");
             Assert.Equal(6, faces.Select(f => f.Path.ToString()).Distinct().Count());
             Assert.Equal(6, faces.Count(f => f.Item is Brep));
@@ -149,18 +126,18 @@ namespace CncPath.Tests
                 mesh.Vertices.Add(p);
             mesh.Faces.AddFace(0, 1, 2, 3);
             mesh.Faces.AddFace(1, 0, 4, 5);
-            var meshFaces = Tree(Solve("FaceAngle", ("Geometry", mesh)), "DisjointFaces");
+            var meshFaces = Tree(Gh.Solve("FaceAngle", ("Geometry", mesh)), "DisjointFaces");
             Assert.Equal(2, meshFaces.Count(f => f.Item is Curve c && c.IsClosed));
         }
 
         [Fact]
         public void FaceUnrollLaysFaceAnglesFacesFlatSideBySide()
         {
-            var angle = Solve("FaceAngle", ("Geometry", Box(10)));
+            var angle = Gh.Solve("FaceAngle", ("Geometry", Box(10)));
             var faces = Tree(angle, "DisjointFaces");
             var branches = faces.GroupBy(f => f.Path.ToString()).Select(g => g.Select(f => f.Item).ToArray()).ToArray();
 
-            var unrolled = Tree(Solve("FaceUnroll", ("DisjointFaces", branches), ("Gap", 5.0)), "Unrolled");
+            var unrolled = Tree(Gh.Solve("FaceUnroll", ("DisjointFaces", branches), ("Gap", 5.0)), "Unrolled");
             var breps = unrolled.Where(u => u.Item is Brep).Select(u => ((Brep)u.Item).GetBoundingBox(true)).ToList();
             Assert.Equal(6, breps.Count);
             Assert.All(breps, b => Assert.True(Math.Abs(b.Min.Z) < 1e-9 && Math.Abs(b.Max.Z) < 1e-9 && Math.Abs(b.Min.Y) < 1e-9));
@@ -173,7 +150,7 @@ namespace CncPath.Tests
         [Fact]
         public void FlapGluesATaperedFlapToEachEdge()
         {
-            var flap = Solve("Flap", ("Geometry", Square(20, 10)), ("FlapTaper", 0.5));
+            var flap = Gh.Solve("Flap", ("Geometry", Square(20, 10)), ("FlapTaper", 0.5));
 
             var flaps = Gh.Values<Brep>(flap, "Flaps");
             Assert.Equal(4, flaps.Count);
@@ -182,7 +159,7 @@ namespace CncPath.Tests
             Assert.StartsWith("Flaps: 4\nSegments: 4", Gh.Values<string>(flap, "Report")[0]);
             var all = Box(flaps);
             Assert.Equal(new[] { -10.0, -10, 30, 20 }, new[] { all.Min.X, all.Min.Y, all.Max.X, all.Max.Y }.Select(v => Math.Round(v, 6)));
-            double full = Gh.Values<Brep>(Solve("Flap", ("Geometry", Square(20, 10)), ("FlapTaper", 1.0)), "Flaps").Sum(f => AreaMassProperties.Compute(f).Area);
+            double full = Gh.Values<Brep>(Gh.Solve("Flap", ("Geometry", Square(20, 10)), ("FlapTaper", 1.0)), "Flaps").Sum(f => AreaMassProperties.Compute(f).Area);
             Assert.True(flaps.Sum(f => AreaMassProperties.Compute(f).Area) < full);
         }
 
@@ -191,7 +168,7 @@ namespace CncPath.Tests
         {
             var standing = Gh.Rectangle(0, 0, 30, 20);
             standing.Transform(Transform.Rotation(Math.PI / 2, Vector3d.XAxis, Point3d.Origin));
-            var pack = Solve("FlatPack", ("Crv", new[] { new object[] { standing, Square(40, 25) } }), ("Label", "P"), ("Spacing", 10.0));
+            var pack = Gh.Solve("FlatPack", ("Crv", new[] { new object[] { standing, Square(40, 25) } }), ("Label", "P"), ("Spacing", 10.0));
 
             var placed = Tree(pack, "Placed");
             Assert.Equal(new[] { "{0;0}", "{0;1}" }, placed.Select(p => p.Path.ToString()).Distinct());

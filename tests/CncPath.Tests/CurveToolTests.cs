@@ -10,24 +10,10 @@ namespace CncPath.Tests
 {
     public class CurveToolTests
     {
-        private static GH_Component Solve(string name, params (string, object)[] inputs)
-        {
-            var c = Gh.Create(name, out Host host);
-            foreach (var (input, value) in inputs)
-            {
-                if (value is IEnumerable<object> list)
-                    Gh.SetList(c, input, list);
-                else
-                    Host.Set(c, input, value);
-            }
-            host.Solve(c);
-            return c;
-        }
-
         [Fact]
         public void CurveMergeJoinsOverlapsAndDuplicatesIntoLongestOpenPolylines()
         {
-            var merge = Solve("CurveMerge", ("Curves", new object[]
+            var merge = Gh.Solve("CurveMerge", ("Curves", new object[]
             {
                 Gh.Polygon(0, 0, 10, 0),
                 Gh.Polygon(10, 0, 5, 0, 20, 0),
@@ -48,13 +34,13 @@ namespace CncPath.Tests
         {
             object[] squares = { Gh.Rectangle(0, 0, 10, 10), Gh.Rectangle(5, 5, 15, 15) };
 
-            var cells = Gh.Values<Curve>(Solve("CurveBoolean", ("Curves", squares), ("AllRegions", true)), "Regions");
+            var cells = Gh.Values<Curve>(Gh.Solve("CurveBoolean", ("Curves", squares), ("AllRegions", true)), "Regions");
             Assert.Equal(new[] { 25.0, 75, 75 }, cells.Select(Gh.Area).OrderBy(a => a).Select(a => Math.Round(a, 6)));
 
-            var outline = Gh.Values<Curve>(Solve("CurveBoolean", ("Curves", squares), ("AllRegions", false)), "Regions");
+            var outline = Gh.Values<Curve>(Gh.Solve("CurveBoolean", ("Curves", squares), ("AllRegions", false)), "Regions");
             Assert.Equal(175, Gh.Area(Assert.Single(outline)), 6);
 
-            var withLine = Solve("CurveBoolean", ("Curves", squares.Append(Gh.Polygon(0, 0, 15, 15))), ("AllRegions", true));
+            var withLine = Gh.Solve("CurveBoolean", ("Curves", squares.Append(Gh.Polygon(0, 0, 15, 15))), ("AllRegions", true));
             Assert.Empty(Gh.Out(withLine, "Regions"));
         }
 
@@ -62,7 +48,7 @@ namespace CncPath.Tests
         public void CurveBooleanKeepsAHoleAsASecondBoundary()
         {
             object[] nested = { Gh.Rectangle(0, 0, 10, 10), Gh.Rectangle(3, 3, 6, 6) };
-            var boundaries = Gh.Values<Curve>(Solve("CurveBoolean", ("Curves", nested), ("AllRegions", true)), "Regions");
+            var boundaries = Gh.Values<Curve>(Gh.Solve("CurveBoolean", ("Curves", nested), ("AllRegions", true)), "Regions");
             Assert.Equal(new[] { 9.0, 9, 100 }, boundaries.Select(Gh.Area).OrderBy(a => a).Select(a => Math.Round(a, 6)));
         }
 
@@ -70,7 +56,7 @@ namespace CncPath.Tests
         public void ScaleLengthReachesEachTargetAboutTheCentroidAndRepeatsTheLast()
         {
             var arc = new ArcCurve(new Circle(new Point3d(50, 0, 0), 10)).Trim(0, 10 * Math.PI / 2);
-            var scale = Solve("ScaleLength",
+            var scale = Gh.Solve("ScaleLength",
                 ("Curves", new object[] { Gh.Rectangle(0, 0, 10, 5), arc, Gh.Rectangle(0, 0, 1, 1) }),
                 ("TargetLengths", new object[] { 60.0, 20.0 }));
 
@@ -86,7 +72,7 @@ namespace CncPath.Tests
         [Fact]
         public void ShapeSortGroupsBySideCount()
         {
-            var sort = Solve("ShapeSort", ("Curves", new object[]
+            var sort = Gh.Solve("ShapeSort", ("Curves", new object[]
             {
                 new ArcCurve(new Circle(Point3d.Origin, 5)),
                 Gh.Rectangle(0, 0, 4, 2),
@@ -108,7 +94,7 @@ namespace CncPath.Tests
         [Fact]
         public void ProfileDriveBlendsProfilesAlongAnOpenRail()
         {
-            var drive = Solve("ProfileDrive", ("ProfileCurves", Profiles()), ("RailCurve", Gh.Polygon(0, 0, 100, 0)));
+            var drive = Gh.Solve("ProfileDrive", ("ProfileCurves", Profiles()), ("RailCurve", Gh.Polygon(0, 0, 100, 0)));
 
             var sections = Gh.Values<Curve>(drive, "Sections");
             Assert.Equal(11, sections.Count);
@@ -128,7 +114,7 @@ namespace CncPath.Tests
         public void ProfileDriveGoesRoundAClosedRail()
         {
             var rail = new ArcCurve(new Circle(Point3d.Origin, 50));
-            var drive = Solve("ProfileDrive", ("ProfileCurves", Profiles()), ("RailCurve", rail));
+            var drive = Gh.Solve("ProfileDrive", ("ProfileCurves", Profiles()), ("RailCurve", rail));
 
             var markers = Gh.Values<Line>(drive, "SectionMarkerLines");
             Assert.Equal((int)Math.Round(2 * Math.PI * 50 / 10), markers.Count);
@@ -139,7 +125,7 @@ namespace CncPath.Tests
         }
 
         private static GH_Component Kerf(Curve curve, bool flip = false) =>
-            Solve("MDFKerfBending", ("PlanarCurve", curve), ("Flip", flip));
+            Gh.Solve("MDFKerfBending", ("PlanarCurve", curve), ("Flip", flip));
 
         [Fact]
         public void MdfKerfBendingCutsSlotsIntoTheStripAndTheFlatPattern()

@@ -20,6 +20,31 @@ namespace CncPath.Tests
             return host.Component(name);
         }
 
+        // Sets each input (an object[][] as one branch a row, any other list as a list, else one item), solves,
+        // and checks that the solve raised no error.
+        public static GH_Component Solve(string name, params (string, object)[] inputs)
+        {
+            var c = Create(name, out Host host);
+            foreach (var (input, value) in inputs)
+            {
+                if (value is object[][] tree)
+                {
+                    IGH_Param param = c.Params.Input.First(p => p.Name == input);
+                    param.ClearData();
+                    for (int b = 0; b < tree.Length; b++)
+                        for (int i = 0; i < tree[b].Length; i++)
+                            param.AddVolatileData(new Grasshopper.Kernel.Data.GH_Path(b), i, tree[b][i]);
+                }
+                else if (value is IEnumerable<object> list)
+                    SetList(c, input, list);
+                else
+                    Host.Set(c, input, value);
+            }
+            host.Solve(c);
+            Xunit.Assert.Empty(c.RuntimeMessages(GH_RuntimeMessageLevel.Error));
+            return c;
+        }
+
         public static void SetList(GH_Component c, string name, IEnumerable<object> values)
         {
             IGH_Param param = c.Params.Input.First(p => p.Name == name);

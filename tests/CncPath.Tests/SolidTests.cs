@@ -14,20 +14,6 @@ namespace CncPath.Tests
 {
     public class SolidTests
     {
-        private static GH_Component Solve(string name, params (string, object)[] inputs)
-        {
-            var c = Gh.Create(name, out Host host);
-            foreach (var (input, value) in inputs)
-            {
-                if (value is IEnumerable<object> list)
-                    Gh.SetList(c, input, list);
-                else
-                    Host.Set(c, input, value);
-            }
-            host.Solve(c);
-            return c;
-        }
-
         private static Brep Box(double x0, double y0, double z0, double x1, double y1, double z1) =>
             new Box(Plane.WorldXY, new Interval(x0, x1), new Interval(y0, y1), new Interval(z0, z1)).ToBrep();
 
@@ -65,7 +51,7 @@ namespace CncPath.Tests
         [Fact]
         public void VeeMillDepthGivesWidthGuidesAndAToolOfTheRightSize()
         {
-            var vee = Solve("VeeMillDepth", ("Angle", 45.0), ("Depth", 5.0));
+            var vee = Gh.Solve("VeeMillDepth", ("Angle", 45.0), ("Depth", 5.0));
 
             Assert.Equal(10, Gh.Values<double>(vee, "Width")[0], 9);
             var guides = Gh.Values<Line>(vee, "GuideLines");
@@ -76,7 +62,9 @@ namespace CncPath.Tests
             Assert.Equal(new[] { -5.0, -5, 0, 5, 5, 5 * (1 + 0.16 + 0.10 + 0.18 + 1.15) },
                 new[] { box.Min.X, box.Min.Y, box.Min.Z, box.Max.X, box.Max.Y, box.Max.Z }.Select(v => Math.Round(v, 6)));
 
-            var flat = Solve("VeeMillDepth", ("Depth", 0.0));
+            var flat = Gh.Create("VeeMillDepth", out Host host);
+            Host.Set(flat, "Depth", 0.0);
+            host.Solve(flat);
             Assert.Equal(new[] { "Depth must be greater than zero." }, flat.RuntimeMessages(GH_RuntimeMessageLevel.Error));
             Assert.Empty(Gh.Out(flat, "ToolBrep"));
         }
@@ -109,7 +97,7 @@ namespace CncPath.Tests
         [Fact]
         public void WaffleCutsHalfLapSlotsWhereTheRibsCross()
         {
-            var waffle = Solve("Waffle", ("Geo", Box(0, 0, 0, 100, 60, 20)));
+            var waffle = Gh.Solve("Waffle", ("Geo", Box(0, 0, 0, 100, 60, 20)));
 
             var ribsX = Tree(waffle, "RibsX");
             var ribsY = Tree(waffle, "RibsY");
@@ -122,7 +110,7 @@ namespace CncPath.Tests
             Assert.Equal(Enumerable.Range(0, 9).Select(k => "{0;0;" + k + "}"), ribsX.Select(r => r.Path.ToString()));
             Assert.All(ribsX, r => Assert.Equal(r.Curve.GetBoundingBox(true).Min.X, r.Curve.GetBoundingBox(true).Max.X, 9));
 
-            var radial = Solve("Waffle", ("Geo", Box(0, 0, 0, 100, 60, 20)), ("RadialMode", true));
+            var radial = Gh.Solve("Waffle", ("Geo", Box(0, 0, 0, 100, 60, 20)), ("RadialMode", true));
             Assert.NotEmpty(Tree(radial, "RibsX"));
             Assert.NotEmpty(Tree(radial, "RibsY"));
         }
@@ -130,7 +118,7 @@ namespace CncPath.Tests
         [Fact]
         public void ExplodedListMovesNumbersDimensionsAndTabulatesTheParts()
         {
-            var list = Solve("ExplodedList",
+            var list = Gh.Solve("ExplodedList",
                 ("Geometry", new object[] { Box(0, 0, 0, 10, 5, 2), Box(20, 0, 0, 30, 5, 2), Box(0, 20, 0, 4, 24, 4) }),
                 ("X", 10.0), ("Y", 10.0), ("Z", 10.0));
 
@@ -150,7 +138,7 @@ namespace CncPath.Tests
         public void ExplodedListNumbersASolidAtItsVolumeCentroid()
         {
             var cone = new Cone(Plane.WorldXY, 8, 3).ToBrep(true);
-            var dot = (TextDot)Gh.Out(Solve("ExplodedList", ("Geometry", new object[] { cone })), "N").Single().ScriptVariable();
+            var dot = (TextDot)Gh.Out(Gh.Solve("ExplodedList", ("Geometry", new object[] { cone })), "N").Single().ScriptVariable();
 
             Assert.Equal(0, dot.Point.X, 6);
             Assert.Equal(0.75 * 8, dot.Point.Z, 2);
@@ -193,7 +181,7 @@ namespace CncPath.Tests
                         bmp.SetPixel(x, y, x < 32 ? Color.Black : Color.White);
                 bmp.Save(path, ImageFormat.Png);
             }
-            Mesh Relief(bool invert) => Gh.Values<Mesh>(Solve("ImageRelief", ("ImagePath", path),
+            Mesh Relief(bool invert) => Gh.Values<Mesh>(Gh.Solve("ImageRelief", ("ImagePath", path),
                 ("Rectangle", Gh.Rectangle(0, 0, 40, 20)), ("Depth", 5.0), ("Resolution", 11), ("InvertColors", invert)), "Mesh").Single();
 
             var mesh = Relief(false);

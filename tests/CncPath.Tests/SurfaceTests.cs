@@ -10,21 +10,6 @@ namespace CncPath.Tests
 {
     public class SurfaceTests
     {
-        private static GH_Component Solve(string name, params (string, object)[] inputs)
-        {
-            var c = Gh.Create(name, out Host host);
-            foreach (var (input, value) in inputs)
-            {
-                if (value is IEnumerable<object> list)
-                    Gh.SetList(c, input, list);
-                else
-                    Host.Set(c, input, value);
-            }
-            host.Solve(c);
-            Assert.Empty(c.RuntimeMessages(GH_RuntimeMessageLevel.Error));
-            return c;
-        }
-
         private static T One<T>(GH_Component c, string output) => Gh.Values<T>(c, output).Single();
 
         // A degree 1 grid over [x0, x1] x [y0, y1] at the given height.
@@ -42,9 +27,9 @@ namespace CncPath.Tests
         public void AttractorSurfaceRipplesWithDistanceAndReadsUnitPointsAsFractions()
         {
             var square = Gh.Rectangle(0, 0, 100, 100);
-            var world = One<Surface>(Solve("AttractorSurface", ("BaseRect", square),
+            var world = One<Surface>(Gh.Solve("AttractorSurface", ("BaseRect", square),
                 ("Attractors", new object[] { new Point3d(30, 30, 0), new Point3d(70, 60, 0) })), "Surface");
-            var fractions = One<Surface>(Solve("AttractorSurface", ("BaseRect", square),
+            var fractions = One<Surface>(Gh.Solve("AttractorSurface", ("BaseRect", square),
                 ("Attractors", new object[] { new Point3d(0.3, 0.3, 0), new Point3d(0.7, 0.6, 0) })), "Surface");
 
             var box = world.GetBoundingBox(true);
@@ -62,7 +47,7 @@ namespace CncPath.Tests
         public void SoftMovePushesAlongTheNormalNearAttractorsOrAlongADirection()
         {
             Mesh Soft(object baseGeometry, params (string, object)[] more) =>
-                One<Mesh>(Solve("SoftMove", new[] { ("BaseSrf", baseGeometry), ("AttGeo", (object)new object[] { new Point3d(50, 50, 0), Gh.Polygon(0, 90, 100, 90) }),
+                One<Mesh>(Gh.Solve("SoftMove", new[] { ("BaseSrf", baseGeometry), ("AttGeo", (object)new object[] { new Point3d(50, 50, 0), Gh.Polygon(0, 90, 100, 90) }),
                     ("Radius", 20.0), ("Strength", 5.0), ("UCount", 11), ("VCount", 11) }.Concat(more).ToArray()), "OutMesh");
             double At(Mesh m, double x, double y) => Enumerable.Range(0, m.Vertices.Count).Select(m.Vertices.Point3dAt)
                 .OrderBy(p => Math.Pow(p.X - x, 2) + Math.Pow(p.Y - y, 2)).First().Z;
@@ -92,7 +77,7 @@ namespace CncPath.Tests
             for (int j = 0; j < 10; j++)
                 for (int i = 0; i < 10; i++)
                     grid.Faces.AddFace(j * 11 + i, j * 11 + i + 1, (j + 1) * 11 + i + 1, (j + 1) * 11 + i);
-            var moved = One<Mesh>(Solve("SoftMove", ("BaseSrf", grid), ("AttGeo", new object[] { new Point3d(50, 50, 0) }), ("Radius", 20.0), ("Strength", 5.0)), "OutMesh");
+            var moved = One<Mesh>(Gh.Solve("SoftMove", ("BaseSrf", grid), ("AttGeo", new object[] { new Point3d(50, 50, 0) }), ("Radius", 20.0), ("Strength", 5.0)), "OutMesh");
             Assert.Equal(5, moved.Vertices.Point3dAt(5 * 11 + 5).Z, 6);
             Assert.Equal(0, moved.Vertices.Point3dAt(0).Z, 9);
         }
@@ -107,7 +92,7 @@ namespace CncPath.Tests
 
         private static List<GeometryBase> Map(Surface target, object[] geometry, params (string, object)[] more)
         {
-            var map = Solve("SurfaceMap", new[] { ("Geometry", (object)geometry), ("TargetSurface", target) }.Concat(more).ToArray());
+            var map = Gh.Solve("SurfaceMap", new[] { ("Geometry", (object)geometry), ("TargetSurface", target) }.Concat(more).ToArray());
             return Gh.Out(map, "MappedGeometry").Select(g => (GeometryBase)g.ScriptVariable()).ToList();
         }
 
@@ -116,7 +101,7 @@ namespace CncPath.Tests
         {
             var target = Dome();
             var flat = new object[] { Flat(0, 0, 100, 100, 0).ToBrep(), Dense(50, 0), Guid.NewGuid() };
-            var map = Solve("SurfaceMap", ("Geometry", flat), ("TargetSurface", target));
+            var map = Gh.Solve("SurfaceMap", ("Geometry", flat), ("TargetSurface", target));
 
             var mapped = Gh.Out(map, "MappedGeometry").Select(g => (GeometryBase)g.ScriptVariable()).ToList();
             Assert.Equal(2, mapped.Count);
@@ -148,7 +133,7 @@ namespace CncPath.Tests
         [Fact]
         public void LoftSliceGivesTheLoftAndClosedLoopsAlongY()
         {
-            var loft = Solve("LoftSlice", ("BaseCurve", new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(50, 0, 20), new Point3d(100, 0, 0) })),
+            var loft = Gh.Solve("LoftSlice", ("BaseCurve", new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(50, 0, 20), new Point3d(100, 0, 0) })),
                 ("GuideCurve", new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(50, 0, 40), new Point3d(100, 0, 0) })));
 
             var brep = One<Brep>(loft, "LoftBrep");
@@ -166,7 +151,7 @@ namespace CncPath.Tests
             var boards = new object[] { Flat(0, 0, 100, 40, 0, 2).ToBrep(), Flat(0, 60, 100, 100, 5, 2).ToBrep() };
             var lines = new object[] { new Line(new Point3d(10, 20, 0), new Point3d(90, 20, 0)), new Line(new Point3d(10, 80, 5), new Point3d(90, 80, 5)) };
             var shape = Gh.Rectangle(-2, -1, 2, 1);
-            GH_Component Tenon(double shift) => Solve("Tenon", ("Surfaces", boards), ("Lines", lines), ("Shape", shape), ("Count", 3), ("Shift", shift));
+            GH_Component Tenon(double shift) => Gh.Solve("Tenon", ("Surfaces", boards), ("Lines", lines), ("Shape", shape), ("Count", 3), ("Shift", shift));
 
             var tenon = Tenon(0);
             var placed = Gh.Values<Curve>(tenon, "PlacedShape");
@@ -194,7 +179,7 @@ namespace CncPath.Tests
         {
             var board = NurbsSurface.CreateFromPoints(Enumerable.Range(0, 4).SelectMany(i => Enumerable.Range(0, 4)
                 .Select(j => new Point3d(i * 30, j * 30, 0.3 * i * 30 + (i == 3 && j == 3 ? 12 : 0)))), 4, 4, 3, 3);
-            var tenon = Solve("Tenon", ("Surfaces", new object[] { board }), ("Lines", new object[] { new Line(new Point3d(10, 45, 0), new Point3d(80, 45, 0)) }),
+            var tenon = Gh.Solve("Tenon", ("Surfaces", new object[] { board }), ("Lines", new object[] { new Line(new Point3d(10, 45, 0), new Point3d(80, 45, 0)) }),
                 ("Shape", Gh.Rectangle(-2, -1, 2, 1)));
 
             var plane = Gh.Values<Plane>(tenon, "PlanesUsed").Single();
