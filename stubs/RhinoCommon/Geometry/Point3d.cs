@@ -21,8 +21,6 @@ namespace Rhino.Geometry
         {
         }
 
-        public static explicit operator Point3d(Vector3d v) => new Point3d(v.X, v.Y, v.Z);
-
         public static Point3d Origin => new Point3d(0, 0, 0);
         public static Point3d Unset => new Point3d(RhinoMath.UnsetValue, RhinoMath.UnsetValue, RhinoMath.UnsetValue);
 
