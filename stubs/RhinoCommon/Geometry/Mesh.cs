@@ -114,9 +114,7 @@ namespace Rhino.Geometry
             foreach (MeshFace f in mesh.Faces.Faces)
             {
                 var p = mesh.Vertices.Points;
-                Vector3d n = f.IsQuad
-                    ? Vector3d.CrossProduct(p[f.C] - p[f.A], p[f.D] - p[f.B])
-                    : Vector3d.CrossProduct(p[f.B] - p[f.A], p[f.C] - p[f.A]);
+                Vector3d n = Mesh.FaceNormal(p, f);
                 foreach (int v in new[] { f.A, f.B, f.C, f.D }.Distinct())
                     sums[v] += n;
             }
@@ -149,9 +147,7 @@ namespace Rhino.Geometry
             var p = mesh.Vertices.Points;
             foreach (MeshFace f in mesh.Faces.Faces)
             {
-                Vector3d n = f.IsQuad
-                    ? Vector3d.CrossProduct(p[f.C] - p[f.A], p[f.D] - p[f.B])
-                    : Vector3d.CrossProduct(p[f.B] - p[f.A], p[f.C] - p[f.A]);
+                Vector3d n = Mesh.FaceNormal(p, f);
                 n.Unitize();
                 Normals.Add(n);
             }
@@ -191,6 +187,11 @@ namespace Rhino.Geometry
         public Collections.MeshTopologyEdgeList TopologyEdges => new Collections.MeshTopologyEdgeList(this, TopologyVertices);
 
         public override bool IsValid => Faces.Count > 0 && Faces.Faces.All(f => new[] { f.A, f.B, f.C, f.D }.All(i => i >= 0 && i < Vertices.Count));
+
+        // Not unitized: a quad's diagonals crossed, a triangle's two edges from A.
+        internal static Vector3d FaceNormal(List<Point3d> p, MeshFace f) => f.IsQuad
+            ? Vector3d.CrossProduct(p[f.C] - p[f.A], p[f.D] - p[f.B])
+            : Vector3d.CrossProduct(p[f.B] - p[f.A], p[f.C] - p[f.A]);
 
         // Triangles, quads split along A-C.
         internal IEnumerable<Point3d[]> Triangles()

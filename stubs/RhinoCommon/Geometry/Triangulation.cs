@@ -129,6 +129,22 @@ namespace Rhino.Geometry
             return result;
         }
 
+        // Where the line through p along direction meets the triangle, as a multiple of direction (Moeller-Trumbore).
+        public static bool LineHit(Point3d[] t, Point3d p, Vector3d direction, out double along)
+        {
+            along = 0;
+            Vector3d e1 = t[1] - t[0], e2 = t[2] - t[0], h = Vector3d.CrossProduct(direction, e2);
+            double a = e1 * h;
+            if (Math.Abs(a) < 1e-14)
+                return false;
+            Vector3d s = p - t[0];
+            double u = (s * h) / a;
+            Vector3d q = Vector3d.CrossProduct(s, e1);
+            double v = (direction * q) / a;
+            along = (e2 * q) / a;
+            return u >= -1e-9 && v >= -1e-9 && u + v <= 1 + 1e-9;
+        }
+
         // The nearest point where the line through p along direction (either way) meets a triangle.
         public static Point3d? Ray(List<Point3d[]> triangles, Point3d p, Vector3d direction)
         {
@@ -136,17 +152,8 @@ namespace Rhino.Geometry
             double bestT = double.MaxValue;
             foreach (Point3d[] t in triangles)
             {
-                Vector3d e1 = t[1] - t[0], e2 = t[2] - t[0], h = Vector3d.CrossProduct(direction, e2);
-                double a = e1 * h;
-                if (Math.Abs(a) < 1e-14)
+                if (!LineHit(t, p, direction, out double along))
                     continue;
-                Vector3d s = p - t[0];
-                double u = (s * h) / a;
-                Vector3d q = Vector3d.CrossProduct(s, e1);
-                double v = (direction * q) / a;
-                if (u < -1e-9 || v < -1e-9 || u + v > 1 + 1e-9)
-                    continue;
-                double along = (e2 * q) / a;
                 if (Math.Abs(along) < bestT)
                 {
                     bestT = Math.Abs(along);

@@ -46,19 +46,8 @@ namespace Rhino.Geometry.Intersect
         {
             double best = -1;
             foreach (Point3d[] t in mesh.Triangles())
-            {
-                Vector3d e1 = t[1] - t[0], e2 = t[2] - t[0], h = Vector3d.CrossProduct(ray.Direction, e2);
-                double a = e1 * h;
-                if (Math.Abs(a) < 1e-14)
-                    continue;
-                Vector3d s = ray.Position - t[0];
-                double u = (s * h) / a;
-                Vector3d q = Vector3d.CrossProduct(s, e1);
-                double v = (ray.Direction * q) / a;
-                double along = (e2 * q) / a;
-                if (u >= -1e-9 && v >= -1e-9 && u + v <= 1 + 1e-9 && along >= 0 && (best < 0 || along < best))
+                if (Triangulation.LineHit(t, ray.Position, ray.Direction, out double along) && along >= 0 && (best < 0 || along < best))
                     best = along;
-            }
             return best;
         }
 
