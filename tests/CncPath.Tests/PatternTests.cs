@@ -28,12 +28,13 @@ namespace CncPath.Tests
         public static List<Point3d> Points(IEnumerable<Curve> curves) =>
             curves.SelectMany(c => c.DivideByCount(8, true).Select(c.PointAt)).ToList();
 
-        // Inside the 100 x 60 rectangle, outside the hole, and in each eighth of the rectangle away from the hole.
-        public static void AssertFillsRegion(List<Curve> curves, bool hole = true)
+        // Inside the 100 x 60 rectangle (within the tolerance, or the margin), outside the hole, and in each eighth
+        // of the rectangle away from the hole.
+        public static void AssertFillsRegion(List<Curve> curves, bool hole = true, double margin = 0.001)
         {
             Assert.NotEmpty(curves);
             var points = Points(curves);
-            Assert.All(points, p => Assert.True(p.X > -0.01 && p.X < 100.01 && p.Y > -0.01 && p.Y < 60.01 && Math.Abs(p.Z) < 1e-6, p.ToString()));
+            Assert.All(points, p => Assert.True(p.X > -margin && p.X < 100 + margin && p.Y > -margin && p.Y < 60 + margin && Math.Abs(p.Z) < 1e-6, p.ToString()));
             if (hole)
                 Assert.All(points, p => Assert.True(p.DistanceTo(HoleCentre) > 15 - 0.01, p.ToString()));
             for (int i = 0; i < 4; i++)

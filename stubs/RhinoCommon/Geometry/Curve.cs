@@ -360,7 +360,8 @@ namespace Rhino.Geometry
             return true;
         }
 
-        // For a closed curve, seen in the plane: within tolerance of it is Coincident.
+        // For a closed curve, seen in the plane: within tolerance of it is Coincident; inside or outside is decided on
+        // Clipper's grid two places finer than the tolerance.
         public PointContainment Contains(Point3d testPoint, Plane plane, double tolerance)
         {
             if (!IsClosed)
@@ -376,7 +377,7 @@ namespace Rhino.Geometry
                 if (Math.Sqrt(Math.Pow(a.x + f * dx - p.x, 2) + Math.Pow(a.y + f * dy - p.y, 2)) <= tolerance)
                     return PointContainment.Coincident;
             }
-            return Clipper.PointInPolygon(p, path) == PointInPolygonResult.IsOutside ? PointContainment.Outside : PointContainment.Inside;
+            return Clipper.PointInPolygon(p, path, Planar.Precision(tolerance)) == PointInPolygonResult.IsOutside ? PointContainment.Outside : PointContainment.Inside;
         }
 
         public CurveOrientation ClosedCurveOrientation(Plane upPlane)

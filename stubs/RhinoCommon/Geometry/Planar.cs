@@ -36,7 +36,8 @@ namespace Rhino.Geometry
             return true;
         }
 
-        private static int Precision(double tolerance) =>
+        // Decimal places for Clipper: two finer than the tolerance.
+        internal static int Precision(double tolerance) =>
             Math.Max(0, Math.Min(8, (int)Math.Ceiling(-Math.Log10(Math.Max(tolerance, 1e-8))) + 2));
 
         // A positive distance goes to the right of the curve seen from the plane's normal (tangent x normal).
