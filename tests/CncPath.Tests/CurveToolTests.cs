@@ -40,8 +40,9 @@ namespace CncPath.Tests
             var outline = Gh.Values<Curve>(Gh.Solve("CurveBoolean", ("Curves", squares), ("AllRegions", false)), "Regions");
             Assert.Equal(175, Gh.Area(Assert.Single(outline)), 6);
 
-            var withLine = Gh.Solve("CurveBoolean", ("Curves", squares.Append(Gh.Polygon(0, 0, 15, 15))), ("AllRegions", true));
-            Assert.Empty(Gh.Out(withLine, "Regions"));
+            // A line lies in the squares' plane; in the stand-in, open curves take no part in the regions.
+            var withLine = Gh.Values<Curve>(Gh.Solve("CurveBoolean", ("Curves", squares.Append(Gh.Polygon(0, 0, 15, 15))), ("AllRegions", true)), "Regions");
+            Assert.Equal(new[] { 25.0, 75, 75 }, withLine.Select(Gh.Area).OrderBy(a => a).Select(a => Math.Round(a, 6)));
         }
 
         [Fact]
@@ -57,13 +58,14 @@ namespace CncPath.Tests
         {
             var arc = new ArcCurve(new Circle(new Point3d(50, 0, 0), 10)).Trim(0, 10 * Math.PI / 2);
             var scale = Gh.Solve("ScaleLength",
-                ("Curves", new object[] { Gh.Rectangle(0, 0, 10, 5), arc, Gh.Rectangle(0, 0, 1, 1) }),
+                ("Curves", new object[] { Gh.Rectangle(0, 0, 10, 5), arc, Gh.Rectangle(0, 0, 1, 1), new LineCurve(Point3d.Origin, new Point3d(10, 0, 0)) }),
                 ("TargetLengths", new object[] { 60.0, 20.0 }));
 
             var curves = Gh.Values<Curve>(scale, "ScaledCurves");
-            Assert.Equal(new[] { 60.0, 20, 20 }, curves.Select(c => Math.Round(c.GetLength(), 9)));
-            Assert.Equal(new[] { 2, 20 / (5 * Math.PI), 5 }, Gh.Values<double>(scale, "ScaleFactors").Select(f => Math.Round(f, 9)).ToArray(),
+            Assert.Equal(new[] { 60.0, 20, 20, 20 }, curves.Select(c => Math.Round(c.GetLength(), 9)));
+            Assert.Equal(new[] { 2, 20 / (5 * Math.PI), 5, 2 }, Gh.Values<double>(scale, "ScaleFactors").Select(f => Math.Round(f, 9)).ToArray(),
                 new ToleranceComparer(1e-9));
+            Assert.Equal(new Point3d(-5, 0, 0), curves[3].PointAtStart);
             var centroid = AreaMassProperties.Compute(curves[0]).Centroid;
             Assert.Equal(5, centroid.X, 9);
             Assert.Equal(2.5, centroid.Y, 9);

@@ -332,13 +332,27 @@ namespace Rhino.Geometry
             return SamplePoints.All(p => (p - (a + v * (((p - a) * v) / l2))).Length <= tolerance);
         }
 
-        public bool IsPlanar(double tolerance) => IsLinear(tolerance) || TryGetPlane(out _, tolerance);
+        public bool IsPlanar(double tolerance) => TryGetPlane(out _, tolerance);
 
         public bool TryGetPlane(out Plane plane) => TryGetPlane(out plane, RhinoMath.ZeroTolerance);
 
-        // A curve with a single plane: none for a straight one. The normal's largest component is positive.
+        // A straight curve lies in a plane through its start as Rhino's ON_Line::InPlane picks it: parallel to World XY
+        // when its rise in Z is within tolerance (else YZ for X, ZX for Y), otherwise along it and a perpendicular.
+        // Any other curve has a single plane, whose normal's largest component is positive.
         public bool TryGetPlane(out Plane plane, double tolerance)
         {
+            if (IsLinear(tolerance))
+            {
+                Point3d a = PointAtStart;
+                Vector3d v = PointAtEnd - a, y = Vector3d.Zero;
+                bool tinyX = Math.Abs(v.X) <= tolerance, tinyY = Math.Abs(v.Y) <= tolerance, tinyZ = Math.Abs(v.Z) <= tolerance;
+                if (tinyX && tinyY && tinyZ)
+                    tinyX = tinyY = tinyZ = false;
+                y.PerpendicularTo(v);
+                plane = tinyZ ? new Plane(a, Vector3d.XAxis, Vector3d.YAxis) : tinyX ? new Plane(a, Vector3d.YAxis, Vector3d.ZAxis)
+                    : tinyY ? new Plane(a, Vector3d.ZAxis, Vector3d.XAxis) : new Plane(a, v, y);
+                return true;
+            }
             plane = Plane.Unset;
             Point3d[] pts = SamplePoints;
             Point3d p0 = pts[0];

@@ -119,7 +119,8 @@ namespace Rhino.Geometry
             return Areas(tree).SelectMany(area => area).Select(p => (Curve)ToCurve(p, plane, true)).ToArray();
         }
 
-        // Without combining, every cell of the curves' overlay; combined, the outline of their union.
+        // Without combining, every cell of the closed curves' overlay; combined, the outline of their union. Open
+        // curves take no part (Rhino's split the regions).
         public static CurveBooleanRegions Regions(List<Curve> curves, Plane plane, bool combineRegions, double tolerance)
         {
             var areas = new List<List<PathD>>();
