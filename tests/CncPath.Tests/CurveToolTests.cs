@@ -161,6 +161,17 @@ namespace CncPath.Tests
         }
 
         [Fact]
+        public void MdfKerfBendingLeavesNoSliverOnAnSCurve()
+        {
+            var s = Curve.CreateInterpolatedCurve(new[] { new Point3d(0, 0, 0), new Point3d(30, 20, 0), new Point3d(60, 0, 0), new Point3d(90, -20, 0), new Point3d(120, 0, 0) }, 3);
+            var loops = Gh.Values<Curve>(Gh.Solve("MDFKerfBending", ("PlanarCurve", s), ("ToolDiameter", 6.0)), "SlotLoops");
+
+            // A sliver (a convex loop whose 4 area / length is under the tolerance 0.001) holds no disc that wide.
+            Assert.NotEmpty(loops);
+            Assert.All(loops, l => Assert.True(4 * (AreaMassProperties.Compute(l)?.Area ?? 0) / l.GetLength() >= 0.001));
+        }
+
+        [Fact]
         public void MdfKerfBendingReportsAStraightLine()
         {
             var kerf = Kerf(Gh.Polygon(0, 0, 100, 0));

@@ -116,8 +116,12 @@ namespace Rhino.Geometry
             if (a == null || b == null || !a.IsClosed || !b.IsClosed || !a.TryGetPlane(out Plane plane, tolerance))
                 return new Curve[0];
             PolyTreeD tree = Boolean(ClipType.Difference, Paths(new[] { a }, plane), Paths(new[] { b }, plane), tolerance);
-            return Areas(tree).SelectMany(area => area).Select(p => (Curve)ToCurve(p, plane, true)).ToArray();
+            return Areas(tree).SelectMany(area => area).Where(p => !Thin(p, tolerance)).Select(p => (Curve)ToCurve(p, plane, true)).ToArray();
         }
+
+        // A polygon that holds no disc as wide as the tolerance: shrunk by half of it, nothing is left.
+        private static bool Thin(PathD path, double tolerance) =>
+            Clipper.InflatePaths(new PathsD { path }, -tolerance / 2, JoinType.Miter, EndType.Polygon, 2, Precision(tolerance)).Count == 0;
 
         // Without combining, every cell of the closed curves' overlay; combined, the outline of their union. Open
         // curves take no part (Rhino's split the regions).
