@@ -58,7 +58,8 @@ namespace CncPath.Tests
             Assert.NotEqual(curves.Count, denser.Count);
             if (option == null)
                 return;
-            object other = option == "Sides" ? 4 : (object)0.9;
+            // Mode at the top of its range.
+            object other = option == "Sides" ? 4 : (object)1.0;
             var changed = Pattern(name, RectangleWithHole(), (option, other));
             Assert.NotEqual(Points(curves).Sum(p => p.X + p.Y), Points(changed).Sum(p => p.X + p.Y), 3);
         }

@@ -455,9 +455,12 @@ namespace Rhino.Geometry
         // Drops vertices that lie on a straight run; null where there is nothing to simplify.
         public virtual Curve Simplify(CurveSimplifyOptions options, double distanceTolerance, double angleToleranceRadians) => null;
 
+        // Over the seam when t0 > t1 on a closed curve; null, as in Rhino, when an end is NaN or the piece is empty.
         public Curve Trim(double t0, double t1)
         {
             Interval d = Domain;
+            if (double.IsNaN(t0) || double.IsNaN(t1))
+                return null;
             if (t0 > t1)
             {
                 if (!IsClosed)

@@ -80,6 +80,9 @@ namespace Rhino.Geometry.Intersect
                     double ParamA(double f) => sa.T[i - 1] + f * (sa.T[i] - sa.T[i - 1]);
                     double ParamB(double f) => sb.T[j - 1] + f * (sb.T[j] - sb.T[j - 1]);
                     Vector3d u = a1 - a0, v = b1 - b0;
+                    // A repeated sample point is no segment: its neighbours find what it touches.
+                    if (u * u == 0 || v * v == 0)
+                        continue;
                     if (Vector3d.CrossProduct(u, v).Length <= 1e-12 * u.Length * v.Length)
                     {
                         // Parallel: an overlap where B's segment lies on A's within tolerance.
