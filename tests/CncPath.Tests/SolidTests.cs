@@ -73,12 +73,14 @@ namespace CncPath.Tests
         public void SmartContourCutsClosedLoopsAtEachHeightIntoTheInputBranches()
         {
             var contour = Gh.Create("SmartContour", out Host host);
-            SetTree(contour, "Geo", Box(0, 0, 0, 10, 6, 5), Sphere(new Point3d(20, 0, 3), 3));
+            // A capped extrusion's base lies in the z = 0 plane: its side and its cap give one loop there.
+            var post = Extrusion.Create(new ArcCurve(new Circle(new Point3d(40, 0, 0), 3)), 7, true);
+            SetTree(contour, "Geo", Box(0, 0, 0, 10, 6, 5), Sphere(new Point3d(20, 0, 3), 3), post);
             Host.Set(contour, "Distance", 2.0);
             host.Solve(contour);
 
             var tree = contour.Params.Output[0].VolatileData;
-            Assert.Equal(new[] { "{0}", "{1}" }, tree.Paths.Select(p => p.ToString()));
+            Assert.Equal(new[] { "{0}", "{1}", "{2}" }, tree.Paths.Select(p => p.ToString()));
             var boxLoops = tree.get_Branch(new GH_Path(0)).Select(g => { g.CastTo(out Curve c); return c; }).ToList();
             Assert.Equal(new[] { 0.0, 2, 4 }, boxLoops.Select(c => Math.Round(c.PointAtStart.Z, 9)).OrderBy(z => z));
             Assert.All(boxLoops, c => Assert.True(c.IsClosed && Math.Abs(c.GetLength() - 32) < 1e-9 && Math.Abs(Gh.Area(c) - 60) < 1e-9));
@@ -86,6 +88,9 @@ namespace CncPath.Tests
             Assert.Equal(new[] { 2.0, 4 }, sphereLoops.Select(c => Math.Round(c.PointAtStart.Z, 9)).OrderBy(z => z));
             Assert.All(sphereLoops, c => Assert.True(c.IsClosed));
             Assert.All(sphereLoops.SelectMany(c => c.SamplePointsForTest()), p => Assert.InRange(new Point3d(p.X - 20, p.Y, 0).DistanceTo(Point3d.Origin), 2.7, Math.Sqrt(8) + 1e-9));
+            var postLoops = tree.get_Branch(new GH_Path(2)).Select(g => { g.CastTo(out Curve c); return c; }).ToList();
+            Assert.Equal(new[] { 0.0, 2, 4, 6 }, postLoops.Select(c => Math.Round(c.PointAtStart.Z, 9)).OrderBy(z => z));
+            Assert.All(postLoops, c => Assert.True(c.IsClosed && Math.Abs(c.GetLength() - 6 * Math.PI) < 0.001, $"{c.GetLength()} at z = {c.PointAtStart.Z}"));
         }
 
         private static List<(GH_Path Path, Curve Curve)> Tree(GH_Component c, string name)

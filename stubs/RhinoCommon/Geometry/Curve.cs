@@ -542,11 +542,13 @@ namespace Rhino.Geometry
 
         public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves, double joinTolerance) => JoinCurves(inputCurves, joinTolerance, false);
 
-        // Chains curves end to start, the lowest index first where several fit; unless direction is kept, a
-        // curve may be turned to fit. Ends are found through a grid of tolerance-sized cells.
+        // Chains open curves end to start, the lowest index first where several fit; unless direction is kept, a
+        // curve may be turned to fit. Closed curves are left as they are. Ends are found through a grid of
+        // tolerance-sized cells.
         public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves, double joinTolerance, bool preserveDirection)
         {
             var pool = inputCurves.Where(c => c != null).Select(c => c.DuplicateCurve()).ToList();
+            bool[] closed = pool.Select(c => c.IsClosed).ToArray();
             double cell = Math.Max(joinTolerance, 1e-9);
             (long, long, long) Cell(Point3d p) => ((long)Math.Floor(p.X / cell), (long)Math.Floor(p.Y / cell), (long)Math.Floor(p.Z / cell));
             var starts = pool.Select(c => c.PointAtStart).ToArray();
@@ -572,7 +574,7 @@ namespace Rhino.Geometry
                             if (grid.TryGetValue((x + dx, y + dy, z + dz), out var list))
                                 foreach (int i in list)
                                 {
-                                    if (used[i] || (best >= 0 && i > best))
+                                    if (used[i] || closed[i] || (best >= 0 && i > best))
                                         continue;
                                     bool direct = (wantStart ? starts[i] : ends[i]).DistanceTo(p) <= joinTolerance;
                                     bool turned = !preserveDirection && (wantStart ? ends[i] : starts[i]).DistanceTo(p) <= joinTolerance;
@@ -592,7 +594,7 @@ namespace Rhino.Geometry
                 used[s] = true;
                 var chain = new List<Curve> { pool[s] };
                 Point3d head = starts[s], tail = ends[s];
-                while (!(chain.Count > 1 && head.DistanceTo(tail) <= joinTolerance))
+                while (!closed[s] && !(chain.Count > 1 && head.DistanceTo(tail) <= joinTolerance))
                 {
                     int next = Find(tail, true, out bool turn);
                     if (next >= 0)

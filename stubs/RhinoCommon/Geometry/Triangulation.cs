@@ -33,13 +33,34 @@ namespace Rhino.Geometry
         }
 
         // The plane's cut through the triangles, chained into polylines. A triangle in the plane gives its
-        // edges that no other such triangle shares; an edge in the plane is taken once.
+        // edges that no other such triangle shares; an edge in the plane is taken once, its ends matched
+        // within tolerance (a cap's edges have passed through Clipper's rounding, its side's have not).
         public static List<Polyline> Section(IEnumerable<Point3d[]> triangles, Plane plane, double tolerance)
         {
             var segments = new Dictionary<((double, double, double), (double, double, double)), Line>();
             var flat = new List<Point3d[]>();
+            double cell = Math.Max(tolerance, 1e-9);
+            var seen = new Dictionary<(long, long, long), List<Point3d>>();
+            // The first point found within tolerance of p, through a grid of tolerance-sized cells.
+            Point3d Match(Point3d p)
+            {
+                var (x, y, z) = ((long)Math.Floor(p.X / cell), (long)Math.Floor(p.Y / cell), (long)Math.Floor(p.Z / cell));
+                for (long dx = -1; dx <= 1; dx++)
+                    for (long dy = -1; dy <= 1; dy++)
+                        for (long dz = -1; dz <= 1; dz++)
+                            if (seen.TryGetValue((x + dx, y + dy, z + dz), out var near))
+                                foreach (Point3d q in near)
+                                    if (q.DistanceTo(p) <= tolerance)
+                                        return q;
+                if (!seen.TryGetValue((x, y, z), out var list))
+                    seen[(x, y, z)] = list = new List<Point3d>();
+                list.Add(p);
+                return p;
+            }
             void Add(Point3d a, Point3d b)
             {
+                a = Match(a);
+                b = Match(b);
                 if (a.DistanceTo(b) <= RhinoMath.ZeroTolerance)
                     return;
                 var ka = Key(a);
