@@ -113,6 +113,16 @@ namespace CncPath.Tests
         }
 
         [Fact]
+        public void Pattern6CutsItsCurvesWhereTheyMeetTheHole()
+        {
+            // A cut lies on both curves: the pieces beside the hole reach it within the model tolerance.
+            var curves = Pattern("Pattern6", RectangleWithHole());
+            var ends = curves.Where(c => !c.IsClosed).SelectMany(c => new[] { c.PointAtStart, c.PointAtEnd }).Select(p => p.DistanceTo(HoleCentre) - 15).Where(d => Math.Abs(d) < 0.01).ToList();
+            Assert.All(ends, d => Assert.InRange(d, -0.001, 0.001));
+            Assert.Contains(curves, c => Math.Abs(c.GetLength() - 3.777) < 0.01);
+        }
+
+        [Fact]
         public void Pattern7And8FillRegionsFarFromTheirFirstCorner()
         {
             // A tall region, and a long one whose boundary starts at its far corner.

@@ -1,5 +1,5 @@
 // Stand-in for Rhino's Rhino.Geometry.Intersect: plane sections of Breps and meshes through their triangles,
-// and curve-curve intersections on the curves' fine polylines.
+// and curve-curve intersections found on the curves' fine polylines, crossings then settled on the exact curves.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -56,7 +56,8 @@ namespace Rhino.Geometry.Intersect
             return Triangulation.Section(mesh.Triangles(), plane, RhinoMath.ZeroTolerance).ToArray();
         }
 
-        // Crossings and overlaps of the two fine polylines, ordered along curve A; parameters are the curves' own.
+        // Crossings and overlaps of the two fine polylines, ordered along curve A; parameters are the curves' own, a
+        // crossing's refined on the exact curves.
         public static CurveIntersections CurveCurve(Curve curveA, Curve curveB, double tolerance, double overlapTolerance)
         {
             var sa = curveA.Sample;
@@ -112,7 +113,10 @@ namespace Rhino.Geometry.Intersect
                         found.Add(new IntersectionEvent { PointA = pa, PointB = pb, ParameterA = ParamA(s), ParameterB = ParamB(t) });
                 }
             }
-            return new CurveIntersections(Merge(found, curveA, tolerance));
+            List<IntersectionEvent> events = Merge(found, curveA, tolerance);
+            foreach (IntersectionEvent e in events.Where(e => e.IsPoint))
+                Refine(curveA, curveB, e);
+            return new CurveIntersections(events);
         }
 
         // With the line taken as infinite (reaching past the curve both ways).
@@ -172,6 +176,37 @@ namespace Rhino.Geometry.Intersect
             t = Math.Max(0, Math.Min(1, (uv * s + vw) / vv));
             s = Math.Max(0, Math.Min(1, (uv * t - uw) / uu));
         }
+
+        // A crossing of the polylines moved onto both exact curves: Gauss-Newton steps on |A(s) - B(t)|, within the
+        // domains, taken while they bring the two points closer.
+        private static void Refine(Curve a, Curve b, IntersectionEvent e)
+        {
+            double s = e.ParameterA, t = e.ParameterB;
+            Point3d pa = a.PointAt(s), pb = b.PointAt(t);
+            for (int k = 0; k < 10 && pa.DistanceTo(pb) > 0; k++)
+            {
+                Vector3d da = Derivative(a, s), db = Derivative(b, t), f = pa - pb;
+                double aa = da * da, ab = da * db, bb = db * db, det = aa * bb - ab * ab, fa = da * f, fb = db * f;
+                if (det <= 1e-12 * aa * bb)
+                    break;
+                double s1 = Clamp(a.Domain, s + (ab * fb - bb * fa) / det), t1 = Clamp(b.Domain, t + (aa * fb - ab * fa) / det);
+                Point3d qa = a.PointAt(s1), qb = b.PointAt(t1);
+                if (!(qa.DistanceTo(qb) < pa.DistanceTo(pb)))
+                    break;
+                (s, t, pa, pb) = (s1, t1, qa, qb);
+            }
+            (e.ParameterA, e.ParameterB, e.PointA, e.PointB) = (s, t, pa, pb);
+        }
+
+        // dC/dt by a forward difference (backward at the end of the domain).
+        private static Vector3d Derivative(Curve c, double t)
+        {
+            Interval d = c.Domain;
+            double h = 1e-7 * d.Length;
+            return t + h <= d.Max ? (c.PointAt(t + h) - c.PointAt(t)) / h : (c.PointAt(t) - c.PointAt(t - h)) / h;
+        }
+
+        private static double Clamp(Interval d, double t) => Math.Max(d.Min, Math.Min(d.Max, t));
 
         // Ordered along A; a crossing found twice (at a shared vertex) or inside an overlap is kept once,
         // and overlaps that touch become one.
