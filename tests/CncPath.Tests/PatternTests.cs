@@ -59,7 +59,8 @@ namespace CncPath.Tests
             Assert.NotEqual(curves.Count, denser.Count);
             if (option == null)
                 return;
-            object other = option == "Sides" ? 4 : (object)0.9;
+            // Mode at the top of its range.
+            object other = option == "Sides" ? 4 : (object)1.0;
             var changed = Pattern(name, RectangleWithHole(), (option, other));
             Assert.NotEqual(Points(curves).Sum(p => p.X + p.Y), Points(changed).Sum(p => p.X + p.Y), 3);
         }
@@ -110,6 +111,16 @@ namespace CncPath.Tests
             // Quarter curves and their chains run corner to corner of square cells; a hook overshoots the square.
             var curves = Pattern("Pattern6", new object[] { Gh.Rectangle(0, 0, 100, 60) });
             Assert.All(curves.Select(c => c.GetBoundingBox(true)), b => Assert.Equal(b.Max.X - b.Min.X, b.Max.Y - b.Min.Y, 2));
+        }
+
+        [Fact]
+        public void Pattern6CutsItsCurvesWhereTheyMeetTheHole()
+        {
+            // A cut lies on both curves: the pieces beside the hole reach it within the model tolerance.
+            var curves = Pattern("Pattern6", RectangleWithHole());
+            var ends = curves.Where(c => !c.IsClosed).SelectMany(c => new[] { c.PointAtStart, c.PointAtEnd }).Select(p => p.DistanceTo(HoleCentre) - 15).Where(d => Math.Abs(d) < 0.01).ToList();
+            Assert.All(ends, d => Assert.InRange(d, -0.001, 0.001));
+            Assert.Contains(curves, c => Math.Abs(c.GetLength() - 3.777) < 0.01);
         }
 
         [Fact]
