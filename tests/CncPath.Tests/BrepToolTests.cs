@@ -60,7 +60,8 @@ namespace CncPath.Tests
         [Fact]
         public void ExtrudeNormalMakesSolidsFromClosedCurvesAndFacesAndSurfacesFromOpenCurves()
         {
-            List<Brep> Extrude(object geometry, bool both = false) => Gh.Values<Brep>(Gh.Solve("ExtrudeNormal", ("Geometry", new[] { geometry }), ("BothSides", both)), "ExtrusionBreps");
+            List<Brep> Extrude(object geometry, bool both = false, bool flip = false) =>
+                Gh.Values<Brep>(Gh.Solve("ExtrudeNormal", ("Geometry", new[] { geometry }), ("BothSides", both), ("Flip", flip)), "ExtrusionBreps");
 
             var solid = Extrude(Gh.Rectangle(0, 0, 10, 5)).Single();
             Assert.True(solid.IsSolid);
@@ -73,6 +74,15 @@ namespace CncPath.Tests
             Assert.Equal(10, slab.GetBoundingBox(true).Max.Z - slab.GetBoundingBox(true).Min.Z, 9);
             var centred = Extrude(Gh.Rectangle(0, 0, 10, 5), true).Single().GetBoundingBox(true);
             Assert.Equal(new[] { -5.0, 5 }, new[] { centred.Min.Z, centred.Max.Z }.Select(z => Math.Round(z, 9)));
+
+            // Every face faces outward: clockwise, flipped or standing in World XZ.
+            var standing = new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(10, 0, 0), new Point3d(10, 0, 5), new Point3d(0, 0, 5), new Point3d(0, 0, 0) });
+            foreach (Brep box in new[] { Extrude(Gh.Polygon(0, 0, 0, 5, 10, 5, 10, 0, 0, 0)), Extrude(Gh.Rectangle(0, 0, 10, 5), flip: true), Extrude(standing) }.Select(b => b.Single()))
+                Assert.All(Enumerable.Range(0, box.Faces.Count).Select(i => box.Faces[i]), f =>
+                {
+                    double u = f.Domain(0).ParameterAt(0.5), v = f.Domain(1).ParameterAt(0.5);
+                    Assert.True((f.OrientationIsReversed ? -1 : 1) * f.NormalAt(u, v) * (f.PointAt(u, v) - box.GetBoundingBox(true).Center) > 0);
+                });
         }
 
         [Fact]

@@ -142,6 +142,11 @@ namespace CncPath.Tests
 
             Assert.Equal(0, dot.Point.X, 6);
             Assert.Equal(0.75 * 8, dot.Point.Z, 2);
+
+            // VeeMillDepth's tool joins a cone, two frusta and two cylinders, each with its caps.
+            var tool = Gh.Values<Brep>(Gh.Solve("VeeMillDepth", ("Angle", 45.0), ("Depth", 5.0)), "ToolBrep").Single();
+            var toolDot = (TextDot)Gh.Out(Gh.Solve("ExplodedList", ("Geometry", new object[] { tool })), "N").Single().ScriptVariable();
+            Assert.Equal(5.60, toolDot.Point.Z, 2);
         }
 
         [Fact]

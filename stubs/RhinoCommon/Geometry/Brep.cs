@@ -537,7 +537,7 @@ namespace Rhino.Geometry
 
         public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Triangles.SelectMany(t => t));
 
-        // Breps that share edges become one.
+        // Breps that share edges become one, its faces turned alike (outward when it is closed).
         public static Brep[] JoinBreps(IEnumerable<Brep> brepsToJoin, double tolerance)
         {
             var breps = brepsToJoin.Where(b => b != null).ToList();
@@ -558,7 +558,7 @@ namespace Rhino.Geometry
                 var joined = new Brep();
                 foreach (int i in g)
                     joined.Append(breps[i]);
-                return joined;
+                return joined.Orient(tolerance);
             }).ToArray();
         }
 

@@ -94,6 +94,40 @@ namespace Rhino.Geometry
                 f.Flip();
         }
 
+        // Turns each face alike the face it is first reached from across a shared edge (alike faces run the edge
+        // opposite ways), then the whole outward when it is closed.
+        internal Brep Orient(double tolerance)
+        {
+            var next = FaceList.Select(f => new List<(int Face, bool Same)>()).ToList();
+            foreach (var edge in FaceList.SelectMany((f, i) => Triangulation.NakedEdges(f.Triangles).Select(e => (Face: i, Line: e))).GroupBy(u => EdgeKey(u.Line, tolerance)))
+                foreach (var a in edge)
+                    foreach (var b in edge.Where(b => b.Face != a.Face))
+                        next[a.Face].Add((b.Face, a.Line.From.DistanceTo(b.Line.From) < a.Line.From.DistanceTo(b.Line.To)));
+            var flip = new bool?[FaceList.Count];
+            for (int s = 0; s < FaceList.Count; s++)
+            {
+                if (flip[s] != null)
+                    continue;
+                flip[s] = false;
+                var queue = new Queue<int>(new[] { s });
+                while (queue.Count > 0)
+                {
+                    int f = queue.Dequeue();
+                    foreach (var n in next[f].Where(n => flip[n.Face] == null))
+                    {
+                        flip[n.Face] = flip[f] != n.Same;
+                        queue.Enqueue(n.Face);
+                    }
+                }
+            }
+            for (int f = 0; f < FaceList.Count; f++)
+                if (flip[f] == true)
+                    FaceList[f].Flip();
+            if (SolidOrientation == BrepSolidOrientation.Inward)
+                Flip();
+            return this;
+        }
+
         // Nothing is merged here: faces stay as they are, as Rhino reports when it finds none to merge.
         public bool MergeCoplanarFaces(double tolerance, double angleTolerance) => false;
 
@@ -102,25 +136,22 @@ namespace Rhino.Geometry
         public static Brep CreateFromCornerPoints(Point3d corner1, Point3d corner2, Point3d corner3, Point3d corner4, double tolerance) =>
             new Brep(new BrepFace(new[,] { { corner1, corner4 }, { corner2, corner3 } }));
 
-        // Each closed planar naked loop gets a planar face, turned away from the Brep's middle; null when there is none.
+        // Each closed planar naked loop gets a planar face, turned alike the faces it meets (outward when the result
+        // is closed); null when there is none.
         public Brep CapPlanarHoles(double tolerance)
         {
-            Point3d middle = GetBoundingBox(true).Center;
             var caps = new List<BrepFace>();
             foreach (Curve loop in DuplicateNakedEdgeCurves(true, true))
             {
-                if (!loop.IsClosed || !loop.TryGetPlane(out Plane plane, tolerance))
+                if (!loop.IsClosed || !loop.TryGetPlane(out _, tolerance))
                     continue;
-                BrepFace cap = CreatePlanarBreps(loop, tolerance)[0].FaceList[0];
-                if ((plane.Origin - middle) * cap.TrimPlane.Normal < 0)
-                    cap.Flip();
-                caps.Add(cap);
+                caps.Add(CreatePlanarBreps(loop, tolerance)[0].FaceList[0]);
             }
             if (caps.Count == 0)
                 return null;
             Brep capped = DuplicateBrep();
             capped.FaceList.AddRange(caps);
-            return capped;
+            return capped.Orient(tolerance);
         }
 
         // The face moved by distance along its normal (both ways when bothSides); with createSolid, joined to the
