@@ -117,6 +117,14 @@ namespace CncPath.Tests
             seams = seams.Select(s => { var c = (Curve)s; c.Transform(Transform.Translation(0, 0, 10)); return (object)c; }).ToArray();
             var cut = Tree(Gh.Solve("PlanarUnfold", ("Geometry", Box(10)), ("SeamCurves", seams)), "Unrolled");
             Assert.Equal(2, cut.Select(f => f.Path.ToString()).Distinct().Count());
+
+            // An extruded L keeps its corners as faces, so all eight are planar and unfold.
+            var prism = Gh.Values<Brep>(Gh.Solve("ExtrudeNormal", ("Geometry", new[] { Gh.Polygon(0, 0, 20, 0, 20, 5, 5, 5, 5, 15, 0, 15, 0, 0) }), ("Distance", 7.0)), "ExtrusionBreps").Single();
+            Assert.Equal(8, prism.Faces.Count);
+            var unfolded = Tree(Gh.Solve("PlanarUnfold", ("Geometry", prism)), "Unrolled");
+            Assert.Equal(8, unfolded.Count);
+            Assert.Equal(0, Box(unfolded.Select(f => (GeometryBase)f.Item)).Max.Z, 9);
+            Assert.Equal(2 * 150 + 70 * 7, unfolded.Sum(f => AreaMassProperties.Compute((Brep)f.Item).Area), 6);
         }
 
         [Fact]

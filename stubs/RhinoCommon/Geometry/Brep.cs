@@ -173,9 +173,6 @@ namespace Rhino.Geometry
             Changed();
         }
 
-        // For a grid face made from curves: the turn of the curves at each column, where they have a corner.
-        internal double[] ColumnKinks;
-
         internal BrepFace(Point3d[,] grid, double[] columnKinks = null) : base(grid)
         {
             ColumnKinks = columnKinks ?? new double[grid.GetLength(0)];
@@ -183,7 +180,7 @@ namespace Rhino.Geometry
 
         internal BrepFace(Surface surface) : base(surface)
         {
-            ColumnKinks = new double[CountU];
+            ColumnKinks ??= new double[CountU];
         }
 
         // The outer loop turns counter-clockwise about the plane's normal, holes clockwise.
@@ -261,7 +258,7 @@ namespace Rhino.Geometry
 
         internal BrepFace Copy()
         {
-            return loops != null ? new BrepFace(trimPlane, new PathsD(loops.Select(l => new PathD(l)))) : new BrepFace(this) { ColumnKinks = ColumnKinks };
+            return loops != null ? new BrepFace(trimPlane, new PathsD(loops.Select(l => new PathD(l)))) : new BrepFace(this);
         }
 
         public Brep DuplicateFace(bool duplicateMeshes) => new Brep(Copy());

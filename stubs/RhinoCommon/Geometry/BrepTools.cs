@@ -242,6 +242,7 @@ namespace Rhino.Geometry
             return new NurbsSurface(face.OffsetCopy(distance));
         }
 
+        // Columns along the profile's fine polyline, keeping its corners as CreateFromLoft does.
         public static Surface CreateExtrusion(Curve profile, Vector3d direction)
         {
             Point3d[] p = profile.SamplePoints;
@@ -251,7 +252,7 @@ namespace Rhino.Geometry
                 g[i, 0] = p[i];
                 g[i, 1] = p[i] + direction;
             }
-            return new NurbsSurface(new BrepFace(g));
+            return new NurbsSurface(new BrepFace(g, profile.Sample.T.Select(profile.KinkAt).ToArray()));
         }
     }
 }

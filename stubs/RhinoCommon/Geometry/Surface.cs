@@ -13,6 +13,8 @@ namespace Rhino.Geometry
         internal Point3d[,] Grid;
         internal int DegreeU = 1, DegreeV = 1;
         internal double[] KnotsU, KnotsV;
+        // For a grid made from curves: the turn of the curves at each column, where they have a corner.
+        internal double[] ColumnKinks;
         private Point3d[,] samples;
 
         internal Surface(Point3d[,] grid)
@@ -29,6 +31,7 @@ namespace Rhino.Geometry
             DegreeV = other.DegreeV;
             KnotsU = (double[])other.KnotsU.Clone();
             KnotsV = (double[])other.KnotsV.Clone();
+            ColumnKinks = other.ColumnKinks;
         }
 
         // Clamped and uniform: degree + 1 equal knots at each end, the domain [0, count - degree].
