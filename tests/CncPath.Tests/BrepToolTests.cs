@@ -60,7 +60,8 @@ namespace CncPath.Tests
         [Fact]
         public void ExtrudeNormalMakesSolidsFromClosedCurvesAndFacesAndSurfacesFromOpenCurves()
         {
-            List<Brep> Extrude(object geometry, bool both = false) => Gh.Values<Brep>(Gh.Solve("ExtrudeNormal", ("Geometry", new[] { geometry }), ("BothSides", both)), "ExtrusionBreps");
+            List<Brep> Extrude(object geometry, bool both = false, bool flip = false) =>
+                Gh.Values<Brep>(Gh.Solve("ExtrudeNormal", ("Geometry", new[] { geometry }), ("BothSides", both), ("Flip", flip)), "ExtrusionBreps");
 
             var solid = Extrude(Gh.Rectangle(0, 0, 10, 5)).Single();
             Assert.True(solid.IsSolid);
@@ -73,6 +74,15 @@ namespace CncPath.Tests
             Assert.Equal(10, slab.GetBoundingBox(true).Max.Z - slab.GetBoundingBox(true).Min.Z, 9);
             var centred = Extrude(Gh.Rectangle(0, 0, 10, 5), true).Single().GetBoundingBox(true);
             Assert.Equal(new[] { -5.0, 5 }, new[] { centred.Min.Z, centred.Max.Z }.Select(z => Math.Round(z, 9)));
+
+            // Every face faces outward: clockwise, flipped or standing in World XZ.
+            var standing = new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(10, 0, 0), new Point3d(10, 0, 5), new Point3d(0, 0, 5), new Point3d(0, 0, 0) });
+            foreach (Brep box in new[] { Extrude(Gh.Polygon(0, 0, 0, 5, 10, 5, 10, 0, 0, 0)), Extrude(Gh.Rectangle(0, 0, 10, 5), flip: true), Extrude(standing) }.Select(b => b.Single()))
+                Assert.All(Enumerable.Range(0, box.Faces.Count).Select(i => box.Faces[i]), f =>
+                {
+                    double u = f.Domain(0).ParameterAt(0.5), v = f.Domain(1).ParameterAt(0.5);
+                    Assert.True((f.OrientationIsReversed ? -1 : 1) * f.NormalAt(u, v) * (f.PointAt(u, v) - box.GetBoundingBox(true).Center) > 0);
+                });
         }
 
         [Fact]
@@ -107,6 +117,14 @@ namespace CncPath.Tests
             seams = seams.Select(s => { var c = (Curve)s; c.Transform(Transform.Translation(0, 0, 10)); return (object)c; }).ToArray();
             var cut = Tree(Gh.Solve("PlanarUnfold", ("Geometry", Box(10)), ("SeamCurves", seams)), "Unrolled");
             Assert.Equal(2, cut.Select(f => f.Path.ToString()).Distinct().Count());
+
+            // An extruded L keeps its corners as faces, so all eight are planar and unfold.
+            var prism = Gh.Values<Brep>(Gh.Solve("ExtrudeNormal", ("Geometry", new[] { Gh.Polygon(0, 0, 20, 0, 20, 5, 5, 5, 5, 15, 0, 15, 0, 0) }), ("Distance", 7.0)), "ExtrusionBreps").Single();
+            Assert.Equal(8, prism.Faces.Count);
+            var unfolded = Tree(Gh.Solve("PlanarUnfold", ("Geometry", prism)), "Unrolled");
+            Assert.Equal(8, unfolded.Count);
+            Assert.Equal(0, Box(unfolded.Select(f => (GeometryBase)f.Item)).Max.Z, 9);
+            Assert.Equal(2 * 150 + 70 * 7, unfolded.Sum(f => AreaMassProperties.Compute((Brep)f.Item).Area), 6);
         }
 
         [Fact]
