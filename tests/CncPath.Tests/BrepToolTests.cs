@@ -55,6 +55,10 @@ namespace CncPath.Tests
             var solid = Offset(("MakeSolid", true))[0];
             Assert.True(solid.IsSolid);
             Assert.Equal(new[] { 0.0, 2 }, new[] { solid.GetBoundingBox(true).Min.Z, solid.GetBoundingBox(true).Max.Z }.Select(z => Math.Round(z, 9)));
+
+            var tube = Gh.Values<Brep>(Gh.Solve("OffsetSurface", ("Geometry", new Cylinder(new Circle(Plane.WorldXY, 5), 10).ToBrep(false, false)), ("OffsetDistance", 2.0)), "OffsetGeometry").Single();
+            Assert.Equal(2, tube.DuplicateNakedEdgeCurves(true, true).Length);
+            Assert.Equal(2 * Math.PI * 7 * 10, AreaMassProperties.Compute(tube).Area, 0.1);
         }
 
         [Fact]

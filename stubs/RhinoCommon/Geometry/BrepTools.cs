@@ -190,12 +190,20 @@ namespace Rhino.Geometry
                 copy.Transform(Geometry.Transform.Translation(copy.TrimPlane.Normal * distance));
                 return copy;
             }
+            // Where the first and last columns (rows) meet, a seam point moves along the sum of the normals on both sides.
+            Interval du = Domain(0), dv = Domain(1);
+            bool closedU = Enumerable.Range(0, CountV).All(j => Grid[0, j].DistanceTo(Grid[CountU - 1, j]) <= RhinoMath.ZeroTolerance);
+            bool closedV = Enumerable.Range(0, CountU).All(i => Grid[i, 0].DistanceTo(Grid[i, CountV - 1]) <= RhinoMath.ZeroTolerance);
             for (int i = 0; i < CountU; i++)
                 for (int j = 0; j < CountV; j++)
                 {
-                    double u = KnotsU.Length == CountU + 2 ? KnotsU[i + 1] : Domain(0).ParameterAt((double)i / (CountU - 1));
-                    double v = KnotsV.Length == CountV + 2 ? KnotsV[j + 1] : Domain(1).ParameterAt((double)j / (CountV - 1));
-                    copy.Grid[i, j] = Grid[i, j] + NormalAt(u, v) * distance;
+                    double u = KnotsU.Length == CountU + 2 ? KnotsU[i + 1] : du.ParameterAt((double)i / (CountU - 1));
+                    double v = KnotsV.Length == CountV + 2 ? KnotsV[j + 1] : dv.ParameterAt((double)j / (CountV - 1));
+                    var us = closedU && (i == 0 || i == CountU - 1) ? new[] { du.T0, du.T1 } : new[] { u };
+                    var vs = closedV && (j == 0 || j == CountV - 1) ? new[] { dv.T0, dv.T1 } : new[] { v };
+                    Vector3d n = us.SelectMany(a => vs.Select(b => NormalAt(a, b))).Aggregate((a, b) => a + b);
+                    n.Unitize();
+                    copy.Grid[i, j] = Grid[i, j] + n * distance;
                 }
             copy.Changed();
             return copy;
