@@ -65,6 +65,11 @@ namespace CncPath.Tests
             var sideways = Soft(Gh.Rectangle(0, 0, 100, 100), ("Direction", new Vector3d(1, 0, 0)));
             Assert.All(Enumerable.Range(0, sideways.Vertices.Count).Select(sideways.Vertices.Point3dAt), p => Assert.Equal(0, p.Z, 9));
             Assert.Contains(Enumerable.Range(0, sideways.Vertices.Count).Select(sideways.Vertices.Point3dAt), p => Math.Abs(p.X - 55) < 1e-6 && Math.Abs(p.Y - 50) < 1e-6);
+
+            // The largest face by its trimmed area: a 60 x 60 square, not the L whose surface is 100 x 100.
+            var two = Brep.CreatePlanarBreps(Gh.Polygon(0, 0, 100, 0, 100, 10, 10, 10, 10, 100, 0, 100, 0, 0), 0.001)[0];
+            two.Append(Brep.CreatePlanarBreps(Gh.Rectangle(200, 0, 260, 60), 0.001)[0]);
+            Assert.Equal(200, Soft(two).GetBoundingBox(true).Min.X, 6);
         }
 
         [Fact]

@@ -31,7 +31,8 @@ namespace Rhino.Geometry
 
         public static AreaMassProperties Compute(Mesh mesh) => FromTriangles(mesh.Triangles());
 
-        public static AreaMassProperties Compute(Surface surface) => FromTriangles(new BrepFace(surface).Triangles);
+        // A Brep face by its trimmed triangles.
+        public static AreaMassProperties Compute(Surface surface) => FromTriangles((surface as BrepFace ?? new BrepFace(surface)).Triangles);
 
         private static AreaMassProperties FromTriangles(System.Collections.Generic.IEnumerable<Point3d[]> triangles)
         {
