@@ -153,7 +153,8 @@ namespace CncPath.Tests
         [Fact]
         public void TenonPlacesTheShapeAlongEachLineInItsBoardsPlane()
         {
-            var boards = new object[] { Flat(0, 0, 100, 40, 0, 2).ToBrep(), Flat(0, 60, 100, 100, 5, 2).ToBrep() };
+            // The second board's normal is -Z: its shapes shift to -Y.
+            var boards = new object[] { Flat(0, 0, 100, 40, 0, 2).ToBrep(), Flat(0, 100, 100, 60, 5, 2).ToBrep() };
             var lines = new object[] { new Line(new Point3d(10, 20, 0), new Point3d(90, 20, 0)), new Line(new Point3d(10, 80, 5), new Point3d(90, 80, 5)) };
             var shape = Gh.Rectangle(-2, -1, 2, 1);
             GH_Component Tenon(double shift) => Gh.Solve("Tenon", ("Surfaces", boards), ("Lines", lines), ("Shape", shape), ("Count", 3), ("Shift", shift));
@@ -168,7 +169,7 @@ namespace CncPath.Tests
             Assert.Equal(new[] { 0.0, 0, 0, 5, 5, 5 }, placed.Select(c => Math.Round(c.GetBoundingBox(true).Center.Z, 6)));
             Assert.All(placed, c => Assert.Equal(4, c.GetBoundingBox(true).Max.X - c.GetBoundingBox(true).Min.X, 6));
             var shifted = Gh.Values<Curve>(Tenon(3), "PlacedShape");
-            Assert.All(shifted.Zip(placed), p => Assert.Equal(3, Math.Abs(p.First.GetBoundingBox(true).Center.Y - p.Second.GetBoundingBox(true).Center.Y), 6));
+            Assert.Equal(new[] { 3.0, 3, 3, -3, -3, -3 }, shifted.Zip(placed, (s, p) => Math.Round(s.GetBoundingBox(true).Center.Y - p.GetBoundingBox(true).Center.Y, 6)));
         }
 
         [Fact]

@@ -85,7 +85,8 @@ namespace Rhino.Geometry
 
         public bool TryGetPlane(out Plane plane) => TryGetPlane(out plane, RhinoMath.ZeroTolerance);
 
-        // A plane through the surface when all its points lie within tolerance of one.
+        // A plane through the surface when all its points lie within tolerance of one, its normal on the side of
+        // the surface's normal at the middle of the domain.
         public bool TryGetPlane(out Plane plane, double tolerance)
         {
             Point3d[] pts = Samples.Cast<Point3d>().ToArray();
@@ -94,6 +95,8 @@ namespace Rhino.Geometry
                 plane = Plane.Unset;
                 return false;
             }
+            if (plane.Normal * NormalAt(Domain(0).ParameterAt(0.5), Domain(1).ParameterAt(0.5)) < 0)
+                plane = new Plane(plane.Origin, plane.XAxis, -plane.YAxis);
             return true;
         }
 
