@@ -82,7 +82,7 @@ namespace CncPath.Tests
         [Fact]
         public void ProjectTrimSplitsTheFaceInsideAndOutsideTheProjectedCurve()
         {
-            var circle = new ArcCurve(new Circle(new Point3d(50, 50, 10), 20));
+            var circle = new Circle(new Point3d(50, 50, 10), 20);
             var pieces = Gh.Values<Brep>(Gh.Solve("ProjectTrim", ("Targets", new object[] { Square(100, 100) }), ("Cutters", new object[] { circle })), "Trimmed");
 
             Assert.Equal(2, pieces.Count);

@@ -73,15 +73,18 @@ namespace CncPath.Tests
         public void SmartContourCutsClosedLoopsAtEachHeightIntoTheInputBranches()
         {
             var contour = Gh.Create("SmartContour", out Host host);
-            SetTree(contour, "Geo", Box(0, 0, 0, 10, 6, 5), Sphere(new Point3d(20, 0, 3), 3));
+            SetTree(contour, "Geo", Box(0, 0, 0, 10, 6, 5), Sphere(new Point3d(20, 0, 3), 3), new Box(Plane.WorldXY, new Interval(0, 10), new Interval(0, 6), new Interval(0, 5)));
             Host.Set(contour, "Distance", 2.0);
             host.Solve(contour);
 
             var tree = contour.Params.Output[0].VolatileData;
-            Assert.Equal(new[] { "{0}", "{1}" }, tree.Paths.Select(p => p.ToString()));
-            var boxLoops = tree.get_Branch(new GH_Path(0)).Select(g => { g.CastTo(out Curve c); return c; }).ToList();
-            Assert.Equal(new[] { 0.0, 2, 4 }, boxLoops.Select(c => Math.Round(c.PointAtStart.Z, 9)).OrderBy(z => z));
-            Assert.All(boxLoops, c => Assert.True(c.IsClosed && Math.Abs(c.GetLength() - 32) < 1e-9 && Math.Abs(Gh.Area(c) - 60) < 1e-9));
+            Assert.Equal(new[] { "{0}", "{1}", "{2}" }, tree.Paths.Select(p => p.ToString()));
+            foreach (int b in new[] { 0, 2 })
+            {
+                var boxLoops = tree.get_Branch(new GH_Path(b)).Select(g => { g.CastTo(out Curve c); return c; }).ToList();
+                Assert.Equal(new[] { 0.0, 2, 4 }, boxLoops.Select(c => Math.Round(c.PointAtStart.Z, 9)).OrderBy(z => z));
+                Assert.All(boxLoops, c => Assert.True(c.IsClosed && Math.Abs(c.GetLength() - 32) < 1e-9 && Math.Abs(Gh.Area(c) - 60) < 1e-9));
+            }
             var sphereLoops = tree.get_Branch(new GH_Path(1)).Select(g => { g.CastTo(out Curve c); return c; }).ToList();
             Assert.Equal(new[] { 2.0, 4 }, sphereLoops.Select(c => Math.Round(c.PointAtStart.Z, 9)).OrderBy(z => z));
             Assert.All(sphereLoops, c => Assert.True(c.IsClosed));

@@ -106,7 +106,7 @@ namespace Grasshopper.Kernel.Parameters
             if (goo == null && data != null)
             {
                 goo = data is Curve ? new GH_Curve() : data is Brep ? new GH_Brep() : data is Mesh ? new GH_Mesh() : data is Surface ? new GH_Surface()
-                    : data is Point3d ? new GH_Point() : data is Vector3d ? new GH_Vector() : data is Line ? new GH_Line()
+                    : data is Point3d ? new GH_Point() : data is Vector3d ? new GH_Vector() : data is Line ? new GH_Line() : data is Box ? new GH_Box()
                     : data is string ? new GH_String() : data is double ? new GH_Number() : data is int ? new GH_Integer()
                     : data is bool ? new GH_Boolean() : (IGH_Goo)new GH_ObjectWrapper();
                 goo.CastFrom(data);

@@ -4,11 +4,29 @@ using Rhino.Geometry;
 
 namespace Grasshopper.Kernel.Types
 {
+    // Also takes a circle, arc, line, polyline or rectangle as that curve, as Grasshopper casts them.
     public class GH_Curve : GH_Goo<Curve>
     {
         public override bool IsValid => Value != null && Value.IsValid;
 
         public override string TypeName => "Curve";
+
+        public override bool CastFrom(object source)
+        {
+            if (source is IGH_Goo goo)
+                source = goo.ScriptVariable();
+            Value = source switch
+            {
+                Curve curve => curve,
+                Circle circle => new ArcCurve(circle),
+                Arc arc => new ArcCurve(arc),
+                Line line => new LineCurve(line),
+                Polyline polyline => new PolylineCurve(polyline),
+                Rectangle3d rectangle => rectangle.ToNurbsCurve(),
+                _ => null
+            };
+            return Value != null;
+        }
     }
 
     public class GH_Point : GH_Goo<Point3d>
@@ -37,9 +55,18 @@ namespace Grasshopper.Kernel.Types
         public override string TypeName => "Vector";
     }
 
+    // Also takes a box as its Brep.
     public class GH_Brep : GH_Goo<Brep>
     {
         public override string TypeName => "Brep";
+
+        public override bool CastFrom(object source)
+        {
+            if (source is IGH_Goo goo)
+                source = goo.ScriptVariable();
+            Value = source is Box box ? box.ToBrep() : source as Brep;
+            return Value != null;
+        }
     }
 
     public class GH_Mesh : GH_Goo<Mesh>
@@ -73,9 +100,20 @@ namespace Grasshopper.Kernel.Types
         public override string TypeName => "Circle";
     }
 
+    // Casts to its Brep.
     public class GH_Box : GH_Goo<Box>
     {
         public override string TypeName => "Box";
+
+        public override bool CastTo<Q>(out Q target)
+        {
+            if (typeof(Q) == typeof(Brep) || typeof(Q) == typeof(GeometryBase))
+            {
+                target = (Q)(object)Value.ToBrep();
+                return true;
+            }
+            return base.CastTo(out target);
+        }
     }
 
     public class GH_Surface : GH_Goo<Surface>
