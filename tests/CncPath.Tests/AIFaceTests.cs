@@ -73,6 +73,14 @@ namespace CncPath.Tests
             var first = Ends(Gh.Values<Mesh>(Face(across), "HeightMesh").Single());
             var second = Ends(Gh.Values<Mesh>(Face(down), "HeightMesh").Single());
             Assert.True(Math.Abs(second.Right - second.Left) < 1, $"{second.Left} {second.Right} after {first.Left} {first.Right}");
+
+            using (Bitmap a = Ramp(true), b = Ramp(false))
+            {
+                Face(a);
+                var (left, right) = Ends(Gh.Values<Mesh>(Face(b), "HeightMesh").Single());
+                Assert.True(Math.Abs(right - left) < 1, $"{left} {right}");
+                Assert.Contains("Depth: cached", Gh.Values<string>(Face(b), "Status")[0]);
+            }
         }
 
         [Fact]

@@ -840,7 +840,7 @@ namespace CncPath
 
             Bitmap bmp = imageInput as Bitmap;
             if (bmp != null)
-                return baseKey + "|B|" + bmp.Width + "x" + bmp.Height;
+                return baseKey + "|B|" + bmp.Width + "x" + bmp.Height + "|" + System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(bmp);
 
             return baseKey + "|U";
         }
