@@ -65,6 +65,11 @@ namespace CncPath.Tests
             var sideways = Soft(Gh.Rectangle(0, 0, 100, 100), ("Direction", new Vector3d(1, 0, 0)));
             Assert.All(Enumerable.Range(0, sideways.Vertices.Count).Select(sideways.Vertices.Point3dAt), p => Assert.Equal(0, p.Z, 9));
             Assert.Contains(Enumerable.Range(0, sideways.Vertices.Count).Select(sideways.Vertices.Point3dAt), p => Math.Abs(p.X - 55) < 1e-6 && Math.Abs(p.Y - 50) < 1e-6);
+
+            // The largest face by its trimmed area: a 60 x 60 square, not the L whose surface is 100 x 100.
+            var two = Brep.CreatePlanarBreps(Gh.Polygon(0, 0, 100, 0, 100, 10, 10, 10, 10, 100, 0, 100, 0, 0), 0.001)[0];
+            two.Append(Brep.CreatePlanarBreps(Gh.Rectangle(200, 0, 260, 60), 0.001)[0]);
+            Assert.Equal(200, Soft(two).GetBoundingBox(true).Min.X, 6);
         }
 
         [Fact]
@@ -148,7 +153,8 @@ namespace CncPath.Tests
         [Fact]
         public void TenonPlacesTheShapeAlongEachLineInItsBoardsPlane()
         {
-            var boards = new object[] { Flat(0, 0, 100, 40, 0, 2).ToBrep(), Flat(0, 60, 100, 100, 5, 2).ToBrep() };
+            // The second board's normal is -Z: its shapes shift to -Y.
+            var boards = new object[] { Flat(0, 0, 100, 40, 0, 2).ToBrep(), Flat(0, 100, 100, 60, 5, 2).ToBrep() };
             var lines = new object[] { new Line(new Point3d(10, 20, 0), new Point3d(90, 20, 0)), new Line(new Point3d(10, 80, 5), new Point3d(90, 80, 5)) };
             var shape = Gh.Rectangle(-2, -1, 2, 1);
             GH_Component Tenon(double shift) => Gh.Solve("Tenon", ("Surfaces", boards), ("Lines", lines), ("Shape", shape), ("Count", 3), ("Shift", shift));
@@ -163,7 +169,7 @@ namespace CncPath.Tests
             Assert.Equal(new[] { 0.0, 0, 0, 5, 5, 5 }, placed.Select(c => Math.Round(c.GetBoundingBox(true).Center.Z, 6)));
             Assert.All(placed, c => Assert.Equal(4, c.GetBoundingBox(true).Max.X - c.GetBoundingBox(true).Min.X, 6));
             var shifted = Gh.Values<Curve>(Tenon(3), "PlacedShape");
-            Assert.All(shifted.Zip(placed), p => Assert.Equal(3, Math.Abs(p.First.GetBoundingBox(true).Center.Y - p.Second.GetBoundingBox(true).Center.Y), 6));
+            Assert.Equal(new[] { 3.0, 3, 3, -3, -3, -3 }, shifted.Zip(placed, (s, p) => Math.Round(s.GetBoundingBox(true).Center.Y - p.GetBoundingBox(true).Center.Y, 6)));
         }
 
         [Fact]
