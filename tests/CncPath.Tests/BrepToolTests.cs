@@ -18,7 +18,9 @@ namespace CncPath.Tests
             return tree.Paths.SelectMany(p => tree.get_Branch(p).Select(g => (p, g.ScriptVariable()))).ToList();
         }
 
-        private static Brep Box(double size) => new Box(Plane.WorldXY, new Interval(0, size), new Interval(0, size), new Interval(0, size)).ToBrep();
+        private static Brep Box(double size) => Box(size, size, size);
+
+        private static Brep Box(double x, double y, double z) => new Box(Plane.WorldXY, new Interval(0, x), new Interval(0, y), new Interval(0, z)).ToBrep();
 
         private static Brep Square(double x, double y) => NurbsSurface.CreateFromPoints(new[]
         {
@@ -98,6 +100,12 @@ namespace CncPath.Tests
             Assert.Equal(0, box.Min.Z, 9);
             Assert.Equal(0, box.Max.Z, 9);
             Assert.Equal(600, flat.Sum(f => AreaMassProperties.Compute((Brep)f.Item).Area), 6);
+
+            // A long, narrow box: its faces are planar too.
+            var tall = Tree(Gh.Solve("PlanarUnfold", ("Geometry", Box(10, 10, 60))), "Unrolled");
+            Assert.Equal(6, tall.Count);
+            Assert.Equal(0, Box(tall.Select(f => (GeometryBase)f.Item)).Max.Z, 9);
+            Assert.Equal(2600, tall.Sum(f => AreaMassProperties.Compute((Brep)f.Item).Area), 6);
 
             var folded = Box(Tree(Gh.Solve("PlanarUnfold", ("Geometry", Box(10)), ("Factor", 0.0)), "Unrolled").Select(f => (GeometryBase)f.Item));
             Assert.Equal(10, folded.Max.Z - folded.Min.Z, 9);

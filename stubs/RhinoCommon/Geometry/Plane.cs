@@ -62,19 +62,27 @@ namespace Rhino.Geometry
                 double[] d = { p.X - c.X, p.Y - c.Y, p.Z - c.Z };
                 for (int i = 0; i < 3; i++)
                     for (int j = 0; j < 3; j++)
-                        m[i, j] -= d[i] * d[j];
+                        m[i, j] += d[i] * d[j];
             }
-            double shift = -(m[0, 0] + m[1, 1] + m[2, 2]);
-            for (int i = 0; i < 3; i++)
-                m[i, i] += shift;
-            // Power iteration on (trace I - covariance) finds the covariance's smallest eigenvector.
-            var n = new Vector3d(0.577, 0.578, 0.579);
-            for (int k = 0; k < 200; k++)
-            {
-                n = new Vector3d(m[0, 0] * n.X + m[0, 1] * n.Y + m[0, 2] * n.Z, m[1, 0] * n.X + m[1, 1] * n.Y + m[1, 2] * n.Z, m[2, 0] * n.X + m[2, 1] * n.Y + m[2, 2] * n.Z);
-                if (!n.Unitize())
-                    return PlaneFitResult.Failure;
-            }
+            // Jacobi rotations turn the covariance diagonal; the columns of v gather its eigenvectors.
+            var v = new double[,] { { 1, 0, 0 }, { 0, 1, 0 }, { 0, 0, 1 } };
+            for (int sweep = 0; sweep < 50; sweep++)
+                foreach (var (a, b) in new[] { (0, 1), (0, 2), (1, 2) })
+                {
+                    if (m[a, b] == 0)
+                        continue;
+                    double theta = (m[b, b] - m[a, a]) / (2 * m[a, b]);
+                    double t = (theta >= 0 ? 1 : -1) / (Math.Abs(theta) + Math.Sqrt(theta * theta + 1)), cos = 1 / Math.Sqrt(t * t + 1), sin = t * cos;
+                    for (int k = 0; k < 3; k++)
+                    {
+                        (m[k, a], m[k, b]) = (cos * m[k, a] - sin * m[k, b], sin * m[k, a] + cos * m[k, b]);
+                        (v[k, a], v[k, b]) = (cos * v[k, a] - sin * v[k, b], sin * v[k, a] + cos * v[k, b]);
+                    }
+                    for (int k = 0; k < 3; k++)
+                        (m[a, k], m[b, k]) = (cos * m[a, k] - sin * m[b, k], sin * m[a, k] + cos * m[b, k]);
+                }
+            int least = Enumerable.Range(0, 3).OrderBy(i => m[i, i]).First();
+            var n = new Vector3d(v[0, least], v[1, least], v[2, least]);
             if (new[] { n.X, n.Y, n.Z }.OrderByDescending(Math.Abs).First() < 0)
                 n = -n;
             var fit = new Plane(c, n);
