@@ -128,6 +128,9 @@ namespace CncPath.Tests
             var labels = Tree(angle, "AngleLabels").Select(l => ((TextEntity)l.Item).PlainText).ToList();
             Assert.Equal(12, labels.Count);
             Assert.All(labels, l => Assert.Matches(@"^\d-\d=45[.,]00$", l));
+            var tall = Tree(Gh.Solve("FaceAngle", ("Geometry", Box(10, 10, 60))), "AngleLabels").Select(l => ((TextEntity)l.Item).PlainText).ToList();
+            Assert.Equal(12, tall.Count);
+            Assert.All(tall, l => Assert.Matches(@"^\d-\d=45[.,]00$", l));
 
             var mesh = new Mesh();
             foreach (var p in new[] { new Point3d(0, 0, 0), new Point3d(10, 0, 0), new Point3d(10, 10, 0), new Point3d(0, 10, 0), new Point3d(0, 0, 10), new Point3d(10, 0, 10) })

@@ -64,15 +64,26 @@ namespace Rhino.Geometry
             return new Point3d(x, y, z);
         }
 
-        // Partial derivatives by differences of the exact evaluation, one-sided at the domain's edges.
+        // Partial derivative from the control points: the degree - 1 basis over the differences of
+        // neighbouring points, each times degree / its knot span.
         private Vector3d Derivative(double u, double v, int direction)
         {
-            Interval d = Domain(direction);
-            double t = direction == 0 ? u : v, h = 1e-6 * d.Length;
-            double t0 = Math.Max(d.T0, t - h), t1 = Math.Min(d.T1, t + h);
-            Point3d a = direction == 0 ? PointAt(t0, v) : PointAt(u, t0);
-            Point3d b = direction == 0 ? PointAt(t1, v) : PointAt(u, t1);
-            return (b - a) / (t1 - t0);
+            Interval du = Domain(0), dv = Domain(1);
+            u = Math.Max(du.T0, Math.Min(du.T1, u));
+            v = Math.Max(dv.T0, Math.Min(dv.T1, v));
+            int pu = DegreeU - 1 + direction, pv = DegreeV - direction;
+            int su = NurbsCurve.FindSpan(KnotsU, DegreeU, CountU, u), sv = NurbsCurve.FindSpan(KnotsV, DegreeV, CountV, v);
+            double[] nu = NurbsCurve.BasisFunctions(su, u, pu, KnotsU), nv = NurbsCurve.BasisFunctions(sv, v, pv, KnotsV);
+            Vector3d sum = Vector3d.Zero;
+            for (int a = 0; a <= pu; a++)
+                for (int b = 0; b <= pv; b++)
+                {
+                    int i = su - pu + a, j = sv - pv + b;
+                    sum += direction == 0
+                        ? (Grid[i, j] - Grid[i - 1, j]) * (nu[a] * nv[b] * DegreeU / (KnotsU[i + DegreeU] - KnotsU[i]))
+                        : (Grid[i, j] - Grid[i, j - 1]) * (nu[a] * nv[b] * DegreeV / (KnotsV[j + DegreeV] - KnotsV[j]));
+                }
+            return sum;
         }
 
         // Du x Dv, unitized.
