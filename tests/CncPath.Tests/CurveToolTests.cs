@@ -67,6 +67,10 @@ namespace CncPath.Tests
             var centroid = AreaMassProperties.Compute(curves[0]).Centroid;
             Assert.Equal(5, centroid.X, 9);
             Assert.Equal(2.5, centroid.Y, 9);
+
+            // A NURBS circle of radius 50 measures its 100 pi within the model tolerance.
+            var circle = Gh.Solve("ScaleLength", ("Curves", new object[] { new Circle(Point3d.Origin, 50).ToNurbsCurve() }), ("TargetLengths", new object[] { 100 * Math.PI }));
+            Assert.Equal(1, Gh.Values<double>(circle, "ScaleFactors")[0], 5);
         }
 
         [Fact]

@@ -87,15 +87,27 @@ namespace Rhino.Geometry
             return new Point3d(x / weight, y / weight, z / weight);
         }
 
+        // Each span in 4 x degree even steps (one at degree 1), each step cut in ceil(sqrt(b / 8e-4)) equal pieces: b, the
+        // larger second difference at its ends (carried on linearly at the span's ends), is about |C''| h^2, so that
+        // each piece's chord lies within 1e-4 of the curve.
         internal override IEnumerable<double> SampleParameters()
         {
-            int perSpan = degree == 1 ? 1 : 12 * degree;
+            int steps = degree == 1 ? 1 : 4 * degree;
             Interval d = Domain;
             var spans = knots.Where(k => k >= d.T0 && k <= d.T1).Distinct().ToList();
             yield return spans[0];
             for (int s = 1; s < spans.Count; s++)
-                for (int i = 1; i <= perSpan; i++)
-                    yield return spans[s - 1] + (spans[s] - spans[s - 1]) * i / perSpan;
+            {
+                double[] t = Enumerable.Range(0, steps + 1).Select(i => spans[s - 1] + (spans[s] - spans[s - 1]) * i / steps).ToArray();
+                Point3d[] p = degree == 1 ? null : t.Select(PointAt).ToArray();
+                double Bend(int i) => i < 1 ? 2 * Bend(1) - Bend(2) : i >= steps ? 2 * Bend(steps - 1) - Bend(steps - 2) : ((p[i - 1] - p[i]) + (p[i + 1] - p[i])).Length;
+                for (int i = 1; i <= steps; i++)
+                {
+                    int n = degree == 1 ? 1 : Math.Max(1, Math.Min(1024, (int)Math.Ceiling(Math.Sqrt(Math.Max(Bend(i - 1), Bend(i)) / 8e-4))));
+                    for (int k = 1; k <= n; k++)
+                        yield return k == n ? t[i] : t[i - 1] + (t[i] - t[i - 1]) * k / n;
+                }
+            }
         }
 
         internal override Interval SmoothSpanAt(double t)

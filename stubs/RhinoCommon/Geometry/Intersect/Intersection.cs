@@ -109,7 +109,7 @@ namespace Rhino.Geometry.Intersect
                         found.Add(new IntersectionEvent { PointA = pa, PointB = pb, ParameterA = ParamA(s), ParameterB = ParamB(t) });
                 }
             }
-            return new CurveIntersections(Merge(found, curveA, tolerance));
+            return new CurveIntersections(Merge(found, curveA, curveB, tolerance));
         }
 
         // With the line taken as infinite (reaching past the curve both ways).
@@ -171,8 +171,9 @@ namespace Rhino.Geometry.Intersect
         }
 
         // Ordered along A; a crossing found twice (at a shared vertex) or inside an overlap is kept once,
-        // and overlaps that touch become one.
-        private static List<IntersectionEvent> Merge(List<IntersectionEvent> found, Curve curveA, double tolerance)
+        // and overlaps that touch become one. Points along one stretch where A stays within tolerance of B
+        // (a tangent touch) are one event, at the closest of them.
+        private static List<IntersectionEvent> Merge(List<IntersectionEvent> found, Curve curveA, Curve curveB, double tolerance)
         {
             var result = new List<IntersectionEvent>();
             foreach (IntersectionEvent e in found.OrderBy(e => e.ParameterA).ThenBy(e => e.IsOverlap ? 0 : 1))
@@ -187,7 +188,7 @@ namespace Rhino.Geometry.Intersect
                     continue;
                 }
                 Point3d lastEnd = last.IsOverlap ? curveA.PointAt(last.OverlapA.T1) : last.PointA;
-                if (lastEnd.DistanceTo(e.PointA) > tolerance)
+                if (lastEnd.DistanceTo(e.PointA) > tolerance && !(e.IsPoint && last.IsPoint && Touch(curveA, curveB, last.ParameterA, e.ParameterA, tolerance)))
                 {
                     result.Add(e);
                     continue;
@@ -197,12 +198,30 @@ namespace Rhino.Geometry.Intersect
                     last.OverlapA = new Interval(last.OverlapA.T0, Math.Max(last.OverlapA.T1, e.OverlapA.T1));
                     last.OverlapB = new Interval(Math.Min(last.OverlapB.Min, e.OverlapB.Min), Math.Max(last.OverlapB.Max, e.OverlapB.Max));
                 }
-                else if (e.IsOverlap)
+                else if (e.IsOverlap || (e.IsPoint && last.IsPoint && Closer(e, last)))
                 {
                     result[result.Count - 1] = e;
                 }
             }
+            // On a closed A, a touch that runs over the seam.
+            IntersectionEvent first = result.FirstOrDefault(), end = result.LastOrDefault();
+            if (curveA.IsClosed && result.Count > 1 && first.IsPoint && end.IsPoint && Touch(curveA, curveB, end.ParameterA, first.ParameterA + curveA.Domain.Length, tolerance))
+            {
+                if (Closer(end, first))
+                    result[0] = end;
+                result.RemoveAt(result.Count - 1);
+            }
             return result;
+        }
+
+        private static bool Closer(IntersectionEvent a, IntersectionEvent b) => a.PointA.DistanceTo(a.PointB) < b.PointA.DistanceTo(b.PointB);
+
+        // Whether A halfway between the two parameters (taken round the seam of a closed A) lies within tolerance of B.
+        private static bool Touch(Curve curveA, Curve curveB, double t0, double t1, double tolerance)
+        {
+            double t = (t0 + t1) / 2;
+            Point3d middle = curveA.PointAt(t > curveA.Domain.T1 ? t - curveA.Domain.Length : t);
+            return curveB.ClosestPoint(middle, out t) && middle.DistanceTo(curveB.PointAt(t)) <= tolerance;
         }
     }
 }
