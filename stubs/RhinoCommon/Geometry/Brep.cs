@@ -567,7 +567,8 @@ namespace Rhino.Geometry
             return new[] { new Brep(new BrepFace(plane, new PathsD { Planar.ToPath(inputLoop, plane) })) };
         }
 
-        // Ruled between consecutive curves, each taken as its fine polyline (resampled to a common count).
+        // Ruled between consecutive curves, each taken as its fine polyline. Polylines of other counts get a
+        // column at each one's points (by length along it), their points and points on the polyline between them.
         public static Brep[] CreateFromLoft(IEnumerable<Curve> curves, Point3d start, Point3d end, LoftType loftType, bool closed)
         {
             var sections = curves.Where(c => c != null).ToList();
@@ -579,10 +580,23 @@ namespace Rhino.Geometry
                 kinks = Enumerable.Range(0, rows[0].Length).Select(i => sections.Max(c => c.KinkAt(c.Sample.T[i]))).ToArray();
             else
             {
-                int n = rows.Max(r => r.Length) - 1;
-                rows = sections.Select(c => c.DivideByCount(n, true, out Point3d[] p) == null ? null : c.IsClosed ? p.Append(p[0]).ToArray() : p).ToList();
-                if (rows.Any(r => r == null || r.Length != n + 1))
+                if (sections.Any(c => !c.IsValid))
                     return null;
+                var at = sections.Select(c => c.Sample.S.Select(x => x / c.Sample.S[c.Sample.S.Length - 1]).ToArray()).ToList();
+                var columns = new List<double>();
+                foreach (double f in at.SelectMany(a => a).OrderBy(f => f))
+                    if (columns.Count == 0 || f - columns[columns.Count - 1] > 1e-9)
+                        columns.Add(f);
+                rows = sections.Select((c, k) => columns.Select(f =>
+                {
+                    int i = Array.BinarySearch(at[k], f);
+                    i = i >= 0 ? i : Math.Min(~i, at[k].Length - 1);
+                    if (i == 0 || at[k][i] - f <= 1e-9)
+                        return c.SamplePoints[i];
+                    if (f - at[k][i - 1] <= 1e-9)
+                        return c.SamplePoints[i - 1];
+                    return c.SamplePoints[i - 1] + (c.SamplePoints[i] - c.SamplePoints[i - 1]) * ((f - at[k][i - 1]) / (at[k][i] - at[k][i - 1]));
+                }).ToArray()).ToList();
             }
             if (closed)
                 rows.Add(rows[0]);

@@ -10,7 +10,8 @@ namespace Rhino.Geometry
     {
         private static (double, double, double) Key(Point3d p) => (p.X, p.Y, p.Z);
 
-        // Edges that one triangle alone uses, vertices matched by position.
+        // Edges that one triangle alone uses, vertices matched by position; two that meet in one straight line
+        // become one, so that a border with extra points on it matches the same border without them.
         public static List<Line> NakedEdges(List<Point3d[]> triangles)
         {
             var count = new Dictionary<((double, double, double), (double, double, double)), Line>();
@@ -29,7 +30,30 @@ namespace Rhino.Geometry
                     count[key] = new Line(a, b);
                 }
             }
-            return uses.Where(u => u.Value == 1).Select(u => count[u.Key]).ToList();
+            var naked = uses.Where(u => u.Value == 1).Select(u => count[u.Key]).ToList();
+            var at = new Dictionary<(double, double, double), List<int>>();
+            for (int i = 0; i < naked.Count; i++)
+                foreach (Point3d p in new[] { naked[i].From, naked[i].To })
+                {
+                    if (!at.TryGetValue(Key(p), out var list))
+                        at[Key(p)] = list = new List<int>();
+                    list.Add(i);
+                }
+            var gone = new bool[naked.Count];
+            foreach (var (point, list) in at.Select(kv => (kv.Key, kv.Value)).Where(kv => kv.Value.Count == 2).ToList())
+            {
+                int i = list[0], j = list[1];
+                bool fromM = Key(naked[i].From) == point;
+                Point3d m = fromM ? naked[i].From : naked[i].To, a = fromM ? naked[i].To : naked[i].From;
+                Point3d b = Key(naked[j].From) == point ? naked[j].To : naked[j].From;
+                if (i == j || Vector3d.CrossProduct(m - a, b - a).Length > 1e-10 * (b - a).Length || (m - a) * (b - m) <= 0)
+                    continue;
+                naked[i] = fromM ? new Line(b, a) : new Line(a, b);
+                gone[j] = true;
+                var atB = at[Key(b)];
+                atB[atB.IndexOf(j)] = i;
+            }
+            return naked.Where((e, i) => !gone[i]).ToList();
         }
 
         // The plane's cut through the triangles, chained into polylines. A triangle in the plane gives its
