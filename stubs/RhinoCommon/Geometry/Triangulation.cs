@@ -31,14 +31,7 @@ namespace Rhino.Geometry
                 }
             }
             var naked = uses.Where(u => u.Value == 1).Select(u => count[u.Key]).ToList();
-            var at = new Dictionary<(double, double, double), List<int>>();
-            for (int i = 0; i < naked.Count; i++)
-                foreach (Point3d p in new[] { naked[i].From, naked[i].To })
-                {
-                    if (!at.TryGetValue(Key(p), out var list))
-                        at[Key(p)] = list = new List<int>();
-                    list.Add(i);
-                }
+            var at = Ends(naked);
             var gone = new bool[naked.Count];
             foreach (var (point, list) in at.Select(kv => (kv.Key, kv.Value)).Where(kv => kv.Value.Count == 2).ToList())
             {
@@ -128,7 +121,8 @@ namespace Rhino.Geometry
             return a + (b - a) * (da / (da - db));
         }
 
-        public static List<Polyline> Chain(List<Line> segments, double tolerance)
+        // The segments at each end point, matched by position.
+        private static Dictionary<(double, double, double), List<int>> Ends(List<Line> segments)
         {
             var at = new Dictionary<(double, double, double), List<int>>();
             for (int i = 0; i < segments.Count; i++)
@@ -138,6 +132,12 @@ namespace Rhino.Geometry
                         at[Key(p)] = list = new List<int>();
                     list.Add(i);
                 }
+            return at;
+        }
+
+        public static List<Polyline> Chain(List<Line> segments, double tolerance)
+        {
+            var at = Ends(segments);
             var used = new bool[segments.Count];
             var chains = new List<Polyline>();
             // Open chains start at an end that one segment alone reaches; closed loops anywhere.
