@@ -390,15 +390,11 @@ namespace Rhino.Geometry
         // Closed: every edge of every face lies on the edge of another face (or of its own, across a seam).
         public bool IsSolid => IsValid && NakedEdges(RhinoDoc.ActiveDoc.ModelAbsoluteTolerance).Count == 0;
 
-        internal List<Line> NakedEdges(double tolerance)
-        {
-            var edges = FaceList.SelectMany(f => Triangulation.NakedEdges(f.Triangles)).ToList();
-            var count = new Dictionary<(long, long, long, long, long, long), int>();
-            var keys = edges.Select(e => EdgeKey(e, tolerance)).ToList();
-            foreach (var k in keys)
-                count[k] = count.TryGetValue(k, out int n) ? n + 1 : 1;
-            return edges.Where((e, i) => count[keys[i]] == 1).ToList();
-        }
+        internal List<Line> NakedEdges(double tolerance) => Borders(tolerance).Where(g => g.Count() == 1).Select(g => g.First().Line).ToList();
+
+        // Each face's border segments, with the face, grouped where they run between the same points within tolerance.
+        internal IEnumerable<IGrouping<(long, long, long, long, long, long), (int Face, Line Line)>> Borders(double tolerance) =>
+            FaceList.SelectMany((f, i) => Triangulation.NakedEdges(f.Triangles).Select(e => (Face: i, Line: e))).GroupBy(u => EdgeKey(u.Line, tolerance));
 
         private static (long, long, long, long, long, long) EdgeKey(Line e, double tolerance)
         {
@@ -420,8 +416,7 @@ namespace Rhino.Geometry
             if (nakedOnly)
                 return DuplicateNakedEdgeCurves(true, true);
             double tolerance = RhinoDoc.ActiveDoc.ModelAbsoluteTolerance;
-            var edges = FaceList.SelectMany(f => Triangulation.NakedEdges(f.Triangles)).GroupBy(e => EdgeKey(e, tolerance)).Select(g => g.First()).ToList();
-            return Triangulation.Chain(edges, tolerance).Select(p => (Curve)new PolylineCurve(p)).ToArray();
+            return Triangulation.Chain(Borders(tolerance).Select(g => g.First().Line).ToList(), tolerance).Select(p => (Curve)new PolylineCurve(p)).ToArray();
         }
 
         // One planar face per mesh face.

@@ -99,7 +99,7 @@ namespace Rhino.Geometry
         internal Brep Orient(double tolerance)
         {
             var next = FaceList.Select(f => new List<(int Face, bool Same)>()).ToList();
-            foreach (var edge in FaceList.SelectMany((f, i) => Triangulation.NakedEdges(f.Triangles).Select(e => (Face: i, Line: e))).GroupBy(u => EdgeKey(u.Line, tolerance)))
+            foreach (var edge in Borders(tolerance))
                 foreach (var a in edge)
                     foreach (var b in edge.Where(b => b.Face != a.Face))
                         next[a.Face].Add((b.Face, a.Line.From.DistanceTo(b.Line.From) < a.Line.From.DistanceTo(b.Line.To)));
