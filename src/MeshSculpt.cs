@@ -149,7 +149,7 @@ namespace CncPath
             if (view != null && view.ScreenRectangle.Contains(mousePoint))
                 return view;
 
-            return view;
+            return null;
         }
 
         private Ray3d BuildRay(RhinoView view, Line inputFrustumLine)

@@ -459,7 +459,7 @@ namespace CncPath
             else
             {
                 double t = (b - 0.5) / 0.5;
-                scale = 1.0 + t * 1.0; // up to 2x => wider
+                scale = 1.0 + t * 1.0; // up to 2 => pushed toward the ends
             }
 
             if (scale < 0.0) scale = 0.0;
@@ -470,7 +470,7 @@ namespace CncPath
             for (int i = 0; i < count; i++)
             {
                 double f = i / den; // 0..1
-                double v = 0.5 + (f - 0.5) * scale;
+                double v = scale <= 1.0 ? 0.5 + (f - 0.5) * scale : 0.5 + 0.5 * Math.Sign(f - 0.5) * Math.Pow(Math.Abs(2.0 * f - 1.0), 1.0 / scale);
 
                 if (v < 0.0) v = 0.0;
                 if (v > 1.0) v = 1.0;

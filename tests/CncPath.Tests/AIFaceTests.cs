@@ -33,10 +33,10 @@ namespace CncPath.Tests
             return face;
         }
 
-        // Heights at the left and right ends of the middle row (the mesh runs down from the rectangle's plane origin).
+        // Heights at the left and right ends of the middle row (the mesh runs down from the rectangle's top edge).
         private static (double Left, double Right) Ends(Mesh mesh)
         {
-            var points = Enumerable.Range(0, mesh.Vertices.Count).Select(mesh.Vertices.Point3dAt).Where(p => Math.Abs(p.Y + 30) < 0.2).ToList();
+            var points = Enumerable.Range(0, mesh.Vertices.Count).Select(mesh.Vertices.Point3dAt).Where(p => Math.Abs(p.Y - 30) < 0.2).ToList();
             return (points.OrderBy(p => p.X).First().Z, points.OrderBy(p => p.X).Last().Z);
         }
 
@@ -53,7 +53,7 @@ namespace CncPath.Tests
                     Assert.StartsWith("OK", Gh.Values<string>(face, "Status")[0]);
                     var mesh = Gh.Values<Mesh>(face, "HeightMesh").Single();
                     var box = mesh.GetBoundingBox(true);
-                    Assert.Equal(new[] { 0.0, -60, 100, 0 }, new[] { box.Min.X, box.Min.Y, box.Max.X, box.Max.Y }.Select(v => Math.Round(v, 6)));
+                    Assert.Equal(new[] { 0.0, 0, 100, 60 }, new[] { box.Min.X, box.Min.Y, box.Max.X, box.Max.Y }.Select(v => Math.Round(v, 6)));
                     var (left, right) = Ends(mesh);
                     Assert.True(Math.Abs(right - left) > 6, $"{left} {right}");
                     Assert.NotNull(Gh.Out(face, "PreviewMaterial").Single());

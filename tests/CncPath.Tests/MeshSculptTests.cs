@@ -20,12 +20,12 @@ namespace CncPath.Tests
 
         private const int Alt = 0x12, Ctrl = 0x11;
 
-        private static Mesh Grid()
+        private static Mesh Grid(double step = 5)
         {
             var mesh = new Mesh();
             for (int j = 0; j <= 20; j++)
                 for (int i = 0; i <= 20; i++)
-                    mesh.Vertices.Add(new Point3d(i * 5, j * 5, 0));
+                    mesh.Vertices.Add(new Point3d(i * step, j * step, 0));
             for (int j = 0; j < 20; j++)
                 for (int i = 0; i < 20; i++)
                     mesh.Faces.AddFace(j * 21 + i, j * 21 + i + 1, (j + 1) * 21 + i + 1, (j + 1) * 21 + i);
@@ -88,6 +88,32 @@ namespace CncPath.Tests
             {
                 StandInSetKeyState(Alt, 0);
                 StandInSetKeyState(Ctrl, 0);
+                Host.Set(sculpt, "Run", false);
+                host.Solve(sculpt);
+            }
+        }
+
+        [Fact]
+        public void MeshSculptLeavesTheMeshAloneWhileTheCursorIsOffTheView()
+        {
+            var sculpt = Gh.Create("MeshSculpt", out Host host);
+            Host.Set(sculpt, "MeshIn", Grid(50));
+            Host.Set(sculpt, "Reset", true);
+            host.Solve(sculpt);
+            Host.Set(sculpt, "Reset", false);
+            try
+            {
+                // Pixel (900, 550) is right of the 800 pixel wide view, over world (900, 50) on this 1000 wide mesh.
+                SetCursorPos(900, 550);
+                StandInSetKeyState(Alt, 1);
+                Host.Set(sculpt, "Run", true);
+                host.Solve(sculpt);
+                Tick();
+                Assert.Equal(0, HeightAt(sculpt, 900, 50), 9);
+            }
+            finally
+            {
+                StandInSetKeyState(Alt, 0);
                 Host.Set(sculpt, "Run", false);
                 host.Solve(sculpt);
             }

@@ -202,7 +202,7 @@ namespace CncPath.Tests
             Assert.Equal(100, mesh.Faces.Count);
             Assert.Equal(0, mesh.Vertices.Point3dAt(0).Z, 9);
             Assert.Equal(5, mesh.Vertices.Point3dAt(10).Z, 9);
-            Assert.Equal(new[] { -20.0, -10, 0, 20, 10, 5 }, Corners(mesh.GetBoundingBox(true)));
+            Assert.Equal(new[] { 0.0, 0, 0, 40, 20, 5 }, Corners(mesh.GetBoundingBox(true)));
             var inverted = Relief(true);
             Assert.Equal(5, inverted.Vertices.Point3dAt(0).Z, 9);
             Assert.Equal(0, inverted.Vertices.Point3dAt(10).Z, 9);

@@ -170,6 +170,10 @@ namespace CncPath.Tests
             Assert.All(placed, c => Assert.Equal(4, c.GetBoundingBox(true).Max.X - c.GetBoundingBox(true).Min.X, 6));
             var shifted = Gh.Values<Curve>(Tenon(3), "PlacedShape");
             Assert.Equal(new[] { 3.0, 3, 3, -3, -3, -3 }, shifted.Zip(placed, (s, p) => Math.Round(s.GetBoundingBox(true).Center.Y - p.GetBoundingBox(true).Center.Y, 6)));
+            var wide = Gh.Values<Curve>(Gh.Solve("Tenon", ("Surfaces", boards), ("Lines", lines), ("Shape", shape), ("Count", 5), ("CenterBias", 1.0)), "PlacedShape")
+                .Take(5).Select(c => Math.Round(c.GetBoundingBox(true).Center.X, 6)).ToList();
+            Assert.Equal(new[] { 10.0, 90 }, new[] { wide.Min(), wide.Max() });
+            Assert.Equal(5, wide.Distinct().Count());
         }
 
         [Fact]

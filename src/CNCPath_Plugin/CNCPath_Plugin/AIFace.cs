@@ -130,6 +130,7 @@ namespace CncPath
             double sizeX = rectangle.Width;
             double sizeY = rectangle.Height;
             Plane plane = rectangle.Plane;
+            plane.Origin = plane.PointAt(rectangle.X.Min, rectangle.Y.Max);
 
             string nativeFolder;
             string modelPath;

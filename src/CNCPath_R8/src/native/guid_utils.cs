@@ -42,7 +42,7 @@ namespace CncPath
             }
             else
             {
-                Collect(value, curves, tolerance);
+                Collect(value, curves, tolerance, false);
             }
         }
 
@@ -53,7 +53,7 @@ namespace CncPath
             return curves.Count > 0 ? curves[0] : null;
         }
 
-        private static void Collect(object value, System.Collections.Generic.List<Curve> curves, double tolerance)
+        private static void Collect(object value, System.Collections.Generic.List<Curve> curves, double tolerance, bool closedOnly = true)
         {
             if (value == null || curves == null)
             {
@@ -73,14 +73,14 @@ namespace CncPath
             {
                 foreach (var item in enumerable)
                 {
-                    Collect(item, curves, tolerance);
+                    Collect(item, curves, tolerance, closedOnly);
                 }
                 return;
             }
 
             if (obj is Curve nurbsCurve)
             {
-                AddClosedCurve(nurbsCurve, curves, tolerance);
+                AddClosedCurve(nurbsCurve, curves, tolerance, closedOnly);
                 return;
             }
 
@@ -119,7 +119,7 @@ namespace CncPath
             {
                 if (poly.IsValid)
                 {
-                    AddClosedCurve(new PolylineCurve(poly), curves, tolerance);
+                    AddClosedCurve(new PolylineCurve(poly), curves, tolerance, closedOnly);
                 }
                 return;
             }
@@ -128,7 +128,7 @@ namespace CncPath
             {
                 if (line.IsValid)
                 {
-                    AddClosedCurve(new LineCurve(line), curves, tolerance);
+                    AddClosedCurve(new LineCurve(line), curves, tolerance, closedOnly);
                 }
                 return;
             }
@@ -137,7 +137,7 @@ namespace CncPath
             {
                 if (arc.IsValid)
                 {
-                    AddClosedCurve(new ArcCurve(arc), curves, tolerance);
+                    AddClosedCurve(new ArcCurve(arc), curves, tolerance, closedOnly);
                 }
                 return;
             }
@@ -281,7 +281,7 @@ namespace CncPath
                     && curveValue != null
                     && curveValue.IsValid)
                 {
-                    AddClosedCurve(curveValue, curves, tolerance);
+                    AddClosedCurve(curveValue, curves, tolerance, closedOnly);
                     return;
                 }
 
@@ -403,7 +403,7 @@ namespace CncPath
             return obj.Geometry.Duplicate();
         }
 
-        private static void AddClosedCurve(Curve input, System.Collections.Generic.List<Curve> curves, double tolerance)
+        private static void AddClosedCurve(Curve input, System.Collections.Generic.List<Curve> curves, double tolerance, bool closedOnly = true)
         {
             if (input == null || !input.IsValid || curves == null)
             {
@@ -416,7 +416,7 @@ namespace CncPath
                 return;
             }
 
-            if (!duplicated.IsClosed)
+            if (closedOnly && !duplicated.IsClosed)
             {
                 try
                 {
@@ -428,7 +428,7 @@ namespace CncPath
                 }
             }
 
-            if (!duplicated.IsClosed)
+            if (closedOnly && !duplicated.IsClosed)
             {
                 return;
             }

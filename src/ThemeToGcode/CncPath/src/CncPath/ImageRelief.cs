@@ -159,8 +159,8 @@ namespace CncPath
                 }
             }
 
-            double originX = -0.5 * width;
-            double originY = -0.5 * height;
+            double originX = rectangle.X.Min;
+            double originY = rectangle.Y.Min;
 
             Vector3d axisX = plane.XAxis;
             Vector3d axisY = plane.YAxis;
