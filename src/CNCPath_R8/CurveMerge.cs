@@ -620,7 +620,9 @@ namespace CncPath
                 }
 
                 // Main long-run score: length first, continuity second.
-                double downstream = EstimateTrailLength(current, e, start, pathCount, tempUsed, nodes, graph, lookAhead);
+                // On a branching net the trails ahead grow exponentially, so each look-ahead takes at most this many steps.
+                int budget = 200;
+                double downstream = EstimateTrailLength(current, e, start, pathCount, tempUsed, nodes, graph, lookAhead, ref budget);
                 double score = downstream * 1000.0 + align;
 
                 if (score > bestScore)
@@ -641,14 +643,15 @@ namespace CncPath
             HashSet<string> used,
             Dictionary<string, Point3d> nodes,
             Dictionary<string, List<PathEdge>> graph,
-            int depth)
+            int depth,
+            ref int budget)
         {
             if (edge == null || edge.Used || used.Contains(edge.Key))
             {
                 return 0;
             }
 
-            if (depth <= 0)
+            if (depth <= 0 || --budget < 0)
             {
                 return edge.Length;
             }
@@ -660,7 +663,7 @@ namespace CncPath
                 return 0;
             }
 
-            HashSet<string> u2 = new HashSet<string>(used);
+            HashSet<string> u2 = used;
             u2.Add(edge.Key);
 
             double best = 0;
@@ -681,7 +684,7 @@ namespace CncPath
                         continue;
                     }
 
-                    double v = EstimateTrailLength(other, e, start, pathCount + 1, u2, nodes, graph, depth - 1);
+                    double v = EstimateTrailLength(other, e, start, pathCount + 1, u2, nodes, graph, depth - 1, ref budget);
 
                     if (v > best)
                     {
@@ -690,6 +693,7 @@ namespace CncPath
                 }
             }
 
+            u2.Remove(edge.Key);
             return edge.Length + best;
         }
 

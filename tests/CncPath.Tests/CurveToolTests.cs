@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using CncPath.Example;
 using Grasshopper.Kernel;
 using Rhino.Geometry;
@@ -27,6 +28,21 @@ namespace CncPath.Tests
             Assert.Equal(30, merged[0].Length, 6);
             Assert.Equal(3, merged[0].Count);
             Assert.Equal(2, merged[1].Length, 6);
+        }
+
+        [Fact]
+        public void CurveMergeSolvesAHoneycombNetPromptly()
+        {
+            // 5 x 5 hexagons of side 1 sharing their edges: 94 edges, 70 nodes, 48 of them junctions.
+            var cells = new List<object>();
+            for (int r = 0; r < 5; r++)
+                for (int c = 0; c < 5; c++)
+                    cells.Add(Gh.Polygon(Enumerable.Range(0, 7).SelectMany(i => new[]
+                        { 1.5 * c + Math.Cos(i * Math.PI / 3), Math.Sqrt(3) * (r + c % 2 / 2.0) + Math.Sin(i * Math.PI / 3) }).ToArray()));
+
+            var solve = Task.Run(() => Gh.Polylines(Gh.Solve("CurveMerge", ("Curves", cells)), "Merged"));
+            Assert.True(solve.Wait(TimeSpan.FromSeconds(20)));
+            Assert.Equal(94, solve.Result.Sum(p => p.Length), 6);
         }
 
         [Fact]
