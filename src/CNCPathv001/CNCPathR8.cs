@@ -127,7 +127,13 @@ namespace CncPath
                 }
             }
 
-            Mesh mesh = MeshFromPointGrid(pts, ucnt, vcnt);
+            BrepFace face = baseSurface as BrepFace;
+            bool[] outside = new bool[(ucnt - 1) * (vcnt - 1)];
+            for (int j = 0; face != null && j < vcnt - 1; j++)
+                for (int i = 0; i < ucnt - 1; i++)
+                    outside[j * (ucnt - 1) + i] = face.IsPointOnFace(0.5 * (uParams[i] + uParams[i + 1]), 0.5 * (vParams[j] + vParams[j + 1])) == PointFaceRelation.Exterior;
+
+            Mesh mesh = MeshFromPointGrid(pts, ucnt, vcnt, outside);
             return mesh;
         }
 
@@ -865,7 +871,7 @@ namespace CncPath
 
             try
             {
-                return brep.Faces[bestIndex].DuplicateSurface();
+                return brep.Faces[bestIndex];
             }
             catch
             {
@@ -957,7 +963,7 @@ namespace CncPath
             return dx * dx + dy * dy + dz * dz;
         }
 
-        private static Mesh MeshFromPointGrid(Point3d[] points, int uCount, int vCount)
+        private static Mesh MeshFromPointGrid(Point3d[] points, int uCount, int vCount, bool[] outside)
         {
             if (points == null || points.Length != uCount * vCount) return null;
 
@@ -973,6 +979,8 @@ namespace CncPath
 
                 for (int i = 0; i < uCount - 1; i++)
                 {
+                    if (outside[j * (uCount - 1) + i]) continue;
+
                     int a = row0 + i;
                     int b = row0 + i + 1;
                     int c = row1 + i + 1;

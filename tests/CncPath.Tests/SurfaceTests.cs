@@ -73,6 +73,19 @@ namespace CncPath.Tests
         }
 
         [Fact]
+        public void SoftMoveMeshesOnlyTheTrimmedShapeOfItsBase()
+        {
+            Mesh Soft(object baseGeometry) => One<Mesh>(Gh.Solve("SoftMove", ("BaseSrf", baseGeometry),
+                ("AttGeo", new object[] { new Point3d(50, 50, 0) }), ("UCount", 11), ("VCount", 11)), "OutMesh");
+
+            // Of the 10 x 10 cells over [0, 100] x [0, 100], the 75 of the L and the 80 whose centres lie in the circle.
+            var l = Soft(Gh.Polygon(0, 0, 100, 0, 100, 50, 50, 50, 50, 100, 0, 100, 0, 0));
+            Assert.Equal(75, l.Faces.Count);
+            Assert.DoesNotContain(Enumerable.Range(0, l.Vertices.Count).Select(l.Vertices.Point3dAt), p => p.X > 50.001 && p.Y > 50.001);
+            Assert.Equal(80, Soft(new ArcCurve(new Circle(new Point3d(50, 50, 0), 50))).Faces.Count);
+        }
+
+        [Fact]
         public void SoftMoveDeformsAMeshBase()
         {
             var grid = new Mesh();

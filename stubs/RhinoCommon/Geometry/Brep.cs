@@ -22,6 +22,13 @@ namespace Rhino.Geometry
         Inner = 2
     }
 
+    public enum PointFaceRelation
+    {
+        Exterior = 0,
+        Interior = 1,
+        Boundary = 2
+    }
+
     public class BrepLoop
     {
         private readonly Polyline points;
@@ -280,6 +287,27 @@ namespace Rhino.Geometry
 
         // The untrimmed surface under the face.
         public Surface DuplicateSurface() => new NurbsSurface(this);
+
+        // Where a point of the surface's domain lies: a trimmed face tells by its loops in the plane, a grid face by
+        // its domain.
+        public PointFaceRelation IsPointOnFace(double u, double v)
+        {
+            if (loops == null)
+            {
+                Interval du = Domain(0), dv = Domain(1);
+                if (u < du.Min || u > du.Max || v < dv.Min || v > dv.Max)
+                    return PointFaceRelation.Exterior;
+                return u == du.Min || u == du.Max || v == dv.Min || v == dv.Max ? PointFaceRelation.Boundary : PointFaceRelation.Interior;
+            }
+            trimPlane.ClosestParameter(PointAt(u, v), out double x, out double y);
+            var p = new PointD(x, y);
+            int precision = Planar.Precision(RhinoMath.ZeroTolerance);
+            var where = loops.Select(l => Clipper.PointInPolygon(p, l, precision)).ToList();
+            if (where.Contains(PointInPolygonResult.IsOn))
+                return PointFaceRelation.Boundary;
+            return where[0] == PointInPolygonResult.IsInside && where.Skip(1).All(w => w == PointInPolygonResult.IsOutside)
+                ? PointFaceRelation.Interior : PointFaceRelation.Exterior;
+        }
 
         // The stand-in's faces keep their surface's normal.
         public bool OrientationIsReversed => false;
