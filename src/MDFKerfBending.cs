@@ -121,6 +121,7 @@ namespace CncPath
             }
 
             Curve stripLoop = null;
+            Curve stripHole = null;
             if (baseCurve.IsClosed)
             {
                 stripLoop = baseCurve.DuplicateCurve();
@@ -129,6 +130,14 @@ namespace CncPath
                 {
                     report = "Failed to close base loop.";
                     return;
+                }
+
+                // The strip is the ring between the loop and its offset: the outer of the two less the inner.
+                stripHole = offCurve;
+                if (stripLoop.Contains(offCurve.PointAtStart, plane, tol) == PointContainment.Outside)
+                {
+                    stripHole = stripLoop;
+                    stripLoop = offCurve;
                 }
             }
             else
@@ -145,6 +154,7 @@ namespace CncPath
             if (kappaMax < 1e-9)
             {
                 slotLoops.Add(stripLoop);
+                if (stripHole != null) slotLoops.Add(stripHole);
                 SimplifyReplace(slotLoops, tol, angTol);
                 report = "Curvature near zero.";
                 return;
@@ -276,6 +286,7 @@ namespace CncPath
             if (stations.Count == 0)
             {
                 slotLoops.Add(stripLoop);
+                if (stripHole != null) slotLoops.Add(stripHole);
                 SimplifyReplace(slotLoops, tol, angTol);
                 report = "No slots generated.";
                 return;
@@ -333,7 +344,8 @@ namespace CncPath
                 }
             }
 
-            var diff = BooleanDifferenceSafe(stripLoop, slotPolys, tol);
+            var diff = stripHole == null ? BooleanDifferenceSafe(stripLoop, slotPolys, tol)
+                : Curve.CreateBooleanDifference(stripLoop, new List<Curve>(slotPolys) { stripHole }, tol);
             if (diff == null || diff.Length == 0)
             {
                 report = "Curve boolean difference failed.";

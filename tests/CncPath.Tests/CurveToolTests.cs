@@ -165,6 +165,25 @@ namespace CncPath.Tests
         }
 
         [Fact]
+        public void MdfKerfBendingCutsTheSlotsIntoTheRingOfAClosedCurve()
+        {
+            var circle = new ArcCurve(new Circle(Point3d.Origin, 100));
+            foreach (var (flip, inner, outer) in new[] { (false, 100.0, 116.0), (true, 84.0, 100.0) })
+            {
+                var loops = Gh.Values<Curve>(Kerf(circle, flip), "SlotLoops");
+                var radii = loops.SelectMany(c => { c.TryGetPolyline(out Polyline p); return p; }).Select(p => new Vector3d(p.X, p.Y, 0).Length).ToList();
+
+                // The ring's outer and inner loop, the slots notched into its offset side.
+                Assert.Equal(2, loops.Count);
+                Assert.Equal(inner, radii.Min(), 1);
+                Assert.Equal(outer, radii.Max(), 1);
+                double area = Math.Abs(Gh.Area(loops[0]) - Gh.Area(loops[1]));
+                Assert.InRange(area, Math.PI * (outer * outer - inner * inner) - 55 * 75, Math.PI * (outer * outer - inner * inner) - 55 * 25);
+            }
+            Assert.Equal(2, Gh.Out(Kerf(Gh.Rectangle(0, 0, 100, 100)), "SlotLoops").Count);
+        }
+
+        [Fact]
         public void MdfKerfBendingLeavesNoSliverOnAnSCurve()
         {
             var s = Curve.CreateInterpolatedCurve(new[] { new Point3d(0, 0, 0), new Point3d(30, 20, 0), new Point3d(60, 0, 0), new Point3d(90, -20, 0), new Point3d(120, 0, 0) }, 3);

@@ -659,6 +659,11 @@ namespace Rhino.Geometry
             return Planar.Difference(curveA, curveB, tolerance);
         }
 
+        public static Curve[] CreateBooleanDifference(Curve curveA, IEnumerable<Curve> subtractors, double tolerance)
+        {
+            return Planar.Difference(curveA, subtractors, tolerance);
+        }
+
         public static CurveBooleanRegions CreateBooleanRegions(IEnumerable<Curve> curves, Plane plane, bool combineRegions, double tolerance)
         {
             return Planar.Regions(curves.ToList(), plane, combineRegions, tolerance);

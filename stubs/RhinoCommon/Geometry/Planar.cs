@@ -111,11 +111,15 @@ namespace Rhino.Geometry
             return areas;
         }
 
-        public static Curve[] Difference(Curve a, Curve b, double tolerance)
+        public static Curve[] Difference(Curve a, Curve b, double tolerance) =>
+            b == null || !b.IsClosed ? new Curve[0] : Difference(a, new[] { b }, tolerance);
+
+        // The first curve's area less all the others' (open ones take no part).
+        public static Curve[] Difference(Curve a, IEnumerable<Curve> b, double tolerance)
         {
-            if (a == null || b == null || !a.IsClosed || !b.IsClosed || !a.TryGetPlane(out Plane plane, tolerance))
+            if (a == null || !a.IsClosed || !a.TryGetPlane(out Plane plane, tolerance))
                 return new Curve[0];
-            PolyTreeD tree = Boolean(ClipType.Difference, Paths(new[] { a }, plane), Paths(new[] { b }, plane), tolerance);
+            PolyTreeD tree = Boolean(ClipType.Difference, Paths(new[] { a }, plane), Paths(b, plane), tolerance);
             return Areas(tree).SelectMany(area => area).Where(p => !Thin(p, tolerance)).Select(p => (Curve)ToCurve(p, plane, true)).ToArray();
         }
 
