@@ -144,6 +144,16 @@ namespace CncPath
                 Curve d = c.DuplicateCurve();
                 if (d == null || !d.IsValid) continue;
 
+                // A profile drawn in an upright or tilted plane is laid into XY: its level direction along X, its up along Y.
+                Plane p;
+                if (d.TryGetPlane(out p, tol))
+                {
+                    Vector3d px = Vector3d.CrossProduct(Vector3d.ZAxis, p.ZAxis);
+                    if (Math.Abs(px.X) > tol ? px.X < 0.0 : px.Y < 0.0) px = -px;
+                    if (!px.IsTiny(tol))
+                        d.Transform(Transform.PlaneToPlane(new Plane(p.Origin, px, Vector3d.ZAxis - p.ZAxis * p.ZAxis.Z), Plane.WorldXY));
+                }
+
                 BoundingBox bb = d.GetBoundingBox(true);
                 if (!bb.IsValid) continue;
 
@@ -153,10 +163,6 @@ namespace CncPath
                 NormalizeCurveForAnchor(ref d, anchor, tol);
 
                 d.Transform(Transform.Translation(-anchor.X, -anchor.Y, -anchor.Z));
-
-                Plane p;
-                if (!d.IsPlanar(tol) && d.TryGetPlane(out p, tol))
-                    d.Transform(Transform.PlaneToPlane(p, Plane.WorldXY));
 
                 baseCurves.Add(d);
             }

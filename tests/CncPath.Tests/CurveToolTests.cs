@@ -95,6 +95,31 @@ namespace CncPath.Tests
             Assert.Equal(new[] { 2, 1 }, tree.Branches.Select(b => b.Count));
         }
 
+        [Fact]
+        public void ShapeSortCountsACurvedShapesCornersAsItsSides()
+        {
+            Curve Arc(double x0, double y0, double x1, double y1, double x2, double y2) =>
+                new ArcCurve(new Arc(new Point3d(x0, y0, 0), new Point3d(x1, y1, 0), new Point3d(x2, y2, 0)));
+            double r = 2 - Math.Sqrt(2);
+            Curve rounded = Curve.JoinCurves(new[]
+            {
+                Gh.Polygon(2, 0, 8, 0), Arc(8, 0, 10 - r, r, 10, 2), Gh.Polygon(10, 2, 10, 4), Arc(10, 4, 10 - r, 6 - r, 8, 6),
+                Gh.Polygon(8, 6, 2, 6), Arc(2, 6, r, 6 - r, 0, 4), Gh.Polygon(0, 4, 0, 2), Arc(0, 2, r, r, 2, 0),
+            }, 1e-9)[0];
+            Curve arcTriangle = Curve.JoinCurves(new[] { Arc(0, 0, 5, -1, 10, 0), Arc(10, 0, 8, 5, 5, 8), Arc(5, 8, 2, 5, 0, 0) }, 1e-9)[0];
+            // A closed cubic whose control points are stacked three deep at each corner.
+            var kinkedTriangle = NurbsCurve.Create(true, 3, new[] { new Point3d(0, 0, 0), new Point3d(10, 0, 0), new Point3d(5, 8, 0) }.SelectMany(p => Enumerable.Repeat(p, 3)));
+            var ellipse = new Ellipse { Plane = Plane.WorldXY, Radius1 = 30, Radius2 = 10 }.ToNurbsCurve();
+
+            var sort = Gh.Solve("ShapeSort", ("Curves", new object[] { rounded, ellipse, arcTriangle, kinkedTriangle, Gh.Polygon(20, 0, 24, 0, 22, 3, 20, 0) }));
+
+            Assert.Empty(Gh.Out(sort, "Circular"));
+            Assert.Empty(Gh.Out(sort, "Quadrilateral"));
+            var tree = sort.Params.Output[2].VolatileData;
+            Assert.Equal(new[] { "{0}" }, tree.Paths.Select(p => p.ToString()));
+            Assert.Equal(3, tree.Branches[0].Count);
+        }
+
         private static object[] Profiles() => new object[] { Gh.Polygon(0, 0, 5, 10, 10, 0), Gh.Polygon(0, 0, 5, 20, 10, 0) };
 
         [Fact]
@@ -128,6 +153,30 @@ namespace CncPath.Tests
             Assert.All(markers, m => Assert.InRange(m.To.Z - m.From.Z, 9.9, 20.1));
             var angles = markers.Select(m => Math.Atan2(m.From.Y, m.From.X)).OrderBy(a => a).ToList();
             Assert.All(angles.Zip(angles.Skip(1), (a, b) => b - a), gap => Assert.Equal(2 * Math.PI / markers.Count, gap, 3));
+        }
+
+        [Fact]
+        public void ProfileDriveLaysUprightProfilesDownAsIfDrawnFlat()
+        {
+            Curve rail = Gh.Polygon(0, 0, 100, 0);
+            List<Curve> Sections(object[] profiles) => Gh.Values<Curve>(Gh.Solve("ProfileDrive", ("ProfileCurves", profiles), ("RailCurve", rail)), "Sections");
+            // Drawn in the front (World ZX) or right (World YZ) view, away from the origin: profile X along X or Y, up along Z.
+            object[] Upright(object[] profiles, Vector3d x) => profiles.Select(p =>
+            {
+                var c = ((Curve)p).DuplicateCurve();
+                c.Transform(Transform.PlaneToPlane(Plane.WorldXY, new Plane(new Point3d(20, 30, 5), x, Vector3d.ZAxis)));
+                return (object)c;
+            }).ToArray();
+
+            object[] closed = { Gh.Polygon(0, 0, 10, 0, 5, 8, 0, 0), Gh.Rectangle(0, 0, 10, 5) };
+            foreach (var (profiles, x) in new[] { (Profiles(), Vector3d.XAxis), (closed, Vector3d.YAxis) })
+            {
+                var flat = Sections(profiles);
+                var upright = Sections(Upright(profiles, x));
+                Assert.Equal(flat.Count, upright.Count);
+                Assert.All(flat.Zip(upright), p => Assert.All(new[] { 0, 0.2, 0.5, 0.7 },
+                    f => Assert.Equal(0, p.First.PointAtNormalizedLength(f).DistanceTo(p.Second.PointAtNormalizedLength(f)), 6)));
+            }
         }
 
         private static GH_Component Kerf(Curve curve, bool flip = false) =>

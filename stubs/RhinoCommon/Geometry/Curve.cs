@@ -134,6 +134,35 @@ namespace Rhino.Geometry
             return Vector3d.VectorAngle(TangentAt(t - 2 * h), TangentAt(t));
         }
 
+        // The corner strictly between t0 and t1 that is nearest t0: a parameter of the fine polyline (which holds every knot,
+        // vertex and segment end) where the direction of travel turns by more than Rhino's default 1 degree. The locus
+        // kind also reports t1 at an end of a closed curve that turns so over its seam. t is unset where none is found.
+        public bool GetNextDiscontinuity(Continuity continuityType, double t0, double t1, out double t)
+        {
+            Interval d = Domain;
+            double angle = RhinoMath.ToRadians(1.0), lo = Math.Min(t0, t1), hi = Math.Max(t0, t1);
+            // The travel into x (side -1) or out of it (side 1); where the curve stands still there (stacked control
+            // points), the step widens until it moves clear of rounding.
+            Vector3d Travel(double x, int side)
+            {
+                Point3d p = PointAt(x);
+                Vector3d v = Vector3d.Zero;
+                for (int k = 0; k < 6 && v.Length <= 1e-12 * (1 + Math.Abs(p.X) + Math.Abs(p.Y) + Math.Abs(p.Z)); k++)
+                {
+                    double h = 1e-7 * Math.Pow(10, k) * Math.Abs(d.Length);
+                    v = side > 0 ? PointAt(x + h) - p : p - PointAt(x - h);
+                }
+                return v / v.Length;
+            }
+            IEnumerable<double> along = t1 > t0 ? Sample.T : Enumerable.Reverse(Sample.T);
+            t = along.Where(x => x > lo && x < hi && Vector3d.VectorAngle(Travel(x, -1), Travel(x, 1)) > angle)
+                .DefaultIfEmpty(RhinoMath.UnsetValue).First();
+            if (t == RhinoMath.UnsetValue && continuityType == Continuity.G1_locus_continuous && t0 != t1 && IsClosed &&
+                (t1 == d.T0 || t1 == d.T1) && Vector3d.VectorAngle(Travel(d.T1, -1), Travel(d.T0, 1)) > angle)
+                t = t1;
+            return t != RhinoMath.UnsetValue;
+        }
+
         public virtual double GetLength() => Sample.S[Sample.S.Length - 1];
 
         public Vector3d TangentAt(double t)

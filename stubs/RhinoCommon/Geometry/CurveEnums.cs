@@ -42,4 +42,10 @@ namespace Rhino.Geometry
         Uniform = 0,
         Chord = 1
     }
+
+    public enum Continuity
+    {
+        G1_continuous = 4,
+        G1_locus_continuous = 9
+    }
 }

@@ -148,15 +148,20 @@ namespace CncPath
             }
             catch { }
 
-            // Conservative fallback for curves that are not exposed as PolylineCurve.
+            // Fallback for curves that are not exposed as PolylineCurve: their corners (tangent breaks, the seam
+            // among them) are the vertices, so a smooth curve has none.
             try
             {
-                double len = crv.GetLength();
-                int divisions = Math.Max(8, (int)(len / Math.Max(tol * 20.0, 1.0)));
-                divisions = Math.Min(divisions, 1000);
+                List<Point3d> pts = new List<Point3d>();
+                double t0 = crv.Domain.T0;
+                double t;
+                while (crv.GetNextDiscontinuity(Continuity.G1_locus_continuous, t0, crv.Domain.T1, out t))
+                {
+                    pts.Add(crv.PointAt(t));
+                    t0 = t;
+                }
 
-                Point3d[] pts;
-                if (crv.DivideByCount(divisions, true, out pts) == null || pts == null || pts.Length < 3)
+                if (pts.Count < 3)
                     return false;
 
                 poly = new Polyline(pts);
