@@ -132,6 +132,21 @@ namespace CncPath.Tests
         }
 
         [Fact]
+        public void WormTracesAStrokeInsideAnotherStrokesBoxOnce()
+        {
+            string path = Save(Draw(220, 150, g =>
+            {
+                g.DrawEllipse(new Pen(Color.Black, 3), 50, 15, 120, 120);
+                g.FillRectangle(Brushes.Black, 100, 73, 21, 3);
+            }));
+            var lines = Curves(Solve("Worm", ("ImgPath", path), ("MaxWidth", 220)));
+
+            var inner = lines.Where(l => l.GetBoundingBox(true).Center.DistanceTo(new Point3d(110, 150 - 1 - 74, 0)) < 15).ToList();
+            Assert.Single(inner);
+            Assert.All(lines.Except(inner).SelectMany(Points), p => Assert.InRange(p.DistanceTo(new Point3d(110, 150 - 1 - 75, 0)), 58, 62));
+        }
+
+        [Fact]
         public void HatcheryHatchesDarkAreasInSeveralDirectionsOverTheWholeHeight()
         {
             var hatches = Curves(Solve("Hatchery", ("ImgPath", DiscAndBar())));
@@ -143,6 +158,16 @@ namespace CncPath.Tests
             var rows = hatches.Where(h => Math.Abs(h.PointAtEnd.Y - h.PointAtStart.Y) < 0.5 && h.GetLength() > 5).Select(h => h.PointAtStart.Y).ToList();
             Assert.True(rows.Count > 10);
             Assert.True(rows.Min() < 30 && rows.Max() > 120, $"{rows.Min()} .. {rows.Max()}");
+        }
+
+        [Fact]
+        public void HatcheryKeepsTheHatchesOfAShallowImageOverItsBar()
+        {
+            string path = Save(Draw(300, 40, g => g.FillRectangle(Brushes.Black, 20, 10, 260, 20)));
+            var hatches = Curves(Solve("Hatchery", ("ImgPath", path)));
+
+            Assert.NotEmpty(hatches);
+            Assert.All(hatches.SelectMany(Points), p => Assert.True(p.X > 16 && p.X < 284 && p.Y > 6 && p.Y < 34, p.ToString()));
         }
 
         private static Bitmap Ring() => Draw(160, 160, g =>

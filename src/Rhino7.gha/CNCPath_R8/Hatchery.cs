@@ -166,7 +166,7 @@ namespace CncPath
               {
                 if (inSeg)
                 {
-                  CH_AddSegment(curves, pts, ds, h, ref added, maxCurves);
+                  CH_AddSegment(curves, pts, w / (double)sw, h / (double)sh, h, ref added, maxCurves);
                   pts.Clear(); inSeg = false;
                 }
                 continue;
@@ -185,7 +185,7 @@ namespace CncPath
               }
               else if (inSeg)
               {
-                CH_AddSegment(curves, pts, ds, h, ref added, maxCurves);
+                CH_AddSegment(curves, pts, w / (double)sw, h / (double)sh, h, ref added, maxCurves);
                 pts.Clear(); inSeg = false;
               }
 
@@ -194,7 +194,7 @@ namespace CncPath
 
             if (inSeg)
             {
-              CH_AddSegment(curves, pts, ds, h, ref added, maxCurves);
+              CH_AddSegment(curves, pts, w / (double)sw, h / (double)sh, h, ref added, maxCurves);
               pts.Clear(); inSeg = false;
             }
 
@@ -212,15 +212,15 @@ namespace CncPath
     // Segment: downsample koordinatı -> full-res mm
     // ---------------------------
     private void CH_AddSegment(System.Collections.Generic.List<Curve> curves, System.Collections.Generic.List<Point2d> pts,
-                               int ds, int H, ref int added, int maxCurves)
+                               double dsx, double dsy, int H, ref int added, int maxCurves)
     {
       if (pts == null || pts.Count < 4) return;
 
       var p3 = new System.Collections.Generic.List<Point3d>(pts.Count);
       for (int i = 0; i < pts.Count; i++)
       {
-        double x = pts[i].X * ds;
-        double y = (H - pts[i].Y * ds); // görüntü y aşağı, mm için çevir
+        double x = pts[i].X * dsx;
+        double y = (H - pts[i].Y * dsy); // görüntü y aşağı, mm için çevir
         p3.Add(new Point3d(x, y, 0));
       }
 

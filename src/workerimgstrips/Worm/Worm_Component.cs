@@ -170,13 +170,8 @@ namespace CncPath
                     if (lw < 7 || lh < 7) continue;
 
                     var local = new bool[lw * lh];
-                    for (int yy = 0; yy < lh; yy++)
-                    {
-                        int sy = (cy0 + yy) * width;
-                        int dy = yy * lw;
-                        for (int xx = 0; xx < lw; xx++)
-                            local[dy + xx] = ink[sy + (cx0 + xx)];
-                    }
+                    foreach (int pix in cb.pixels)
+                        local[(pix / width - cy0) * lw + (pix % width - cx0)] = true;
 
                     local = IMG_ZhangSuenThinUntilStable_Local(local, lw, lh, maxIter: 110);
 
@@ -223,6 +218,7 @@ namespace CncPath
         {
             public int x0, y0, x1, y1;
             public int count;
+            public int[] pixels;
         }
 
         static byte[] IMG_EdgeBoost_Sobel(byte[] g, int w, int h, double boost)
@@ -325,7 +321,9 @@ namespace CncPath
 
                     if (count >= minSize)
                     {
-                        comps.Add(new CompBox { x0 = minX, y0 = minY, x1 = maxX, y1 = maxY, count = count });
+                        var pixels = new int[spn];
+                        Array.Copy(stack, pixels, spn);
+                        comps.Add(new CompBox { x0 = minX, y0 = minY, x1 = maxX, y1 = maxY, count = count, pixels = pixels });
                     }
                 }
             }
