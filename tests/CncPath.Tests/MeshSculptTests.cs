@@ -98,6 +98,7 @@ namespace CncPath.Tests
         {
             var sculpt = Gh.Create("MeshSculpt", out Host host);
             Host.Set(sculpt, "MeshIn", Grid(50));
+            host.Solve(sculpt);
             Host.Set(sculpt, "Reset", true);
             host.Solve(sculpt);
             Host.Set(sculpt, "Reset", false);
