@@ -663,8 +663,7 @@ namespace CncPath
                 return 0;
             }
 
-            HashSet<string> u2 = used;
-            u2.Add(edge.Key);
+            used.Add(edge.Key);
 
             double best = 0;
 
@@ -672,7 +671,7 @@ namespace CncPath
             {
                 foreach (PathEdge e in graph[other])
                 {
-                    if (e == null || e.Used || u2.Contains(e.Key))
+                    if (e == null || e.Used || used.Contains(e.Key))
                     {
                         continue;
                     }
@@ -684,7 +683,7 @@ namespace CncPath
                         continue;
                     }
 
-                    double v = EstimateTrailLength(other, e, start, pathCount + 1, u2, nodes, graph, depth - 1, ref budget);
+                    double v = EstimateTrailLength(other, e, start, pathCount + 1, used, nodes, graph, depth - 1, ref budget);
 
                     if (v > best)
                     {
@@ -693,7 +692,7 @@ namespace CncPath
                 }
             }
 
-            u2.Remove(edge.Key);
+            used.Remove(edge.Key);
             return edge.Length + best;
         }
 

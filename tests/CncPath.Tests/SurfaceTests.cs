@@ -170,7 +170,8 @@ namespace CncPath.Tests
             var boards = new object[] { Flat(0, 0, 100, 40, 0, 2).ToBrep(), Flat(0, 100, 100, 60, 5, 2).ToBrep() };
             var lines = new object[] { new Line(new Point3d(10, 20, 0), new Point3d(90, 20, 0)), new Line(new Point3d(10, 80, 5), new Point3d(90, 80, 5)) };
             var shape = Gh.Rectangle(-2, -1, 2, 1);
-            GH_Component Tenon(double shift) => Gh.Solve("Tenon", ("Surfaces", boards), ("Lines", lines), ("Shape", shape), ("Count", 3), ("Shift", shift));
+            GH_Component Tenon(double shift, int count = 3, double bias = 0.5) =>
+                Gh.Solve("Tenon", ("Surfaces", boards), ("Lines", lines), ("Shape", shape), ("Count", count), ("CenterBias", bias), ("Shift", shift));
 
             var tenon = Tenon(0);
             var placed = Gh.Values<Curve>(tenon, "PlacedShape");
@@ -183,8 +184,7 @@ namespace CncPath.Tests
             Assert.All(placed, c => Assert.Equal(4, c.GetBoundingBox(true).Max.X - c.GetBoundingBox(true).Min.X, 6));
             var shifted = Gh.Values<Curve>(Tenon(3), "PlacedShape");
             Assert.Equal(new[] { 3.0, 3, 3, -3, -3, -3 }, shifted.Zip(placed, (s, p) => Math.Round(s.GetBoundingBox(true).Center.Y - p.GetBoundingBox(true).Center.Y, 6)));
-            var wide = Gh.Values<Curve>(Gh.Solve("Tenon", ("Surfaces", boards), ("Lines", lines), ("Shape", shape), ("Count", 5), ("CenterBias", 1.0)), "PlacedShape")
-                .Take(5).Select(c => Math.Round(c.GetBoundingBox(true).Center.X, 6)).ToList();
+            var wide = Gh.Values<Curve>(Tenon(0, 5, 1.0), "PlacedShape").Take(5).Select(c => Math.Round(c.GetBoundingBox(true).Center.X, 6)).ToList();
             Assert.Equal(new[] { 10.0, 90 }, new[] { wide.Min(), wide.Max() });
             Assert.Equal(5, wide.Distinct().Count());
         }

@@ -112,6 +112,7 @@ namespace CncPath
         int sh = (int)Math.Ceiling(h / (double)ds);
         if (sw < 80) sw = 80;
         if (sh < 80) sh = 80;
+        double dsx = w / (double)sw, dsy = h / (double)sh;
 
         var dark01 = CH_DownsampleDark01(G, w, h, sw, sh);
         var edgeS = CH_DownsampleFloat(edge01, w, h, sw, sh);
@@ -166,7 +167,7 @@ namespace CncPath
               {
                 if (inSeg)
                 {
-                  CH_AddSegment(curves, pts, w / (double)sw, h / (double)sh, h, ref added, maxCurves);
+                  CH_AddSegment(curves, pts, dsx, dsy, h, ref added, maxCurves);
                   pts.Clear(); inSeg = false;
                 }
                 continue;
@@ -185,7 +186,7 @@ namespace CncPath
               }
               else if (inSeg)
               {
-                CH_AddSegment(curves, pts, w / (double)sw, h / (double)sh, h, ref added, maxCurves);
+                CH_AddSegment(curves, pts, dsx, dsy, h, ref added, maxCurves);
                 pts.Clear(); inSeg = false;
               }
 
@@ -194,7 +195,7 @@ namespace CncPath
 
             if (inSeg)
             {
-              CH_AddSegment(curves, pts, w / (double)sw, h / (double)sh, h, ref added, maxCurves);
+              CH_AddSegment(curves, pts, dsx, dsy, h, ref added, maxCurves);
               pts.Clear(); inSeg = false;
             }
 
