@@ -102,8 +102,8 @@ namespace CncPath
                                 Circle circ = new Circle(pln, brushRadius);
                                 MeshSculptState.LastCircle = circ.ToNurbsCurve();
 
-                                bool pushPressed = MeshSculptKeyState.IsDown(0x12);
-                                bool pullPressed = MeshSculptKeyState.IsDown(0x11);
+                                bool pushPressed = MeshSculptKeyState.IsDown(MeshSculptKeyState.VK_MENU);
+                                bool pullPressed = MeshSculptKeyState.IsDown(MeshSculptKeyState.VK_CONTROL);
 
                                 double signed = 0.0;
                                 bool shouldApply = false;
