@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
 using Grasshopper.Kernel;
+using Rhino;
 using Rhino.Geometry;
 using Rhino.Geometry.Intersect;
 
@@ -81,10 +82,10 @@ namespace CncPath
                 return Curves;
 
             double tol = DocTol();
-            if (tol <= 2.3283064365386963e-10)
+            if (tol <= RhinoMath.ZeroTolerance)
                 tol = 0.001;
 
-            // 1. Считаем каждую кривую отдельным закрытым регионом.
+            // Считаем каждую кривую отдельным закрытым регионом.
             var regions = new List<Curve>();
 
             for (int i = 0; i < input.Count; i++)
@@ -120,7 +121,7 @@ namespace CncPath
             if (regions.Count == 0)
                 return Curves;
 
-            // 2. Период шахматного чередования — не меньше двух тайлов
+            // Период шахматного чередования — не меньше двух тайлов
             // и всегда чётный.
             int min2Tiles = 2;
             if (min2Tiles < 2)
@@ -132,7 +133,7 @@ namespace CncPath
             double Density01 = Clamp01(Density);
             double Mode01 = SmoothStep01(Clamp01(Mode));
 
-            // 3. Все регионы привязываем к одной локальной плоскости.
+            // Все регионы привязываем к одной локальной плоскости.
             Plane basePlane;
             if (!TryCurvePlane(regions[0], tol, out basePlane))
                 return Curves;
@@ -187,7 +188,7 @@ namespace CncPath
             if (boundaries.Count == 0)
                 return Curves;
 
-            // 5. Общий bbox всех регионов.
+            // Общий bbox всех регионов.
             var overall = BoundingBox.Empty;
 
             for (int i = 0; i < boundaries.Count; i++)
@@ -211,69 +212,69 @@ namespace CncPath
             if (spanX <= tol || spanY <= tol)
                 return Curves;
 
-            // 6. Размер тайла.
+            // Размер тайла.
             //
             // Чем выше Density, тем больше делений короткой стороны
             // и тем мельче тайл.
-            int denseD = (int)Math.Round(Lerp(6.0, 90.0, Density01));
-            if (denseD < 3)
-                denseD = 3;
+            int divisions = (int)Math.Round(Lerp(6.0, 90.0, Density01));
+            if (divisions < 3)
+                divisions = 3;
 
-            double bestTile = Math.Min(spanX, spanY) / denseD;
+            double tile = Math.Min(spanX, spanY) / divisions;
 
-            if (bestTile <= tol)
+            if (tile <= tol)
                 return Curves;
 
-            double margin = bestTile * 2.5;
+            double margin = tile * 2.5;
 
-            var bestCenter = overall.Center;
+            var center = overall.Center;
 
-            int denseDotCount = Math.Max(
+            int tilesX = Math.Max(
                 4,
-                (int)Math.Ceiling((spanX + margin * 2.0) / bestTile) + 4);
+                (int)Math.Ceiling((spanX + margin * 2.0) / tile) + 4);
 
-            int dotCount = Math.Max(
+            int tilesY = Math.Max(
                 4,
-                (int)Math.Ceiling((spanY + margin * 2.0) / bestTile) + 4);
+                (int)Math.Ceiling((spanY + margin * 2.0) / tile) + 4);
 
             // После ceiling никогда не даём нечётное количество тайлов.
-            if ((denseDotCount & 1) == 1)
-                denseDotCount += 1;
+            if ((tilesX & 1) == 1)
+                tilesX += 1;
 
-            if ((dotCount & 1) == 1)
-                dotCount += 1;
+            if ((tilesY & 1) == 1)
+                tilesY += 1;
 
-            double bestStartX = bestCenter.X - denseDotCount * bestTile * 0.5;
-            double bestStartY = bestCenter.Y - dotCount * bestTile * 0.5;
+            double startX = center.X - tilesX * tile * 0.5;
+            double startY = center.Y - tilesY * tile * 0.5;
 
-            // 7. Mode.
+            // Mode.
             double bulge = Lerp(0.25, 1.10, Mode01);
             double pow = Lerp(1.60, 0.85, Mode01);
 
             int minTiles = Math.Max(2, min2Tiles);
             int checkerPeriod = Math.Max(1, minTiles / 2);
 
-            // 9. Генерируем только полезные тайлы.
-            var raw2D = new List<Curve>(denseDotCount * dotCount * 2);
+            // Генерируем только полезные тайлы.
+            var raw2D = new List<Curve>(tilesX * tilesY * 2);
 
-            for (int j = 0; j < dotCount; j++)
+            for (int j = 0; j < tilesY; j++)
             {
-                for (int i = 0; i < denseDotCount; i++)
+                for (int i = 0; i < tilesX; i++)
                 {
-                    double x0 = bestStartX + i * bestTile;
-                    double y0 = bestStartY + j * bestTile;
+                    double x0 = startX + i * tile;
+                    double y0 = startY + j * tile;
 
                     var tileBox = new BoundingBox(
-                        new Point3d(x0 - bestTile, y0 - bestTile, 0.0),
-                        new Point3d(x0 + bestTile * 2.0, y0 + bestTile * 2.0, 0.0));
+                        new Point3d(x0 - tile, y0 - tile, 0.0),
+                        new Point3d(x0 + tile * 2.0, y0 + tile * 2.0, 0.0));
 
                     if (!BoxIntersectsBoundaryBox(tileBox, overall, tol))
                         continue;
 
                     Point3d c00 = new Point3d(x0, y0, 0.0);
-                    Point3d c10 = new Point3d(x0 + bestTile, y0, 0.0);
-                    Point3d c11 = new Point3d(x0 + bestTile, y0 + bestTile, 0.0);
-                    Point3d c01 = new Point3d(x0, y0 + bestTile, 0.0);
+                    Point3d c10 = new Point3d(x0 + tile, y0, 0.0);
+                    Point3d c11 = new Point3d(x0 + tile, y0 + tile, 0.0);
+                    Point3d c01 = new Point3d(x0, y0 + tile, 0.0);
 
                     int tx = i / checkerPeriod;
                     int ty = j / checkerPeriod;
@@ -330,7 +331,7 @@ namespace CncPath
                 }
             }
 
-            // 10. Поднимаем общую сетку обратно в плоскость исходных регионов.
+            // Поднимаем общую сетку обратно в плоскость исходных регионов.
             for (int i = 0; i < raw2D.Count; i++)
             {
                 var c = raw2D[i];
@@ -365,14 +366,11 @@ namespace CncPath
             double L1 = v1.Length;
             double L2 = v2.Length;
 
-            if (L1 <= 2.3283064365386963e-10 || L2 <= 2.3283064365386963e-10)
+            if (L1 <= RhinoMath.ZeroTolerance || L2 <= RhinoMath.ZeroTolerance)
                 return null;
 
-            Point3d edgeA = edge1;
-            Point3d edgeB = edge2;
-
-            Vector3d dirA = edgeA - corner;
-            Vector3d dirB = edgeB - corner;
+            Vector3d dirA = edge1 - corner;
+            Vector3d dirB = edge2 - corner;
 
             if (!dirA.Unitize())
                 return null;
@@ -397,9 +395,9 @@ namespace CncPath
 
             var pts = new List<Point3d>(3);
 
-            pts.Add(edgeA);
+            pts.Add(edge1);
             pts.Add(control);
-            pts.Add(edgeB);
+            pts.Add(edge2);
 
             var q = NurbsCurve.Create(
                 false,
@@ -642,7 +640,7 @@ namespace CncPath
 
             for (int i = 0; i < sampleCount; i++)
             {
-                double u = (double)i / (double)(sampleCount - 1);
+                double u = (double)i / (sampleCount - 1);
                 double t = t0 + (t1 - t0) * u;
 
                 pts.Add(c.PointAt(t));
@@ -1132,7 +1130,7 @@ namespace CncPath
             double b = c.Domain.T1;
 
             double len = b - a;
-            if (len <= 2.3283064365386963e-10)
+            if (len <= RhinoMath.ZeroTolerance)
                 return t;
 
             // Не ставим параметр ровно на endpoint.
@@ -1168,8 +1166,8 @@ namespace CncPath
 
             try
             {
-                double deterministic = c.Domain.ParameterAt(0.137);
-                c.ChangeClosedCurveSeam(deterministic);
+                double seam = c.Domain.ParameterAt(0.137);
+                c.ChangeClosedCurveSeam(seam);
             }
             catch
             {
@@ -1219,7 +1217,7 @@ namespace CncPath
             try
             {
                 var doc = Rhino.RhinoDoc.ActiveDoc;
-                if (doc != null && doc.ModelAbsoluteTolerance > 2.3283064365386963e-10)
+                if (doc != null && doc.ModelAbsoluteTolerance > RhinoMath.ZeroTolerance)
                     return doc.ModelAbsoluteTolerance;
             }
             catch
