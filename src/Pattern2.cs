@@ -152,7 +152,7 @@ namespace CncPath
             int steps = (int)Math.Round(P2Lerp(minSteps, maxSteps, density));
             if (steps < 2) steps = 2;
 
-            double cell = Math.Min(wx, wy) / (double)(steps);
+            double cell = Math.Min(wx, wy) / steps;
             if (cell <= tol) return Out;
 
             double rOuter = cell * 0.5;
@@ -234,7 +234,7 @@ namespace CncPath
         {
             int n = sidesEven * 2;
 
-            double maxAbsSin = 0.0;
+            double maxAbsY = 0.0;
 
             for (int i = 0; i < n; i++)
             {
@@ -242,12 +242,12 @@ namespace CncPath
                 double r = (i % 2 == 0) ? rOuter : rOuter * innerRatio;
                 double v = Math.Abs(Math.Sin(a) * r);
 
-                if (v > maxAbsSin) maxAbsSin = v;
+                if (v > maxAbsY) maxAbsY = v;
             }
 
-            if (maxAbsSin <= RhinoMath.ZeroTolerance) return 1.0;
+            if (maxAbsY <= RhinoMath.ZeroTolerance) return 1.0;
 
-            double scaleY = rOuter / maxAbsSin;
+            double scaleY = rOuter / maxAbsY;
 
             if (scaleY < 1.0) scaleY = 1.0;
             if (scaleY > 1.25) scaleY = 1.25;
@@ -606,31 +606,31 @@ namespace CncPath
 
             if (goo != null)
             {
-                Curve goCurve;
-                if (goo.CastTo(out goCurve) && goCurve != null && goCurve.IsValid)
+                Curve gooCurve;
+                if (goo.CastTo(out gooCurve) && gooCurve != null && gooCurve.IsValid)
                 {
-                    P2AddClosedCurve(goCurve, curves, tol);
+                    P2AddClosedCurve(gooCurve, curves, tol);
                     return;
                 }
 
-                Circle goCircle;
-                if (goo.CastTo(out goCircle) && goCircle.IsValid)
+                Circle gooCircle;
+                if (goo.CastTo(out gooCircle) && gooCircle.IsValid)
                 {
-                    P2AddClosedCurve(goCircle.ToNurbsCurve(), curves, tol);
+                    P2AddClosedCurve(gooCircle.ToNurbsCurve(), curves, tol);
                     return;
                 }
 
-                Rectangle3d goRect;
-                if (goo.CastTo(out goRect) && goRect.IsValid)
+                Rectangle3d gooRect;
+                if (goo.CastTo(out gooRect) && gooRect.IsValid)
                 {
-                    P2AddClosedCurve(goRect.ToNurbsCurve(), curves, tol);
+                    P2AddClosedCurve(gooRect.ToNurbsCurve(), curves, tol);
                     return;
                 }
 
-                Box goBox;
-                if (goo.CastTo(out goBox) && goBox.IsValid)
+                Box gooBox;
+                if (goo.CastTo(out gooBox) && gooBox.IsValid)
                 {
-                    Brep brep = goBox.ToBrep();
+                    Brep brep = gooBox.ToBrep();
                     if (brep != null) P2CollectBrepBoundaries(brep, curves, tol);
                     return;
                 }

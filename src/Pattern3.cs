@@ -241,9 +241,9 @@ namespace CncPath
             if (cell <= tol) return result;
 
             double rOuter = cell * 0.5;
-            double innerMax = 0.12;
+            double innerMin = 0.12;
             double innerSafeMaxGeom = P3SafeInnerMax(Sides);
-            double innerRatio = P3Lerp(innerMax, innerSafeMaxGeom, Math.Pow(mode01, 0.35));
+            double innerRatio = P3Lerp(innerMin, innerSafeMaxGeom, Math.Pow(mode01, 0.35));
             double scaleY = P3ComputeScaleYForTouch(rOuter, innerRatio, Sides);
 
             int countX = Math.Max(1, (int)Math.Ceiling(localW / cell) + 3);
@@ -670,12 +670,12 @@ namespace CncPath
             }
 
             Plane fit;
-            double rms;
+            double maxDeviation;
 
-            if (Plane.FitPlaneToPoints(pts, out fit, out rms) != PlaneFitResult.Success)
+            if (Plane.FitPlaneToPoints(pts, out fit, out maxDeviation) != PlaneFitResult.Success)
                 return false;
 
-            if (rms > tol * 10.0)
+            if (maxDeviation > tol * 10.0)
                 return false;
 
             pl = fit;
