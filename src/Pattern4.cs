@@ -81,12 +81,12 @@ namespace CncPath
             double density = P4Clamp01(Density);
             double mode01 = P4SmoothStep01(P4Clamp01(Mode));
 
-            Plane isoPlane;
-            if (!P4TryCurvePlane(cleanedBoundaries[0], tol, out isoPlane))
+            Plane basePlane;
+            if (!P4TryCurvePlane(cleanedBoundaries[0], tol, out basePlane))
                 return output;
 
-            Transform toWorld = Transform.PlaneToPlane(isoPlane, Plane.WorldXY);
-            Transform fromWorld = Transform.PlaneToPlane(Plane.WorldXY, isoPlane);
+            Transform toWorld = Transform.PlaneToPlane(basePlane, Plane.WorldXY);
+            Transform fromWorld = Transform.PlaneToPlane(Plane.WorldXY, basePlane);
 
             var boundaries = new List<Curve>();
             for (int i = 0; i < cleanedBoundaries.Count; i++)
@@ -137,17 +137,17 @@ namespace CncPath
             if (width <= tol || height <= tol)
                 return output;
 
-            int smoothLines = (int)Math.Round(P4Lerp(4.0, 60.0, density));
-            if (smoothLines < 2) smoothLines = 2;
+            int gridCount = (int)Math.Round(P4Lerp(4.0, 60.0, density));
+            if (gridCount < 2) gridCount = 2;
 
-            double spacing = Math.Min(width, height) / smoothLines;
+            double spacing = Math.Min(width, height) / gridCount;
             if (spacing <= tol)
                 return output;
 
             double baseAmp = spacing * 0.62 * P4Lerp(0.85, 1.25, mode01);
             double mode01Amp = baseAmp * P4Lerp(0.0, 0.75, mode01);
 
-            Point3d zeroPt = overall.Min;
+            Point3d origin = overall.Min;
             Vector3d xAxis = Vector3d.XAxis;
             Vector3d yAxis = Vector3d.YAxis;
 
@@ -159,8 +159,8 @@ namespace CncPath
             {
                 for (int i = 0; i < xCells; i++)
                 {
-                    Point3d a = zeroPt + xAxis * (i * spacing) + yAxis * (j * spacing);
-                    Point3d b = zeroPt + xAxis * ((i + 1) * spacing) + yAxis * (j * spacing);
+                    Point3d a = origin + xAxis * (i * spacing) + yAxis * (j * spacing);
+                    Point3d b = origin + xAxis * ((i + 1) * spacing) + yAxis * (j * spacing);
                     if (!P4BoxesOverlap(new BoundingBox(
                             new Point3d(Math.Min(a.X, b.X) - Math.Abs(baseAmp) - Math.Abs(mode01Amp) - spacing * 0.1,
                                         Math.Min(a.Y, b.Y) - Math.Abs(baseAmp) - Math.Abs(mode01Amp) - spacing * 0.1,
@@ -186,8 +186,8 @@ namespace CncPath
             {
                 for (int i = 0; i <= xCells; i++)
                 {
-                    Point3d a = zeroPt + xAxis * (i * spacing) + yAxis * (j * spacing);
-                    Point3d b = zeroPt + xAxis * (i * spacing) + yAxis * ((j + 1) * spacing);
+                    Point3d a = origin + xAxis * (i * spacing) + yAxis * (j * spacing);
+                    Point3d b = origin + xAxis * (i * spacing) + yAxis * ((j + 1) * spacing);
                     if (!P4BoxesOverlap(new BoundingBox(
                             new Point3d(Math.Min(a.X, b.X) - Math.Abs(baseAmp) - Math.Abs(mode01Amp) - spacing * 0.1,
                                         Math.Min(a.Y, b.Y) - Math.Abs(baseAmp) - Math.Abs(mode01Amp) - spacing * 0.1,
@@ -252,8 +252,6 @@ namespace CncPath
                 double t3 = 0.2;
                 double t4 = 0.8;
 
-                double p = mode01;
-
                 Point3d c1 = a + dir * t1 + n * amp1;
                 Point3d c2 = a + dir * t2 - n * amp1;
                 Point3d c3 = a + dir * t3 - n * amp2;
@@ -261,10 +259,10 @@ namespace CncPath
 
                 var pts = new List<Point3d>(5);
                 pts.Add(a);
-                Point3d m1 = P4LerpPt(c1, c3, p);
-                Point3d m2 = P4LerpPt(c2, c4, p);
+                Point3d m1 = P4LerpPt(c1, c3, mode01);
+                Point3d m2 = P4LerpPt(c2, c4, mode01);
                 pts.Add(m1);
-                pts.Add(P4LerpPt(c1, c2, 0.5 * p));
+                pts.Add(P4LerpPt(c1, c2, 0.5 * mode01));
                 pts.Add(m2);
                 pts.Add(b);
 
@@ -582,9 +580,9 @@ namespace CncPath
                 var b = gh_box.Value;
                 if (b.IsValid)
                 {
-                    Brep bbox = b.ToBrep();
-                    if (bbox != null)
-                        P4CollectBrepBoundaries(bbox, curves, tol);
+                    Brep boxBrep = b.ToBrep();
+                    if (boxBrep != null)
+                        P4CollectBrepBoundaries(boxBrep, curves, tol);
                 }
                 return;
             }
