@@ -142,7 +142,7 @@ namespace CncPath
             if (cellsAtDenseSide < 2) cellsAtDenseSide = 2;
 
             double smallerLocalSize = Math.Min(wLocal, hLocal);
-            double parent = smallerLocalSize / (double)cellsAtDenseSide;
+            double parent = smallerLocalSize / cellsAtDenseSide;
             if (parent <= tol) return outList;
 
             Point3d origin = lb.Min;
@@ -152,7 +152,7 @@ namespace CncPath
             int xCells = Math.Max(2, (int)Math.Ceiling(wLocal / parent) + 2);
             int yCells = Math.Max(2, (int)Math.Ceiling(hLocal / parent) + 2);
 
-            var uv = new List<Curve>(xCells * yCells * 2);
+            var arcs = new List<Curve>(xCells * yCells * 2);
 
             double morphAmount = 1.0;
             double r = 0.5 * parent * P5Lerp(0.65, 1.0, morphAmount);   // arc radius
@@ -173,12 +173,12 @@ namespace CncPath
 
                     if (!P5BoxesOverlap(cellBox, lb, tol)) continue;
 
-                    bool qa = ((i + j) & 1) == 0;
+                    bool evenCell = ((i + j) & 1) == 0;
 
                     Curve q0;
                     Curve q1;
 
-                    if (qa)
+                    if (evenCell)
                     {
                         q0 = P5MakeQuarterMorph(c, ex, ey, ey, -ex, r, morphAmount);
                         q1 = P5MakeQuarterMorph(c, -ex, -ey, -ey, ex, r, morphAmount);
@@ -189,16 +189,16 @@ namespace CncPath
                         q1 = P5MakeQuarterMorph(c, -ey, ex, -ex, -ey, r, morphAmount);
                     }
 
-                    if (q0 != null && q0.IsValid) uv.Add(q0);
-                    if (q1 != null && q1.IsValid) uv.Add(q1);
+                    if (q0 != null && q0.IsValid) arcs.Add(q0);
+                    if (q1 != null && q1.IsValid) arcs.Add(q1);
                 }
             }
 
             // First pass: clip each generated curve at every selected boundary curve.
-            var trimmed = new List<Curve>(uv.Count);
-            for (int i = 0; i < uv.Count; i++)
+            var trimmed = new List<Curve>(arcs.Count);
+            for (int i = 0; i < arcs.Count; i++)
             {
-                List<Curve> clipped = P5TrimCurveToBoundary(uv[i], boundaryItems, tol);
+                List<Curve> clipped = P5TrimCurveToBoundary(arcs[i], boundaryItems, tol);
                 if (clipped != null && clipped.Count > 0)
                     trimmed.AddRange(clipped);
             }

@@ -194,40 +194,40 @@ namespace CncPath
 
             double radius = spacing;
             double kappa = 0.5522847498307936 * radius;
-            double k8_max = 1.25 * radius;
+            double handleLenMax = 1.25 * radius;
 
-            double k8 = P6Lerp(kappa, k8_max, curvature);
+            double handleLen = P6Lerp(kappa, handleLenMax, curvature);
 
             for (int gy = -1; gy <= countY; gy++)
             {
                 for (int gx = -1; gx <= countX; gx++)
                 {
-                    Point3d global = origin + hx * (gx * spacing) + hy * (gy * spacing);
+                    Point3d center = origin + hx * (gx * spacing) + hy * (gy * spacing);
 
-                    BoundingBox globalPatternBox = new BoundingBox(
-                        new Point3d(global.X - radius * 1.25, global.Y - radius * 1.25, -tol),
-                        new Point3d(global.X + radius * 1.25, global.Y + radius * 1.25, tol));
+                    BoundingBox cellBox = new BoundingBox(
+                        new Point3d(center.X - radius * 1.25, center.Y - radius * 1.25, -tol),
+                        new Point3d(center.X + radius * 1.25, center.Y + radius * 1.25, tol));
 
-                    if (!P6BoxesOverlap(globalPatternBox, bb, tol))
+                    if (!P6BoxesOverlap(cellBox, bb, tol))
                         continue;
 
-                    Point3d pR = global + hx * radius;
-                    Point3d pL = global - hx * radius;
-                    Point3d pU = global + hy * radius;
-                    Point3d pD = global - hy * radius;
+                    Point3d pR = center + hx * radius;
+                    Point3d pL = center - hx * radius;
+                    Point3d pU = center + hy * radius;
+                    Point3d pD = center - hy * radius;
 
                     if (((gx + gy) & 1) == 0)
                     {
-                        Curve a = P6BezierQuarter(pR, hy, pU, hx, k8);
-                        Curve b = P6BezierQuarter(pL, -hy, pD, -hx, k8);
+                        Curve a = P6BezierQuarter(pR, hy, pU, hx, handleLen);
+                        Curve b = P6BezierQuarter(pL, -hy, pD, -hx, handleLen);
 
                         if (a != null && a.IsValid) raw.Add(a);
                         if (b != null && b.IsValid) raw.Add(b);
                     }
                     else
                     {
-                        Curve a = P6BezierQuarter(pU, -hx, pL, hy, k8);
-                        Curve b = P6BezierQuarter(pD, hx, pR, -hy, k8);
+                        Curve a = P6BezierQuarter(pU, -hx, pL, hy, handleLen);
+                        Curve b = P6BezierQuarter(pD, hx, pR, -hy, handleLen);
 
                         if (a != null && a.IsValid) raw.Add(a);
                         if (b != null && b.IsValid) raw.Add(b);
@@ -548,12 +548,12 @@ namespace CncPath
             }
 
             Plane fitted;
-            double rms;
+            double maxDeviation;
 
-            if (Plane.FitPlaneToPoints(pts, out fitted, out rms) != PlaneFitResult.Success)
+            if (Plane.FitPlaneToPoints(pts, out fitted, out maxDeviation) != PlaneFitResult.Success)
                 return false;
 
-            if (rms > tol * 10.0)
+            if (maxDeviation > tol * 10.0)
                 return false;
 
             pl = fitted;
