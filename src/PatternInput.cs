@@ -78,9 +78,9 @@ namespace CncPath
                 return;
             }
 
-            if (obj is Curve nurbsCurve)
+            if (obj is Curve curve)
             {
-                AddClosedCurve(nurbsCurve, curves, tolerance, closedOnly);
+                AddClosedCurve(curve, curves, tolerance, closedOnly);
                 return;
             }
 
@@ -350,10 +350,10 @@ namespace CncPath
                 return Unwrap(wrapper.Value);
             }
 
-            var resolvedGuid = ResolveGuid(value);
-            if (resolvedGuid != null)
+            var resolved = ResolveGuid(value);
+            if (resolved != null)
             {
-                return resolvedGuid;
+                return resolved;
             }
 
             if (value is Grasshopper.Kernel.Types.IGH_Goo goo)
