@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Grasshopper.Kernel;
+using Rhino;
 using Rhino.Geometry;
 
 namespace CncPath
@@ -59,17 +60,17 @@ namespace CncPath
       List<Curve> result = new List<Curve>();
 
       List<Curve> boundaryCurves = new List<Curve>();
-      PatternInput.CollectPlanarBoundaries(Boundary, boundaryCurves, BuildLiveP12DocTol());
+      PatternInput.CollectPlanarBoundaries(Boundary, boundaryCurves, P12DocTol());
 
       if (boundaryCurves.Count == 0)
         return result;
 
-      double tol = BuildLiveP12DocTol();
-      if (tol <= 2.3283064365386963E-10)
+      double tol = P12DocTol();
+      if (tol <= RhinoMath.ZeroTolerance)
         tol = 0.001;
 
-      double density01 = BuildLiveP12Clamp01(Density);
-      double mode01 = BuildLiveP12SmoothStep01(BuildLiveP12Clamp01(Mode));
+      double density01 = P12Clamp01(Density);
+      double mode01 = P12SmoothStep01(P12Clamp01(Mode));
       double variation01 = 1.0 - mode01;
 
       List<Curve> closedBoundaries = new List<Curve>();
@@ -103,13 +104,13 @@ namespace CncPath
         return result;
 
       Plane sourcePlane;
-      if (!BuildLiveP12TryCurvePlane(closedBoundaries[0], tol, out sourcePlane))
+      if (!P12TryCurvePlane(closedBoundaries[0], tol, out sourcePlane))
         return result;
 
       Transform toXY = Transform.PlaneToPlane(sourcePlane, Plane.WorldXY);
       Transform toSource = Transform.PlaneToPlane(Plane.WorldXY, sourcePlane);
 
-      List<Curve> C = new List<Curve>();
+      List<Curve> curvesXY = new List<Curve>();
 
       for (int i = 0; i < closedBoundaries.Count; i++)
       {
@@ -130,18 +131,18 @@ namespace CncPath
         if (!c.IsClosed)
           continue;
 
-        BuildLiveP12MoveClosedCurveSeam(c);
-        C.Add(c);
+        P12MoveClosedCurveSeam(c);
+        curvesXY.Add(c);
       }
 
-      if (C.Count == 0)
+      if (curvesXY.Count == 0)
         return result;
 
       List<BoundaryItem> boundariesXY = new List<BoundaryItem>();
 
-      for (int i = 0; i < C.Count; i++)
+      for (int i = 0; i < curvesXY.Count; i++)
       {
-        BoundaryItem item = new BoundaryItem(C[i], tol);
+        BoundaryItem item = new BoundaryItem(curvesXY[i], tol);
         if (item.Box.IsValid)
           boundariesXY.Add(item);
       }
@@ -173,7 +174,7 @@ namespace CncPath
       if (w <= tol || h <= tol)
         return result;
 
-      int maxCells = (int)Math.Round(BuildLiveP12Lerp(4.0, 85.0, density01));
+      int maxCells = (int)Math.Round(P12Lerp(4.0, 85.0, density01));
       if (maxCells < 2)
         maxCells = 2;
 
@@ -181,7 +182,7 @@ namespace CncPath
       if (cell <= tol)
         return result;
 
-      double variationCurve = BuildLiveP12Lerp(0.65, 2.20, mode01);
+      double variationCurve = P12Lerp(0.65, 2.20, mode01);
       double variationPower;
 
       try { variationPower = Math.Pow(variation01, variationCurve); }
@@ -191,28 +192,28 @@ namespace CncPath
       if (half <= tol)
         half = 0.5 * cell;
 
-      double liveHalf = half;
+      double leafHalf = half;
       double flowerHalf = half;
 
-      double liveMaxL = cell * BuildLiveP12Lerp(0.06, 0.40, variationPower);
-      double liveMaxW = cell * BuildLiveP12Lerp(0.05, 0.38, variationPower);
+      double leafMaxL = cell * P12Lerp(0.06, 0.40, variationPower);
+      double leafMaxW = cell * P12Lerp(0.05, 0.38, variationPower);
       double flowerMaxL = cell * 0.22;
       double flowerMaxW = cell * 0.21;
 
-      double liveW = Math.Min(liveMaxL, flowerMaxL);
-      double flowerW = Math.Min(liveMaxW, flowerMaxW);
+      double leafW = Math.Min(leafMaxL, flowerMaxL);
+      double flowerW = Math.Min(leafMaxW, flowerMaxW);
 
-      double innerScale = BuildLiveP12Lerp(0.28, 0.995, mode01);
-      double flowerInnerScale = BuildLiveP12Lerp(0.26, 0.995, mode01);
-      double minSegmentLength = cell * BuildLiveP12Lerp(0.025, 0.13, mode01);
-      double minSegmentArea = cell * cell * BuildLiveP12Lerp(0.0008, 0.016, mode01);
-      double minInput = cell * 4.0;
+      double innerScale = P12Lerp(0.28, 0.995, mode01);
+      double flowerInnerScale = P12Lerp(0.26, 0.995, mode01);
+      double minSegmentLength = cell * P12Lerp(0.025, 0.13, mode01);
+      double minSegmentArea = cell * cell * P12Lerp(0.0008, 0.016, mode01);
+      double margin = cell * 4.0;
 
       Point3d boxCenter = bbox.Center;
-      int gx0 = (int)Math.Floor((bbox.Min.X - minInput - boxCenter.X) / cell) - 2;
-      int gx1 = (int)Math.Ceiling((bbox.Max.X + minInput - boxCenter.X) / cell) + 2;
-      int gy0 = (int)Math.Floor((bbox.Min.Y - minInput - boxCenter.Y) / cell) - 2;
-      int gy1 = (int)Math.Ceiling((bbox.Max.Y + minInput - boxCenter.Y) / cell) + 2;
+      int gx0 = (int)Math.Floor((bbox.Min.X - margin - boxCenter.X) / cell) - 2;
+      int gx1 = (int)Math.Ceiling((bbox.Max.X + margin - boxCenter.X) / cell) + 2;
+      int gy0 = (int)Math.Floor((bbox.Min.Y - margin - boxCenter.Y) / cell) - 2;
+      int gy1 = (int)Math.Ceiling((bbox.Max.Y + margin - boxCenter.Y) / cell) + 2;
 
       List<Curve> patternL = new List<Curve>();
 
@@ -224,35 +225,35 @@ namespace CncPath
         {
           double x = boxCenter.X + gx * cell;
 
-          BoundingBox liveBox = new BoundingBox(
+          BoundingBox leafBox = new BoundingBox(
             new Point3d(x - cell, y - cell, 0.0),
             new Point3d(x + cell, y + cell, 0.0));
 
-          if (!BuildLiveP12BoxesOverlap(liveBox, bbox, tol))
+          if (!P12BoxesOverlap(leafBox, bbox, tol))
             continue;
 
-          List<Curve> leaf = BuildLiveP12BuildLeaf(
+          List<Curve> leaf = P12BuildLeaf(
             new Point3d(x, y, 0.0),
-            liveHalf,
-            liveW,
+            leafHalf,
+            leafW,
             innerScale,
             tol);
 
           for (int i = 0; i < leaf.Count; i++)
           {
-            List<Curve> clipped = BuildLiveP12TrimCurveToBoundary(leaf[i], boundariesXY, tol);
+            List<Curve> clipped = P12TrimCurveToBoundary(leaf[i], boundariesXY, tol);
 
             if (clipped == null || clipped.Count == 0)
               continue;
 
             for (int j = 0; j < clipped.Count; j++)
             {
-              Curve c2 = clipped[j];
+              Curve piece = clipped[j];
 
-              if (BuildLiveP12IsTiny(c2, minSegmentLength, minSegmentArea, tol))
+              if (P12IsTiny(piece, minSegmentLength, minSegmentArea, tol))
                 continue;
 
-              patternL.Add(c2);
+              patternL.Add(piece);
             }
           }
 
@@ -262,31 +263,31 @@ namespace CncPath
             new Point3d(shiftedCenter.X - cell, shiftedCenter.Y - cell, 0.0),
             new Point3d(shiftedCenter.X + cell, shiftedCenter.Y + cell, 0.0));
 
-          if (!BuildLiveP12BoxesOverlap(shiftedBox, bbox, tol))
+          if (!P12BoxesOverlap(shiftedBox, bbox, tol))
             continue;
 
-          List<Curve> shiftedLeaf = BuildLiveP12BuildFlower(
+          List<Curve> flower = P12BuildFlower(
             shiftedCenter,
             flowerHalf,
             flowerW,
             flowerInnerScale,
             tol);
 
-          for (int i = 0; i < shiftedLeaf.Count; i++)
+          for (int i = 0; i < flower.Count; i++)
           {
-            List<Curve> clipped = BuildLiveP12TrimCurveToBoundary(shiftedLeaf[i], boundariesXY, tol);
+            List<Curve> clipped = P12TrimCurveToBoundary(flower[i], boundariesXY, tol);
 
             if (clipped == null || clipped.Count == 0)
               continue;
 
             for (int j = 0; j < clipped.Count; j++)
             {
-              Curve c2 = clipped[j];
+              Curve piece = clipped[j];
 
-              if (BuildLiveP12IsTiny(c2, minSegmentLength, minSegmentArea, tol))
+              if (P12IsTiny(piece, minSegmentLength, minSegmentArea, tol))
                 continue;
 
-              patternL.Add(c2);
+              patternL.Add(piece);
             }
           }
         }
@@ -299,7 +300,7 @@ namespace CncPath
         if (c == null || !c.IsValid)
           continue;
 
-        if (BuildLiveP12IsTiny(c, minSegmentLength, minSegmentArea, tol))
+        if (P12IsTiny(c, minSegmentLength, minSegmentArea, tol))
           continue;
 
         try { c.Transform(toSource); }
@@ -314,7 +315,7 @@ namespace CncPath
       return result;
     }
 
-    private static List<Curve> BuildLiveP12BuildLeaf(
+    private static List<Curve> P12BuildLeaf(
       Point3d center,
       double L,
       double W,
@@ -323,7 +324,7 @@ namespace CncPath
     {
       List<Curve> result = new List<Curve>(2);
 
-      Curve outer = BuildLiveP12Almond(
+      Curve outer = P12Almond(
         center,
         Vector3d.YAxis,
         Vector3d.XAxis,
@@ -339,7 +340,7 @@ namespace CncPath
         double innerL = L * innerScale;
         double innerW = W * innerScale;
 
-        Curve inner = BuildLiveP12Almond(
+        Curve inner = P12Almond(
           center,
           Vector3d.YAxis,
           Vector3d.XAxis,
@@ -354,7 +355,7 @@ namespace CncPath
       return result;
     }
 
-    private static List<Curve> BuildLiveP12BuildFlower(
+    private static List<Curve> P12BuildFlower(
       Point3d center,
       double L,
       double W,
@@ -363,10 +364,10 @@ namespace CncPath
     {
       List<Curve> result = new List<Curve>(8);
 
-      Curve r1 = BuildLiveP12Almond(center, Vector3d.YAxis, Vector3d.XAxis, L, W, tol);
-      Curve r2 = BuildLiveP12Almond(center, Vector3d.XAxis, -Vector3d.YAxis, L, W, tol);
-      Curve r3 = BuildLiveP12Almond(center, -Vector3d.YAxis, Vector3d.XAxis, L, W, tol);
-      Curve r4 = BuildLiveP12Almond(center, -Vector3d.XAxis, -Vector3d.YAxis, L, W, tol);
+      Curve r1 = P12Almond(center, Vector3d.YAxis, Vector3d.XAxis, L, W, tol);
+      Curve r2 = P12Almond(center, Vector3d.XAxis, -Vector3d.YAxis, L, W, tol);
+      Curve r3 = P12Almond(center, -Vector3d.YAxis, Vector3d.XAxis, L, W, tol);
+      Curve r4 = P12Almond(center, -Vector3d.XAxis, -Vector3d.YAxis, L, W, tol);
 
       if (r1 != null) result.Add(r1);
       if (r2 != null) result.Add(r2);
@@ -378,10 +379,10 @@ namespace CncPath
         double innerL = L * innerScale;
         double innerW = W * innerScale;
 
-        Curve r1i = BuildLiveP12Almond(center, Vector3d.YAxis, Vector3d.XAxis, innerL, innerW, tol);
-        Curve r2i = BuildLiveP12Almond(center, Vector3d.XAxis, -Vector3d.YAxis, innerL, innerW, tol);
-        Curve r3i = BuildLiveP12Almond(center, -Vector3d.YAxis, Vector3d.XAxis, innerL, innerW, tol);
-        Curve r4i = BuildLiveP12Almond(center, -Vector3d.XAxis, -Vector3d.YAxis, innerL, innerW, tol);
+        Curve r1i = P12Almond(center, Vector3d.YAxis, Vector3d.XAxis, innerL, innerW, tol);
+        Curve r2i = P12Almond(center, Vector3d.XAxis, -Vector3d.YAxis, innerL, innerW, tol);
+        Curve r3i = P12Almond(center, -Vector3d.YAxis, Vector3d.XAxis, innerL, innerW, tol);
+        Curve r4i = P12Almond(center, -Vector3d.XAxis, -Vector3d.YAxis, innerL, innerW, tol);
 
         if (r1i != null) result.Add(r1i);
         if (r2i != null) result.Add(r2i);
@@ -392,7 +393,7 @@ namespace CncPath
       return result;
     }
 
-    private static Curve BuildLiveP12Almond(
+    private static Curve P12Almond(
       Point3d center,
       Vector3d u,
       Vector3d v,
@@ -452,7 +453,7 @@ namespace CncPath
       return loop;
     }
 
-    private static bool BuildLiveP12IsTiny(Curve c, double minLen, double minArea, double tol)
+    private static bool P12IsTiny(Curve c, double minLen, double minArea, double tol)
     {
       if (c == null || !c.IsValid)
         return true;
@@ -493,7 +494,7 @@ namespace CncPath
       return false;
     }
 
-    private static List<Curve> BuildLiveP12TrimCurveToBoundary(
+    private static List<Curve> P12TrimCurveToBoundary(
       Curve c,
       List<BoundaryItem> boundariesXY,
       double tol)
@@ -511,7 +512,7 @@ namespace CncPath
         return result;
 
       if (c0.IsClosed)
-        BuildLiveP12MoveClosedCurveSeam(c0);
+        P12MoveClosedCurveSeam(c0);
 
       BoundingBox box = c0.GetBoundingBox(true);
       if (!box.IsValid)
@@ -529,7 +530,7 @@ namespace CncPath
         if (bi == null || bi.Curve == null || !bi.Curve.IsValid)
           continue;
 
-        if (!BuildLiveP12BoxesOverlap(box, bi.Box, tol))
+        if (!P12BoxesOverlap(box, bi.Box, tol))
           continue;
 
         Rhino.Geometry.Intersect.CurveIntersections ccx =
@@ -546,27 +547,27 @@ namespace CncPath
 
           if (evj.IsPoint)
           {
-            double t = BuildLiveP12NormalizeParameterInsideDomain(
+            double t = P12NormalizeParameterInsideDomain(
               c0,
               evj.ParameterA,
               tol);
 
-            BuildLiveP12AddUnique(splits, t, tol * 0.01);
+            P12AddUnique(splits, t, tol * 0.01);
           }
           else if (evj.IsOverlap)
           {
-            double ta = BuildLiveP12NormalizeParameterInsideDomain(
+            double ta = P12NormalizeParameterInsideDomain(
               c0,
               evj.OverlapA.T0,
               tol);
 
-            double tb = BuildLiveP12NormalizeParameterInsideDomain(
+            double tb = P12NormalizeParameterInsideDomain(
               c0,
               evj.OverlapA.T1,
               tol);
 
-            BuildLiveP12AddUnique(splits, ta, tol * 0.01);
-            BuildLiveP12AddUnique(splits, tb, tol * 0.01);
+            P12AddUnique(splits, ta, tol * 0.01);
+            P12AddUnique(splits, tb, tol * 0.01);
           }
         }
       }
@@ -576,7 +577,7 @@ namespace CncPath
       List<double> cleanSplits = new List<double>();
 
       for (int i = 0; i < splits.Count; i++)
-        BuildLiveP12AddUnique(cleanSplits, splits[i], tol * 0.01);
+        P12AddUnique(cleanSplits, splits[i], tol * 0.01);
 
       for (int i = 0; i < cleanSplits.Count - 1; i++)
       {
@@ -589,7 +590,7 @@ namespace CncPath
         double tm = 0.5 * (a + b);
         Point3d pm = c0.PointAt(tm);
 
-        if (!BuildLiveP12InsideRegion(pm, boundariesXY, tol))
+        if (!P12InsideRegion(pm, boundariesXY, tol))
           continue;
 
         Curve piece = null;
@@ -602,7 +603,7 @@ namespace CncPath
         if (piece.GetLength() <= tol * 4.0)
           continue;
 
-        if (!BuildLiveP12CurveSamplesInside(piece, boundariesXY, tol))
+        if (!P12CurveSamplesInside(piece, boundariesXY, tol))
           continue;
 
         result.Add(piece);
@@ -611,7 +612,7 @@ namespace CncPath
       return result;
     }
 
-    private static double BuildLiveP12NormalizeParameterInsideDomain(
+    private static double P12NormalizeParameterInsideDomain(
       Curve c,
       double t,
       double tol)
@@ -623,7 +624,7 @@ namespace CncPath
       double t1 = c.Domain.T1;
       double dt = t1 - t0;
 
-      if (dt <= 2.3283064365386963E-10)
+      if (dt <= RhinoMath.ZeroTolerance)
         return t;
 
       double epsT = Math.Max(tol * 0.01, dt * 1.0E-07);
@@ -637,7 +638,7 @@ namespace CncPath
       return t;
     }
 
-    private static bool BuildLiveP12CurveSamplesInside(
+    private static bool P12CurveSamplesInside(
       Curve c,
       List<BoundaryItem> boundariesXY,
       double tol)
@@ -657,14 +658,14 @@ namespace CncPath
         double t = t0 + (t1 - t0) * frac;
         Point3d p = c.PointAt(t);
 
-        if (BuildLiveP12InsideRegion(p, boundariesXY, tol))
+        if (P12InsideRegion(p, boundariesXY, tol))
           insideN++;
       }
 
       return insideN >= sampleN - 1;
     }
 
-    private static bool BuildLiveP12InsideRegion(
+    private static bool P12InsideRegion(
       Point3d p,
       List<BoundaryItem> boundariesXY,
       double tol)
@@ -712,20 +713,20 @@ namespace CncPath
       }
     }
 
-    private static void BuildLiveP12CollectCurves(object x, List<Curve> curves)
+    private static void P12CollectCurves(object x, List<Curve> curves)
     {
       if (x == null || curves == null)
         return;
 
-      double tol = BuildLiveP12DocTol();
+      double tol = P12DocTol();
 
-      object u = BuildLiveP12Unwrap(x);
+      object u = P12Unwrap(x);
       if (u == null)
         return;
 
       if (u is Curve)
       {
-        BuildLiveP12AddClosedCurve((Curve)u, curves, tol);
+        P12AddClosedCurve((Curve)u, curves, tol);
         return;
       }
 
@@ -733,7 +734,7 @@ namespace CncPath
       {
         Circle c = (Circle)u;
         if (c.IsValid)
-          BuildLiveP12AddClosedCurve(c.ToNurbsCurve(), curves, tol);
+          P12AddClosedCurve(c.ToNurbsCurve(), curves, tol);
         return;
       }
 
@@ -741,7 +742,7 @@ namespace CncPath
       {
         Rectangle3d r = (Rectangle3d)u;
         if (r.IsValid)
-          BuildLiveP12AddClosedCurve(r.ToNurbsCurve(), curves, tol);
+          P12AddClosedCurve(r.ToNurbsCurve(), curves, tol);
         return;
       }
 
@@ -752,7 +753,7 @@ namespace CncPath
         {
           Brep brep = b.ToBrep();
           if (brep != null)
-            BuildLiveP12CollectBrepBoundaries(brep, curves, tol);
+            P12CollectBrepBoundaries(brep, curves, tol);
         }
         return;
       }
@@ -761,7 +762,7 @@ namespace CncPath
       {
         Polyline pl = (Polyline)u;
         if (pl.IsValid)
-          BuildLiveP12AddClosedCurve(new PolylineCurve(pl), curves, tol);
+          P12AddClosedCurve(new PolylineCurve(pl), curves, tol);
         return;
       }
 
@@ -769,7 +770,7 @@ namespace CncPath
       {
         Line ln = (Line)u;
         if (ln.IsValid)
-          BuildLiveP12AddClosedCurve(new LineCurve(ln), curves, tol);
+          P12AddClosedCurve(new LineCurve(ln), curves, tol);
         return;
       }
 
@@ -777,7 +778,7 @@ namespace CncPath
       {
         Arc a = (Arc)u;
         if (a.IsValid)
-          BuildLiveP12AddClosedCurve(new ArcCurve(a), curves, tol);
+          P12AddClosedCurve(new ArcCurve(a), curves, tol);
         return;
       }
 
@@ -785,13 +786,13 @@ namespace CncPath
       {
         Ellipse e = (Ellipse)u;
         if (e.IsValid)
-          BuildLiveP12AddClosedCurve(e.ToNurbsCurve(), curves, tol);
+          P12AddClosedCurve(e.ToNurbsCurve(), curves, tol);
         return;
       }
 
       if (u is Brep)
       {
-        BuildLiveP12CollectBrepBoundaries((Brep)u, curves, tol);
+        P12CollectBrepBoundaries((Brep)u, curves, tol);
         return;
       }
 
@@ -799,7 +800,7 @@ namespace CncPath
       {
         Brep b = ((BrepFace)u).DuplicateFace(false);
         if (b != null)
-          BuildLiveP12CollectBrepBoundaries(b, curves, tol);
+          P12CollectBrepBoundaries(b, curves, tol);
         return;
       }
 
@@ -807,7 +808,7 @@ namespace CncPath
       {
         Brep b = ((Surface)u).ToBrep();
         if (b != null)
-          BuildLiveP12CollectBrepBoundaries(b, curves, tol);
+          P12CollectBrepBoundaries(b, curves, tol);
         return;
       }
 
@@ -815,13 +816,13 @@ namespace CncPath
       {
         Brep b = ((Surface)u).ToBrep();
         if (b != null)
-          BuildLiveP12CollectBrepBoundaries(b, curves, tol);
+          P12CollectBrepBoundaries(b, curves, tol);
         return;
       }
 
       if (u is Mesh)
       {
-        BuildLiveP12CollectMeshBoundaries((Mesh)u, curves, tol);
+        P12CollectMeshBoundaries((Mesh)u, curves, tol);
         return;
       }
 
@@ -829,7 +830,7 @@ namespace CncPath
       {
         Circle c = ((Grasshopper.Kernel.Types.GH_Circle)u).Value;
         if (c.IsValid)
-          BuildLiveP12AddClosedCurve(c.ToNurbsCurve(), curves, tol);
+          P12AddClosedCurve(c.ToNurbsCurve(), curves, tol);
         return;
       }
 
@@ -837,7 +838,7 @@ namespace CncPath
       {
         Rectangle3d r = ((Grasshopper.Kernel.Types.GH_Rectangle)u).Value;
         if (r.IsValid)
-          BuildLiveP12AddClosedCurve(r.ToNurbsCurve(), curves, tol);
+          P12AddClosedCurve(r.ToNurbsCurve(), curves, tol);
         return;
       }
 
@@ -848,7 +849,7 @@ namespace CncPath
         {
           Brep brep = b.ToBrep();
           if (brep != null)
-            BuildLiveP12CollectBrepBoundaries(brep, curves, tol);
+            P12CollectBrepBoundaries(brep, curves, tol);
         }
         return;
       }
@@ -860,21 +861,21 @@ namespace CncPath
         Curve tmpCurve;
         if (goo.CastTo(out tmpCurve) && tmpCurve != null && tmpCurve.IsValid)
         {
-          BuildLiveP12AddClosedCurve(tmpCurve, curves, tol);
+          P12AddClosedCurve(tmpCurve, curves, tol);
           return;
         }
 
         Circle tmpCircle;
         if (goo.CastTo(out tmpCircle) && tmpCircle.IsValid)
         {
-          BuildLiveP12AddClosedCurve(tmpCircle.ToNurbsCurve(), curves, tol);
+          P12AddClosedCurve(tmpCircle.ToNurbsCurve(), curves, tol);
           return;
         }
 
         Rectangle3d tmpRect;
         if (goo.CastTo(out tmpRect) && tmpRect.IsValid)
         {
-          BuildLiveP12AddClosedCurve(tmpRect.ToNurbsCurve(), curves, tol);
+          P12AddClosedCurve(tmpRect.ToNurbsCurve(), curves, tol);
           return;
         }
 
@@ -883,7 +884,7 @@ namespace CncPath
         {
           Brep brep = tmpBox.ToBrep();
           if (brep != null)
-            BuildLiveP12CollectBrepBoundaries(brep, curves, tol);
+            P12CollectBrepBoundaries(brep, curves, tol);
           return;
         }
       }
@@ -893,11 +894,11 @@ namespace CncPath
       if (en != null && !(u is string))
       {
         foreach (object item in en)
-          BuildLiveP12CollectCurves(item, curves);
+          P12CollectCurves(item, curves);
       }
     }
 
-    private static void BuildLiveP12AddClosedCurve(
+    private static void P12AddClosedCurve(
       Curve input,
       List<Curve> curves,
       double tol)
@@ -924,7 +925,7 @@ namespace CncPath
       curves.Add(c);
     }
 
-    private static void BuildLiveP12CollectBrepBoundaries(
+    private static void P12CollectBrepBoundaries(
       Brep brep,
       List<Curve> curves,
       double tol)
@@ -939,7 +940,7 @@ namespace CncPath
 
       if (naked != null && naked.Length > 0)
       {
-        BuildLiveP12AddJoinedCurves(naked, curves, tol);
+        P12AddJoinedCurves(naked, curves, tol);
         return;
       }
 
@@ -987,7 +988,7 @@ namespace CncPath
           catch { cc = null; }
 
           if (cc != null && cc.IsValid)
-            BuildLiveP12AddClosedCurve(cc, curves, tol);
+            P12AddClosedCurve(cc, curves, tol);
         }
 
         return;
@@ -999,10 +1000,10 @@ namespace CncPath
       catch { edges = null; }
 
       if (edges != null && edges.Length > 0)
-        BuildLiveP12AddJoinedCurves(edges, curves, tol);
+        P12AddJoinedCurves(edges, curves, tol);
     }
 
-    private static void BuildLiveP12AddJoinedCurves(
+    private static void P12AddJoinedCurves(
       Curve[] input,
       List<Curve> curves,
       double tol)
@@ -1018,16 +1019,16 @@ namespace CncPath
       if (joined != null && joined.Length > 0)
       {
         for (int i = 0; i < joined.Length; i++)
-          BuildLiveP12AddClosedCurve(joined[i], curves, tol);
+          P12AddClosedCurve(joined[i], curves, tol);
 
         return;
       }
 
       for (int i = 0; i < input.Length; i++)
-        BuildLiveP12AddClosedCurve(input[i], curves, tol);
+        P12AddClosedCurve(input[i], curves, tol);
     }
 
-    private static void BuildLiveP12CollectMeshBoundaries(
+    private static void P12CollectMeshBoundaries(
       Mesh mesh,
       List<Curve> curves,
       double tol)
@@ -1049,11 +1050,11 @@ namespace CncPath
         if (!pl.IsValid)
           continue;
 
-        BuildLiveP12AddClosedCurve(new PolylineCurve(pl), curves, tol);
+        P12AddClosedCurve(new PolylineCurve(pl), curves, tol);
       }
     }
 
-    private static bool BuildLiveP12TryCurvePlane(
+    private static bool P12TryCurvePlane(
       Curve c,
       double tol,
       out Plane pl)
@@ -1080,7 +1081,7 @@ namespace CncPath
 
       for (int i = 0; i < n; i++)
       {
-        double t = t0 + (t1 - t0) * ((double)i / (double)(n - 1));
+        double t = t0 + (t1 - t0) * ((double)i / (n - 1));
         pts.Add(c.PointAt(t));
       }
 
@@ -1097,7 +1098,7 @@ namespace CncPath
       return pl.IsValid;
     }
 
-    private static object BuildLiveP12Unwrap(object x)
+    private static object P12Unwrap(object x)
     {
       if (x == null)
         return null;
@@ -1106,7 +1107,7 @@ namespace CncPath
         x as Grasshopper.Kernel.Types.GH_ObjectWrapper;
 
       if (w != null)
-        return BuildLiveP12Unwrap(w.Value);
+        return P12Unwrap(w.Value);
 
       Grasshopper.Kernel.Types.IGH_Goo goo =
         x as Grasshopper.Kernel.Types.IGH_Goo;
@@ -1117,7 +1118,7 @@ namespace CncPath
         {
           object v = goo.ScriptVariable();
           if (v != null && v != x)
-            return BuildLiveP12Unwrap(v);
+            return P12Unwrap(v);
         }
         catch
         {
@@ -1127,7 +1128,7 @@ namespace CncPath
       return x;
     }
 
-    private static void BuildLiveP12MoveClosedCurveSeam(Curve c)
+    private static void P12MoveClosedCurveSeam(Curve c)
     {
       if (c == null || !c.IsValid)
         return;
@@ -1145,7 +1146,7 @@ namespace CncPath
       }
     }
 
-    private static void BuildLiveP12AddUnique(
+    private static void P12AddUnique(
       List<double> values,
       double value,
       double tolerance)
@@ -1159,7 +1160,7 @@ namespace CncPath
       values.Add(value);
     }
 
-    private static bool BuildLiveP12BoxesOverlap(
+    private static bool P12BoxesOverlap(
       BoundingBox a,
       BoundingBox b,
       double tol)
@@ -1175,13 +1176,13 @@ namespace CncPath
       return true;
     }
 
-    private static double BuildLiveP12DocTol()
+    private static double P12DocTol()
     {
       try
       {
         Rhino.RhinoDoc doc = Rhino.RhinoDoc.ActiveDoc;
 
-        if (doc != null && doc.ModelAbsoluteTolerance > 2.3283064365386963E-10)
+        if (doc != null && doc.ModelAbsoluteTolerance > RhinoMath.ZeroTolerance)
           return doc.ModelAbsoluteTolerance;
       }
       catch
@@ -1191,20 +1192,20 @@ namespace CncPath
       return 0.001;
     }
 
-    private static double BuildLiveP12Clamp01(double x)
+    private static double P12Clamp01(double x)
     {
       if (x < 0.0) return 0.0;
       if (x > 1.0) return 1.0;
       return x;
     }
 
-    private static double BuildLiveP12SmoothStep01(double t)
+    private static double P12SmoothStep01(double t)
     {
-      t = BuildLiveP12Clamp01(t);
+      t = P12Clamp01(t);
       return t * t * (3.0 - 2.0 * t);
     }
 
-    private static double BuildLiveP12Lerp(double a, double b, double t)
+    private static double P12Lerp(double a, double b, double t)
     {
       return a + (b - a) * t;
     }
