@@ -47,17 +47,17 @@ namespace CncPath
         {
             var result = new List<Curve>();
 
-            // 1) Собираем и чистим границы
-            var srcB0 = new List<Curve>();
-            PatternInput.CollectPlanarBoundaries(Boundary, srcB0, P9DocTol());
-            if (srcB0.Count == 0) return result;
+            // Собираем и чистим границы
+            var boundaries = new List<Curve>();
+            PatternInput.CollectPlanarBoundaries(Boundary, boundaries, P9DocTol());
+            if (boundaries.Count == 0) return result;
 
             double tol = P9DocTol();
             if (tol <= RhinoMath.ZeroTolerance)
                 tol = 1e-3;
 
             var cleaned = new List<Curve>();
-            foreach (var raw in srcB0)
+            foreach (var raw in boundaries)
             {
                 if (raw == null || !raw.IsValid) continue;
 
@@ -83,14 +83,14 @@ namespace CncPath
             double D = P9Clamp01(Density);
             double M = P9SmoothStep01(P9Clamp01(Mode));
 
-            // 2) Локальная плоскость контура
+            // Локальная плоскость контура
             Plane localPlane;
             if (!P9TryCurvePlane(B0, tol, out localPlane))
                 return result;
 
             // Переносим всё из плоскости контура в world XY
-            var toContour = Transform.PlaneToPlane(localPlane, Plane.WorldXY);
-            var fromContourToWorld = Transform.PlaneToPlane(Plane.WorldXY, localPlane);
+            var toXY = Transform.PlaneToPlane(localPlane, Plane.WorldXY);
+            var fromXY = Transform.PlaneToPlane(Plane.WorldXY, localPlane);
 
             var b = new List<Curve>();
             foreach (var c in cleaned)
@@ -98,7 +98,7 @@ namespace CncPath
                 var dup = c.DuplicateCurve();
                 if (dup == null || !dup.IsValid) continue;
 
-                dup.Transform(toContour);
+                dup.Transform(toXY);
                 if (dup == null || !dup.IsValid) continue;
 
                 if (!dup.IsClosed)
@@ -125,25 +125,25 @@ namespace CncPath
 
             if (bItems.Count == 0) return result;
 
-            var B0bb = BoundingBox.Empty;
+            var bbox = BoundingBox.Empty;
             for (int i = 0; i < b.Count; i++)
             {
                 var bb = b[i].GetBoundingBox(true);
                 if (!bb.IsValid) continue;
 
-                if (!B0bb.IsValid)
-                    B0bb = bb;
+                if (!bbox.IsValid)
+                    bbox = bb;
                 else
-                    B0bb.Union(bb);
+                    bbox.Union(bb);
             }
 
-            if (!B0bb.IsValid) return result;
+            if (!bbox.IsValid) return result;
 
-            double lx = B0bb.Max.X - B0bb.Min.X;
-            double ly = B0bb.Max.Y - B0bb.Min.Y;
+            double lx = bbox.Max.X - bbox.Min.X;
+            double ly = bbox.Max.Y - bbox.Min.Y;
             if (lx <= tol || ly <= tol) return result;
 
-            // 3) Параметры шаблона
+            // Параметры шаблона
             int n = (int)Math.Round(P9Lerp(4.0, 60.0, D));
             if (n < 2) n = 2;
 
@@ -151,7 +151,7 @@ namespace CncPath
             if (d <= tol) return result;
 
             double crown = d * P9Lerp(0.08, 0.62, M);
-            Point3d M1 = B0bb.Min;
+            Point3d origin = bbox.Min;
 
             var dirX = Vector3d.XAxis;
             var dirY = Vector3d.YAxis;
@@ -161,19 +161,19 @@ namespace CncPath
 
             var g = new List<Curve>(nx * ny * 2);
 
-            // 4) v: горизонтальные дуги по стороне ячейки (d)
+            // v: горизонтальные дуги по стороне ячейки (d)
             for (int iy = 0; iy <= ny; iy++)
             {
                 for (int ix = 0; ix < nx; ix++)
                 {
-                    Point3d p0 = M1 + dirX * (ix * d) + dirY * (iy * d);
-                    Point3d p1 = M1 + dirX * ((ix + 1) * d) + dirY * (iy * d);
+                    Point3d p0 = origin + dirX * (ix * d) + dirY * (iy * d);
+                    Point3d p1 = origin + dirX * ((ix + 1) * d) + dirY * (iy * d);
 
                     var cellBoxH = new BoundingBox(
                         new Point3d(Math.Min(p0.X, p1.X) - Math.Abs(crown) - d * 0.1, Math.Min(p0.Y, p1.Y) - Math.Abs(crown) - d * 0.1, -tol),
                         new Point3d(Math.Max(p0.X, p1.X) + Math.Abs(crown) + d * 0.1, Math.Max(p0.Y, p1.Y) + Math.Abs(crown) + d * 0.1, tol)
                     );
-                    if (!P9BoxesOverlap(cellBoxH, B0bb, tol)) continue;
+                    if (!P9BoxesOverlap(cellBoxH, bbox, tol)) continue;
 
                     int dir = ((ix + iy) % 2 == 0) ? 1 : -1;
                     Curve v = P9BulgeArc(p0, p1, dirY, dir * crown);
@@ -185,19 +185,19 @@ namespace CncPath
                 }
             }
 
-            // 5) u: вертикальные дуги по стороне ячейки (d)
+            // u: вертикальные дуги по стороне ячейки (d)
             for (int iy = 0; iy < ny; iy++)
             {
                 for (int ix = 0; ix <= nx; ix++)
                 {
-                    Point3d p0 = M1 + dirX * (ix * d) + dirY * (iy * d);
-                    Point3d p1 = M1 + dirX * (ix * d) + dirY * ((iy + 1) * d);
+                    Point3d p0 = origin + dirX * (ix * d) + dirY * (iy * d);
+                    Point3d p1 = origin + dirX * (ix * d) + dirY * ((iy + 1) * d);
 
                     var cellBoxV = new BoundingBox(
                         new Point3d(Math.Min(p0.X, p1.X) - Math.Abs(crown) - d * 0.1, Math.Min(p0.Y, p1.Y) - Math.Abs(crown) - d * 0.1, -tol),
                         new Point3d(Math.Max(p0.X, p1.X) + Math.Abs(crown) + d * 0.1, Math.Max(p0.Y, p1.Y) + Math.Abs(crown) + d * 0.1, tol)
                     );
-                    if (!P9BoxesOverlap(cellBoxV, B0bb, tol)) continue;
+                    if (!P9BoxesOverlap(cellBoxV, bbox, tol)) continue;
 
                     int dir = ((ix + iy) % 2 == 0) ? -1 : 1;
                     Curve u = P9BulgeArc(p0, p1, dirX, dir * crown);
@@ -209,7 +209,7 @@ namespace CncPath
                 }
             }
 
-            // 6) Доп. clip + merge ломаных в длинные отрезки
+            // Доп. clip + merge ломаных в длинные отрезки
             var clipped = new List<Curve>();
             for (int i = 0; i < g.Count; i++)
             {
@@ -249,7 +249,7 @@ namespace CncPath
                 finalCurves.AddRange(clipped);
             }
 
-            // 7) Финальный фильтр и обратный перенос в исходную плоскость
+            // Финальный фильтр и обратный перенос в исходную плоскость
             for (int i = 0; i < finalCurves.Count; i++)
             {
                 var c = finalCurves[i];
@@ -260,17 +260,16 @@ namespace CncPath
                 if (!P9CurveSamplesInside(c, bItems, tol, 17))
                     continue;
 
-                var outc = c;
                 try
                 {
-                    outc.Transform(fromContourToWorld);
+                    c.Transform(fromXY);
                 }
                 catch
                 {
                     continue;
                 }
 
-                result.Add(outc);
+                result.Add(c);
             }
 
             return result;
@@ -366,14 +365,14 @@ namespace CncPath
 
             ts.Sort();
 
-            var ts2 = new List<double>();
+            var uniq = new List<double>();
             for (int i = 0; i < ts.Count; i++)
-                P9AddUnique(ts2, ts[i], tol * 1e-3);
+                P9AddUnique(uniq, ts[i], tol * 1e-3);
 
-            for (int i = 0; i < ts2.Count - 1; i++)
+            for (int i = 0; i < uniq.Count - 1; i++)
             {
-                double t0 = ts2[i];
-                double t1 = ts2[i + 1];
+                double t0 = uniq[i];
+                double t1 = uniq[i + 1];
                 if (Math.Abs(t1 - t0) <= tol * 1e-3) continue;
 
                 double tm = (t0 + t1) * 0.5;
@@ -453,7 +452,7 @@ namespace CncPath
             pl = Plane.Unset;
             if (c == null || !c.IsValid) return false;
 
-            // 1) штатный путь через TryGetPlane
+            // штатный путь через TryGetPlane
             try
             {
                 if (c.TryGetPlane(out pl, tol))
@@ -463,7 +462,7 @@ namespace CncPath
             }
             catch { }
 
-            // 2) fallback: обычный FitPlaneToPoints
+            // fallback: обычный FitPlaneToPoints
             var pts = new List<Point3d>();
             int n = 64;
             double t0 = c.Domain.T0;
