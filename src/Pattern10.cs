@@ -147,7 +147,7 @@ namespace CncPath
             if (target < 2) target = 2;
 
             double minDim = Math.Min(width, height);
-            double cell = minDim / (double)target;
+            double cell = minDim / target;
             if (cell <= docTol) return OutCurves;
 
             double rOuter = cell * cellMul * P10Lerp(0.80, 0.98, complexity);
@@ -165,7 +165,7 @@ namespace CncPath
             double startX = center.X - (nx - 1) * cell * 0.5;
             double startY = center.Y - (ny - 1) * cell * 0.5;
 
-            List<Curve> tmpAll = new List<Curve>(nx * ny * 10);
+            List<Curve> rawCurves = new List<Curve>(nx * ny * 10);
 
             // Bend for the connectors grows with complexity
             double arcBend = P10Lerp(0.12, 0.48, complexity);
@@ -206,21 +206,21 @@ namespace CncPath
                         Point3d c = starPolyline[(v + 2) % nvR];
 
                         Curve arc = P10MakeSoftArc(a, b, c, arcBend);
-                        if (arc != null && arc.IsValid) AddTrimmed(tmpAll, arc, regions, docTol);
+                        if (arc != null && arc.IsValid) AddTrimmed(rawCurves, arc, regions, docTol);
                     }
 
                     // Soft inward connectors from fold points toward center
                     for (int v = 1; v < nvR; v += 2)
                     {
                         Curve inward = P10MakeInwardToCenter(starPolyline[v], cellCenter, internalBend);
-                        if (inward != null && inward.IsValid) AddTrimmed(tmpAll, inward, regions, docTol);
+                        if (inward != null && inward.IsValid) AddTrimmed(rawCurves, inward, regions, docTol);
                     }
                 }
             }
 
-            for (int i = 0; i < tmpAll.Count; i++)
+            for (int i = 0; i < rawCurves.Count; i++)
             {
-                Curve c = tmpAll[i];
+                Curve c = rawCurves[i];
                 if (c == null || !c.IsValid) continue;
                 if (c.GetLength() <= docTol * 3.0) continue;
                 c.Transform(toFrame);
@@ -562,7 +562,7 @@ namespace CncPath
 
             for (int i = 0; i < n; i++)
             {
-                double t = t0 + (t1 - t0) * ((double)i / (double)(n - 1));
+                double t = t0 + (t1 - t0) * ((double)i / (n - 1));
                 samples.Add(c.PointAt(t));
             }
 
@@ -589,9 +589,9 @@ namespace CncPath
             Curve rc = unwrapped as Curve;
             if (rc != null) { AddClosedCurve(rc, curves, docTol); return; }
 
-            if (unwrapped is Circle c2)
+            if (unwrapped is Circle circle)
             {
-                if (c2.IsValid) AddClosedCurve(c2.ToNurbsCurve(), curves, docTol);
+                if (circle.IsValid) AddClosedCurve(circle.ToNurbsCurve(), curves, docTol);
                 return;
             }
 
@@ -635,9 +635,9 @@ namespace CncPath
                 return;
             }
 
-            if (unwrapped is Brep b2)
+            if (unwrapped is Brep brep)
             {
-                CollectBrepBoundaries(b2, curves, docTol);
+                CollectBrepBoundaries(brep, curves, docTol);
                 return;
             }
 
@@ -703,24 +703,24 @@ namespace CncPath
                     return;
                 }
 
-                Circle cc2;
-                if (goo.CastTo<Circle>(out cc2) && cc2.IsValid)
+                Circle castCircle;
+                if (goo.CastTo<Circle>(out castCircle) && castCircle.IsValid)
                 {
-                    AddClosedCurve(cc2.ToNurbsCurve(), curves, docTol);
+                    AddClosedCurve(castCircle.ToNurbsCurve(), curves, docTol);
                     return;
                 }
 
-                Rectangle3d rect2;
-                if (goo.CastTo<Rectangle3d>(out rect2) && rect2.IsValid)
+                Rectangle3d castRect;
+                if (goo.CastTo<Rectangle3d>(out castRect) && castRect.IsValid)
                 {
-                    AddClosedCurve(rect2.ToNurbsCurve(), curves, docTol);
+                    AddClosedCurve(castRect.ToNurbsCurve(), curves, docTol);
                     return;
                 }
 
-                Box box2;
-                if (goo.CastTo<Box>(out box2) && box2.IsValid)
+                Box castBox;
+                if (goo.CastTo<Box>(out castBox) && castBox.IsValid)
                 {
-                    Brep br = box2.ToBrep();
+                    Brep br = castBox.ToBrep();
                     if (br != null) CollectBrepBoundaries(br, curves, docTol);
                     return;
                 }

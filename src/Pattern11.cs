@@ -590,10 +590,10 @@ namespace CncPath
                 return;
             }
 
-            Brep brep1 = o as Brep;
-            if (brep1 != null)
+            Brep inputBrep = o as Brep;
+            if (inputBrep != null)
             {
-                P11CollectBrepBoundaries(brep1, curves, tol);
+                P11CollectBrepBoundaries(inputBrep, curves, tol);
                 return;
             }
 
