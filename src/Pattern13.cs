@@ -1,4 +1,5 @@
 using Grasshopper.Kernel;
+using Rhino;
 using Rhino.Geometry;
 using Rhino.Geometry.Intersect;
 using System;
@@ -45,7 +46,7 @@ namespace CncPath
             List<Curve> result = new List<Curve>();
 
             double tol = P13DocTol();
-            if (tol <= 1.0 / (1L << 32)) tol = 0.01;
+            if (tol <= RhinoMath.ZeroTolerance) tol = 0.01;
 
             // ---------- collect boundaries ----------
             List<Curve> rawInputs = new List<Curve>();
@@ -84,7 +85,7 @@ namespace CncPath
             if (!analysisCurves[0].TryGetPlane(out basePlane, tol))
                 basePlane = Plane.WorldXY;
 
-            Transform xToWorld = Transform.PlaneToPlane(basePlane, Plane.WorldXY);
+            Transform toWorldXY = Transform.PlaneToPlane(basePlane, Plane.WorldXY);
             Transform worldToOriginalPlane = Transform.PlaneToPlane(Plane.WorldXY, basePlane);
 
             List<Curve> localCurves = new List<Curve>();
@@ -93,7 +94,7 @@ namespace CncPath
                 Curve c = analysisCurves[i].DuplicateCurve();
                 if (c == null || !c.IsValid) continue;
 
-                c.Transform(xToWorld);
+                c.Transform(toWorldXY);
                 if (c == null || !c.IsValid) continue;
 
                 if (!c.IsClosed)
@@ -487,19 +488,19 @@ namespace CncPath
 
                 for (int i = 0; i < xs.Count; i++)
                 {
-                    IntersectionEvent xx = xs[i];
-                    if (xx == null) continue;
+                    IntersectionEvent ev = xs[i];
+                    if (ev == null) continue;
 
-                    if (xx.IsPoint)
+                    if (ev.IsPoint)
                     {
-                        double safe = P13NormalizeParameterInsideDomain(working, xx.ParameterA, tol);
+                        double safe = P13NormalizeParameterInsideDomain(working, ev.ParameterA, tol);
                         P13AddUnique(splitParams, safe, tol * 0.01);
                     }
-                    else if (xx.IsOverlap)
+                    else if (ev.IsOverlap)
                     {
                         // Split at both ends of the overlap.
-                        double pa = P13NormalizeParameterInsideDomain(working, xx.OverlapA.T0, tol);
-                        double pb = P13NormalizeParameterInsideDomain(working, xx.OverlapA.T1, tol);
+                        double pa = P13NormalizeParameterInsideDomain(working, ev.OverlapA.T0, tol);
+                        double pb = P13NormalizeParameterInsideDomain(working, ev.OverlapA.T1, tol);
 
                         P13AddUnique(splitParams, pa, tol * 0.01);
                         P13AddUnique(splitParams, pb, tol * 0.01);
@@ -1165,7 +1166,7 @@ namespace CncPath
             double t1 = c.Domain.T1;
             double dom = t1 - t0;
 
-            if (dom <= 1.0 / (1L << 32)) return t;
+            if (dom <= RhinoMath.ZeroTolerance) return t;
 
             double eps = Math.Max(tol * 0.01, dom * 1.0e-7);
 
@@ -1214,7 +1215,7 @@ namespace CncPath
             try
             {
                 Rhino.RhinoDoc doc = Rhino.RhinoDoc.ActiveDoc;
-                if (doc != null && doc.ModelAbsoluteTolerance > 1.0 / (1L << 32))
+                if (doc != null && doc.ModelAbsoluteTolerance > RhinoMath.ZeroTolerance)
                     return doc.ModelAbsoluteTolerance;
             }
             catch
