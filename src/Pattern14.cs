@@ -49,7 +49,7 @@ namespace CncPath
 
             // Tolerance hat Einfluss auf die Klarheit dünner Linien.
             double tol = P14DocTol();
-            if (tol <= 2.3283064365386963e-10) tol = 0.01;
+            if (tol <= RhinoMath.ZeroTolerance) tol = 0.01;
 
             if (Boundary != null)
             {
@@ -375,7 +375,7 @@ raw.Add(trimmed);
 
         private static bool P14InsideRegion(Point3d p, List<BoundaryItem> boundaries, double tol)
         {
-            int oddSolids = 0;
+            int containedCount = 0;
 
             for (int i = 0; i < boundaries.Count; i++)
             {
@@ -396,10 +396,10 @@ raw.Add(trimmed);
                     return true;
 
                 if (pc == PointContainment.Inside)
-                    oddSolids++;
+                    containedCount++;
             }
 
-            return (oddSolids % 2) == 1;
+            return (containedCount % 2) == 1;
         }
 
 private static bool P14BoxOverlap(BoundingBox a, BoundingBox b)
@@ -823,7 +823,7 @@ private static double P14NormalizeParameterInsideDomain(Curve c, double t, doubl
     double len = t1 - t0;
 
     // Bei fast leerer Domain den Parameter unveraendert lassen.
-    if (len <= 2.3283064365386963e-10)
+    if (len <= RhinoMath.ZeroTolerance)
         return t;
 
     double eps = Math.Max(tol * 0.01, len * 1e-7);
@@ -881,7 +881,7 @@ private static double P14DocTol()
     try
     {
         RhinoDoc doc = RhinoDoc.ActiveDoc;
-        if (doc != null && doc.ModelAbsoluteTolerance > 2.3283064365386963e-10)
+        if (doc != null && doc.ModelAbsoluteTolerance > RhinoMath.ZeroTolerance)
             return doc.ModelAbsoluteTolerance;
     }
     catch
