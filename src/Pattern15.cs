@@ -86,7 +86,7 @@ namespace CncPath
             var output = new List<Curve>();
 
             double tol = P15DocTol();
-            if (tol <= 0.0000000002328306) tol = 0.01;
+            if (tol <= RhinoMath.ZeroTolerance) tol = 0.01;
 
             var rawBoundaries = new List<Curve>();
 
@@ -299,7 +299,7 @@ namespace CncPath
                     Point3d d =
                         points[row + 1][col + 1];
 
-                    var boxABC =
+                    var cellBox =
                         new BoundingBox(
                             new Point3d(
                                 Math.Min(
@@ -319,7 +319,7 @@ namespace CncPath
                                  tol));
 
                     if (!P15BoxesOverlap(
-                            boxABC,
+                            cellBox,
                             total))
                     {
                         continue;
@@ -566,13 +566,13 @@ namespace CncPath
 
                     if (ci[i].IsPoint)
                     {
-                        double pt =
+                        double t =
                             P15NormalizeParameterInsideDomain(
                                 cutCurve,
                                 ci[i].ParameterA,
                                 tol);
 
-                        P15AddUnique(ts, pt, tol * 0.01);
+                        P15AddUnique(ts, t, tol * 0.01);
                     }
                     else if (ci[i].IsOverlap)
                     {
@@ -660,7 +660,7 @@ namespace CncPath
             List<BoundaryItem> boundaries,
             double tol)
         {
-            int crossings = 0;
+            int containedCount = 0;
 
             for (int b = 0; b < boundaries.Count; b++)
             {
@@ -691,10 +691,10 @@ namespace CncPath
                     return true;
 
                 if (containment == PointContainment.Inside)
-                    crossings++;
+                    containedCount++;
             }
 
-            return (crossings % 2) == 1;
+            return (containedCount % 2) == 1;
         }
 
         private static void P15CollectCurves(
@@ -1378,7 +1378,7 @@ namespace CncPath
             double b = c.Domain.T1;
             double len = b - a;
 
-            if (len <= 0.0000000002328306)
+            if (len <= RhinoMath.ZeroTolerance)
                 return t;
 
             double eps =
@@ -1434,7 +1434,7 @@ namespace CncPath
                     RhinoDoc.ActiveDoc;
 
                 if (d != null &&
-                    d.ModelAbsoluteTolerance > 0.0000000002328306)
+                    d.ModelAbsoluteTolerance > RhinoMath.ZeroTolerance)
                 {
                     return d.ModelAbsoluteTolerance;
                 }
