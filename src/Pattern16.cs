@@ -47,7 +47,7 @@ namespace CncPath
       var output = new List<Curve>();
 
       double tol = P16DocTol();
-      if (tol <= 2.3283064365386963e-10)
+      if (tol <= RhinoMath.ZeroTolerance)
         tol = 0.01;
 
       var inputCurves = new List<Curve>();
@@ -92,12 +92,12 @@ namespace CncPath
       if (closed.Count == 0)
         return output;
 
-      Plane p0;
-      if (!P16TryCurvePlane(closed[0], tol, out p0))
-        p0 = Plane.WorldXY;
+      Plane basePlane;
+      if (!P16TryCurvePlane(closed[0], tol, out basePlane))
+        basePlane = Plane.WorldXY;
 
-      Transform toXY = Transform.PlaneToPlane(p0, Plane.WorldXY);
-      Transform fromXY = Transform.PlaneToPlane(Plane.WorldXY, p0);
+      Transform toXY = Transform.PlaneToPlane(basePlane, Plane.WorldXY);
+      Transform fromXY = Transform.PlaneToPlane(Plane.WorldXY, basePlane);
 
       var work = new List<Curve>();
 
@@ -220,14 +220,14 @@ namespace CncPath
 
       path = P16RemoveDuplicateSteps(path, tol);
 
-      double rx = tileSize * P16Lerp(0.0, 0.22, P16Smooth(mode));
+      double cornerRadius = tileSize * P16Lerp(0.0, 0.22, P16Smooth(mode));
       int samples = 2 + (int)Math.Round(mode * 5.0);
       samples = Math.Max(2, Math.Min(7, samples));
 
-      var routed = P16RoundOnlyCorners(path, rx, samples, tol);
+      var rounded = P16RoundOnlyCorners(path, cornerRadius, samples, tol);
 
       double minClipLen = tileSize * P16Lerp(0.7, 0.3, d);
-      var clipped = P16ClipPathToBoundary(routed, items, minClipLen, mode, tileSize, tol);
+      var clipped = P16ClipPathToBoundary(rounded, items, minClipLen, mode, tileSize, tol);
 
       for (int i = 0; i < clipped.Count; i++)
       {
@@ -270,8 +270,8 @@ namespace CncPath
 
         P16HilbertD2XY(n, d, out gx, out gy);
 
-        double ux = (n <= 1) ? 0.0 : (double)gx / (double)(n - 1);
-        double uy = (n <= 1) ? 0.0 : (double)gy / (double)(n - 1);
+        double ux = (n <= 1) ? 0.0 : (double)gx / (n - 1);
+        double uy = (n <= 1) ? 0.0 : (double)gy / (n - 1);
 
         cells.Add(new Point3d(x0 + ux * size, y0 + uy * size, 0.0));
       }
@@ -330,7 +330,7 @@ namespace CncPath
 
     private static List<Point3d> P16RoundOnlyCorners(List<Point3d> pts, double radius, int samples, double tol)
     {
-      var out2 = new List<Point3d>();
+      var result = new List<Point3d>();
 
       if (pts == null || pts.Count < 3)
         return pts;
@@ -338,7 +338,7 @@ namespace CncPath
       if (radius <= tol)
         return new List<Point3d>(pts);
 
-      out2.Add(pts[0]);
+      result.Add(pts[0]);
 
       for (int i = 1; i < pts.Count - 1; i++)
       {
@@ -354,7 +354,7 @@ namespace CncPath
 
         if (l0 <= tol || l1 <= tol)
         {
-          out2.Add(b);
+          result.Add(b);
           continue;
         }
 
@@ -365,7 +365,7 @@ namespace CncPath
 
         if (dot > 0.985)
         {
-          out2.Add(b);
+          result.Add(b);
           continue;
         }
 
@@ -374,7 +374,7 @@ namespace CncPath
         Point3d before = b - v0 * cut;
         Point3d after = b + v1 * cut;
 
-        out2.Add(before);
+        result.Add(before);
 
         for (int s = 1; s < samples; s++)
         {
@@ -384,15 +384,15 @@ namespace CncPath
           Point3d bc = P16Blend(b, after, u);
           Point3d p = P16Blend(ab, bc, u);
 
-          out2.Add(p);
+          result.Add(p);
         }
 
-        out2.Add(after);
+        result.Add(after);
       }
 
-      out2.Add(pts[pts.Count - 1]);
+      result.Add(pts[pts.Count - 1]);
 
-      return out2;
+      return result;
     }
 
     private static List<Curve> P16ClipPathToBoundary(List<Point3d> pts, List<BoundaryItem> boundaries, double minLen, double mode, double tileSize, double tol)
@@ -1287,7 +1287,7 @@ namespace CncPath
       double d1 = c.Domain.T1;
       double len = d1 - d0;
 
-      if (len <= 2.3283064365386963e-10)
+      if (len <= RhinoMath.ZeroTolerance)
         return t;
 
       double eps = Math.Max(tol * 0.01, len * 1e-7);
@@ -1346,7 +1346,7 @@ namespace CncPath
 
         if (doc != null)
         {
-          if (doc.ModelAbsoluteTolerance > 2.3283064365386963e-10)
+          if (doc.ModelAbsoluteTolerance > RhinoMath.ZeroTolerance)
             return doc.ModelAbsoluteTolerance;
         }
       }
