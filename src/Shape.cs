@@ -85,22 +85,20 @@ namespace CncPath
             if (rows < 2) rows = 2;
             if (rows > 60) rows = 60;
 
-            int maxw = MaxWidth;
             int blurR = BlurRadius < 0 ? 0 : BlurRadius;
-            double gamma = Gamma;
 
             double tol = HH_DocTol();
             double angTol = RhinoMath.ToRadians(2.0);
 
             Bitmap bmp = null;
             Curve baseUnitShape = null;
-            Curve prevUnitShape = null;
+            Curve targetUnitShape = null;
 
             bool hasBaseShape = HH_PrepareShapeUnit(ShapeA, out baseUnitShape);
-            bool hasPrevShape = HH_PrepareShapeUnit(ShapeB, out prevUnitShape);
+            bool hasTargetShape = HH_PrepareShapeUnit(ShapeB, out targetUnitShape);
 
             Point3d[] basePts = null;
-            Point3d[] prevPts = null;
+            Point3d[] targetPts = null;
             bool canMorph = false;
 
             int ringSamples = 96;
@@ -115,32 +113,32 @@ namespace CncPath
                 }
             }
 
-            if (hasPrevShape)
+            if (hasTargetShape)
             {
-                prevPts = HH_SampleClosedCurveXY(prevUnitShape, ringSamples);
-                if (prevPts == null)
+                targetPts = HH_SampleClosedCurveXY(targetUnitShape, ringSamples);
+                if (targetPts == null)
                 {
-                    hasPrevShape = false;
-                    if (prevUnitShape != null) { prevUnitShape.Dispose(); prevUnitShape = null; }
+                    hasTargetShape = false;
+                    if (targetUnitShape != null) { targetUnitShape.Dispose(); targetUnitShape = null; }
                 }
             }
 
-            if (hasBaseShape && hasPrevShape && basePts != null && prevPts != null)
+            if (hasBaseShape && hasTargetShape && basePts != null && targetPts != null)
             {
-                HH_AlignPointRings(ref basePts, ref prevPts);
+                HH_AlignPointRings(ref basePts, ref targetPts);
                 canMorph = true;
             }
 
             try
             {
-                bmp = HH_LoadBitmapScaled24bpp(ImgPath, maxw);
+                bmp = HH_LoadBitmapScaled24bpp(ImgPath, MaxWidth);
 
                 byte[,] G;
                 int w, h;
                 HH_Gray255(bmp, out G, out w, out h);
 
                 if (blurR > 0) G = HH_BlurBoxFast(G, blurR);
-                if (Math.Abs(gamma - 1.0) > 1e-9) G = HH_GammaLUT(G, gamma);
+                if (Math.Abs(Gamma - 1.0) > 1e-9) G = HH_GammaLUT(G, Gamma);
 
                 float[,] E = HH_SobelEdge01(G, w, h);
 
@@ -158,12 +156,12 @@ namespace CncPath
                 double minRadius = shapeSize * 0.08;
 
                 double edgeGain = 0.26;
-                if (gamma < 0.95) edgeGain = 0.24;
-                if (gamma > 1.3) edgeGain = 0.28;
+                if (Gamma < 0.95) edgeGain = 0.24;
+                if (Gamma > 1.3) edgeGain = 0.28;
 
                 double contrast = 1.25;
-                if (gamma < 1.0) contrast = 1.1;
-                if (gamma > 1.3) contrast = 1.35;
+                if (Gamma < 1.0) contrast = 1.1;
+                if (Gamma > 1.3) contrast = 1.35;
 
                 int maxShapes = 50000;
                 int count = 0;
@@ -202,14 +200,14 @@ namespace CncPath
                         if (threshMod > 1) threshMod = 1;
 
                         double thrContrast = 1.0;
-                        if (gamma < 1.0) thrContrast = 0.85;
-                        else if (gamma > 1.3) thrContrast = 1.25;
+                        if (Gamma < 1.0) thrContrast = 0.85;
+                        else if (Gamma > 1.3) thrContrast = 1.25;
 
                         double thr = Math.Pow(threshMod, thrContrast);
 
                         double width = 0.18;
-                        if (gamma > 1.3) width = 0.14;
-                        if (gamma < 0.9) width = 0.22;
+                        if (Gamma > 1.3) width = 0.14;
+                        if (Gamma < 0.9) width = 0.22;
 
                         double a0 = Level - width;
                         double a1 = Level + width;
@@ -222,7 +220,7 @@ namespace CncPath
 
                         if (canMorph)
                         {
-                            c = HH_MorphCurveFromPointRings(basePts, prevPts, fill);
+                            c = HH_MorphCurveFromPointRings(basePts, targetPts, fill);
                         }
                         else if (hasBaseShape && baseUnitShape != null)
                         {
@@ -260,7 +258,7 @@ namespace CncPath
             finally
             {
                 if (baseUnitShape != null) baseUnitShape.Dispose();
-                if (prevUnitShape != null) prevUnitShape.Dispose();
+                if (targetUnitShape != null) targetUnitShape.Dispose();
                 if (bmp != null) bmp.Dispose();
             }
         }
@@ -339,8 +337,7 @@ namespace CncPath
             }
 
             pl.Add(pl[0]);
-            var pc = new PolylineCurve(pl);
-            return pc;
+            return new PolylineCurve(pl);
         }
 
         private void HH_AlignPointRings(ref Point3d[] A, ref Point3d[] B)
@@ -438,7 +435,7 @@ namespace CncPath
                 if (!work.IsClosed) return null;
 
                 double Len = work.GetLength();
-                if (Len <= 2.3283064365386963e-10) return null;
+                if (Len <= RhinoMath.ZeroTolerance) return null;
 
                 var ptsXY = new Point3d[n];
                 for (int i = 0; i < n; i++)
@@ -446,7 +443,7 @@ namespace CncPath
                     double targetLen = (Len * i) / n;
                     double t;
                     if (!work.LengthParameter(targetLen, out t))
-                        t = work.Domain.ParameterAt((double)i / (double)n);
+                        t = work.Domain.ParameterAt((double)i / n);
 
                     Point3d q = work.PointAt(t);
                     ptsXY[i] = new Point3d(q.X, q.Y, 0.0);
@@ -520,7 +517,7 @@ namespace CncPath
             double maxAbsX = Math.Max(Math.Abs(bb2.Min.X), Math.Abs(bb2.Max.X));
             double maxAbsY = Math.Max(Math.Abs(bb2.Min.Y), Math.Abs(bb2.Max.Y));
             double r = Math.Max(maxAbsX, maxAbsY);
-            if (r <= 2.3283064365386963e-10) { c.Dispose(); return false; }
+            if (r <= RhinoMath.ZeroTolerance) { c.Dispose(); return false; }
 
             double s = 1.0 / r;
             var scale = Transform.Scale(Point3d.Origin, s);
@@ -541,7 +538,7 @@ namespace CncPath
 
                 if (maxw > 0 && w0 > maxw)
                 {
-                    double scale = (double)maxw / (double)w0;
+                    double scale = (double)maxw / w0;
                     int newW = maxw;
                     int newH = (int)Math.Round(h0 * scale);
 
@@ -641,7 +638,7 @@ namespace CncPath
                     int sum = ii[Y1, X1] - ii[Y0, X1] - ii[Y1, X0] + ii[Y0, X0];
                     int area = (y1 - y0 + 1) * (x1 - x0 + 1);
 
-                    int v = (int)((double)sum / (double)area + 0.5);
+                    int v = (int)((double)sum / area + 0.5);
                     if (v < 0) v = 0; if (v > 255) v = 255;
                     outG[y, x] = (byte)v;
                 }
