@@ -1,4 +1,5 @@
 using Grasshopper.Kernel;
+using Rhino;
 using Rhino.Geometry;
 using System;
 using System.Collections;
@@ -76,23 +77,21 @@ namespace CncPath
             if (Level < 0.0) Level = 0.0;
             if (Level > 1.0) Level = 1.0;
 
-            int maxw = MaxWidth;
             int blurRadius = BlurRadius < 0 ? 0 : BlurRadius;
-            double gamma = Gamma;
 
             double tol = 0.001;
             var doc = Rhino.RhinoDoc.ActiveDoc;
             if (doc != null)
             {
                 double atm = doc.ModelAbsoluteTolerance;
-                if (atm > 2.3283064365386963e-10)
+                if (atm > RhinoMath.ZeroTolerance)
                     tol = atm;
             }
 
             Bitmap bmp = null;
             try
             {
-                bmp = LoadBitmapScaled24bpp(ImgPath, maxw);
+                bmp = LoadBitmapScaled24bpp(ImgPath, MaxWidth);
 
                 byte[,] G;
                 int w, h;
@@ -101,8 +100,8 @@ namespace CncPath
                 if (blurRadius > 0)
                     G = BlurBoxFast(G, blurRadius);
 
-                if (Math.Abs(gamma - 1.0) > 1e-9)
-                    G = GammaLUT(G, gamma);
+                if (Math.Abs(Gamma - 1.0) > 1e-9)
+                    G = GammaLUT(G, Gamma);
 
                 G = AutoContrast(G, 0.02, 0.98);
 
@@ -114,16 +113,16 @@ namespace CncPath
                 long cnt1 = (long)w * (long)h - cnt0;
                 bool fgIsDark = cnt0 <= cnt1;
                 double smaller = Math.Min(cnt0, cnt1) / Math.Max(1.0, (double)w * (double)h);
-                double besoDelta = 0.0;
-                if (smaller > 0.55) besoDelta = 18;
-                else if (smaller > 0.40) besoDelta = 10;
-                else besoDelta = 4;
+                double biasDelta = 0.0;
+                if (smaller > 0.55) biasDelta = 18;
+                else if (smaller > 0.40) biasDelta = 10;
+                else biasDelta = 4;
 
                 int thr = otsuThr;
                 if (fgIsDark)
-                    thr = Math.Max(0, Math.Min(255, (int)Math.Round(otsuThr - besoDelta)));
+                    thr = Math.Max(0, Math.Min(255, (int)Math.Round(otsuThr - biasDelta)));
                 else
-                    thr = Math.Max(0, Math.Min(255, (int)Math.Round(otsuThr + besoDelta)));
+                    thr = Math.Max(0, Math.Min(255, (int)Math.Round(otsuThr + biasDelta)));
 
                 int margin = 1;
 
@@ -141,8 +140,8 @@ namespace CncPath
 
                 double power = 0.72 + 0.70 * (1.0 - Level);
 
-                double shaped = 0.30 + 0.55 * Level;
-                if (shaped > 0.90) shaped = 0.90;
+                double sharpK = 0.30 + 0.55 * Level;
+                if (sharpK > 0.90) sharpK = 0.90;
 
                 double amp = stripH * (0.48 + 0.55 * Level);
                 if (amp > stripH * 0.62) amp = stripH * 0.62;
@@ -175,9 +174,9 @@ namespace CncPath
                         phase1 = Frac(Math.Sin((y0 + 61) * 0.11731) * 15731.7431) * Math.PI * 2.0;
 
                         if (leftToRight)
-                            BuildRow(G, w, margin, sample, y0, edgeK, power, shaped, pts, vLine, vSorted);
+                            BuildRow(G, w, margin, sample, y0, edgeK, power, sharpK, pts, vLine, vSorted);
                         else
-                            BuildRowReverse(G, w, margin, sample, y0, edgeK, power, shaped, pts, vLine, vSorted);
+                            BuildRowReverse(G, w, margin, sample, y0, edgeK, power, sharpK, pts, vLine, vSorted);
 
                         if (pts.Count < 8) continue;
 
@@ -282,9 +281,9 @@ namespace CncPath
                         phase1 = Frac(Math.Sin((x0 + 61) * 0.11731) * 15731.7431) * Math.PI * 2.0;
 
                         if (topDown)
-                            BuildCol(G, h, margin, sample, x0, edgeK, power, shaped, pts, vLine, vSorted);
+                            BuildCol(G, h, margin, sample, x0, edgeK, power, sharpK, pts, vLine, vSorted);
                         else
-                            BuildColReverse(G, h, margin, sample, x0, edgeK, power, shaped, pts, vLine, vSorted);
+                            BuildColReverse(G, h, margin, sample, x0, edgeK, power, sharpK, pts, vLine, vSorted);
 
                         if (pts.Count < 8) continue;
 
