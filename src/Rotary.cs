@@ -75,22 +75,20 @@ namespace CncPath
   if (STRIPS < 2) STRIPS = 2;
   if (STRIPS > 60) STRIPS = 60;
 
-  int IMG_MAXW = MaxWidth;
   int BLUR_R = BlurRadius < 0 ? 0 : BlurRadius;
-  double gamma = Gamma;
 
   double badness = Level * 50.0;
 
   Bitmap bmp = null;
   try
   {
-    bmp = LoadBitmapScaled24bpp(ImgPath, IMG_MAXW);
+    bmp = LoadBitmapScaled24bpp(ImgPath, MaxWidth);
     int iw, ih;
     byte[,] G;
     Gray255(bmp, out G, out iw, out ih);
 
     if (BLUR_R > 0) G = BlurBoxFast(G, BLUR_R);
-    if (Math.Abs(gamma - 1.0) > 1e-9) G = GammaLUT(G, gamma);
+    if (Math.Abs(Gamma - 1.0) > 1e-9) G = GammaLUT(G, Gamma);
 
     float[,] edge = SobelEdge01(G, iw, ih);
 
@@ -111,10 +109,10 @@ namespace CncPath
     double step = pitch * 0.34;
     if (step < 0.6) step = 0.6;
 
-    double thr = 0.58 + 0.010 * Math.Min(50.0, badness) + 0.10 * Level;
-    if (thr > 0.93) thr = 0.93;
+    double edgeK = 0.58 + 0.010 * Math.Min(50.0, badness) + 0.10 * Level;
+    if (edgeK > 0.93) edgeK = 0.93;
 
-    double UI_POWER = 1.25 + 0.25 * (1.0 - Level);
+    double DETAIL_POWER = 1.25 + 0.25 * (1.0 - Level);
 
     int MAX_CURVES = 26000;
     int added = 0;
@@ -162,7 +160,7 @@ namespace CncPath
           continue;
         }
 
-        double d = Detail01(G, edge, iw, ih, x, y, thr, UI_POWER);
+        double d = Detail01(G, edge, iw, ih, x, y, edgeK, DETAIL_POWER);
         detailAt[i] = d;
         detailSeen.Add(d);
       }
@@ -308,8 +306,7 @@ namespace CncPath
       double dark = SampleDark01(G, w, h, x, y);
 
       // edges
-      float eFloat = SampleBilinear(edge, w, h, x, y); // 0..1
-      double e01 = eFloat;
+      double e01 = SampleBilinear(edge, w, h, x, y); // 0..1
 
       // combine
       double d = (1.0 - edgeK) * dark + edgeK * e01;
@@ -447,7 +444,7 @@ namespace CncPath
 
     if (maxw > 0 && w0 > maxw)
     {
-      double scale = (double)maxw / (double)w0;
+      double scale = (double)maxw / w0;
       int nw = maxw;
       int nh = (int)Math.Round(h0 * scale);
 

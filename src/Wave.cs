@@ -101,14 +101,12 @@ namespace CncPath
             if (FL_ScaleOld > 60) FL_ScaleOld = 60;
 
             // 2) 图像参数
-            int fl_maxw = MaxWidth;
             int fl_blur = BlurRadius < 0 ? 0 : BlurRadius;
-            double fl_gamma = Gamma;
 
             System.Drawing.Bitmap bmp = null;
             try
             {
-                bmp = FL_LoadBitmapScaled24bpp(ImgPath, fl_maxw);
+                bmp = FL_LoadBitmapScaled24bpp(ImgPath, MaxWidth);
 
                 // 3) 灰度
                 int fl_w, fl_h;
@@ -120,8 +118,8 @@ namespace CncPath
                     fl_G = FL_BlurBoxFast(fl_G, fl_blur);
 
                 // 5) gamma（可选）
-                if (System.Math.Abs(fl_gamma - 1.0) > 1e-9)
-                    fl_G = FL_GammaLUT(fl_G, fl_gamma);
+                if (System.Math.Abs(Gamma - 1.0) > 1e-9)
+                    fl_G = FL_GammaLUT(fl_G, Gamma);
 
                 // 6) Sobel -> E(0..1)
                 float[,] fl_E = FL_SobelEdge01(fl_G, fl_w, fl_h);
