@@ -83,12 +83,10 @@ namespace CncPath
       int lineEvery = (int)Math.Round(2 + Level * 58); // 2..60
       if (lineEvery < 2) lineEvery = 2; if (lineEvery > 60) lineEvery = 60;
 
-      int MaxW = MaxWidth;
       int blurR = (BlurRadius < 0) ? 0 : BlurRadius;
-      double gammaV = Gamma;
 
       // Performans: mutlaka downscale
-      using (var bmp = CH_LoadBitmapScaled24bpp(ImgPath, MaxW))
+      using (var bmp = CH_LoadBitmapScaled24bpp(ImgPath, MaxWidth))
       {
         int w, h;
         byte[,] G;
@@ -96,7 +94,7 @@ namespace CncPath
 
         // Opsiyonel ön düzenleme (zor değil, hızlı)
         if (blurR > 0) G = CH_BlurBoxFast(G, blurR);
-        if (Math.Abs(gammaV - 1.0) > 1e-9) G = CH_GammaLUT(G, gammaV);
+        if (Math.Abs(Gamma - 1.0) > 1e-9) G = CH_GammaLUT(G, Gamma);
 
         float[,] edge01 = CH_SobelEdge01(G, w, h);
 
@@ -127,8 +125,8 @@ namespace CncPath
 
         double edgeBoost = 0.35;
         double baseMask = 0.22;
-        if (gammaV < 0.9) baseMask = 0.18;
-        if (gammaV > 1.2) baseMask = 0.26;
+        if (Gamma < 0.9) baseMask = 0.18;
+        if (Gamma > 1.2) baseMask = 0.26;
 
         double[] angles = new double[] { 0, Math.PI / 4, Math.PI / 2, -Math.PI / 4, Math.PI / 6, -Math.PI / 6 };
 
@@ -389,9 +387,9 @@ namespace CncPath
           int x0 = Math.Max(0, x - r), x1 = Math.Min(w - 1, x + r);
           int xx0 = x0, xx1 = x1 + 1;
 
-          int A = sat[yy1, xx1] - sat[yy0, xx1] - sat[yy1, xx0] + sat[yy0, xx0];
+          int sum = sat[yy1, xx1] - sat[yy0, xx1] - sat[yy1, xx0] + sat[yy0, xx0];
           int area = (y1 - y0 + 1) * (x1 - x0 + 1);
-          int v = (int)(A / (double)area + 0.5);
+          int v = (int)(sum / (double)area + 0.5);
           if (v < 0) v = 0; if (v > 255) v = 255;
           outv[y, x] = (byte)v;
         }

@@ -88,12 +88,12 @@ namespace CncPath
             long wl = maxWidth, hl = maxWidth;
             if (wl * wl > MaxPixels)
             {
-                double scale = Math.Sqrt((double)MaxPixels / (double)(wl * hl));
+                double scale = Math.Sqrt((double)MaxPixels / (wl * hl));
                 w = Math.Max(220, (int)Math.Round(maxWidth * scale));
             }
 
             double tol = DocTol();
-            if (tol <= 2.3283064365386963E-10) tol = 1e-3;
+            if (tol <= RhinoMath.ZeroTolerance) tol = 1e-3;
 
             Bitmap srcBmp = null;
             try
@@ -133,7 +133,7 @@ namespace CncPath
                         int area = (y1 - y0 + 1) * (x1 - x0 + 1);
 
                         long sum = IMG_RectSumPadded(ii, width, x0, y0, x1, y1);
-                        double mean = (double)sum / (double)area;
+                        double mean = (double)sum / area;
                         double thrDark = mean - tBias;
 
                         bool inkPx = gray[yw + x] < thrDark;
@@ -287,11 +287,11 @@ namespace CncPath
 
                     while (sp < spn)
                     {
-                        int cui = stack[sp++];
+                        int cur = stack[sp++];
                         count++;
 
-                        int cx = cui % w;
-                        int cy = cui / w;
+                        int cx = cur % w;
+                        int cy = cur / w;
                         if (cx < minX) minX = cx;
                         if (cx > maxX) maxX = cx;
                         if (cy < minY) minY = cy;
