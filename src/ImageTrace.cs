@@ -85,8 +85,8 @@ namespace CncPath
                 if (maxDim > 2600) maxDim = 2600;
 
                 working = MakeWorkingBitmap(original, maxDim);
-                double scaleX = (double)original.Width / (double)working.Width;
-                double scaleY = (double)original.Height / (double)working.Height;
+                double scaleX = (double)original.Width / working.Width;
+                double scaleY = (double)original.Height / working.Height;
 
                 bool[,] filled = BuildBinary(working, t);
                 int minPixelArea = GetMinPixelArea(working.Width, working.Height, n);
@@ -155,7 +155,7 @@ namespace CncPath
             int currentMax = Math.Max(w, h);
             if (currentMax > maxDim)
             {
-                scale = (double)maxDim / (double)currentMax;
+                scale = (double)maxDim / currentMax;
             }
 
             int nw = Math.Max(1, (int)Math.Round(w * scale));
@@ -409,15 +409,15 @@ namespace CncPath
                     bool bottom = IsEmpty(filled, x, y + 1);
                     bool left = IsEmpty(filled, x - 1, y);
 
-                    Node tl = new Node(x, h - y - 1);
-                    Node tr = new Node(x + 1, h - y - 1);
-                    Node br = new Node(x + 1, h - y);
-                    Node bl = new Node(x, h - y);
+                    Node bl = new Node(x, h - y - 1);
+                    Node br = new Node(x + 1, h - y - 1);
+                    Node tr = new Node(x + 1, h - y);
+                    Node tl = new Node(x, h - y);
 
-                    if (top) edges.Add(new Edge(bl, br));
-                    if (right) edges.Add(new Edge(br, tr));
-                    if (bottom) edges.Add(new Edge(tr, tl));
-                    if (left) edges.Add(new Edge(tl, bl));
+                    if (top) edges.Add(new Edge(tl, tr));
+                    if (right) edges.Add(new Edge(tr, br));
+                    if (bottom) edges.Add(new Edge(br, bl));
+                    if (left) edges.Add(new Edge(bl, tl));
                 }
             }
 

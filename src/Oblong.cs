@@ -130,7 +130,7 @@ namespace CncPath
 
         int thr = ComputeOtsuThreshold(g, w, h);
 
-        double stepX = (double)(w - 1) / (double)(targetLines - 1);
+        double stepX = (double)(w - 1) / (targetLines - 1);
         if (targetLines <= 1) stepX = (double)w;
 
         double barW = Math.Max(0.2, stepX * 0.65) * 0.5;
@@ -272,8 +272,8 @@ namespace CncPath
 
         sumB += (long)t * hist[t];
 
-        double mB = (double)sumB / (double)wB;
-        double mF = (double)(sum - sumB) / (double)wF;
+        double mB = (double)sumB / wB;
+        double mF = (double)(sum - sumB) / wF;
         double diff = mB - mF;
 
         double between = (double)wB * (double)wF * diff * diff;
@@ -298,15 +298,15 @@ namespace CncPath
       double a = (h - 1) - y0;
       double b = (h - 1) - y1;
 
-      double zMin = Math.Min(a, b);
-      double zMax = Math.Max(a, b);
+      double yMin = Math.Min(a, b);
+      double yMax = Math.Max(a, b);
 
-      if ((zMax - zMin) < 0.5) return;
+      if ((yMax - yMin) < 0.5) return;
 
-      var p0 = new Point3d(x - halfW, zMin, 0.0);
-      var p1 = new Point3d(x + halfW, zMin, 0.0);
-      var p2 = new Point3d(x + halfW, zMax, 0.0);
-      var p3 = new Point3d(x - halfW, zMax, 0.0);
+      var p0 = new Point3d(x - halfW, yMin, 0.0);
+      var p1 = new Point3d(x + halfW, yMin, 0.0);
+      var p2 = new Point3d(x + halfW, yMax, 0.0);
+      var p3 = new Point3d(x - halfW, yMax, 0.0);
 
       var pl = new Polyline(new Point3d[] { p0, p1, p2, p3, p0 });
       outCrvs.Add(new PolylineCurve(pl));
@@ -331,7 +331,7 @@ namespace CncPath
 
         if (w0 > maxW)
         {
-          double s = (double)maxW / (double)w0;
+          double s = (double)maxW / w0;
           w1 = maxW;
           h1 = Math.Max(1, (int)Math.Round(h0 * s));
         }
