@@ -105,7 +105,7 @@ namespace CncPath
             if (RhinoDoc.ActiveDoc != null)
                 tol = RhinoDoc.ActiveDoc.ModelAbsoluteTolerance;
 
-            if (tol <= 2.3283064365386963e-10)
+            if (tol <= RhinoMath.ZeroTolerance)
                 tol = 0.001;
 
             Plane basePlane;
@@ -347,9 +347,9 @@ namespace CncPath
             DataTree<Curve> xTree,
             DataTree<Curve> yTree)
         {
-            double maxRadius = Math.Max(Math.Abs(bb.Max.X - center.X), Math.Abs(center.X - bb.Min.X));
+            double maxXRadius = Math.Max(Math.Abs(bb.Max.X - center.X), Math.Abs(center.X - bb.Min.X));
             double maxYRadius = Math.Max(Math.Abs(bb.Max.Y - center.Y), Math.Abs(center.Y - bb.Min.Y));
-            double outerRadius = Math.Max(maxRadius, maxYRadius);
+            double outerRadius = Math.Max(maxXRadius, maxYRadius);
 
             int planeCount = AutoRadialPlaneCount(outerRadius, sx, tol);
             List<double> angles = BuildAngles(planeCount);
@@ -1285,7 +1285,7 @@ namespace CncPath
             Transform toWorld,
             DataTree<Curve> tree)
         {
-            int subSi = 0;
+            int sectionIndex = 0;
 
             for (int i = 0; i < results.Length; i++)
             {
@@ -1293,7 +1293,7 @@ namespace CncPath
                 if (r == null || !r.IsValid)
                     continue;
 
-                GH_Path path = new GH_Path(gi, family, subSi);
+                GH_Path path = new GH_Path(gi, family, sectionIndex);
 
                 for (int ci = 0; ci < r.Curves.Count; ci++)
                 {
@@ -1311,7 +1311,7 @@ namespace CncPath
                         tree.Add(dup, path);
                 }
 
-                subSi++;
+                sectionIndex++;
             }
         }
 
