@@ -690,10 +690,10 @@ namespace CncPath
 
             if (id != Guid.Empty && RhinoDoc.ActiveDoc != null)
             {
-                RhinoObject doc = RhinoDoc.ActiveDoc.Objects.FindId(id);
+                RhinoObject obj = RhinoDoc.ActiveDoc.Objects.FindId(id);
 
-                if (doc != null && doc.Geometry != null)
-                    result.Add(doc.Geometry);
+                if (obj != null && obj.Geometry != null)
+                    result.Add(obj.Geometry);
 
                 return;
             }

@@ -332,10 +332,10 @@ namespace CncPath
             if (value is Guid && RhinoDoc.ActiveDoc != null)
             {
                 Guid id = (Guid)value;
-                RhinoObject doc = RhinoDoc.ActiveDoc.Objects.FindId(id);
-                if (doc != null && doc.Geometry != null)
+                RhinoObject obj = RhinoDoc.ActiveDoc.Objects.FindId(id);
+                if (obj != null && obj.Geometry != null)
                 {
-                    return DuplicateGeometry(doc.Geometry);
+                    return DuplicateGeometry(obj.Geometry);
                 }
             }
 
@@ -345,10 +345,10 @@ namespace CncPath
                 Guid id;
                 if (Guid.TryParse(textValue, out id))
                 {
-                    RhinoObject doc = RhinoDoc.ActiveDoc.Objects.FindId(id);
-                    if (doc != null && doc.Geometry != null)
+                    RhinoObject obj = RhinoDoc.ActiveDoc.Objects.FindId(id);
+                    if (obj != null && obj.Geometry != null)
                     {
-                        return DuplicateGeometry(doc.Geometry);
+                        return DuplicateGeometry(obj.Geometry);
                     }
                 }
             }
