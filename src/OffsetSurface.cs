@@ -302,12 +302,12 @@ namespace CncPath
             if (faceBrep == null || faceBrep.Faces == null || faceBrep.Faces.Count == 0)
                 return null;
 
-            Brep lightweight = faceBrep.DuplicateBrep();
+            Brep copy = faceBrep.DuplicateBrep();
 
-            if (lightweight == null || lightweight.Faces == null || lightweight.Faces.Count == 0)
+            if (copy == null || copy.Faces == null || copy.Faces.Count == 0)
                 return null;
 
-            BrepFace face = lightweight.Faces[0];
+            BrepFace face = copy.Faces[0];
 
             Brep offset = null;
 
