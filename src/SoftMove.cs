@@ -133,8 +133,7 @@ namespace CncPath
                 for (int i = 0; i < ucnt - 1; i++)
                     outside[j * (ucnt - 1) + i] = face.IsPointOnFace(0.5 * (uParams[i] + uParams[i + 1]), 0.5 * (vParams[j] + vParams[j + 1])) == PointFaceRelation.Exterior;
 
-            Mesh mesh = MeshFromPointGrid(pts, ucnt, vcnt, outside);
-            return mesh;
+            return MeshFromPointGrid(pts, ucnt, vcnt, outside);
         }
 
         private static Mesh SolveMeshBase(Mesh inputMesh, AttractorData data)
@@ -319,7 +318,7 @@ namespace CncPath
                 if (radius < 0.0)
                     radius = Math.Abs(radius);
 
-                if (radius <= tolerance || Math.Abs(strength) <= 2.3283064365386963e-10)
+                if (radius <= tolerance || Math.Abs(strength) <= RhinoMath.ZeroTolerance)
                     continue;
 
                 Vector3d directionValue;
@@ -365,7 +364,7 @@ namespace CncPath
             item.RadiusSquared = radius * radius;
             item.Strength = strength;
             double sigma = radius / 3.0;
-            if (sigma <= 2.3283064365386963e-10) return null;
+            if (sigma <= RhinoMath.ZeroTolerance) return null;
 
             item.Inv2SigmaSquared = 1.0 / (2.0 * sigma * sigma);
             item.HasDirection = false;
@@ -585,24 +584,24 @@ namespace CncPath
         {
             if (value == null) return;
 
-            object u = UnwrapGH(value);
-            if (u == null) return;
+            object unwrapped = UnwrapGH(value);
+            if (unwrapped == null) return;
 
-            if (IsAtomicGeometryLike(u))
+            if (IsAtomicGeometryLike(unwrapped))
             {
-                output.Add(u);
+                output.Add(unwrapped);
                 return;
             }
 
-            System.Collections.IEnumerable enumerable = u as System.Collections.IEnumerable;
-            if (enumerable != null && !(u is string))
+            System.Collections.IEnumerable enumerable = unwrapped as System.Collections.IEnumerable;
+            if (enumerable != null && !(unwrapped is string))
             {
                 foreach (object inner in enumerable)
                     FlattenAttractorInput(inner, output);
                 return;
             }
 
-            output.Add(u);
+            output.Add(unwrapped);
         }
 
         private static bool IsAtomicGeometryLike(object value)
@@ -643,13 +642,13 @@ namespace CncPath
 
         private static object ToRawGeometryObject(object value)
         {
-            object u = UnwrapGH(value);
+            object unwrapped = UnwrapGH(value);
 
-            RhinoObject ro = u as RhinoObject;
+            RhinoObject ro = unwrapped as RhinoObject;
             if (ro != null && ro.Geometry != null)
                 return ro.Geometry.Duplicate();
 
-            return u;
+            return unwrapped;
         }
 
         private static object ResolveGuidToGeometry(object value)
