@@ -159,12 +159,12 @@ namespace CncPath
             xDomain = new Interval(0, 100);
             yDomain = new Interval(0, 100);
 
-            object x = Unwrap(raw);
-            if (x == null) return false;
+            object geo = Unwrap(raw);
+            if (geo == null) return false;
 
-            if (x is Rectangle3d)
+            if (geo is Rectangle3d)
             {
-                Rectangle3d rect = (Rectangle3d)x;
+                Rectangle3d rect = (Rectangle3d)geo;
                 if (!rect.IsValid) return false;
                 plane = rect.Plane;
                 xDomain = rect.X;
@@ -172,7 +172,7 @@ namespace CncPath
                 return plane.IsValid;
             }
 
-            Curve curve = x as Curve;
+            Curve curve = geo as Curve;
             if (curve != null)
             {
                 if (!curve.IsValid) return false;
@@ -182,7 +182,7 @@ namespace CncPath
                 return GetLocalRectangleFromGeometry(curve, plane, out xDomain, out yDomain);
             }
 
-            Surface srf = x as Surface;
+            Surface srf = geo as Surface;
             if (srf != null)
             {
                 Plane p;
@@ -191,7 +191,7 @@ namespace CncPath
                 return GetLocalRectangleFromGeometry(srf, plane, out xDomain, out yDomain);
             }
 
-            BrepFace face = x as BrepFace;
+            BrepFace face = geo as BrepFace;
             if (face != null)
             {
                 Plane p;
@@ -202,7 +202,7 @@ namespace CncPath
                 return GetLocalRectangleFromGeometry(dup, plane, out xDomain, out yDomain);
             }
 
-            Brep brep = x as Brep;
+            Brep brep = geo as Brep;
             if (brep != null)
             {
                 Plane p = Plane.WorldXY;
@@ -212,7 +212,7 @@ namespace CncPath
                 return GetLocalRectangleFromGeometry(brep, plane, out xDomain, out yDomain);
             }
 
-            Box box = x is Box ? (Box)x : Box.Unset;
+            Box box = geo is Box ? (Box)geo : Box.Unset;
             if (box.IsValid)
             {
                 Brep b = box.ToBrep();
@@ -221,7 +221,7 @@ namespace CncPath
                 return GetLocalRectangleFromGeometry(b, plane, out xDomain, out yDomain);
             }
 
-            GeometryBase gb = x as GeometryBase;
+            GeometryBase gb = geo as GeometryBase;
             if (gb != null)
             {
                 plane = Plane.WorldXY;

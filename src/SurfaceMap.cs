@@ -196,16 +196,16 @@ namespace CncPath
             if (len <= tolerance) return null;
 
             int divs = Math.Max(8, Math.Min(512, (int)Math.Ceiling(len / Math.Max(tolerance * 20.0, len / 120.0))));
-            Point3d[] ts = null;
-            try { curve.DivideByCount(divs, true, out ts); }
-            catch { ts = null; }
+            Point3d[] divisionPts = null;
+            try { curve.DivideByCount(divs, true, out divisionPts); }
+            catch { divisionPts = null; }
 
-            if (ts == null || ts.Length < 2) return null;
+            if (divisionPts == null || divisionPts.Length < 2) return null;
 
             List<Point3d> morphedPts = new List<Point3d>();
-            for (int i = 0; i < ts.Length; i++)
+            for (int i = 0; i < divisionPts.Length; i++)
             {
-                morphedPts.Add(morph.MorphPoint(ts[i]));
+                morphedPts.Add(morph.MorphPoint(divisionPts[i]));
             }
 
             return new PolylineCurve(morphedPts);
@@ -417,12 +417,12 @@ namespace CncPath
                     if (len > RhinoMath.ZeroTolerance)
                     {
                         int divs = Math.Max(4, Math.Min(64, (int)Math.Ceiling(len / Math.Max(len / 24.0, 1.0))));
-                        Point3d[] ts = null;
-                        try { curve.DivideByCount(divs, true, out ts); }
-                        catch { ts = null; }
-                        if (ts != null)
+                        Point3d[] divisionPts = null;
+                        try { curve.DivideByCount(divs, true, out divisionPts); }
+                        catch { divisionPts = null; }
+                        if (divisionPts != null)
                         {
-                            for (int i = 0; i < ts.Length && points.Count < maxPoints; i++) points.Add(ts[i]);
+                            for (int i = 0; i < divisionPts.Length && points.Count < maxPoints; i++) points.Add(divisionPts[i]);
                         }
                     }
                     points.Add(curve.PointAtEnd);
