@@ -150,16 +150,16 @@ namespace CncPath
             if (loftResult == null || loftResult.Length == 0)
                 return;
 
-            Brep ghBrep = loftResult[0];
+            Brep loft = loftResult[0];
 
-            if (ghBrep == null || !ghBrep.IsValid)
+            if (loft == null || !loft.IsValid)
                 return;
 
-            if (ghBrep.Faces == null || ghBrep.Faces.Count == 0)
+            if (loft.Faces == null || loft.Faces.Count == 0)
                 return;
 
-            loftBrep = ghBrep;
-            BrepFace face = ghBrep.Faces[0];
+            loftBrep = loft;
+            BrepFace face = loft.Faces[0];
 
             int loopCount = (int)(totalWidth / isoSpacing + 1.0);
 
@@ -170,7 +170,7 @@ namespace CncPath
             ParallelOptions parallelOptions = new ParallelOptions();
             parallelOptions.MaxDegreeOfParallelism = Math.Max(1, Environment.ProcessorCount - 1);
 
-            Rhino.Geometry.Vector3d messsureDirection = Rhino.Geometry.Vector3d.XAxis;
+            Rhino.Geometry.Vector3d measureDirection = Rhino.Geometry.Vector3d.XAxis;
             Plane offsetPlane = Plane.WorldZX;
 
             Parallel.For(0, loopCount, parallelOptions, (i) =>
@@ -189,8 +189,8 @@ namespace CncPath
                     return;
                 }
 
-                double xAlignment = Math.Abs(Rhino.Geometry.Vector3d.Multiply(isoFrame.XAxis, messsureDirection));
-                double yAlignment = Math.Abs(Rhino.Geometry.Vector3d.Multiply(isoFrame.YAxis, messsureDirection));
+                double xAlignment = Math.Abs(Rhino.Geometry.Vector3d.Multiply(isoFrame.XAxis, measureDirection));
+                double yAlignment = Math.Abs(Rhino.Geometry.Vector3d.Multiply(isoFrame.YAxis, measureDirection));
 
                 Curve crossSectionCurve = xAlignment >= yAlignment
                     ? face.IsoCurve(0, v)

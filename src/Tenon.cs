@@ -67,7 +67,7 @@ namespace CncPath
             planesUsed = new List<Plane>();
 
             double tol = ModelTol();
-            if (tol <= 2.3283064365386963e-10) tol = 1e-3;
+            if (tol <= RhinoMath.ZeroTolerance) tol = 1e-3;
 
             if (surfaces == null || surfaces.Count == 0) return;
             if (lines == null || lines.Count == 0) return;
@@ -128,26 +128,26 @@ namespace CncPath
                 if (!z.IsValid || z.IsTiny(tol)) z = Vector3d.ZAxis;
                 z.Unitize();
 
-                Vector3d yCandidate = x - (x * z) * z;
-                if (yCandidate.IsTiny(tol))
+                Vector3d xDir = x - (x * z) * z;
+                if (xDir.IsTiny(tol))
                 {
-                    yCandidate = refPlane.XAxis;
-                    if (yCandidate.IsTiny(tol))
-                        yCandidate = Vector3d.CrossProduct(z, Vector3d.XAxis);
-                    if (yCandidate.IsTiny(tol))
-                        yCandidate = Vector3d.CrossProduct(z, Vector3d.YAxis);
+                    xDir = refPlane.XAxis;
+                    if (xDir.IsTiny(tol))
+                        xDir = Vector3d.CrossProduct(z, Vector3d.XAxis);
+                    if (xDir.IsTiny(tol))
+                        xDir = Vector3d.CrossProduct(z, Vector3d.YAxis);
                 }
-                if (yCandidate.IsTiny(tol)) continue;
-                yCandidate.Unitize();
+                if (xDir.IsTiny(tol)) continue;
+                xDir.Unitize();
 
-                Vector3d yShiftBase = Vector3d.CrossProduct(z, yCandidate);
+                Vector3d yShiftBase = Vector3d.CrossProduct(z, xDir);
                 if (yShiftBase.IsTiny(tol)) yShiftBase = refPlane.YAxis;
                 if (yShiftBase.IsTiny(tol))
-                    yShiftBase = Vector3d.CrossProduct(z, yCandidate);
+                    yShiftBase = Vector3d.CrossProduct(z, xDir);
                 if (yShiftBase.IsTiny(tol)) continue;
                 yShiftBase.Unitize();
 
-                if (Vector3d.Multiply(Vector3d.CrossProduct(yCandidate, yShiftBase), z) < 0.0)
+                if (Vector3d.Multiply(Vector3d.CrossProduct(xDir, yShiftBase), z) < 0.0)
                     yShiftBase = -yShiftBase;
 
                 double[] ts = BuildParamsOnLine(total, bias);
@@ -157,7 +157,7 @@ namespace CncPath
                     double t = ts[ti];
                     Point3d origin = baseLine.PointAt(t) + (yShiftBase * shift);
 
-                    Plane placePlane = new Plane(origin, yCandidate, yShiftBase);
+                    Plane placePlane = new Plane(origin, xDir, yShiftBase);
                     if (!placePlane.IsValid) continue;
 
                     Transform xform = Transform.PlaneToPlane(Plane.WorldXY, placePlane);
