@@ -457,12 +457,12 @@ namespace CncPath
                     continue;
 
                 // X = edge tangent direction
-                Vector3d yDir = tan;
-                if (!yDir.IsValid || yDir.IsTiny(1e-12))
-                    yDir = Vector3d.XAxis;
+                Vector3d xDir = tan;
+                if (!xDir.IsValid || xDir.IsTiny(1e-12))
+                    xDir = Vector3d.XAxis;
 
-                frameA = AlignPlaneXToDir(frameA, yDir);
-                frameB = AlignPlaneXToDir(frameB, yDir);
+                frameA = AlignPlaneXToDir(frameA, xDir);
+                frameB = AlignPlaneXToDir(frameB, xDir);
 
                 // Nudge origin along face normal to reduce occlusion by neighboring faces
                 frameA.Origin = frameA.Origin + frameA.ZAxis * nudge;

@@ -83,13 +83,13 @@ namespace CncPath
                 }
 
                 Brep[] unrolledBreps = null;
-                Point3d[] explain;
+                Point3d[] unrolledPoints;
                 TextDot[] labelDots;
-                Curve[] scaffoldCurves;
+                Curve[] unrolledCurves;
 
                 try
                 {
-                    unrolledBreps = unroller.PerformUnroll(out scaffoldCurves, out explain, out labelDots);
+                    unrolledBreps = unroller.PerformUnroll(out unrolledCurves, out unrolledPoints, out labelDots);
                 }
                 catch
                 {
