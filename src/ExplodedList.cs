@@ -173,8 +173,8 @@ namespace CncPath
 
                 for (int i = 0; i < exploded.Count; i++)
                 {
-                    GeometryBase gh = exploded[i] as GeometryBase;
-                    if (gh != null) movedParts.Add(gh);
+                    GeometryBase part = exploded[i] as GeometryBase;
+                    if (part != null) movedParts.Add(part);
                 }
 
                 BoundingBox movedBox = UnionBox(movedParts);
@@ -617,11 +617,9 @@ namespace CncPath
                 return;
             }
 
-            double xzero = maxx;
-            double yzero = maxy;
-            p1 = new Point3d(xzero, yzero, minz);
-            p2 = new Point3d(xzero, yzero, maxz);
-            tp = new Point3d(xzero, yzero, cz);
+            p1 = new Point3d(maxx, maxy, minz);
+            p2 = new Point3d(maxx, maxy, maxz);
+            tp = new Point3d(maxx, maxy, cz);
         }
 
         private static void AddDimensionsOnGeometry(GeometryBase g, List<Curve> arrows, List<Curve> sizes)
@@ -793,8 +791,7 @@ namespace CncPath
             for (int i = 0; i < x.Length; i++)
                 AddLine(output, new Point3d(x[i], y, z), new Point3d(x[i], bottom, z));
 
-            double y2 = y;
-            double y3 = y2 - rowH;
+            double y3 = y - rowH;
 
             AddLine(output, new Point3d(left, y3, z), new Point3d(right, y3, z));
 
@@ -803,7 +800,7 @@ namespace CncPath
             for (int i = 0; i < head.Length; i++)
             {
                 double cx = (x[i] + x[i + 1]) * 0.5;
-                double cy = (y2 + y3) * 0.5;
+                double cy = (y + y3) * 0.5;
                 AddText(output, head[i], new Point3d(cx, cy, z), Vector3d.XAxis, Vector3d.YAxis, textH * 0.95);
             }
 

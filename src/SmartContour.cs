@@ -146,7 +146,7 @@ namespace CncPath
             if (!start.IsValid) start = Point3d.Origin;
 
             // -------------------------------------------------
-            // STEP 1: Read/store all source geometry with paths.
+            // Read/store all source geometry with paths.
             // -------------------------------------------------
             List<SCGeoItem> sources = new List<SCGeoItem>();
             SCCollectGeo(Geo, sources, new GH_Path(0));
@@ -154,7 +154,7 @@ namespace CncPath
             if (sources.Count == 0) return result;
 
             // -------------------------------------------------
-            // STEP 2: Build all contour jobs sequentially,
+            // Build all contour jobs sequentially,
             // in increasing layer order along Direction.
             // -------------------------------------------------
             List<SCContourJob> jobs = new List<SCContourJob>();
@@ -192,7 +192,7 @@ namespace CncPath
             if (threadCount > jobs.Count) threadCount = jobs.Count;
 
             // -------------------------------------------------
-            // STEP 3: Parallel contour generation.
+            // Parallel contour generation.
             //
             // Parallelize over all contour planes, not over sources only.
             // Each job gets its own deterministic result bucket.
@@ -266,7 +266,7 @@ namespace CncPath
             }
 
             // -------------------------------------------------
-            // STEP 4: Store every contour result in its original
+            // Store every contour result in its original
             // DataTree path: Input branch path -> Output branch path.
             // -------------------------------------------------
             for (int i = 0; i < results.Length; i++)
