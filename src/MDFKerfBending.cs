@@ -74,10 +74,10 @@ namespace CncPath
             }
 
             double tol = DocTol();
-            if (tol <= 2.3283064365386963e-10) tol = 0.001;
+            if (tol <= RhinoMath.ZeroTolerance) tol = 0.001;
 
             double angTol = DocAngTol();
-            if (angTol <= 2.3283064365386963e-10) angTol = RhinoMath.ToRadians(1.0);
+            if (angTol <= RhinoMath.ZeroTolerance) angTol = RhinoMath.ToRadians(1.0);
 
             double tAbs = Math.Abs(thickness);
             if (tAbs <= tol)
@@ -185,7 +185,7 @@ namespace CncPath
             double arcSegMax = Math.Max(arcSegMin + 1.0, 120.0);
             double minOutPath = Math.Max(dTool * 0.9, tAbs * 0.4);
             var stations = new List<Station>(512);
-            var pitchRaw = new List<double>(512);
+            var depthRaw = new List<double>(512);
             double x = 0.0;
             double curvatureBoost = 1.0 + Clamp(0.35 * (dTool / Math.Max(1e-9, tAbs)), 0.0, 0.75);
 
@@ -227,9 +227,9 @@ namespace CncPath
                 tanOff -= outward * (tanOff * outward);
                 if (tanOff.IsTiny(tol) || !tanOff.Unitize())
                 {
-                    var nxt = Vector3d.CrossProduct(plane.Normal, outward);
-                    if (!nxt.IsTiny(tol) && nxt.Unitize())
-                        tanOff = nxt;
+                    var perp = Vector3d.CrossProduct(plane.Normal, outward);
+                    if (!perp.IsTiny(tol) && perp.Unitize())
+                        tanOff = perp;
                     else
                     {
                         x += Math.Max(dTool + numericalSlop, 3.0);
@@ -266,19 +266,19 @@ namespace CncPath
                 if (outPath < arcSegMin) outPath = arcSegMin;
                 if (outPath > arcSegMax) outPath = arcSegMax;
 
-                double deltaAngleMagnitude = outPath - dTool;
-                if (deltaAngleMagnitude < numericalSlop) deltaAngleMagnitude = numericalSlop;
+                double landWidth = outPath - dTool;
+                if (landWidth < numericalSlop) landWidth = numericalSlop;
                 double delta = outPath / Math.Max(1e-9, R);
                 if (delta < deltaAngleMin) delta = deltaAngleMin;
                 if (delta > deltaAngleMax) delta = deltaAngleMax;
 
-                double hingeDepth = Clamp(2.0 * slotPatternSpacingM * deltaAngleMagnitude / Math.Max(1e-9, delta), depthMin, depthMax);
-                double pitch = tAbs - hingeDepth;
-                if (pitch < minMaterialRemaining) pitch = minMaterialRemaining;
-                if (pitch > maxHingeDepth) pitch = maxHingeDepth;
+                double hingeDepth = Clamp(2.0 * slotPatternSpacingM * landWidth / Math.Max(1e-9, delta), depthMin, depthMax);
+                double depth = tAbs - hingeDepth;
+                if (depth < minMaterialRemaining) depth = minMaterialRemaining;
+                if (depth > maxHingeDepth) depth = maxHingeDepth;
 
                 stations.Add(new Station { pOff = pOff, outward = outward, tan = tanOff, inward = inward, xPos = x + 0.5 * outPath });
-                pitchRaw.Add(pitch);
+                depthRaw.Add(depth);
 
                 x += outPath;
             }
@@ -292,12 +292,12 @@ namespace CncPath
                 return;
             }
 
-            double pitchUniform = 0.0;
-            for (int i = 0; i < pitchRaw.Count; i++)
-                if (pitchRaw[i] > pitchUniform) pitchUniform = pitchRaw[i];
+            double depthUniform = 0.0;
+            for (int i = 0; i < depthRaw.Count; i++)
+                if (depthRaw[i] > depthUniform) depthUniform = depthRaw[i];
 
-            if (pitchUniform < minMaterialRemaining) pitchUniform = minMaterialRemaining;
-            if (pitchUniform > maxHingeDepth) pitchUniform = maxHingeDepth;
+            if (depthUniform < minMaterialRemaining) depthUniform = minMaterialRemaining;
+            if (depthUniform > maxHingeDepth) depthUniform = maxHingeDepth;
 
             double deltaBest = targetBendAngle;
             if (deltaBest < deltaAngleMin) deltaBest = deltaAngleMin;
@@ -306,8 +306,8 @@ namespace CncPath
             double tanHalf = Math.Tan(0.5 * deltaBest);
             if (tanHalf < 1e-12) tanHalf = 1e-12;
 
-            double arcveyOut = pitchUniform + Math.Max(0.15, 0.1 * dTool);
-            double hingeDepthTarget = Math.Min(2.0 * pitchUniform * tanHalf, 0.85 * dTool);
+            double oppDepth = depthUniform + Math.Max(0.15, 0.1 * dTool);
+            double hingeDepthTarget = Math.Min(2.0 * depthUniform * tanHalf, 0.85 * dTool);
             var slotPolys = new List<Curve>(stations.Count);
 
             for (int i = 0; i < stations.Count; i++)
@@ -320,19 +320,19 @@ namespace CncPath
                 double inPathMin = Math.Max(tol * 10.0, 0.15 * dTool);
                 if (inPath < inPathMin) inPath = inPathMin;
 
-                double halfOut = 0.5 * inPath;
-                double halfIn = 0.5 * outPath;
+                double halfInPath = 0.5 * inPath;
+                double halfOutPath = 0.5 * outPath;
 
                 var eOut = s.pOff + s.outward * minOutPath;
                 var eIn = s.pOff;
-                var eOppMaterial = s.pOff - s.outward * arcveyOut;
+                var eOppMaterial = s.pOff - s.outward * oppDepth;
 
-                var outR = eOut + s.tan * halfOut;
-                var outL = eOut - s.tan * halfOut;
-                var inL = eIn - s.tan * halfOut;
-                var oppL = eOppMaterial - s.tan * halfIn;
-                var oppR = eOppMaterial + s.tan * halfIn;
-                var inR = eIn + s.tan * halfOut;
+                var outR = eOut + s.tan * halfInPath;
+                var outL = eOut - s.tan * halfInPath;
+                var inL = eIn - s.tan * halfInPath;
+                var oppL = eOppMaterial - s.tan * halfOutPath;
+                var oppR = eOppMaterial + s.tan * halfOutPath;
+                var inR = eIn + s.tan * halfInPath;
 
                 var poly = new Polyline(new[] { outR, outL, inL, oppL, oppR, inR, outR });
 
@@ -360,7 +360,7 @@ namespace CncPath
 
             var holes = new List<Curve>(stations.Count);
             double halfW = 0.5 * dTool;
-            double slotDepth = pitchUniform;
+            double slotDepth = depthUniform;
             if (slotDepth > tAbs - tol) slotDepth = tAbs - tol;
             if (slotDepth < tol) slotDepth = tol;
 
@@ -407,7 +407,7 @@ namespace CncPath
                 "\nDensity: " + N.ToString("0.###") +
                 "\nToolDia: " + dTool.ToString("0.###") +
                 "\nThickness: " + tAbs.ToString("0.###") +
-                "\nDepthUniform: " + pitchUniform.ToString("0.###") +
+                "\nDepthUniform: " + depthUniform.ToString("0.###") +
                 "\nCurvatureMax: " + kappaMax.ToString("0.######") +
                 "\nSlotsCount: " + slotPolys.Count.ToString();
         }
