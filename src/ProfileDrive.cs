@@ -109,10 +109,9 @@ namespace CncPath
             if (profileCurves == null || profileCurves.Count < 2) return;
 
             double tol = ModelTol();
-            if (tol <= 2.3283064365386963e-10) tol = 0.001;
+            if (tol <= RhinoMath.ZeroTolerance) tol = 0.001;
 
-            double spacing = sectionSpacing;
-            if (spacing <= tol) return;
+            if (sectionSpacing <= tol) return;
 
             int sampleCount = interpSampleCount;
             if (sampleCount < 16) sampleCount = 16;
@@ -129,9 +128,9 @@ namespace CncPath
             double totalLength = rail.GetLength();
             if (totalLength <= tol) return;
 
-            Plane docPlane;
-            bool hasDoc = rail.TryGetPlane(out docPlane, tol);
-            Vector3d upRef = hasDoc ? docPlane.Normal : Vector3d.ZAxis;
+            Plane railPlane;
+            bool hasPlane = rail.TryGetPlane(out railPlane, tol);
+            Vector3d upRef = hasPlane ? railPlane.Normal : Vector3d.ZAxis;
             if (!upRef.IsValid || upRef.IsTiny(tol)) upRef = Vector3d.ZAxis;
             upRef.Unitize();
 
@@ -157,8 +156,7 @@ namespace CncPath
                 BoundingBox bb = d.GetBoundingBox(true);
                 if (!bb.IsValid) continue;
 
-                double x = 0.5;
-                Point3d anchor = new Point3d(x * (bb.Min.X + bb.Max.X), bb.Min.Y, 0.0);
+                Point3d anchor = new Point3d(0.5 * (bb.Min.X + bb.Max.X), bb.Min.Y, 0.0);
 
                 NormalizeCurveForAnchor(ref d, anchor, tol);
 
@@ -185,7 +183,7 @@ namespace CncPath
 
             double step;
             int stationCount;
-            BuildStations(totalLength, spacing, closedRail, out step, out stationCount);
+            BuildStations(totalLength, sectionSpacing, closedRail, out step, out stationCount);
 
             if (stationCount < 2) return;
 
@@ -744,7 +742,7 @@ namespace CncPath
             {
                 for (int i = 0; i < n; i++)
                 {
-                    double nt = (n == 1) ? 0.0 : (double)i / (double)(n - 1);
+                    double nt = (n == 1) ? 0.0 : (double)i / (n - 1);
 
                     Point3d pa = A.PointAtNormalizedLength(nt);
                     Point3d pb = B.PointAtNormalizedLength(nt);
@@ -765,7 +763,7 @@ namespace CncPath
             // Closed curves are sampled on 0..(n-1), then closed by adding the first point at the end.
             for (int i = 0; i < n; i++)
             {
-                double nt = (double)i / (double)n;
+                double nt = (double)i / n;
 
                 Point3d pa = A.PointAtNormalizedLength(nt);
                 Point3d pb = B.PointAtNormalizedLength(nt);
