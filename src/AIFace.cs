@@ -9,6 +9,7 @@ using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
 using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;
+using Rhino;
 using Rhino.Display;
 using Rhino.Geometry;
 
@@ -121,7 +122,7 @@ namespace CncPath
                 return;
             }
 
-            if (!rectangle.IsValid || rectangle.Width <= 2.3283064365386963e-10 || rectangle.Height <= 2.3283064365386963e-10)
+            if (!rectangle.IsValid || rectangle.Width <= RhinoMath.ZeroTolerance || rectangle.Height <= RhinoMath.ZeroTolerance)
             {
                 status = "Rectangle invalid";
                 return;
@@ -193,9 +194,9 @@ namespace CncPath
                 DenseTensor<float> input = MakeInputTensorDepthAnything(bitmap, inputW, inputH);
 
                 string inName = null;
-                foreach (string key2 in session.InputMetadata.Keys)
+                foreach (string name in session.InputMetadata.Keys)
                 {
-                    inName = key2;
+                    inName = name;
                     break;
                 }
 
@@ -398,8 +399,7 @@ namespace CncPath
             var dims = tensor.Dimensions;
             for (int i = 0; i < dims.Length; i++)
             {
-                int d = dims[i];
-                list.Add(d);
+                list.Add(dims[i]);
             }
             return list.ToArray();
         }
@@ -747,8 +747,8 @@ namespace CncPath
             if (sourceW <= 1 || sourceH <= 1 || targetW <= 1 || targetH <= 1)
                 return target;
 
-            float xScale = (float)(sourceW - 1) / (float)(targetW - 1);
-            float yScale = (float)(sourceH - 1) / (float)(targetH - 1);
+            float xScale = (float)(sourceW - 1) / (targetW - 1);
+            float yScale = (float)(sourceH - 1) / (targetH - 1);
 
             Parallel.For(0, targetH, y =>
             {
