@@ -641,9 +641,9 @@ namespace CncPath
 
         private static int SegmentCount(double radius, double sweep)
         {
-            double absSweep = Math.Abs(radius * sweep);
+            double arcLen = Math.Abs(radius * sweep);
             int bySweep = (int)Math.Ceiling(Math.Abs(sweep) / (Math.PI / 120.0));
-            int byLen = (int)Math.Ceiling(absSweep / 0.35);
+            int byLen = (int)Math.Ceiling(arcLen / 0.35);
             int n = Math.Max(32, Math.Max(bySweep, byLen));
             if (n > 3000) n = 3000;
             return n;

@@ -228,11 +228,11 @@ namespace CncPath
 
             for (int s = 0; s < sheetDataList.Count; s++)
             {
-                GeometryBase sm = DuplicateGeometry(sheetDataList[s].Geometry);
+                GeometryBase sheetGeo = DuplicateGeometry(sheetDataList[s].Geometry);
 
-                if (sm != null)
+                if (sheetGeo != null)
                 {
-                    outTree.Add(sm, new GH_Path(s, 0));
+                    outTree.Add(sheetGeo, new GH_Path(s, 0));
                 }
             }
 
@@ -466,14 +466,14 @@ namespace CncPath
                     }
                     else if (Math.Abs(options[j].Area - options[i].Area) <= _eps)
                     {
-                        double mi = Math.Max(options[j].Width, options[j].Height);
-                        double ma = Math.Max(options[i].Width, options[i].Height);
+                        double longJ = Math.Max(options[j].Width, options[j].Height);
+                        double longI = Math.Max(options[i].Width, options[i].Height);
 
-                        if (mi < ma - _eps)
+                        if (longJ < longI - _eps)
                         {
                             swap = true;
                         }
-                        else if (Math.Abs(mi - ma) <= _eps)
+                        else if (Math.Abs(longJ - longI) <= _eps)
                         {
                             if (AnglePriority(options[j].Angle) < AnglePriority(options[i].Angle))
                             {
@@ -1145,9 +1145,8 @@ namespace CncPath
 
             if (val is GeometryBase gb) return DuplicateGeometry(gb);
 
-            if (val is Guid gu && RhinoDoc.ActiveDoc != null)
+            if (val is Guid id && RhinoDoc.ActiveDoc != null)
             {
-                Guid id = (Guid)val;
                 var ro = RhinoDoc.ActiveDoc.Objects.FindId(id);
                 if (ro != null && ro.Geometry != null) return DuplicateGeometry(ro.Geometry);
             }
