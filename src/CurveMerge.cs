@@ -45,13 +45,13 @@ namespace CncPath
 
         protected override void SolveInstance(IGH_DataAccess DA)
         {
-            List<Curve> _inc = new List<Curve>();
-            if (!DA.GetDataList(0, _inc))
+            List<Curve> curves = new List<Curve>();
+            if (!DA.GetDataList(0, curves))
             {
                 return;
             }
 
-            List<Curve> result = Execute(_inc);
+            List<Curve> result = Execute(curves);
             DA.SetDataList(0, result);
         }
 

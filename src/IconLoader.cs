@@ -164,8 +164,8 @@ namespace CncPath
             if (sourceW <= 0 || sourceH <= 0)
                 return new Rectangle(margin, margin, availableW, availableH);
 
-            double scaleX = (double)availableW / (double)sourceW;
-            double scaleY = (double)availableH / (double)sourceH;
+            double scaleX = (double)availableW / sourceW;
+            double scaleY = (double)availableH / sourceH;
             double scale = Math.Min(scaleX, scaleY);
 
             int w = Math.Max(1, (int)Math.Round(sourceW * scale));
