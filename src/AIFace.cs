@@ -311,7 +311,7 @@ namespace CncPath
                 if (bmp != null)
                 {
                     string temp = Path.Combine(Path.GetTempPath(),
-                        "cncpath_tex_" + Guid.NewGuid().ToString("N") + ".png");
+                        "cncpath_tex_" + System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(bmp) + ".png");
 
                     using (Bitmap copy = new Bitmap(bmp))
                         copy.Save(temp, ImageFormat.Png);
@@ -432,7 +432,7 @@ namespace CncPath
                     BoundingBox bb = curve.GetBoundingBox(pl);
                     if (bb.IsValid)
                     {
-                        rectangle = new Rectangle3d(pl, bb.Min, bb.Max);
+                        rectangle = new Rectangle3d(pl, new Interval(bb.Min.X, bb.Max.X), new Interval(bb.Min.Y, bb.Max.Y));
                         return rectangle.IsValid;
                     }
                 }

@@ -183,7 +183,7 @@ namespace CncPath
             }
 
             Surface srf = geo as Surface;
-            if (srf != null)
+            if (srf != null && !(srf is BrepFace))
             {
                 Plane p;
                 if (!TryGetSurfacePlane(srf, out p)) p = Plane.WorldXY;

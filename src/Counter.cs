@@ -88,7 +88,7 @@ namespace CncPath
             if (!inited || reset || startChanged || endChanged || repeatChanged)
             {
                 myVal = start;
-                myDir = 1;
+                myDir = start <= end ? 1 : -1;
                 myCount = 0;
                 stopped = false;
                 inited = true;

@@ -100,11 +100,11 @@ namespace CncPath
 
         try
         {
-          cc.Simplify(
+          cc = cc.Simplify(
             CurveSimplifyOptions.All,
             tol,
             tol
-          );
+          ) ?? cc;
         }
         catch { }
 
@@ -155,11 +155,11 @@ namespace CncPath
 
             try
             {
-              outline.Simplify(
+              outline = outline.Simplify(
                 CurveSimplifyOptions.All,
                 tol,
                 tol
-              );
+              ) ?? outline;
             }
             catch { }
 
@@ -179,11 +179,11 @@ namespace CncPath
 
           try
           {
-            outline.Simplify(
+            outline = outline.Simplify(
               CurveSimplifyOptions.All,
               tol,
               tol
-            );
+            ) ?? outline;
           }
           catch { }
 

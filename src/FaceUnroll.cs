@@ -44,7 +44,7 @@ namespace CncPath
             DA.SetDataTree(0, unrolledTree);
         }
 
-        private static Grasshopper.DataTree<object> Solve(
+        private Grasshopper.DataTree<object> Solve(
             Grasshopper.Kernel.Data.GH_Structure<Grasshopper.Kernel.Types.IGH_Goo> disjoint,
             double gapInput)
         {
@@ -97,7 +97,11 @@ namespace CncPath
                     labelDots = null;
                 }
 
-                if (unrolledBreps == null || unrolledBreps.Length == 0) continue;
+                if (unrolledBreps == null || unrolledBreps.Length == 0)
+                {
+                    AddRuntimeMessage(Grasshopper.Kernel.GH_RuntimeMessageLevel.Warning, "Branch " + path + " could not be unrolled.");
+                    continue;
+                }
 
                 BoundingBox union = BoundingBox.Unset;
                 bool hasUnion = false;

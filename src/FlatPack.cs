@@ -1546,7 +1546,7 @@ namespace CncPath
 
             Point3d center = bb.Center;
 
-            if (PointInPolyline(poly, center.X, center.Y))
+            if (bestScore < 0.0 && PointInPolyline(poly, center.X, center.Y))
             {
                 return center;
             }

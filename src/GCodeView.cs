@@ -579,8 +579,15 @@ namespace CncPath
 
         private static List<MachinePoint> MakeLineRaw(MachinePoint start, MachinePoint end)
         {
-            List<MachinePoint> seg = new List<MachinePoint>(2);
+            // A move that turns the rotary axis wraps around it: a point every 1.5 degrees of the turn, as arcs take.
+            int n = Math.Max(1, (int)Math.Ceiling(Math.Abs(end.A - start.A) / 1.5));
+            List<MachinePoint> seg = new List<MachinePoint>(n + 1);
             seg.Add(start);
+            for (int i = 1; i < n; i++)
+            {
+                double t = (double)i / n;
+                seg.Add(new MachinePoint(start.X + (end.X - start.X) * t, start.Y + (end.Y - start.Y) * t, start.Z + (end.Z - start.Z) * t, start.A + (end.A - start.A) * t));
+            }
             seg.Add(end);
             return seg;
         }

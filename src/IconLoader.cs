@@ -72,7 +72,7 @@ namespace CncPath
             string[] names = asm.GetManifestResourceNames();
             foreach (string name in names)
             {
-                if (!name.EndsWith(fileName, StringComparison.OrdinalIgnoreCase))
+                if (!("." + name).EndsWith("." + fileName, StringComparison.OrdinalIgnoreCase))
                     continue;
 
                 using (Stream stream = asm.GetManifestResourceStream(name))

@@ -55,6 +55,8 @@ namespace CncPath
             DA.GetData(5, ref invertColors);
 
             Mesh mesh = Solve(imagePath, rectangle, depth, resolution, smooth, invertColors);
+            if (mesh == null)
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "No relief mesh: the image could not be read or the rectangle is empty.");
             DA.SetData(0, mesh);
         }
 

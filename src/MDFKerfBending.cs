@@ -522,7 +522,7 @@ namespace CncPath
             var dom = curve.Domain;
             double t = 0.5 * (dom.T0 + dom.T1);
 
-            if (curve.FrameAt(t, out var frame))
+            if (curve.FrameAt(t, out var frame) && curve.IsInPlane(frame, tol * 10.0))
             {
                 plane = frame;
                 return plane.IsValid;

@@ -314,12 +314,12 @@ namespace CncPath
 
     private static Bitmap LoadScaled24bpp(string path, int maxW)
     {
-      Bitmap src = null;
+      Image src = null;
       Bitmap dst = null;
 
       try
       {
-        src = (Bitmap)Image.FromFile(path);
+        src = Image.FromFile(path);
         int w0 = src.Width;
         int h0 = src.Height;
 

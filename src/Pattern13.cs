@@ -420,7 +420,7 @@ namespace CncPath
                 // Saddle case. Use center estimate to choose stable diagonal.
                 double center = (v00 + v10 + v11 + v01) * 0.25;
 
-                if (center >= iso)
+                if ((center >= iso) == b00)
                 {
                     if (pts[0].DistanceTo(pts[1]) > tol)
                         segments.Add(new LineCurve(pts[0], pts[1]));

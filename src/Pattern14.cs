@@ -258,16 +258,6 @@ namespace CncPath
 
             Curve ac = new ArcCurve(arc);
 
-            bool inside0 = P14InsideRegion(p0, boundaries, tol);
-            bool inside1 = P14InsideRegion(pm, boundaries, tol);
-            bool inside2 = P14InsideRegion(p1, boundaries, tol);
-
-            if (inside0 && inside1 && inside2)
-            {
-                raw.Add(ac);
-                return;
-            }
-
             P14ClipCurveExactlyInside(ac, boundaries, raw, tol, cell);
         }
 

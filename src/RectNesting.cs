@@ -995,7 +995,7 @@ namespace CncPath
 
             object val = Unwrap(raw);
 
-            double domainMax = ReadNumber(val, 0.0);
+            double domainMax = Math.Abs(ReadNumber(val, 0.0));
 
             if (val is Interval iv)
             {

@@ -289,16 +289,16 @@ namespace CncPath
                 if (pl.TryGetPolyline(out pln))
                 {
                     try { pln.ReduceSegments(use); } catch { }
-                    var res = new PolylineCurve(pln);
-                    try { res.Simplify(CurveSimplifyOptions.All, use, angTol); } catch { }
+                    Curve res = new PolylineCurve(pln);
+                    try { res = res.Simplify(CurveSimplifyOptions.All, use, angTol) ?? res; } catch { }
                     c.Dispose();
                     return res;
                 }
-                try { pl.Simplify(CurveSimplifyOptions.All, use, angTol); } catch { }
+                try { return pl.Simplify(CurveSimplifyOptions.All, use, angTol) ?? pl; } catch { }
                 return pl;
             }
 
-            try { c.Simplify(CurveSimplifyOptions.All, use, angTol); } catch { }
+            try { return c.Simplify(CurveSimplifyOptions.All, use, angTol) ?? c; } catch { }
             return c;
         }
 

@@ -88,6 +88,7 @@ namespace CncPath
                 if (!CurveToPolyline(crv, tol, out poly))
                     continue;
 
+                poly.ReduceSegments(tol);
                 List<Point3d> pts = CleanPoints(poly, tol);
 
                 // Needs at least 3 actual polygon sides. Since the polyline is closed,
@@ -207,6 +208,13 @@ namespace CncPath
                     result[result.Count - 1] = result[0];
                 else
                     result.Add(result[0]);
+            }
+
+            // A seam that lies on a straight side is no corner either.
+            if (result.Count > 4 && new Line(result[result.Count - 2], result[1]).MinimumDistanceTo(result[0]) <= tol)
+            {
+                result.RemoveAt(0);
+                result[result.Count - 1] = result[0];
             }
 
             return result;

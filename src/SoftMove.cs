@@ -442,7 +442,7 @@ namespace CncPath
             }
 
             Surface srfRaw = raw as Surface;
-            if (srfRaw != null && srfRaw.IsValid)
+            if (srfRaw != null && srfRaw.IsValid && !(srfRaw is Extrusion))
             {
                 BoundingBox box = srfRaw.GetBoundingBox(true);
                 if (!box.IsValid) return null;
@@ -745,7 +745,7 @@ namespace CncPath
             }
 
             Surface srf = v as Surface;
-            if (srf != null && srf.IsValid)
+            if (srf != null && srf.IsValid && !(srf is Extrusion))
                 return srf;
 
             BrepFace bf = v as BrepFace;

@@ -186,8 +186,8 @@ namespace CncPath
 
                     // ★起点也必须偏移
                     pts.Add(new Point3d(
-                        fl_x * fl_factor,
-                        fl_h - fl_y * fl_factor,
+                        fl_x * fl_w / fl_sw,
+                        fl_h - fl_y * fl_h / fl_sh,
                         0
                     ));
 
@@ -211,10 +211,10 @@ namespace CncPath
 
                         if (fl_x < 0 || fl_y < 0 || fl_x > fl_sw - 1 || fl_y > fl_sh - 1) break;
 
-                        // ★乘 fl_factor 回到原图坐标
+                        // ★乘网格比例 (fl_w/fl_sw, fl_h/fl_sh) 回到原图坐标
                         pts.Add(new Point3d(
-                            fl_x * fl_factor,
-                            fl_h - fl_y * fl_factor,
+                            fl_x * fl_w / fl_sw,
+                            fl_h - fl_y * fl_h / fl_sh,
                             0
                         ));
                     }

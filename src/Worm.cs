@@ -460,13 +460,19 @@ namespace CncPath
             // Visited directed edges: 8 bits per pixel
             var usedMask = new byte[n];
 
+            // The second pass starts each closed loop, which has no node, at its first pixel.
+            for (int pass = 0; pass < 2; pass++)
             for (int y = 1; y < lh - 1; y++)
             {
                 int yw = y * lw;
                 for (int x = 1; x < lw - 1; x++)
                 {
                     int a0 = yw + x;
-                    if (!node[a0]) continue;
+                    if (!node[a0])
+                    {
+                        if (pass == 0 || !skel[a0] || usedMask[a0] != 0) continue;
+                        node[a0] = true;
+                    }
 
                     for (int dir0 = 0; dir0 < 8; dir0++)
                     {
@@ -730,10 +736,10 @@ namespace CncPath
 
         static Bitmap IMG_LoadScaled24bpp(string path, int maxW)
         {
-            Bitmap src = null;
+            System.Drawing.Image src = null;
             try
             {
-                src = (Bitmap)System.Drawing.Image.FromFile(path);
+                src = System.Drawing.Image.FromFile(path);
                 int w0 = src.Width;
                 int h0 = src.Height;
                 if (w0 <= 0 || h0 <= 0) return new Bitmap(256, 256, PixelFormat.Format24bppRgb);

@@ -363,6 +363,8 @@ namespace Rhino.Geometry
 
         public bool IsPlanar(double tolerance) => TryGetPlane(out _, tolerance);
 
+        public bool IsInPlane(Plane testPlane, double tolerance) => SamplePoints.All(p => Math.Abs(testPlane.DistanceTo(p)) <= tolerance);
+
         public bool TryGetPlane(out Plane plane) => TryGetPlane(out plane, RhinoMath.ZeroTolerance);
 
         // A straight curve lies in a plane through its start as Rhino's ON_Line::InPlane picks it: parallel to World XY

@@ -28,6 +28,8 @@ namespace Rhino.Geometry
             return PointAt(t).DistanceTo(point);
         }
 
+        public double MinimumDistanceTo(Point3d point) => DistanceTo(point);
+
         public override string ToString() => "Line (" + From + " to " + To + ")";
     }
 }
