@@ -84,6 +84,23 @@ namespace CncPath.Tests
         }
 
         [Fact]
+        public void AIFaceCoversACurveRectangleAwayFromTheOriginAndKeepsOneTextureFileForABitmap()
+        {
+            var face = Gh.Create("AIFace", out Host host);
+            Host.Set(face, "Image", Ramp(true));
+            Host.Set(face, "Rectangle", Gh.Rectangle(200, 100, 300, 160));
+            Host.Set(face, "Run", true);
+            int Textures() => System.IO.Directory.GetFiles(System.IO.Path.GetTempPath(), "cncpath_tex_*.png").Length;
+            int before = Textures();
+            host.Solve(face);
+            host.Solve(face);
+
+            var box = Gh.Values<Mesh>(face, "HeightMesh").Single().GetBoundingBox(true);
+            Assert.Equal(new[] { 200.0, 100, 300, 160 }, new[] { box.Min.X, box.Min.Y, box.Max.X, box.Max.Y }.Select(v => Math.Round(v, 6)));
+            Assert.True(Textures() - before <= 1);
+        }
+
+        [Fact]
         public void AIFaceReportsRunFalseAndAMissingImage()
         {
             Assert.Equal("Run=false", Gh.Values<string>(Face("/tmp/x.png", run: false), "Status")[0]);

@@ -178,6 +178,11 @@ namespace CncPath.Tests
             var dots = unrolled.Where(u => u.Item is TextDot).Select(u => (TextDot)u.Item).ToList();
             Assert.Equal(6, dots.Count);
             Assert.All(dots.Zip(breps), d => Assert.True(d.Second.Contains(d.First.Point)));
+
+            // A face that cannot be unrolled is reported, not dropped unseen.
+            var dome = NurbsSurface.CreateFromPoints(Enumerable.Range(0, 9).Select(i => new Point3d(i % 3 * 10, i / 3 * 10, i == 4 ? 5 : 0)), 3, 3, 2, 2).ToBrep();
+            var failed = Gh.Solve("FaceUnroll", ("DisjointFaces", new[] { new object[] { dome } }));
+            Assert.Single(failed.RuntimeMessages(GH_RuntimeMessageLevel.Warning));
         }
 
         [Fact]

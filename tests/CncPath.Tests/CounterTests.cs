@@ -45,6 +45,11 @@ namespace CncPath.Tests
 
             Assert.Equal(new[] { 0, 0.5, 1.0, 0.5, 0.0 }, Play(host, counter));
             Assert.True(Gh.Values<bool>(counter, "Stop")[0]);
+
+            // From a Start above End the first pass runs down.
+            Host.Set(counter, "Start", 1.0);
+            Host.Set(counter, "End", 0.0);
+            Assert.Equal(new[] { 1, 0.5, 0.0, 0.5, 1.0 }, Play(host, counter));
         }
 
         [Fact]

@@ -56,6 +56,10 @@ namespace CncPath.Tests
             var outline = Gh.Values<Curve>(Gh.Solve("CurveBoolean", ("Curves", squares), ("AllRegions", false)), "Regions");
             Assert.Equal(175, Gh.Area(Assert.Single(outline)), 6);
 
+            // Simplified, a point along a side is no vertex.
+            var split = Gh.Polylines(Gh.Solve("CurveBoolean", ("Curves", new object[] { Gh.Polygon(0, 0, 5, 0, 10, 0, 10, 10, 0, 10, 0, 0) }), ("AllRegions", true)), "Regions");
+            Assert.Equal(5, Assert.Single(split).Count);
+
             // A line lies in the squares' plane; in the stand-in, open curves take no part in the regions.
             var withLine = Gh.Values<Curve>(Gh.Solve("CurveBoolean", ("Curves", squares.Append(Gh.Polygon(0, 0, 15, 15))), ("AllRegions", true)), "Regions");
             Assert.Equal(new[] { 25.0, 75, 75 }, withLine.Select(Gh.Area).OrderBy(a => a).Select(a => Math.Round(a, 6)));
@@ -102,10 +106,13 @@ namespace CncPath.Tests
                 Gh.Polygon(0, 0, 2, -1, 4, 0, 4, 2, 2, 3, 0, 2, 0, 0),
                 Gh.Polygon(10, 0, 14, 0, 12, 3, 10, 0),
                 Gh.Polygon(0, 0, 5, 0, 5, 5),
+                Gh.Polygon(20, 0, 22, 0, 24, 0, 24, 2, 20, 2, 20, 0),
+                Gh.Polygon(32, 0, 34, 0, 34, 2, 30, 2, 30, 0, 32, 0),
             }));
 
+            // Rectangles with a vertex along a side, the seam among them, are quadrilaterals too.
             Assert.Single(Gh.Out(sort, "Circular"));
-            Assert.Single(Gh.Out(sort, "Quadrilateral"));
+            Assert.Equal(3, Gh.Out(sort, "Quadrilateral").Count);
             var tree = sort.Params.Output[2].VolatileData;
             Assert.Equal(new[] { "{0}", "{1}" }, tree.Paths.Select(p => p.ToString()));
             Assert.Equal(new[] { 2, 1 }, tree.Branches.Select(b => b.Count));
@@ -260,11 +267,14 @@ namespace CncPath.Tests
         }
 
         [Fact]
-        public void MdfKerfBendingReportsAStraightLine()
+        public void MdfKerfBendingReportsAStraightLineOrACurveThatIsNotPlanar()
         {
             var kerf = Kerf(Gh.Polygon(0, 0, 100, 0));
             Assert.Equal("Curvature near zero.", Gh.Values<string>(kerf, "Report")[0]);
             Assert.Single(Gh.Out(kerf, "SlotLoops"));
+
+            var twisted = Curve.CreateInterpolatedCurve(new[] { new Point3d(0, 0, 0), new Point3d(50, 30, 0), new Point3d(100, 0, 20), new Point3d(150, -30, 0) }, 3);
+            Assert.Equal("Curve must be planar.", Gh.Values<string>(Kerf(twisted), "Report")[0]);
         }
 
         private class ToleranceComparer : IEqualityComparer<double>

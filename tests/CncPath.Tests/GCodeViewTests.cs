@@ -57,6 +57,15 @@ namespace CncPath.Tests
         }
 
         [Fact]
+        public void ALinearMoveTurningTheRotaryAxisWrapsAroundIt()
+        {
+            var g1 = Gh.Polylines(Solve("G21 G90\nG0 X0 Y0 Z10 A0\nG1 X20 A90"), "LinearG1").Single();
+            Assert.True(g1[^1].DistanceTo(new Point3d(20, -10, 0)) < 1e-9);
+            Assert.True(g1.Count > 10);
+            Assert.All(g1, p => Assert.Equal(10, Math.Sqrt(p.Y * p.Y + p.Z * p.Z), 6));
+        }
+
+        [Fact]
         public void RunFalseAndMissingFileGiveOnlyTheirLog()
         {
             Assert.Equal(new[] { "Run is False" }, Gh.Values<string>(Solve("G1 X1", run: false), "Log"));

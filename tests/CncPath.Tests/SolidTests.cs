@@ -181,6 +181,14 @@ namespace CncPath.Tests
                 Assert.All(placed.Where((o, j) => j != i && o.Sheet == part.Sheet), o => Assert.True(
                     o.Box.Min.X >= part.Box.Max.X - 1e-9 || o.Box.Max.X <= part.Box.Min.X + 1e-9 || o.Box.Min.Y >= part.Box.Max.Y - 1e-9 || o.Box.Max.Y <= part.Box.Min.Y + 1e-9));
             }
+
+            // A part that fits only turned: a negative rotation step turns it as its size does.
+            var turned = Gh.Create("RectNesting", out Host other);
+            SetTree(turned, "Part", Gh.Rectangle(0, 0, 10, 60));
+            Gh.SetList(turned, "Sheets", new object[] { Gh.Rectangle(0, 0, 100, 50) });
+            Host.Set(turned, "Rot", -90.0);
+            other.Solve(turned);
+            Assert.Contains("Placed: 1", Gh.Values<string>(turned, "Info")[0]);
         }
 
         [Fact]
@@ -206,6 +214,11 @@ namespace CncPath.Tests
             var inverted = Relief(true);
             Assert.Equal(5, inverted.Vertices.Point3dAt(0).Z, 9);
             Assert.Equal(0, inverted.Vertices.Point3dAt(10).Z, 9);
+
+            string broken = Gh.TempFile(".png");
+            System.IO.File.WriteAllText(broken, "not an image");
+            var none = Gh.Solve("ImageRelief", ("ImagePath", broken), ("Rectangle", Gh.Rectangle(0, 0, 40, 20)));
+            Assert.Single(none.RuntimeMessages(GH_RuntimeMessageLevel.Warning));
         }
 
         private static double[] Corners(BoundingBox b) => new[] { b.Min.X, b.Min.Y, b.Min.Z, b.Max.X, b.Max.Y, b.Max.Z }.Select(v => Math.Round(v, 9)).ToArray();

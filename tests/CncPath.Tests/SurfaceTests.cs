@@ -70,6 +70,16 @@ namespace CncPath.Tests
             var two = Brep.CreatePlanarBreps(Gh.Polygon(0, 0, 100, 0, 100, 10, 10, 10, 10, 100, 0, 100, 0, 0), 0.001)[0];
             two.Append(Brep.CreatePlanarBreps(Gh.Rectangle(200, 0, 260, 60), 0.001)[0]);
             Assert.Equal(200, Soft(two).GetBoundingBox(true).Min.X, 6);
+
+            // An extrusion counts with its caps: the point under the bottom cap lies 1 from it, as from a point there.
+            var post = Extrusion.Create(new ArcCurve(new Circle(new Point3d(50, 50, 1), 10)), 10, true);
+            double Under(object attractor) => At(Gh.Values<Mesh>(Gh.Solve("SoftMove", ("BaseSrf", Gh.Rectangle(0, 0, 100, 100)),
+                ("AttGeo", new object[] { attractor }), ("Radius", 20.0), ("Strength", 5.0), ("UCount", 11), ("VCount", 11)), "OutMesh").Single(), 50, 50);
+            Assert.Equal(Under(new Point3d(50, 50, 1)), Under(post), 6);
+
+            // An extrusion as base gives its largest face, here the cap, not its side wall.
+            var slab = Soft(Extrusion.Create(Gh.Rectangle(0, 0, 100, 100), 2, true));
+            Assert.Contains(Enumerable.Range(0, slab.Vertices.Count).Select(slab.Vertices.Point3dAt), p => Math.Abs(p.X - 30) < 1e-6 && Math.Abs(p.Y - 70) < 1e-6);
         }
 
         [Fact]
