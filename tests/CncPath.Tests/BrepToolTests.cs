@@ -214,5 +214,17 @@ namespace CncPath.Tests
             var dots = Tree(pack, "Source").Where(s => s.Item is TextDot).Select(s => ((TextDot)s.Item).Text);
             Assert.Equal(new[] { "P1", "P2" }, dots);
         }
+
+        [Fact]
+        public void FlatPackPutsALabelInThePartsWidestPlace()
+        {
+            // A 40 x 40 block with a long thin handle: the centre of its box lies in the handle, the label goes in the block.
+            var paddle = Gh.Polygon(0, 0, 40, 0, 40, 17, 300, 17, 300, 23, 40, 23, 40, 40, 0, 40, 0, 0);
+            var placed = Gh.Values<Curve>(Gh.Solve("FlatPack", ("Crv", new[] { new object[] { paddle } })), "Placed");
+            Assert.Equal(300, placed[0].GetBoundingBox(true).Max.X, 6);
+            var label = Box(placed.Skip(1));
+            Assert.True(label.IsValid);
+            Assert.True(label.Min.X > 5 && label.Max.X < 35 && label.Min.Y > 5 && label.Max.Y < 35, label.Min + " " + label.Max);
+        }
     }
 }

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Rhino.Geometry;
 using Xunit;
 using static CncPath.Tests.PatternTests;
@@ -52,6 +54,37 @@ namespace CncPath.Tests
             var open = curves.Where(c => !c.IsClosed).ToList();
             Assert.NotEmpty(open);
             Assert.All(open, c => Assert.True(ToBoundary(c.PointAtStart) < 0.01 && ToBoundary(c.PointAtEnd) < 0.01, c.PointAtStart + " " + c.PointAtEnd));
+        }
+
+        [Fact]
+        public void Pattern13CutsASaddleCellsContoursOffTheCornersAcrossTheLevelFromItsCentre()
+        {
+            // By reflection: the field comes from hashed blobs, so no boundary gives a known saddle cell, and both pairings
+            // of a saddle close into loops. Here the cell's centre value is 0.5; each segment cuts off its nearest corner.
+            var method = Gh.Create("Pattern13", out _).GetType().GetMethod("P13AddMarchingSquareSegments", BindingFlags.NonPublic | BindingFlags.Static);
+            var corners = new[] { new Point3d(0, 0, 0), new Point3d(1, 0, 0), new Point3d(1, 1, 0), new Point3d(0, 1, 0) };
+            foreach (double[] v in new[] { new[] { 0.0, 1, 0, 1 }, new[] { 1.0, 0, 1, 0 } })
+                foreach (double iso in new[] { 0.4, 0.6 })
+                {
+                    var segments = new List<Curve>();
+                    method.Invoke(null, new object[] { segments, corners[0], corners[1], corners[2], corners[3], v[0], v[1], v[2], v[3], iso, 0.001 });
+                    Assert.Equal(2, segments.Count);
+                    foreach (Curve s in segments)
+                    {
+                        Point3d mid = (s.PointAtStart + s.PointAtEnd) / 2;
+                        int k = Enumerable.Range(0, 4).OrderBy(i => corners[i].DistanceTo(mid)).First();
+                        Assert.True(v[k] >= iso != 0.5 >= iso, $"values {string.Join(" ", v)} level {iso} cut corner {corners[k]}");
+                    }
+                }
+        }
+
+        [Fact]
+        public void Pattern14ClipsEveryArcAtANarrowSlot()
+        {
+            // Arcs crossing the slot have their ends and middles outside it.
+            var curves = Pattern("Pattern14", new object[] { Gh.Rectangle(0, 0, 100, 60), Gh.Rectangle(10, 28, 90, 30) });
+            AssertFillsRegion(curves, hole: false);
+            Assert.All(Points(curves), p => Assert.False(p.X > 10.01 && p.X < 89.99 && p.Y > 28.01 && p.Y < 29.99, p.ToString()));
         }
 
         [Fact]
