@@ -995,7 +995,7 @@ namespace CncPath
 
             object val = Unwrap(raw);
 
-            double domainMax = Math.Abs(ReadNumber(val, 0.0));
+            double domainMax = ReadNumber(val, 0.0);
 
             if (val is Interval iv)
             {
@@ -1010,6 +1010,8 @@ namespace CncPath
                 }
             }
 
+            domainMax = Math.Abs(domainMax);
+
             if (domainMax <= 0.0000001)
                 return list;
 
@@ -1018,8 +1020,6 @@ namespace CncPath
                 AddAngle(list, 90.0);
                 return list;
             }
-
-            domainMax = Math.Abs(domainMax);
 
             if (domainMax >= 180.0)
             {

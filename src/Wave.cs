@@ -140,6 +140,10 @@ namespace CncPath
                 if (fl_sw < 60) fl_sw = 60;
                 if (fl_sh < 60) fl_sh = 60;
 
+                // 网格比例：网格坐标 -> 原图像素
+                double fl_scaleX = (double)fl_w / fl_sw;
+                double fl_scaleY = (double)fl_h / fl_sh;
+
                 float[,] fl_dark = FL_DownsampleDark01(fl_G, fl_w, fl_h, fl_sw, fl_sh);
                 float[,] fl_Eds = FL_DownsampleFloat(fl_E, fl_w, fl_h, fl_sw, fl_sh);
 
@@ -186,8 +190,8 @@ namespace CncPath
 
                     // ★起点也必须偏移
                     pts.Add(new Point3d(
-                        fl_x * fl_w / fl_sw,
-                        fl_h - fl_y * fl_h / fl_sh,
+                        fl_x * fl_scaleX,
+                        fl_h - fl_y * fl_scaleY,
                         0
                     ));
 
@@ -211,10 +215,10 @@ namespace CncPath
 
                         if (fl_x < 0 || fl_y < 0 || fl_x > fl_sw - 1 || fl_y > fl_sh - 1) break;
 
-                        // ★乘网格比例 (fl_w/fl_sw, fl_h/fl_sh) 回到原图坐标
+                        // ★乘网格比例回到原图坐标
                         pts.Add(new Point3d(
-                            fl_x * fl_w / fl_sw,
-                            fl_h - fl_y * fl_h / fl_sh,
+                            fl_x * fl_scaleX,
+                            fl_h - fl_y * fl_scaleY,
                             0
                         ));
                     }
